@@ -1,8 +1,8 @@
 using UnityEngine;
 
 /// <summary>
-/// Both mapping methods currently return the URL unchanged, so the local addresses and key are not
-/// applied here.
+/// With the local API toggle on (PlayerPrefs int under EditorKey set to 1) both mapping methods
+/// return the local addresses; otherwise they return the URL unchanged.
 /// </summary>
 public static class LocalApi
 {
@@ -14,6 +14,6 @@ public static class LocalApi
     /// </summary>
     public const string EditorKey = "Ninja_UseLocalApi";
 
-    public static string MapWeb(string url) { return url; }
-    public static string Map(string url) { return url; }
+    public static string MapWeb(string url) { return PlayerPrefs.GetInt(EditorKey, 0) == 1 ? WebUrl : url; }
+    public static string Map(string url) { return PlayerPrefs.GetInt(EditorKey, 0) == 1 ? NinjaUrl : url; }
 }

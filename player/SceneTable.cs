@@ -1,0 +1,21 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Player
+{
+    /// <summary>What the Unity project's scenes would hold: the scripts on each scene's roots, the length
+    /// of each array field and the data files handed to fields. A screen reached only through a ToScene
+    /// button is named "Scene" + its script name without "Scr".</summary>
+    public static class SceneTable
+    {
+        public const string FirstScene = "SceneCheckUpdate";
+
+        public static Dictionary<string, SceneSpec> All()
+        {
+            return new Dictionary<string, SceneSpec>
+            {
+                { "SceneCheckUpdate", new SceneSpec(typeof(ScrCheckUpdate)) },
+            };
+        }
+    }
+}

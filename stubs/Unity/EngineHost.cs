@@ -1,0 +1,485 @@
+// Stand-in for the Unity engine: the player loop that the host drives. It holds the scene table, builds
+// scenes from it with placeholder objects, sends MonoBehaviour messages as Unity does, runs coroutines and
+// carries out destroys and scene loads at the end of each frame.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+    /// <summary>One entry of the host's scene table: the scripts on the scene's roots, the length
+    /// of each array field ("field" or "Script.field") and the data files handed to TextAsset fields.</summary>
+    public sealed class SceneSpec
+    {
+        public readonly Type[] Scripts;
+        public readonly Dictionary<string, int> Arrays = new Dictionary<string, int>();
+        public readonly Dictionary<string, string> Files = new Dictionary<string, string>();
+
+        public SceneSpec(params Type[] scripts) { Scripts = scripts; }
+        public SceneSpec Array(string field, int length) { Arrays[field] = length; return this; }
+        public SceneSpec File(string field, string path) { Files[field] = path; return this; }
+    }
+
+    internal sealed class SceneData
+    {
+        static int nextHandle = 1;
+        public readonly string name;
+        public readonly int handle = nextHandle++;
+        public readonly List<GameObject> roots = new List<GameObject>();
+        public bool loaded = true;
+        public SceneData(string name) { this.name = name; }
+    }
+
+    public static class EngineHost
+    {
+        public const float FrameTime = 1f / 60f;
+
+        public static IDictionary<string, SceneSpec> Scenes = new Dictionary<string, SceneSpec>();
+        /// <summary>File that PlayerPrefs reads at start and writes on Save.</summary>
+        public static string PrefsFile = "PlayerPrefs.json";
+        /// <summary>Every exception a script threw inside a message or coroutine (Unity logs and goes on).</summary>
+        public static readonly List<Exception> Exceptions = new List<Exception>();
+
+        internal static SceneData activeScene, dontDestroyScene;
+        internal static readonly List<SceneData> loadedScenes = new List<SceneData>();
+        static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
+        static readonly List<Coroutine> coroutines = new List<Coroutine>();
+        static readonly List<KeyValuePair<Object, float>> destroyQueue = new List<KeyValuePair<Object, float>>();
+        static readonly List<KeyValuePair<string, LoadSceneMode>> loadQueue = new List<KeyValuePair<string, LoadSceneMode>>();
+        static readonly Dictionary<string, MethodInfo> messages = new Dictionary<string, MethodInfo>();
+
+        /// <summary>Frames since a scene was last loaded (0 on the frame that loaded one).</summary>
+        public static int FramesSinceSceneLoad { get; private set; }
+
+        // ========== start and frame loop ==========
+
+        /// <summary>Reads PlayerPrefs from PrefsFile (the host may then set its own before Start).</summary>
+        public static void LoadPrefs() { PlayerPrefs.load(); }
+
+        /// <summary>Ends whatever ran before, runs [RuntimeInitializeOnLoadMethod] methods in Unity's
+        /// order and loads the first scene.</summary>
+        public static void Start(IDictionary<string, SceneSpec> scenes, string firstScene)
+        {
+            foreach (SceneData s in loadedScenes.ToArray()) foreach (GameObject g in s.roots.ToArray()) destroyNow(g);
+            loadedScenes.Clear(); behaviours.Clear(); coroutines.Clear(); destroyQueue.Clear(); loadQueue.Clear();
+            Exceptions.Clear();
+            Scenes = scenes;
+            Time.reset();
+            dontDestroyScene = new SceneData("DontDestroyOnLoad");
+            activeScene = new SceneData("");
+            loadedScenes.Add(dontDestroyScene);
+            loadedScenes.Add(activeScene);
+            runInitializers(RuntimeInitializeLoadType.SubsystemRegistration);
+            runInitializers(RuntimeInitializeLoadType.AfterAssembliesLoaded);
+            runInitializers(RuntimeInitializeLoadType.BeforeSplashScreen);
+            runInitializers(RuntimeInitializeLoadType.BeforeSceneLoad);
+            loadNow(firstScene, LoadSceneMode.Single);
+            runInitializers(RuntimeInitializeLoadType.AfterSceneLoad);
+        }
+
+        static void runInitializers(RuntimeInitializeLoadType when)
+        {
+            string unity = typeof(Object).Assembly.GetName().Name;
+            foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                if (!a.GetReferencedAssemblies().Any(r => r.Name == unity)) continue;
+                foreach (Type t in a.GetTypes())
+                    foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    {
+                        var at = m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
+                        if (at != null && at.loadType == when) invoke(m, null);
+                    }
+            }
+        }
+
+        /// <summary>One frame of 1/60 s game time: Start, Update, coroutines, LateUpdate, then the
+        /// end of the frame (destroys and scene loads).</summary>
+        public static void Frame()
+        {
+            Time.advance();
+            FramesSinceSceneLoad++;
+            foreach (MonoBehaviour mb in behaviours.ToArray())
+                if (!mb.destroyed && mb.awoken && !mb.started && mb.isActiveAndEnabled)
+                {
+                    mb.started = true;
+                    object r = send(mb, "Start");
+                    if (r is IEnumerator e) startCoroutine(mb, e);
+                }
+            foreach (MonoBehaviour mb in behaviours.ToArray()) if (!mb.destroyed && mb.started && mb.isActiveAndEnabled) send(mb, "Update");
+            foreach (Coroutine co in coroutines.ToArray())
+            {
+                if (co.done || co.owner.destroyed || !co.owner.gameObject.activeInHierarchy) { co.done = true; coroutines.Remove(co); continue; }
+                if (ready(co)) step(co);
+                if (co.done) coroutines.Remove(co);
+            }
+            foreach (MonoBehaviour mb in behaviours.ToArray()) if (!mb.destroyed && mb.started && mb.isActiveAndEnabled) send(mb, "LateUpdate");
+            foreach (var d in destroyQueue.ToArray())
+                if (d.Value <= Time.time) { destroyQueue.Remove(d); if (!d.Key.destroyed) destroyNow(d.Key); }
+            foreach (var l in loadQueue.ToArray()) { loadQueue.Remove(l); loadNow(l.Key, l.Value); }
+        }
+
+        // ========== messages ==========
+
+        static object send(MonoBehaviour mb, string message)
+        {
+            string key = mb.GetType().FullName + ":" + message;
+            MethodInfo m;
+            if (!messages.TryGetValue(key, out m))
+            {
+                // Unity finds the message at any visibility, on the class or a base class.
+                for (Type t = mb.GetType(); m == null && t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                    m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                messages[key] = m;
+            }
+            return m == null ? null : invoke(m, mb);
+        }
+
+        static object invoke(MethodInfo m, object target)
+        {
+            try { return m.Invoke(target, null); }
+            catch (TargetInvocationException e) { logException(e.InnerException); return null; }
+        }
+
+        internal static void logException(Exception e)
+        {
+            Exceptions.Add(e);
+            Debug.LogException(e);
+        }
+
+        static void awake(MonoBehaviour mb)
+        {
+            if (mb.awoken) return;
+            mb.awoken = true;
+            send(mb, "Awake");
+        }
+
+        internal static void componentAdded(Component c)
+        {
+            var mb = c as MonoBehaviour;
+            if (mb == null) return;
+            behaviours.Add(mb);
+            if (!c.gameObject.activeInHierarchy) return;
+            awake(mb);
+            if (mb.enabled && !mb.destroyed) send(mb, "OnEnable");
+        }
+
+        internal static void enabledChanged(MonoBehaviour mb)
+        {
+            if (mb.enabled) { awake(mb); send(mb, "OnEnable"); }
+            else if (mb.awoken) send(mb, "OnDisable");
+        }
+
+        internal static void activationChanged(GameObject go, bool wasActive)
+        {
+            if (go.activeInHierarchy == wasActive) return;
+            if (go.activeInHierarchy) enableTree(go); else disableTree(go);
+        }
+
+        static void enableTree(GameObject go)
+        {
+            if (!go.active || go.destroyed) return;
+            foreach (Component c in go.components.ToArray())
+                if (c is MonoBehaviour mb && !mb.destroyed)
+                {
+                    awake(mb);
+                    if (mb.enabled && go.activeInHierarchy) send(mb, "OnEnable");
+                }
+            foreach (Transform child in go.transform.children.ToArray()) enableTree(child.gameObject);
+        }
+
+        static void disableTree(GameObject go)
+        {
+            foreach (Component c in go.components.ToArray())
+                if (c is MonoBehaviour mb && !mb.destroyed && mb.awoken)
+                {
+                    stopCoroutines(mb);
+                    if (mb.enabled) send(mb, "OnDisable");
+                }
+            foreach (Transform child in go.transform.children.ToArray()) if (child.gameObject.active) disableTree(child.gameObject);
+        }
+
+        // ========== coroutines ==========
+
+        internal static Coroutine startCoroutine(MonoBehaviour mb, IEnumerator routine)
+        {
+            if (routine == null) return null;
+            if (!mb.gameObject.activeInHierarchy)
+            {
+                Debug.LogError("Coroutine couldn't be started because the the game object '" + mb.name + "' is inactive!");
+                return null;
+            }
+            var co = new Coroutine { owner = mb };
+            co.stack.Push(routine);
+            coroutines.Add(co);
+            step(co);
+            return co;
+        }
+
+        internal static void stopCoroutines(MonoBehaviour mb)
+        {
+            foreach (Coroutine co in coroutines) if (co.owner == (object)mb) co.done = true;
+        }
+
+        // Runs the coroutine up to its next yield; a nested IEnumerator runs at once, as in Unity.
+        static void step(Coroutine co)
+        {
+            while (!co.done)
+            {
+                IEnumerator top = co.stack.Peek();
+                bool moved;
+                try { moved = top.MoveNext(); }
+                catch (Exception e) { logException(e); co.done = true; return; }
+                if (co.done) return;
+                if (!moved)
+                {
+                    co.stack.Pop();
+                    if (co.stack.Count == 0) co.done = true;
+                    continue;
+                }
+                if (top.Current is IEnumerator nested) { co.stack.Push(nested); continue; }
+                co.wait = top.Current;
+                co.waitFrame = Time.frameCount;
+                return;
+            }
+        }
+
+        static bool ready(Coroutine co)
+        {
+            if (co.wait is Coroutine other) return other.done;
+            if (co.wait is AsyncOperation op) return op.isDone;
+            return Time.frameCount > co.waitFrame;
+        }
+
+        // ========== destroy ==========
+
+        internal static void queueDestroy(Object obj, float t) { destroyQueue.Add(new KeyValuePair<Object, float>(obj, Time.time + t)); }
+
+        internal static void destroyNow(Object obj)
+        {
+            if (obj is GameObject go)
+            {
+                if (go.activeInHierarchy) disableTree(go);
+                destroyTree(go);
+                Transform p = go.transform.parentT;
+                if (p != null) p.children.Remove(go.transform);
+                go.moveToScene(null);
+            }
+            else if (obj is Component c)
+            {
+                if (c is MonoBehaviour mb && mb.awoken)
+                {
+                    stopCoroutines(mb);
+                    if (mb.enabled && c.gameObject.activeInHierarchy) send(mb, "OnDisable");
+                    send(mb, "OnDestroy");
+                }
+                c.gameObject.components.Remove(c);
+                behaviours.Remove(c as MonoBehaviour);
+                c.destroyed = true;
+            }
+            else obj.destroyed = true;
+        }
+
+        static void destroyTree(GameObject go)
+        {
+            foreach (Component c in go.components)
+                if (c is MonoBehaviour mb)
+                {
+                    stopCoroutines(mb);
+                    if (mb.awoken) send(mb, "OnDestroy");
+                    behaviours.Remove(mb);
+                }
+            foreach (Component c in go.components) c.destroyed = true;
+            go.destroyed = true;
+            foreach (Transform child in go.transform.children.ToArray()) destroyTree(child.gameObject);
+        }
+
+        // ========== scenes ==========
+
+        internal static void queueLoad(string name, LoadSceneMode mode) { loadQueue.Add(new KeyValuePair<string, LoadSceneMode>(name, mode)); }
+
+        static void loadNow(string name, LoadSceneMode mode)
+        {
+            SceneSpec spec;
+            if (!Scenes.TryGetValue(name, out spec))
+            {
+                Debug.LogWarning("Scene '" + name + "' has no entry in the scene table: it loads empty.");
+                spec = new SceneSpec();
+            }
+            if (mode == LoadSceneMode.Single)
+                foreach (SceneData s in loadedScenes.ToArray())
+                {
+                    if (s == dontDestroyScene) continue;
+                    foreach (GameObject g in s.roots.ToArray()) destroyNow(g);
+                    s.loaded = false;
+                    loadedScenes.Remove(s);
+                }
+            var scene = new SceneData(name);
+            loadedScenes.Add(scene);
+            if (mode == LoadSceneMode.Single) activeScene = scene;
+            Console.WriteLine("[unity] scene loaded: " + name);
+            FramesSinceSceneLoad = 0;
+
+            // Serialized fields are filled before any Awake, as Unity deserializes a scene.
+            var roots = new List<GameObject>();
+            foreach (Type script in spec.Scripts)
+            {
+                var go = new GameObject(script.Name, typeof(RectTransform));
+                go.placeholder = true;
+                go.active = false;
+                go.moveToScene(scene);
+                fill(go.AddComponent(script), spec, 0);
+                roots.Add(go);
+            }
+            foreach (GameObject go in roots) go.SetActive(true);
+            SceneManager.raiseLoaded(new Scene(scene), mode);
+        }
+
+        internal static void unload(SceneData s)
+        {
+            foreach (GameObject g in s.roots.ToArray()) destroyNow(g);
+            s.loaded = false;
+            loadedScenes.Remove(s);
+        }
+
+        // ========== placeholders ==========
+
+        static bool isUnityObject(Type t) { return typeof(Object).IsAssignableFrom(t); }
+
+        static void fill(Component c, SceneSpec spec, int depth)
+        {
+            for (Type t = c.GetType(); t != null && t.Assembly != typeof(Object).Assembly; t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (!(f.IsPublic || f.IsDefined(typeof(SerializeField))) || f.IsInitOnly) continue;
+                    if (f.IsDefined(typeof(NonSerializedAttribute)) || f.IsDefined(typeof(HideInInspector))) continue;
+                    string key = t.Name + "." + f.Name;
+                    Type ft = f.FieldType;
+                    Type elem = ft.IsArray ? ft.GetElementType()
+                        : ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>) ? ft.GetGenericArguments()[0] : null;
+                    if (elem != null && isUnityObject(elem))
+                    {
+                        int n;
+                        if (!spec.Arrays.TryGetValue(key, out n) && !spec.Arrays.TryGetValue(f.Name, out n)) n = 0;
+                        IList list = ft.IsArray ? (IList)System.Array.CreateInstance(elem, n) : (IList)Activator.CreateInstance(ft);
+                        for (int i = 0; i < n; i++)
+                        {
+                            object one = make(elem, f.Name + "[" + i + "]", c.transform, spec, depth);
+                            if (ft.IsArray) list[i] = one; else list.Add(one);
+                        }
+                        f.SetValue(c, list);
+                    }
+                    else if (isUnityObject(ft)) f.SetValue(c, make(ft, f.Name, c.transform, spec, depth));
+                }
+        }
+
+        static object make(Type type, string name, Transform parent, SceneSpec spec, int depth)
+        {
+            if (type == typeof(GameObject)) return placeholder(name, parent);
+            if (typeof(Component).IsAssignableFrom(type))
+            {
+                GameObject go = placeholder(name, parent);
+                Component c = placeholderComponent(go, type);
+                // A project script on a scene object has its own fields wired in the scene too.
+                if (c != null && c.GetType().Assembly != typeof(Object).Assembly && depth < 3) fill(c, spec, depth + 1);
+                return c;
+            }
+            if (type == typeof(TextAsset))
+            {
+                string file;
+                return spec.Files.TryGetValue(name, out file) ? Resources.textAsset(file) : null;
+            }
+            if (type.IsAbstract) return null;
+            var asset = (Object)Activator.CreateInstance(type, true);
+            asset.name = name;
+            return asset;
+        }
+
+        internal static GameObject placeholder(string name, Transform parent)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            go.placeholder = true;
+            go.transform.SetParent(parent, false);
+            return go;
+        }
+
+        // Abstract types a scene object would hold under a concrete type.
+        static readonly Dictionary<Type, Type> concrete = new Dictionary<Type, Type>
+        {
+            { typeof(TMPro.TMP_Text), typeof(TMPro.TextMeshProUGUI) },
+            { typeof(UI.Graphic), typeof(UI.Image) },
+            { typeof(UI.Selectable), typeof(UI.Button) },
+        };
+
+        internal static Component placeholderComponent(GameObject go, Type type)
+        {
+            if (type == typeof(Transform) || type == typeof(RectTransform)) return go.transform;
+            if (!typeof(Component).IsAssignableFrom(type)) return null;
+            Type sub;
+            if (concrete.TryGetValue(type, out sub)) type = sub;
+            if (type.IsAbstract || type.IsInterface) return null;
+            foreach (Component c in go.components) if (!c.destroyed && type.IsInstanceOfType(c)) return c;
+            return go.AddComponent(type);
+        }
+
+        // ========== lookups for the host ==========
+
+        /// <summary>Every object of every loaded scene (DontDestroyOnLoad ones included), parents first.</summary>
+        public static IEnumerable<GameObject> AllObjects()
+        {
+            var all = new List<GameObject>();
+            foreach (SceneData s in loadedScenes.ToArray()) foreach (GameObject g in s.roots.ToArray()) addTree(g, all);
+            return all;
+        }
+        internal static IEnumerable<GameObject> allObjects() { return AllObjects(); }
+        static void addTree(GameObject g, List<GameObject> all)
+        {
+            all.Add(g);
+            foreach (Transform c in g.transform.children) addTree(c.gameObject, all);
+        }
+
+        public static bool IsPlaceholder(GameObject go) { return go.placeholder; }
+
+        public static string PathOf(GameObject go)
+        {
+            string path = go.name;
+            for (Transform t = go.transform.parent; t != null; t = t.parent) path = t.name + "/" + path;
+            return path;
+        }
+
+        /// <summary>The object at "Root/Child/..." that exists now (nothing is made), active ones first.</summary>
+        public static GameObject Find(string path)
+        {
+            GameObject best = null;
+            foreach (GameObject g in AllObjects())
+                if (PathOf(g) == path)
+                {
+                    if (g.activeInHierarchy) return g;
+                    if (best == null) best = g;
+                }
+            return best;
+        }
+
+        /// <summary>Web requests sent and not yet answered.</summary>
+        public static int RequestsInFlight
+        {
+            get
+            {
+                var list = Networking.UnityWebRequest.inFlight;
+                lock (list) { list.RemoveAll(t => t.IsCompleted); return list.Count; }
+            }
+        }
+
+        /// <summary>Blocks until a web request in flight finishes or the timeout passes.</summary>
+        public static void WaitForRequests(int milliseconds)
+        {
+            var list = Networking.UnityWebRequest.inFlight;
+            System.Threading.Tasks.Task[] tasks;
+            lock (list) tasks = list.ToArray();
+            if (tasks.Length > 0) System.Threading.Tasks.Task.WaitAny(tasks, milliseconds);
+        }
+    }
+}
