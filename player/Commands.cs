@@ -90,7 +90,7 @@ namespace Player
                 if (!go.activeInHierarchy) continue;
                 string path = EngineHost.PathOf(go);
                 // A scene object that is not here (a panel, a status line) shows only whether it is up.
-                if (EngineHost.IsPlaceholder(go) && go.GetComponentsInChildren<Component>(true).All(c => c is Transform))
+                if (go.placeholder && go.GetComponentsInChildren<Component>(true).All(c => c is Transform))
                     sb.Append("object ").Append(path).Append('\n');
                 var input = firstOf<TMP_InputField>(go);
                 if (input != null) sb.Append("input ").Append(path).Append(": \"").Append(input.text).Append("\"\n");
@@ -119,6 +119,9 @@ namespace Player
             GameObject go = EngineHost.Find(path);
             if (go == null) return "no object " + path;
             if (!go.activeInHierarchy) return path + " is not active";
+            var press = new PointerEventData { position = go.transform.position };
+            foreach (var h in on<IPointerDownHandler>(go)) h.OnPointerDown(press);
+            foreach (var h in on<IPointerUpHandler>(go)) h.OnPointerUp(press);
             var input = firstOf<TMP_InputField>(go);
             if (input != null) { focus(input); return ""; }
             focus(null);
@@ -139,11 +142,14 @@ namespace Player
             if (focused == input) return;
             if (focused != null)
             {
+                focused.isFocused = false;
                 focused.onEndEdit.Invoke(focused.text);
                 focused.onDeselect.Invoke(focused.text);
             }
             focused = input;
-            if (input != null) input.onSelect.Invoke(input.text);
+            if (input == null) return;
+            input.isFocused = true;
+            input.onSelect.Invoke(input.text);
         }
 
         static string type(string path, string text)

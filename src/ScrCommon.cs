@@ -314,12 +314,12 @@ public static class ScrCommon
         return rt;
     }
 
-    public static Image NewImage(string name, Transform parent, Sprite sprite, Color color, Vector2 pos, Vector2 size, bool sliced = false)
+    public static Image NewImage(string name, Transform parent, Sprite sprite, Color color, Vector2 pos = default(Vector2), Vector2 size = default(Vector2), bool sliced = false, bool raycast = false)
     {
         Image img = NewRect(name, parent, pos, size).gameObject.AddComponent<Image>();
         img.sprite = sprite;
         img.color = color;
-        img.raycastTarget = false;
+        img.raycastTarget = raycast;
         if (sliced) { img.type = Image.Type.Sliced; img.pixelsPerUnitMultiplier = 2f; }
         return img;
     }

@@ -30,7 +30,7 @@ public class UiIdleFx : MonoBehaviour
     RectTransform rt;
 
     // Attach an effect at runtime and return the component for further config.
-    public static UiIdleFx Add(GameObject go, Mode mode, float speed, float amount, float phase = 0f)
+    public static UiIdleFx Add(GameObject go, Mode mode, float speed, float amount = 0f, float phase = 0f)
     { // Reuse an existing effect to avoid stacking multiple effects on the same object
         UiIdleFx fx = go.GetComponent<UiIdleFx>();
         if (fx == null) fx = go.AddComponent<UiIdleFx>();

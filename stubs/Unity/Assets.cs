@@ -26,13 +26,21 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-        {
-            this.width = width;
-            this.height = height;
-        }
+        Color32[] pixels;
 
-        internal void resize(int w, int h) { width = w; height = h; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { resize(width, height); }
+
+        internal void resize(int w, int h) { width = w; height = h; pixels = new Color32[w * h]; }
+
+        // Row by row from the bottom left, as Unity orders them.
+        public Color32[] GetPixels32() { return (Color32[])pixels.Clone(); }
+        public void SetPixels32(Color32[] colors) { System.Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length)); }
+        public void SetPixel(int x, int y, Color color)
+        {
+            if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color;
+        }
+        public void Apply() { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
     public static class ImageConversion
@@ -70,28 +78,14 @@ namespace UnityEngine
         public Vector2 pivot { get; private set; }
         public Vector4 border { get; private set; }
 
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) { return Create(texture, rect, pivot, 100f); }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
+        {
+            return Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
+        }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
             return new Sprite { texture = texture, rect = rect, pivot = pivot, border = border };
         }
-    }
-
-    public struct Vector2
-    {
-        public float x, y;
-        public Vector2(float x, float y) { this.x = x; this.y = y; }
-    }
-
-    public struct Vector4
-    {
-        public float x, y, z, w;
-        public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public static Vector4 zero { get { return new Vector4(0, 0, 0, 0); } }
-    }
-
-    public struct Rect
-    {
-        public float x, y, width, height;
-        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in for the Unity engine: coroutines and the things a coroutine can yield.
+using System;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -14,7 +15,28 @@ namespace UnityEngine
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object wait;
         internal int waitFrame;
+        internal float deadline;
         internal bool done;
+    }
+
+    /// <summary>Resumes after the given seconds of game time.</summary>
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal readonly float seconds;
+        public WaitForSeconds(float seconds) { this.seconds = seconds; }
+    }
+
+    /// <summary>Resumes after the given seconds of the clock (realtimeSinceStartup).</summary>
+    public sealed class WaitForSecondsRealtime
+    {
+        internal readonly float seconds;
+        public WaitForSecondsRealtime(float time) { seconds = time; }
+    }
+
+    public sealed class WaitUntil
+    {
+        internal readonly Func<bool> predicate;
+        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
     }
 
     public class AsyncOperation : YieldInstruction

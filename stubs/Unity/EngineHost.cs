@@ -9,6 +9,8 @@ using System.Linq;
 using System.Reflection;
 using UnityEngine.SceneManagement;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Player")]
+
 namespace UnityEngine
 {
     /// <summary>One entry of the host's scene table: the scripts on the scene's roots, the length
@@ -243,6 +245,8 @@ namespace UnityEngine
                 if (top.Current is IEnumerator nested) { co.stack.Push(nested); continue; }
                 co.wait = top.Current;
                 co.waitFrame = Time.frameCount;
+                if (co.wait is WaitForSeconds ws) co.deadline = Time.time + ws.seconds;
+                else if (co.wait is WaitForSecondsRealtime wr) co.deadline = Time.realtimeSinceStartup + wr.seconds;
                 return;
             }
         }
@@ -251,6 +255,9 @@ namespace UnityEngine
         {
             if (co.wait is Coroutine other) return other.done;
             if (co.wait is AsyncOperation op) return op.isDone;
+            if (co.wait is WaitForSeconds) return Time.time >= co.deadline;
+            if (co.wait is WaitForSecondsRealtime) return Time.realtimeSinceStartup >= co.deadline;
+            if (co.wait is WaitUntil wu) return wu.predicate();
             return Time.frameCount > co.waitFrame;
         }
 
@@ -329,6 +336,8 @@ namespace UnityEngine
             {
                 var go = new GameObject(script.Name, typeof(RectTransform));
                 go.placeholder = true;
+                // A screen of the game's 720x1280 reference size.
+                ((RectTransform)go.transform).sizeDelta = new Vector2(720f, 1280f);
                 go.active = false;
                 go.moveToScene(scene);
                 fill(go.AddComponent(script), spec, 0);
@@ -343,6 +352,84 @@ namespace UnityEngine
             foreach (GameObject g in s.roots.ToArray()) destroyNow(g);
             s.loaded = false;
             loadedScenes.Remove(s);
+        }
+
+        // ========== instantiate ==========
+
+        internal static Object instantiate(Object original, Transform parent, bool worldSpace)
+        {
+            GameObject src = original as GameObject ?? (original as Component)?.gameObject;
+            if (src == null)
+            {
+                // An asset (material, texture): a copy of its values.
+                var asset = (Object)cloneMethod.Invoke(original, null);
+                asset.name = original.name + "(Clone)";
+                return asset;
+            }
+            var map = new Dictionary<object, object>();
+            GameObject copy = copyTree(src, map);
+            copy.active = false;
+            foreach (var pair in map) if (pair.Key is Component c) copyFields(c, (Component)pair.Value, map);
+            copy.name = src.name + "(Clone)";
+            if (parent != null) copy.transform.SetParent(parent, worldSpace);
+            copy.SetActive(src.active);
+            return (Object)map[original];
+        }
+
+        static readonly MethodInfo cloneMethod = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        static GameObject copyTree(GameObject src, Dictionary<object, object> map)
+        {
+            var g = src.transform is RectTransform ? new GameObject(src.name, typeof(RectTransform)) : new GameObject(src.name);
+            g.active = false;
+            g.placeholder = src.placeholder;
+            map[src] = g;
+            map[src.transform] = g.transform;
+            foreach (Component c in src.components) if (!(c is Transform) && !c.destroyed) map[c] = g.AddComponent(c.GetType());
+            foreach (Transform child in src.transform.children)
+            {
+                GameObject cg = copyTree(child.gameObject, map);
+                cg.transform.SetParent(g.transform, false);
+                cg.active = child.gameObject.active;
+            }
+            return g;
+        }
+
+        // Engine components copy all their values; a project script copies its serialized fields, as Unity does.
+        // Listeners added at run time are not copied.
+        static void copyFields(Component src, Component dst, Dictionary<object, object> map)
+        {
+            bool engine = src.GetType().Assembly == typeof(Object).Assembly;
+            for (Type t = src.GetType(); t != typeof(Component) && t != typeof(MonoBehaviour); t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (f.IsInitOnly || f.Name == "parentT") continue;
+                    bool isEngine = engine || t.Assembly == typeof(Object).Assembly;
+                    if (!isEngine && (!(f.IsPublic || f.IsDefined(typeof(SerializeField))) || f.IsDefined(typeof(NonSerializedAttribute)))) continue;
+                    f.SetValue(dst, remap(f.GetValue(src), map));
+                }
+            if (src is Behaviour b) ((Behaviour)dst).enabled = b.enabled;
+        }
+
+        static object remap(object v, Dictionary<object, object> map)
+        {
+            object mapped;
+            if (v == null) return null;
+            if (v is Object && map.TryGetValue(v, out mapped)) return mapped;
+            if (v is Events.UnityEventBase) return Activator.CreateInstance(v.GetType(), true);
+            if (v is System.Array a)
+            {
+                var na = System.Array.CreateInstance(a.GetType().GetElementType(), a.Length);
+                for (int i = 0; i < a.Length; i++) na.SetValue(remap(a.GetValue(i), map), i);
+                return na;
+            }
+            if (v is IList list && v.GetType().IsGenericType)
+            {
+                var nl = (IList)Activator.CreateInstance(v.GetType());
+                foreach (object o in list) nl.Add(remap(o, map));
+                return nl;
+            }
+            return v;
         }
 
         // ========== placeholders ==========
@@ -440,8 +527,6 @@ namespace UnityEngine
             all.Add(g);
             foreach (Transform c in g.transform.children) addTree(c.gameObject, all);
         }
-
-        public static bool IsPlaceholder(GameObject go) { return go.placeholder; }
 
         public static string PathOf(GameObject go)
         {

@@ -5,6 +5,17 @@ namespace UnityEngine
 {
     public enum KeyCode { None = 0, Tab = 9, Return = 13, Escape = 27, Space = 32, RightShift = 303, LeftShift = 304 }
 
+    public enum TouchScreenKeyboardType { Default, ASCIICapable, NumbersAndPunctuation, URL, NumberPad, PhonePad, NamePhonePad, EmailAddress }
+
+    /// <summary>There is no on-screen keyboard here: input fields hand out none.</summary>
+    public class TouchScreenKeyboard
+    {
+        public enum Status { Visible, Done, Canceled, LostFocus }
+        public bool canSetSelection { get { return false; } }
+        public RangeInt selection { get; set; }
+        public Status status { get { return Status.Done; } }
+    }
+
     public static class Input
     {
         static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
@@ -33,10 +44,19 @@ namespace UnityEngine.EventSystems
     {
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
+        public Camera pressEventCamera { get { return null; } }
+    }
+
+    public class EventSystem : MonoBehaviour
+    {
     }
 
     public interface IEventSystemHandler { }
     public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
     public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
     public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
+    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
+    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
+    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
+    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
 }

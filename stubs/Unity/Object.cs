@@ -37,6 +37,14 @@ namespace UnityEngine
         public static void Destroy(Object obj, float t) { if (!isNull(obj)) EngineHost.queueDestroy(obj, t); }
         public static void DestroyImmediate(Object obj) { if (!isNull(obj)) EngineHost.destroyNow(obj); }
 
+        // A deep copy of the object's hierarchy and components; references inside the copy point into the copy.
+        public static T Instantiate<T>(T original) where T : Object { return (T)EngineHost.instantiate(original, null, false); }
+        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)EngineHost.instantiate(original, parent, false); }
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
+        {
+            return (T)EngineHost.instantiate(original, parent, instantiateInWorldSpace);
+        }
+
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;

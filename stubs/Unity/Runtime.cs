@@ -31,9 +31,23 @@ namespace UnityEngine
         }
     }
 
+    public enum DeviceType { Unknown, Handheld, Console, Desktop }
+
+    /// <summary>The player stands for the game's phone build: a handheld device.</summary>
     public static class Application
     {
         public static int targetFrameRate = -1;
+        public static bool isMobilePlatform { get { return true; } }
+    }
+
+    public static class SystemInfo
+    {
+        public static DeviceType deviceType { get { return DeviceType.Handheld; } }
+    }
+
+    public static class GUIUtility
+    {
+        public static string systemCopyBuffer { get; set; } = "";
     }
 
     public static class Debug
@@ -120,6 +134,9 @@ namespace UnityEngine
             blank.name = Path.GetFileName(path);
             return blank;
         }
+
+        // Only the objects of the loaded scenes: the assets that are not here are in no list.
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object { return Object.FindObjectsByType<T>(FindObjectsInactive.Include); }
 
         internal static TextAsset textAsset(string file)
         {

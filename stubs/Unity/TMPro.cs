@@ -1,22 +1,176 @@
-// Stand-in for the Unity engine's TextMeshPro package: texts, input fields and dropdowns keep their values
-// and raise their events when the host types or picks; nothing is drawn.
+// Stand-in for the Unity engine's TextMeshPro package. Texts keep their values and measure themselves with a
+// plain metric (a character is half the font size wide, a line 1.2 font sizes high, rich-text tags take no
+// room); input fields and dropdowns raise their events when the host types or picks. Nothing is drawn.
+using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.TextCore;
 using UnityEngine.UI;
 
 namespace TMPro
 {
-    public abstract class TMP_Text : Graphic
+    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
+    public enum HorizontalAlignmentOptions { Left = 1, Center = 2, Right = 4, Justified = 8, Flush = 16, Geometry = 32 }
+    public enum VerticalAlignmentOptions { Top = 256, Middle = 512, Bottom = 1024, Baseline = 2048, Geometry = 4096, Capline = 8192 }
+    public enum TextAlignmentOptions
     {
-        public string text { get; set; } = "";
+        TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516,
+        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100,
+    }
+    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+
+    public static class ShaderUtilities
+    {
+        public static int ID_FaceDilate = 1, ID_OutlineColor = 2, ID_OutlineWidth = 3, ID_UnderlayColor = 4,
+            ID_UnderlayDilate = 5, ID_UnderlayOffsetX = 6, ID_UnderlayOffsetY = 7, ID_UnderlaySoftness = 8;
+        public static string Keyword_Underlay = "UNDERLAY_ON";
+    }
+
+    public struct VertexGradient
+    {
+        public Color topLeft, topRight, bottomLeft, bottomRight;
+        public VertexGradient(Color topLeft, Color topRight, Color bottomLeft, Color bottomRight)
+        {
+            this.topLeft = topLeft; this.topRight = topRight; this.bottomLeft = bottomLeft; this.bottomRight = bottomRight;
+        }
+    }
+
+    public class TMP_Asset : ScriptableObject
+    {
+        public Material material;
+    }
+
+    /// <summary>A blank font: it has every character.</summary>
+    public class TMP_FontAsset : TMP_Asset
+    {
+        public FaceInfo faceInfo = new FaceInfo { meanLine = 25f, pointSize = 50f, scale = 1f };
+        public bool TryAddCharacters(string characters, out string missingCharacters, bool includeFontFeatures = false)
+        {
+            missingCharacters = "";
+            return true;
+        }
+    }
+
+    public struct TMP_LineInfo
+    {
+        public float baseline;
+    }
+
+    public class TMP_TextInfo
+    {
+        public int lineCount;
+        public TMP_LineInfo[] lineInfo = new TMP_LineInfo[0];
+    }
+
+    public abstract class TMP_Text : MaskableGraphic
+    {
+        string value = "";
+        public string text { get { return value; } set { this.value = value ?? ""; } }
+        public float fontSize = 36f;
+        public float fontSizeMin = 18f, fontSizeMax = 72f;
+        public bool enableAutoSizing;
+        public FontStyles fontStyle;
+        public TMP_FontAsset font;
+        public Material fontMaterial { get; set; }
+        public Material fontSharedMaterial { get; set; }
+        public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
+        public HorizontalAlignmentOptions horizontalAlignment
+        {
+            get { return (HorizontalAlignmentOptions)((int)alignment & 0xFF); }
+            set { alignment = (TextAlignmentOptions)(((int)alignment & ~0xFF) | (int)value); }
+        }
+        public VerticalAlignmentOptions verticalAlignment
+        {
+            get { return (VerticalAlignmentOptions)((int)alignment & ~0xFF); }
+            set { alignment = (TextAlignmentOptions)(((int)alignment & 0xFF) | (int)value); }
+        }
+        public TextWrappingModes textWrappingMode = TextWrappingModes.Normal;
+        public bool enableWordWrapping
+        {
+            get { return textWrappingMode == TextWrappingModes.Normal; }
+            set { textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; }
+        }
+        public TextOverflowModes overflowMode;
+        public float characterSpacing, lineSpacing, paragraphSpacing;
+        public bool richText = true;
+        public bool extraPadding;
+        public Vector4 margin;
+        public Color32 outlineColor = new Color32(0, 0, 0, 255);
+        public float outlineWidth;
+        public bool enableVertexGradient;
+        public VertexGradient colorGradient;
+        public float alpha { get { return color.a; } set { Color c = color; c.a = value; color = c; } }
+        public TMP_TextInfo textInfo { get; } = new TMP_TextInfo();
+
+        static readonly Regex tags = new Regex("<[^>]*>");
+
+        /// <summary>Width and height the text needs, wrapped at width when wrapping is on (width 0: no limit).</summary>
+        public Vector2 GetPreferredValues(string text, float width, float height)
+        {
+            List<float> lines = layout(text, width);
+            float w = 0f;
+            foreach (float l in lines) w = Mathf.Max(w, l);
+            return new Vector2(w, lines.Count * fontSize * 1.2f);
+        }
+
+        public Vector2 GetPreferredValues(string text) { return GetPreferredValues(text, 0f, 0f); }
+
+        public Bounds textBounds
+        {
+            get
+            {
+                Vector2 size = GetPreferredValues(value, rectWidth, 0f);
+                return new Bounds(Vector3.zero, new Vector3(size.x, size.y, 0f));
+            }
+        }
+
+        float rectWidth { get { return rectTransform != null ? rectTransform.rect.width : 0f; } }
+
+        // The width of each line, wrapping words at width.
+        List<float> layout(string text, float width)
+        {
+            var lines = new List<float>();
+            float charW = fontSize * 0.5f + characterSpacing;
+            foreach (string para in tags.Replace(richText ? text ?? "" : "", "").Split('\n'))
+            {
+                float line = 0f;
+                foreach (string word in para.Split(' '))
+                {
+                    float w = word.Length * charW;
+                    float withSpace = line > 0f ? line + charW + w : w;
+                    if (textWrappingMode == TextWrappingModes.Normal && width > 0f && line > 0f && withSpace > width)
+                    {
+                        lines.Add(line);
+                        line = w;
+                    }
+                    else line = withSpace;
+                }
+                lines.Add(line);
+            }
+            return lines;
+        }
+
+        protected void measure()
+        {
+            List<float> lines = layout(value, rectWidth);
+            textInfo.lineCount = lines.Count;
+            textInfo.lineInfo = new TMP_LineInfo[lines.Count];
+            for (int i = 0; i < lines.Count; i++) textInfo.lineInfo[i].baseline = -(i + 0.8f) * fontSize * 1.2f;
+        }
     }
 
     public class TextMeshProUGUI : TMP_Text
     {
+        public float preferredWidth { get { return GetPreferredValues(text).x; } }
+        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { measure(); }
     }
 
     public class TMP_InputField : Selectable
     {
+        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         public class SubmitEvent : UnityEvent<string> { }
         public class OnChangeEvent : UnityEvent<string> { }
         public class SelectionEvent : UnityEvent<string> { }
@@ -27,13 +181,34 @@ namespace TMPro
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public SelectionEvent onSelect { get; set; } = new SelectionEvent();
         public SelectionEvent onDeselect { get; set; } = new SelectionEvent();
+        public TMP_Text textComponent;
+        public Graphic placeholder;
+        public ContentType contentType;
+        public TouchScreenKeyboardType keyboardType;
+        public int characterLimit;
+        public bool richText = true;
+        public bool onFocusSelectAll = true;
+        public int stringPosition { get; set; }
+        public bool isFocused { get; internal set; }
+        public TouchScreenKeyboard touchScreenKeyboard { get { return null; } }
 
         public string text
         {
             get { return value; }
-            set { string v = value ?? ""; if (v == this.value) return; this.value = v; onValueChanged.Invoke(v); }
+            set
+            {
+                string v = value ?? "";
+                if (characterLimit > 0 && v.Length > characterLimit) v = v.Substring(0, characterLimit);
+                if (v == this.value) return;
+                this.value = v;
+                if (textComponent != null) textComponent.text = v;
+                onValueChanged.Invoke(v);
+            }
         }
-        public void SetTextWithoutNotify(string input) { value = input ?? ""; }
+        public void SetTextWithoutNotify(string input) { value = input ?? ""; if (textComponent != null) textComponent.text = value; }
+        public void ActivateInputField() { isFocused = true; }
+        public void ForceLabelUpdate() { if (textComponent != null) textComponent.text = value; }
+        public void MoveTextEnd(bool shift) { stringPosition = value.Length; }
     }
 
     public class TMP_Dropdown : Selectable
@@ -49,5 +224,8 @@ namespace TMPro
             get { return index; }
             set { if (value == index) return; index = value; onValueChanged.Invoke(value); }
         }
+        public void SetValueWithoutNotify(int input) { index = input; }
+        public void ClearOptions() { options.Clear(); index = 0; }
+        public void AddOptions(List<string> options) { foreach (string o in options) this.options.Add(new OptionData(o)); }
     }
 }
