@@ -94,7 +94,9 @@ namespace Player
                     sb.Append("object ").Append(path).Append('\n');
                 var input = firstOf<TMP_InputField>(go);
                 if (input != null) sb.Append("input ").Append(path).Append(": \"").Append(input.text).Append("\"\n");
+                // An input field's own label and placeholder show as the field's value.
                 var text = firstOf<TMP_Text>(go);
+                if (text != null && go.transform.parent != null && go.transform.parent.GetComponentInParent<TMP_InputField>() != null) text = null;
                 if (text != null && text.enabled) sb.Append("text ").Append(path).Append(": \"").Append(text.text).Append("\"\n");
                 var toggle = firstOf<Toggle>(go);
                 if (toggle != null) sb.Append("toggle ").Append(path).Append(": ").Append(toggle.isOn ? "on" : "off").Append('\n');

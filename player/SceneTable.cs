@@ -14,7 +14,11 @@ namespace Player
         {
             return new Dictionary<string, SceneSpec>
             {
-                { "SceneCheckUpdate", new SceneSpec(typeof(ScrCheckUpdate)) },
+                { "SceneCheckUpdate", new SceneSpec(typeof(ScrCheckUpdate)).Inactive("panelNotice") },
+                { "SceneLogin", new SceneSpec(typeof(ScrLogin)).Inactive("panelFogot", "panelRegister", "panelNotice") },
+                { "SceneSelectSv", new SceneSpec(typeof(ScrSelectSv)).Inactive("panelChangePass", "panelNotice") },
+                { "SceneNewUser", new SceneSpec(typeof(ScrNewUser)).Inactive("panelNotice") },
+                { "SceneNewbie", new SceneSpec(typeof(ScrNewbie)) },
             };
         }
     }

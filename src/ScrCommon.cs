@@ -31,7 +31,7 @@ public static class ScrCommon
         double m = (v >= 1000000000 ? v / 1e9 : v / 1e6);
         // Truncates rather than rounds: 1,299,999 -> 1.2M, 2,500,000,000 -> 2.5B; a whole value
         // drops the decimal, e.g. 3M.
-        return (Mathf.Floor((float)(m * 10)) / 10f).ToString("0.#", CultureInfo.InvariantCulture) + (v >= 1000000000 ? "B" : "M");
+        return (System.Math.Floor(m * 10) / 10).ToString("0.#", CultureInfo.InvariantCulture) + (v >= 1000000000 ? "B" : "M");
     }
 
     /// <summary>

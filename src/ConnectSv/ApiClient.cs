@@ -68,6 +68,15 @@ namespace ConnectSv
             callback(dt);
         }
         
+        // gui nhu dataset, callback nhan hang dau cua bang cuoi
+        public static IEnumerator ExecLastRow(string baseUrl, string sql, Action<DataRow> callback)
+        {
+            DataSet ds = null;
+            yield return ExecDataSet(baseUrl, sql, r => ds = r);
+            DataTable last = ds != null && ds.Tables.Count > 0 ? ds.Tables[ds.Tables.Count - 1] : null;
+            callback(last != null && last.Rows.Count > 0 ? last.Rows[0] : null);
+        }
+        
         public static IEnumerator AnimationTable(string baseUrl, Action<DataTable> callback)
         {
             string body = null;
@@ -269,6 +278,42 @@ namespace ConnectSv
         public static IEnumerator WorldWarRegister(string baseUrl, Action<DataRow> callback)
         {
             return PostJsonToRow(baseUrl, "/api/worldwar/register", "{}", callback);
+        }
+
+        public static IEnumerator Battle9vs9Log(string baseUrl, int idGame, Action<DataRow> callback)
+        {
+            return PostJsonToRow(baseUrl, "/api/battle/9vs9/log", "{\"id\":" + idGame + "}", callback);
+        }
+
+        // khong id -> tran gan nhat cua minh
+        public static IEnumerator Battle9vs9Log(string baseUrl, Action<DataRow> callback)
+        {
+            return PostJsonToRow(baseUrl, "/api/battle/9vs9/log", "{}", callback);
+        }
+
+        public static IEnumerator Battle9vs9Demo(string baseUrl, Action<DataRow> callback)
+        {
+            return PostJsonToRow(baseUrl, "/api/battle/9vs9/demo", "{}", callback);
+        }
+
+        public static IEnumerator ChatPoll(string baseUrl, int lastWorld, int lastGuild, int lastDm, long lastDel, bool chatClosed, Action<Dictionary<string, object>> callback)
+        {
+            return PostJsonToObject(baseUrl, "/api/chat/poll", "{\"lastWorld\":" + lastWorld + ",\"lastGuild\":" + lastGuild + ",\"lastDm\":" + lastDm + ",\"lastDel\":" + lastDel + ",\"chatClosed\":" + (chatClosed ? "true" : "false") + "}", callback);
+        }
+
+        public static IEnumerator ChatSend(string baseUrl, int type, int toUserId, string text, Action<DataRow> callback)
+        {
+            return PostJsonToRow(baseUrl, "/api/chat/send", "{\"type\":" + type + ",\"toUserId\":" + toUserId + ",\"text\":" + MiniJson.EscapeString(text) + "}", callback);
+        }
+
+        public static IEnumerator ChatBlock(string baseUrl, int userId, bool block, Action<DataRow> callback)
+        {
+            return PostJsonToRow(baseUrl, "/api/chat/block", "{\"userId\":" + userId + ",\"block\":" + (block ? "true" : "false") + "}", callback);
+        }
+
+        public static IEnumerator ChatBlocks(string baseUrl, Action<DataTable> callback)
+        {
+            return PostJsonToTable(baseUrl, "/api/chat/blocks", "{}", callback);
         }
 
         static string FailCode()

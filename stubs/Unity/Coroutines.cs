@@ -41,6 +41,7 @@ namespace UnityEngine
 
     public class AsyncOperation : YieldInstruction
     {
-        public virtual bool isDone { get { return true; } }
+        internal bool done;
+        public virtual bool isDone { get { return done; } }
     }
 }

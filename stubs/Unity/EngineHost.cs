@@ -24,6 +24,9 @@ namespace UnityEngine
         public SceneSpec(params Type[] scripts) { Scripts = scripts; }
         public SceneSpec Array(string field, int length) { Arrays[field] = length; return this; }
         public SceneSpec File(string field, string path) { Files[field] = path; return this; }
+        /// <summary>Scene objects (by field name) that the scene holds switched off until a script shows them.</summary>
+        public SceneSpec Inactive(params string[] fields) { foreach (string f in fields) Hidden.Add(f); return this; }
+        public readonly HashSet<string> Hidden = new HashSet<string>();
     }
 
     internal sealed class SceneData
@@ -67,7 +70,7 @@ namespace UnityEngine
         public static void Start(IDictionary<string, SceneSpec> scenes, string firstScene)
         {
             foreach (SceneData s in loadedScenes.ToArray()) foreach (GameObject g in s.roots.ToArray()) destroyNow(g);
-            loadedScenes.Clear(); behaviours.Clear(); coroutines.Clear(); destroyQueue.Clear(); loadQueue.Clear();
+            loadedScenes.Clear(); behaviours.Clear(); coroutines.Clear(); destroyQueue.Clear(); loadQueue.Clear(); unloadQueue.Clear();
             Exceptions.Clear();
             Scenes = scenes;
             Time.reset();
@@ -121,6 +124,7 @@ namespace UnityEngine
             foreach (MonoBehaviour mb in behaviours.ToArray()) if (!mb.destroyed && mb.started && mb.isActiveAndEnabled) send(mb, "LateUpdate");
             foreach (var d in destroyQueue.ToArray())
                 if (d.Value <= Time.time) { destroyQueue.Remove(d); if (!d.Key.destroyed) destroyNow(d.Key); }
+            foreach (var u in unloadQueue.ToArray()) { unloadQueue.Remove(u); if (u.Key.loaded) unload(u.Key); u.Value.done = true; }
             foreach (var l in loadQueue.ToArray()) { loadQueue.Remove(l); loadNow(l.Key, l.Value); }
         }
 
@@ -317,13 +321,7 @@ namespace UnityEngine
                 spec = new SceneSpec();
             }
             if (mode == LoadSceneMode.Single)
-                foreach (SceneData s in loadedScenes.ToArray())
-                {
-                    if (s == dontDestroyScene) continue;
-                    foreach (GameObject g in s.roots.ToArray()) destroyNow(g);
-                    s.loaded = false;
-                    loadedScenes.Remove(s);
-                }
+                foreach (SceneData s in loadedScenes.ToArray()) if (s != dontDestroyScene) unload(s);
             var scene = new SceneData(name);
             loadedScenes.Add(scene);
             if (mode == LoadSceneMode.Single) activeScene = scene;
@@ -347,11 +345,22 @@ namespace UnityEngine
             SceneManager.raiseLoaded(new Scene(scene), mode);
         }
 
-        internal static void unload(SceneData s)
+        static readonly List<KeyValuePair<SceneData, AsyncOperation>> unloadQueue = new List<KeyValuePair<SceneData, AsyncOperation>>();
+
+        internal static AsyncOperation queueUnload(SceneData s)
+        {
+            if (s == null || !s.loaded) return null;
+            var op = new AsyncOperation();
+            unloadQueue.Add(new KeyValuePair<SceneData, AsyncOperation>(s, op));
+            return op;
+        }
+
+        static void unload(SceneData s)
         {
             foreach (GameObject g in s.roots.ToArray()) destroyNow(g);
             s.loaded = false;
             loadedScenes.Remove(s);
+            if (s.name != "") Console.WriteLine("[unity] scene unloaded: " + s.name);
         }
 
         // ========== instantiate ==========
@@ -465,10 +474,10 @@ namespace UnityEngine
 
         static object make(Type type, string name, Transform parent, SceneSpec spec, int depth)
         {
-            if (type == typeof(GameObject)) return placeholder(name, parent);
+            if (type == typeof(GameObject)) return placeholder(name, parent, !spec.Hidden.Contains(name));
             if (typeof(Component).IsAssignableFrom(type))
             {
-                GameObject go = placeholder(name, parent);
+                GameObject go = placeholder(name, parent, !spec.Hidden.Contains(name));
                 Component c = placeholderComponent(go, type);
                 // A project script on a scene object has its own fields wired in the scene too.
                 if (c != null && c.GetType().Assembly != typeof(Object).Assembly && depth < 3) fill(c, spec, depth + 1);
@@ -485,10 +494,11 @@ namespace UnityEngine
             return asset;
         }
 
-        internal static GameObject placeholder(string name, Transform parent)
+        internal static GameObject placeholder(string name, Transform parent, bool active = true)
         {
             var go = new GameObject(name, typeof(RectTransform));
             go.placeholder = true;
+            go.active = active;
             go.transform.SetParent(parent, false);
             return go;
         }
@@ -509,7 +519,27 @@ namespace UnityEngine
             if (concrete.TryGetValue(type, out sub)) type = sub;
             if (type.IsAbstract || type.IsInterface) return null;
             foreach (Component c in go.components) if (!c.destroyed && type.IsInstanceOfType(c)) return c;
-            return go.AddComponent(type);
+            Component made = go.AddComponent(type);
+            wire(made);
+            return made;
+        }
+
+        // The parts that a scene's UI object holds as children, wired as Unity's UI menu builds them.
+        static void wire(Component c)
+        {
+            Transform t = c.transform;
+            if (c is TMPro.TMP_InputField input)
+            {
+                input.textComponent = t.Find("Text Area/Text").gameObject.GetComponent<TMPro.TextMeshProUGUI>();
+                input.placeholder = t.Find("Text Area/Placeholder").gameObject.GetComponent<TMPro.TextMeshProUGUI>();
+            }
+            else if (c is UI.ScrollRect scroll)
+            {
+                scroll.viewport = (RectTransform)t.Find("Viewport");
+                scroll.content = (RectTransform)t.Find("Viewport/Content");
+            }
+            else if (c is UI.Toggle toggle) toggle.graphic = t.Find("Background/Checkmark").gameObject.GetComponent<UI.Image>();
+            if (c is UI.Selectable sel) sel.targetGraphic = c.gameObject.GetComponent<UI.Image>();
         }
 
         // ========== lookups for the host ==========

@@ -51,6 +51,39 @@ namespace UnityEngine.EventSystems
     {
     }
 
+    public enum EventTriggerType
+    {
+        PointerEnter, PointerExit, PointerDown, PointerUp, PointerClick, Drag, Drop, Scroll, UpdateSelected,
+        Select, Deselect, Move, InitializePotentialDrag, BeginDrag, EndDrag, Submit, Cancel
+    }
+
+    /// <summary>Passes the pointer and drag events it receives to the entries listening for them.</summary>
+    public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler,
+        IBeginDragHandler, IDragHandler, IEndDragHandler
+    {
+        public class TriggerEvent : Events.UnityEvent<BaseEventData> { }
+        public class Entry
+        {
+            public EventTriggerType eventID = EventTriggerType.PointerClick;
+            public TriggerEvent callback = new TriggerEvent();
+        }
+
+        public System.Collections.Generic.List<Entry> triggers = new System.Collections.Generic.List<Entry>();
+
+        void execute(EventTriggerType id, BaseEventData eventData)
+        {
+            foreach (Entry e in triggers.ToArray()) if (e.eventID == id) e.callback.Invoke(eventData);
+        }
+
+        public void OnPointerEnter(PointerEventData eventData) { execute(EventTriggerType.PointerEnter, eventData); }
+        public void OnPointerExit(PointerEventData eventData) { execute(EventTriggerType.PointerExit, eventData); }
+        public void OnPointerDown(PointerEventData eventData) { execute(EventTriggerType.PointerDown, eventData); }
+        public void OnPointerUp(PointerEventData eventData) { execute(EventTriggerType.PointerUp, eventData); }
+        public void OnBeginDrag(PointerEventData eventData) { execute(EventTriggerType.BeginDrag, eventData); }
+        public void OnDrag(PointerEventData eventData) { execute(EventTriggerType.Drag, eventData); }
+        public void OnEndDrag(PointerEventData eventData) { execute(EventTriggerType.EndDrag, eventData); }
+    }
+
     public interface IEventSystemHandler { }
     public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
     public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }

@@ -30,6 +30,16 @@ namespace UnityEngine.SceneManagement
         internal static void raiseLoaded(Scene scene, LoadSceneMode mode) { sceneLoaded?.Invoke(scene, mode); }
 
         public static Scene GetActiveScene() { return new Scene(EngineHost.activeScene); }
+        public static int sceneCount { get { return EngineHost.loadedScenes.Count - 1; } }
+        public static Scene GetSceneByName(string name)
+        {
+            foreach (SceneData s in EngineHost.loadedScenes) if (s.name == name && s != EngineHost.dontDestroyScene) return new Scene(s);
+            return new Scene(null);
+        }
+
+        // The scene ends at the end of the frame; the operation is done then.
+        public static AsyncOperation UnloadSceneAsync(Scene scene) { return EngineHost.queueUnload(scene.data); }
+        public static AsyncOperation UnloadSceneAsync(string sceneName) { return UnloadSceneAsync(GetSceneByName(sceneName)); }
         public static void LoadScene(string sceneName) { LoadScene(sceneName, LoadSceneMode.Single); }
         public static void LoadScene(string sceneName, LoadSceneMode mode)
         {

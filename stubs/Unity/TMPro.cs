@@ -201,13 +201,17 @@ namespace TMPro
                 if (characterLimit > 0 && v.Length > characterLimit) v = v.Substring(0, characterLimit);
                 if (v == this.value) return;
                 this.value = v;
-                if (textComponent != null) textComponent.text = v;
+                ForceLabelUpdate();
                 onValueChanged.Invoke(v);
             }
         }
-        public void SetTextWithoutNotify(string input) { value = input ?? ""; if (textComponent != null) textComponent.text = value; }
+        public void SetTextWithoutNotify(string input) { value = input ?? ""; ForceLabelUpdate(); }
         public void ActivateInputField() { isFocused = true; }
-        public void ForceLabelUpdate() { if (textComponent != null) textComponent.text = value; }
+        // The label shows stars for a password, as TextMeshPro draws it.
+        public void ForceLabelUpdate()
+        {
+            if (textComponent != null) textComponent.text = contentType == ContentType.Password ? new string('*', value.Length) : value;
+        }
         public void MoveTextEnd(bool shift) { stringPosition = value.Length; }
     }
 

@@ -41,12 +41,35 @@ namespace Game.Tests
         }
 
         /// <summary>Fresh PlayerPrefs with the local-API toggle on, then the first scene.</summary>
-        public static void Player(bool server = true)
+        public static void Player(bool server = true, params string[] prefs)
         {
             if (server) ServerUp();
             while (Server.Requests.TryDequeue(out _)) { }
-            string prefs = Path.GetTempFileName();
-            Commands.Start(prefs, new Dictionary<string, string> { { LocalApi.EditorKey, "1" } });
+            var set = new Dictionary<string, string> { { LocalApi.EditorKey, "1" } };
+            foreach (string p in prefs) set[p.Substring(0, p.IndexOf('='))] = p.Substring(p.IndexOf('=') + 1);
+            Commands.Start(Path.GetTempFileName(), set);
+        }
+
+        /// <summary>The line that `show` prints for the text at path.</summary>
+        public static string Text(string path, string english) { return "text " + path + ": \"" + Lang.T(english) + "\""; }
+        public static string Body(string path) { return Server.Requests.Last(r => r.Path == path).Body; }
+
+        /// <summary>The engine alone on an empty scene "Test" with fresh PlayerPrefs, for helpers that need no server scene.</summary>
+        public static void Engine()
+        {
+            EngineHost.PrefsFile = Path.GetTempFileName();
+            EngineHost.LoadPrefs();
+            EngineHost.Start(new Dictionary<string, SceneSpec> { { "Test", new SceneSpec() } }, "Test");
+        }
+
+        public static void Frames(int n) { for (int i = 0; i < n; i++) EngineHost.Frame(); }
+
+        /// <summary>A new UI object carrying T, under parent or at the scene root.</summary>
+        public static T New<T>(string name, Transform parent = null) where T : Component
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            if (parent != null) go.transform.SetParent(parent, false);
+            return go.AddComponent<T>();
         }
 
         public static string Do(string command) { return Commands.Execute(command); }

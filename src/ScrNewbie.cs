@@ -1,0 +1,28 @@
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+// Scene hướng dẫn tân thủ (SceneNewbie): sau khi tạo nhân vật, hoặc mở chồng lên màn chính.
+public class ScrNewbie : MonoBehaviour
+{
+    // Khác null khi hướng dẫn đang chạy.
+    public static ScrNewbie Instance;
+    // "<Tên>:<Lv>" lần kiểm tra gần nhất của ScrMain.
+    public static string LastChecked;
+    public static bool FromMain;
+
+    void Awake() { Instance = this; }
+
+    void OnDestroy() { if (Instance == this) Instance = null; }
+
+    // Nút đóng của hướng dẫn.
+    public void Close()
+    {
+        if (FromMain)
+        {
+            // Opened over the main screen: only this additive scene goes.
+            FromMain = false;
+            SceneManager.UnloadSceneAsync(gameObject.scene);
+        }
+        else SceneManager.LoadScene("SceneMain");
+    }
+}
