@@ -19,9 +19,11 @@ public class ScrNewbie : MonoBehaviour
     {
         if (FromMain)
         {
-            // Opened over the main screen: only this additive scene goes.
+            // Opened over the main screen: drop this additive scene and let the main screen look
+            // for the next chapter once Instance is cleared.
             FromMain = false;
             SceneManager.UnloadSceneAsync(gameObject.scene);
+            foreach (ScrMain m in FindObjectsByType<ScrMain>()) m.RecheckNewbie();
         }
         else SceneManager.LoadScene("SceneMain");
     }

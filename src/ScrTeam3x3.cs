@@ -474,7 +474,7 @@ public class ScrTeam3x3 : MonoBehaviour
         if (font != null) t.font = font;
         t.text = s;
         t.fontSize = size;
-        t.alignment = TextAlignmentOptions.MidlineCenter;
+        t.alignment = TextAlignmentOptions.Midline;
         t.color = col;
         t.raycastTarget = false;
         t.textWrappingMode = TextWrappingModes.NoWrap;

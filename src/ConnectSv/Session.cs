@@ -17,6 +17,8 @@ namespace ConnectSv
             UName = null;
             RememberToken = null;
             AskContact = false;
+            // Chat dung vong poll cua tai khoan cu, dang nhap lai thi poll moi.
+            ChatClient.OnSessionCleared();
         }
     }
 }

@@ -120,3 +120,9 @@ namespace UnityEngine.TextCore
         public float scale { get; set; }
     }
 }
+
+namespace UnityEngine.Experimental.Rendering
+{
+    // Named by a using in the scripts; nothing from it is used, so it holds nothing of use.
+    internal static class Namespace { }
+}

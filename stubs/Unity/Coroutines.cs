@@ -43,5 +43,14 @@ namespace UnityEngine
     {
         internal bool done;
         public virtual bool isDone { get { return done; } }
+
+        // Raised by the frame loop once the operation is done.
+        public event Action<AsyncOperation> completed
+        {
+            add { handlers += value; EngineHost.watch(this); }
+            remove { handlers -= value; }
+        }
+        Action<AsyncOperation> handlers;
+        internal void raise() { Action<AsyncOperation> h = handlers; handlers = null; if (h != null) h(this); }
     }
 }

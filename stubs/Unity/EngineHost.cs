@@ -70,7 +70,7 @@ namespace UnityEngine
         public static void Start(IDictionary<string, SceneSpec> scenes, string firstScene)
         {
             foreach (SceneData s in loadedScenes.ToArray()) foreach (GameObject g in s.roots.ToArray()) destroyNow(g);
-            loadedScenes.Clear(); behaviours.Clear(); coroutines.Clear(); destroyQueue.Clear(); loadQueue.Clear(); unloadQueue.Clear();
+            loadedScenes.Clear(); behaviours.Clear(); coroutines.Clear(); destroyQueue.Clear(); loadQueue.Clear(); unloadQueue.Clear(); watched.Clear();
             Exceptions.Clear();
             Scenes = scenes;
             Time.reset();
@@ -126,6 +126,7 @@ namespace UnityEngine
                 if (d.Value <= Time.time) { destroyQueue.Remove(d); if (!d.Key.destroyed) destroyNow(d.Key); }
             foreach (var u in unloadQueue.ToArray()) { unloadQueue.Remove(u); if (u.Key.loaded) unload(u.Key); u.Value.done = true; }
             foreach (var l in loadQueue.ToArray()) { loadQueue.Remove(l); loadNow(l.Key, l.Value); }
+            foreach (AsyncOperation op in watched.ToArray()) if (op.isDone) { watched.Remove(op); op.raise(); }
         }
 
         // ========== messages ==========
@@ -344,6 +345,9 @@ namespace UnityEngine
             foreach (GameObject go in roots) go.SetActive(true);
             SceneManager.raiseLoaded(new Scene(scene), mode);
         }
+
+        static readonly List<AsyncOperation> watched = new List<AsyncOperation>();
+        internal static void watch(AsyncOperation op) { if (!watched.Contains(op)) watched.Add(op); }
 
         static readonly List<KeyValuePair<SceneData, AsyncOperation>> unloadQueue = new List<KeyValuePair<SceneData, AsyncOperation>>();
 

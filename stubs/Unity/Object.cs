@@ -209,6 +209,26 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) { return EngineHost.startCoroutine(this, routine); }
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
         public void StopAllCoroutines() { EngineHost.stopCoroutines(this); }
+
+        // Calls the named method after time seconds, then every repeatRate seconds.
+        public void InvokeRepeating(string methodName, float time, float repeatRate)
+        {
+            StartCoroutine(repeat(methodName, time, repeatRate));
+        }
+
+        IEnumerator repeat(string methodName, float time, float repeatRate)
+        {
+            System.Reflection.MethodInfo m = null;
+            for (Type t = GetType(); m == null && t != null; t = t.BaseType)
+                m = t.GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
+                    | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+            yield return new WaitForSeconds(time);
+            while (m != null)
+            {
+                m.Invoke(this, null);
+                yield return new WaitForSeconds(repeatRate);
+            }
+        }
     }
 
     public class ScriptableObject : Object

@@ -38,6 +38,7 @@ namespace UnityEngine
     {
         public static int targetFrameRate = -1;
         public static bool isMobilePlatform { get { return true; } }
+        public static void OpenURL(string url) { Console.WriteLine("[unity] open URL: " + url); }
     }
 
     public static class SystemInfo
@@ -133,6 +134,13 @@ namespace UnityEngine
             T blank = (T)Activator.CreateInstance(typeof(T), true);
             blank.name = Path.GetFileName(path);
             return blank;
+        }
+
+        /// <summary>Art that is not here: one blank placeholder frame, so frame animations run.</summary>
+        public static T[] LoadAll<T>(string path) where T : Object
+        {
+            T one = Load<T>(path);
+            return one == null ? new T[0] : new[] { one };
         }
 
         // Only the objects of the loaded scenes: the assets that are not here are in no list.

@@ -59,10 +59,35 @@ namespace TMPro
         public float baseline;
     }
 
+    public struct TMP_LinkInfo
+    {
+        internal string id;
+        public string GetLinkID() { return id; }
+    }
+
     public class TMP_TextInfo
     {
         public int lineCount;
         public TMP_LineInfo[] lineInfo = new TMP_LineInfo[0];
+        public TMP_LinkInfo[] linkInfo = new TMP_LinkInfo[0];
+    }
+
+    /// <summary>Finds the link under a screen point, with the text laid out from its rect's top-left
+    /// corner in the plain metric.</summary>
+    public static class TMP_TextUtilities
+    {
+        public static int FindIntersectingLink(TMP_Text text, Vector3 position, Camera camera)
+        {
+            text.measure();
+            RectTransform rt = text.rectTransform;
+            Vector3 p = rt.InverseTransformPoint(position);
+            Rect r = rt.rect;
+            int line = Mathf.FloorToInt((r.yMax - p.y) / text.lineHeight);
+            int col = Mathf.FloorToInt((p.x - r.xMin) / text.charWidth);
+            var lines = text.layout(text.text, r.width, new List<string>());
+            if (line < 0 || line >= lines.Count || col < 0 || col >= lines[line].Count) return -1;
+            return lines[line][col].link;
+        }
     }
 
     public abstract class TMP_Text : MaskableGraphic
@@ -105,15 +130,13 @@ namespace TMPro
         public float alpha { get { return color.a; } set { Color c = color; c.a = value; color = c; } }
         public TMP_TextInfo textInfo { get; } = new TMP_TextInfo();
 
-        static readonly Regex tags = new Regex("<[^>]*>");
-
         /// <summary>Width and height the text needs, wrapped at width when wrapping is on (width 0: no limit).</summary>
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
-            List<float> lines = layout(text, width);
             float w = 0f;
-            foreach (float l in lines) w = Mathf.Max(w, l);
-            return new Vector2(w, lines.Count * fontSize * 1.2f);
+            List<List<Glyph>> lines = layout(text, width);
+            foreach (List<Glyph> l in lines) w = Mathf.Max(w, l.Count * charWidth);
+            return new Vector2(w, lines.Count * lineHeight);
         }
 
         public Vector2 GetPreferredValues(string text) { return GetPreferredValues(text, 0f, 0f); }
@@ -127,38 +150,66 @@ namespace TMPro
             }
         }
 
+        internal float charWidth { get { return fontSize * 0.5f + characterSpacing; } }
+        internal float lineHeight { get { return fontSize * 1.2f; } }
         float rectWidth { get { return rectTransform != null ? rectTransform.rect.width : 0f; } }
 
-        // The width of each line, wrapping words at width.
-        List<float> layout(string text, float width)
+        internal struct Glyph { public char c; public int link; }
+
+        static readonly Regex tag = new Regex("^<(/?)([a-zA-Z]+)(?:=\"?([^\">]*)\"?)?[^>]*>");
+
+        // The visible characters line by line, each with the index of the link it lies in (-1 for
+        // none); rich-text tags take no room, words wrap at width.
+        internal List<List<Glyph>> layout(string text, float width, List<string> links = null)
         {
-            var lines = new List<float>();
-            float charW = fontSize * 0.5f + characterSpacing;
-            foreach (string para in tags.Replace(richText ? text ?? "" : "", "").Split('\n'))
+            var lines = new List<List<Glyph>>();
+            var line = new List<Glyph>();
+            int link = -1;
+            bool noparse = false;
+            text = text ?? "";
+            for (int i = 0; i < text.Length; i++)
             {
-                float line = 0f;
-                foreach (string word in para.Split(' '))
+                char c = text[i];
+                if (c == '<' && richText)
                 {
-                    float w = word.Length * charW;
-                    float withSpace = line > 0f ? line + charW + w : w;
-                    if (textWrappingMode == TextWrappingModes.Normal && width > 0f && line > 0f && withSpace > width)
+                    Match m = tag.Match(text.Substring(i));
+                    string name = m.Success ? m.Groups[2].Value.ToLowerInvariant() : "";
+                    if (m.Success && (!noparse || (name == "noparse" && m.Groups[1].Value == "/")))
                     {
-                        lines.Add(line);
-                        line = w;
+                        if (name == "noparse") noparse = m.Groups[1].Value == "";
+                        else if (name == "link" && m.Groups[1].Value == "")
+                        {
+                            if (links != null) links.Add(m.Groups[3].Value);
+                            link = links != null ? links.Count - 1 : 0;
+                        }
+                        else if (name == "link") link = -1;
+                        i += m.Length - 1;
+                        continue;
                     }
-                    else line = withSpace;
                 }
-                lines.Add(line);
+                if (c == '\n') { lines.Add(line); line = new List<Glyph>(); continue; }
+                line.Add(new Glyph { c = c, link = link });
+                if (textWrappingMode == TextWrappingModes.Normal && width > 0f && line.Count * charWidth > width && c != ' ')
+                {
+                    // The word that crosses the edge moves to the next line.
+                    int space = line.FindLastIndex(g => g.c == ' ');
+                    if (space < 0) space = line.Count - 1;
+                    lines.Add(line.GetRange(0, space));
+                    line = line.GetRange(space + (line[space].c == ' ' ? 1 : 0), line.Count - space - (line[space].c == ' ' ? 1 : 0));
+                }
             }
+            lines.Add(line);
             return lines;
         }
 
-        protected void measure()
+        internal void measure()
         {
-            List<float> lines = layout(value, rectWidth);
+            var links = new List<string>();
+            List<List<Glyph>> lines = layout(value, rectWidth, links);
             textInfo.lineCount = lines.Count;
             textInfo.lineInfo = new TMP_LineInfo[lines.Count];
-            for (int i = 0; i < lines.Count; i++) textInfo.lineInfo[i].baseline = -(i + 0.8f) * fontSize * 1.2f;
+            for (int i = 0; i < lines.Count; i++) textInfo.lineInfo[i].baseline = -(i + 0.8f) * lineHeight;
+            textInfo.linkInfo = links.ConvertAll(id => new TMP_LinkInfo { id = id }).ToArray();
         }
     }
 
