@@ -47,7 +47,7 @@ namespace Player
             switch (w[0])
             {
                 case "show": return Show();
-                case "click": result = click(arg(w, 1)); break;
+                case "click": result = w.Length > 3 ? click(w[1], number(w[2]), number(w[3])) : click(arg(w, 1)); break;
                 case "type": result = type(arg(w, 1), rest); break;
                 case "key": result = key(arg(w, 1)); break;
                 case "drag": result = drag(arg(w, 1), number(arg(w, 2)), number(arg(w, 3))); break;
@@ -116,14 +116,20 @@ namespace Player
 
         // ========== click, type, key, drag ==========
 
-        static string click(string path)
+        static string click(string path) { return click(path, float.NaN, float.NaN); }
+
+        // x, y: the point from the object's top-left corner (a name in a text); otherwise its centre.
+        static string click(string path, float x, float y)
         {
             GameObject go = EngineHost.Find(path);
             if (go == null) return "no object " + path;
             if (!go.activeInHierarchy) return path + " is not active";
-            var press = new PointerEventData { position = go.transform.position };
+            var rt = go.transform as RectTransform;
+            var press = new PointerEventData { position = float.IsNaN(x) || rt == null ? go.transform.position
+                : rt.TransformPoint(new Vector3(rt.rect.xMin + x, rt.rect.yMax - y, 0f)) };
             foreach (var h in on<IPointerDownHandler>(go)) h.OnPointerDown(press);
             foreach (var h in on<IPointerUpHandler>(go)) h.OnPointerUp(press);
+            foreach (var h in on<IPointerClickHandler>(go)) h.OnPointerClick(press);
             var input = firstOf<TMP_InputField>(go);
             if (input != null) { focus(input); return ""; }
             focus(null);

@@ -19,6 +19,10 @@ namespace Player
                 { "SceneSelectSv", new SceneSpec(typeof(ScrSelectSv)).Inactive("panelChangePass", "panelNotice") },
                 { "SceneNewUser", new SceneSpec(typeof(ScrNewUser)).Inactive("panelNotice") },
                 { "SceneNewbie", new SceneSpec(typeof(ScrNewbie)) },
+                { "SceneMain", new SceneSpec(typeof(ScrMain), typeof(UiChatTicker))
+                    .Array("imgNinjaBar", 10).Array("imgNinjaBarBorder", 10).Array("btnNinjaBar", 10).Array("imgNinjaBarLock", 10)
+                    .Inactive("panelHouse2", "panelHouse3", "panelHouse4", "panelHouse5", "panelNotice", "panelTool",
+                        "panelActivity", "panelEvent", "panelEventCatcher") },
             };
         }
     }
