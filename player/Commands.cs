@@ -44,22 +44,40 @@ namespace Player
             if (w.Length == 0) return "";
             string rest = w.Length > 2 ? string.Join(" ", w.Skip(2)) : "";
             string result;
+            if (w[0] == "show") return Show();
+            try { result = run(w, rest); }
+            catch (Exception e)
+            {
+                // As Unity's event system does, a handler that throws is logged and the player goes on.
+                EngineHost.logException(e);
+                result = "exception: " + e.Message;
+            }
+            if (result == null) return "unknown command: " + w[0];
+            Settle();
+            return result;
+        }
+
+        static string run(string[] w, string rest)
+        {
+            string result;
             switch (w[0])
             {
-                case "show": return Show();
-                case "click": result = w.Length > 3 ? click(w[1], number(w[2]), number(w[3])) : click(arg(w, 1)); break;
+                // A path may hold spaces (a label in a button's name); two trailing numbers are the point.
+                case "click": result = w.Length > 3 && isNumber(w[w.Length - 2]) && isNumber(w[w.Length - 1])
+                    ? click(string.Join(" ", w.Skip(1).Take(w.Length - 3)), number(w[w.Length - 2]), number(w[w.Length - 1]))
+                    : click(string.Join(" ", w.Skip(1))); break;
                 case "type": result = type(arg(w, 1), rest); break;
                 case "key": result = key(arg(w, 1)); break;
                 case "drag": result = drag(arg(w, 1), number(arg(w, 2)), number(arg(w, 3))); break;
                 case "call": result = call(arg(w, 1), w.Skip(2).ToArray()); break;
                 case "wait": result = wait(w.Length > 1 ? number(w[1]) : 0f); break;
-                default: return "unknown command: " + w[0];
+                default: return null;
             }
-            Settle();
             return result;
         }
 
         static string arg(string[] w, int i) { return i < w.Length ? w[i] : ""; }
+        static bool isNumber(string s) { float f; return float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out f); }
         static float number(string s) { float f; return float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out f) ? f : 0f; }
 
         /// <summary>Runs frames until no web request is in flight and nothing has changed scene for a few frames.</summary>

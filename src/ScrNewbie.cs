@@ -10,18 +10,25 @@ public class ScrNewbie : MonoBehaviour
     public static string LastChecked;
     public static bool FromMain;
 
-    void Awake() { Instance = this; }
+    bool fromMain;
+
+    // The flag is taken at start, so a guide left by any other way than Close doesn't pass it on.
+    void Awake()
+    {
+        Instance = this;
+        fromMain = FromMain;
+        FromMain = false;
+    }
 
     void OnDestroy() { if (Instance == this) Instance = null; }
 
     // Nút đóng của hướng dẫn.
     public void Close()
     {
-        if (FromMain)
+        if (fromMain)
         {
             // Opened over the main screen: drop this additive scene and let the main screen look
             // for the next chapter once Instance is cleared.
-            FromMain = false;
             SceneManager.UnloadSceneAsync(gameObject.scene);
             foreach (ScrMain m in FindObjectsByType<ScrMain>()) m.RecheckNewbie();
         }

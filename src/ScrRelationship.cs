@@ -405,7 +405,7 @@ public class ScrRelationship : MonoBehaviour
         t.gameObject.SetActive(c > 0);
         // The badge shows at most two characters. For example, 12 requests display as "9+" and 4
         // display as "4". With zero requests the badge is hidden.
-        t.GetComponentInChildren<TextMeshProUGUI>().text = c > 9 ? "9+" : c.ToString();
+        t.GetComponentInChildren<TextMeshProUGUI>(true).text = c > 9 ? "9+" : c.ToString();
     }
 
     // --- Search (search by name)

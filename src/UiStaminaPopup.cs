@@ -141,12 +141,13 @@ public class UiStaminaPopup : MonoBehaviour
         // refreshes.
         int result = dt != null && dt.Rows.Count > 0 && dt.Columns.Contains("Result")
                    ? num(dt.Rows[0]["Result"]) : 0;
-        if (result == 5) txtHint.text = "<color=#c0392b>" + Lang.T("No more eats today!") + "</color>";
-        else if (result == 6) txtHint.text = "<color=#c0392b>" + Lang.T("Already full!") + "</color>";
         if (result == 1) ScrMain.needReload = true;
         // Waits for the reload so cur holds the new amount before it is copied to the shared bars
         // below.
         yield return refresh();
+        // Set after the reload, which rewrites txtHint.
+        if (result == 5) txtHint.text = "<color=#c0392b>" + Lang.T("No more eats today!") + "</color>";
+        else if (result == 6) txtHint.text = "<color=#c0392b>" + Lang.T("Already full!") + "</color>";
         if (result == 1 && isBp) ScrMain.strBP = cur.ToString();
         if (result == 1 && !isBp) ScrMain.strEnergy = cur.ToString();
         if (result == 1) { ScrMain.RefreshBars(); StaminaChanged?.Invoke(); }

@@ -27,6 +27,24 @@ namespace UnityEngine
         /// <summary>Scene objects (by field name) that the scene holds switched off until a script shows them.</summary>
         public SceneSpec Inactive(params string[] fields) { foreach (string f in fields) Hidden.Add(f); return this; }
         public readonly HashSet<string> Hidden = new HashSet<string>();
+        /// <summary>Scene objects (by field name of a script on a root) that the scene holds at a path under the script's object,
+        /// e.g. a scroll view's "ScrollView/Viewport"; with no fields, an object at that path (under the
+        /// first root) that no field points at, e.g. a row the editor left in a list.</summary>
+        public SceneSpec Under(string path, params string[] fields) { if (fields.Length == 0) Paths.Add(path); foreach (string f in fields) Parents[f] = path; return this; }
+        public readonly Dictionary<string, string> Parents = new Dictionary<string, string>();
+        public readonly List<string> Paths = new List<string>();
+        /// <summary>Components that the object at a path under the first root holds ("" the root itself), e.g. the
+        /// ScrollRect of a scroll view that a GameObject field points at, or a second script on the screen's object.</summary>
+        public SceneSpec Holds(string path, params Type[] components) { Held.Add(new KeyValuePair<string, Type[]>(path, components)); return this; }
+        public readonly List<KeyValuePair<string, Type[]>> Held = new List<KeyValuePair<string, Type[]>>();
+        /// <summary>A scene object (by field name) that the scene holds at a path under the script's object under
+        /// another name, e.g. a cell template's label "panel1/rootItem1/TextId" that the script finds by name.</summary>
+        public SceneSpec At(string path, string field) { Places[field] = path; return this; }
+        public readonly Dictionary<string, string> Places = new Dictionary<string, string>();
+        /// <summary>Where the scene lays out an object (a path under the first root): its anchored position and
+        /// size, for a screen whose drops depend on where its areas are, e.g. a list below a grid.</summary>
+        public SceneSpec Place(string path, float x, float y, float width, float height) { Layout[path] = new Rect(x, y, width, height); return this; }
+        public readonly Dictionary<string, Rect> Layout = new Dictionary<string, Rect>();
     }
 
     internal sealed class SceneData
@@ -342,6 +360,15 @@ namespace UnityEngine
                 fill(go.AddComponent(script), spec, 0);
                 roots.Add(go);
             }
+            if (roots.Count > 0) foreach (string path in spec.Paths) roots[0].transform.Find(path);
+            if (roots.Count > 0) foreach (var held in spec.Held) foreach (Type c in held.Value) placeholderComponent(held.Key == "" ? roots[0] : roots[0].transform.Find(held.Key).gameObject, c);
+            if (roots.Count > 0)
+                foreach (var l in spec.Layout)
+                {
+                    var rt = (RectTransform)roots[0].transform.Find(l.Key);
+                    rt.anchoredPosition = new Vector2(l.Value.x, l.Value.y);
+                    rt.sizeDelta = l.Value.size;
+                }
             foreach (GameObject go in roots) go.SetActive(true);
             SceneManager.raiseLoaded(new Scene(scene), mode);
         }
@@ -449,9 +476,12 @@ namespace UnityEngine
 
         static bool isUnityObject(Type t) { return typeof(Object).IsAssignableFrom(t); }
 
-        static void fill(Component c, SceneSpec spec, int depth)
+        static void fill(Component c, SceneSpec spec, int depth) { fill(c, c.GetType(), c.transform, spec, depth); }
+
+        // o: a script, or a [Serializable] class of the project's that a script holds; its fields point at scene objects too.
+        static void fill(object o, Type type, Transform at, SceneSpec spec, int depth)
         {
-            for (Type t = c.GetType(); t != null && t.Assembly != typeof(Object).Assembly; t = t.BaseType)
+            for (Type t = type; t != null && t.Assembly != typeof(Object).Assembly; t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (!(f.IsPublic || f.IsDefined(typeof(SerializeField))) || f.IsInitOnly) continue;
@@ -467,21 +497,29 @@ namespace UnityEngine
                         IList list = ft.IsArray ? (IList)System.Array.CreateInstance(elem, n) : (IList)Activator.CreateInstance(ft);
                         for (int i = 0; i < n; i++)
                         {
-                            object one = make(elem, f.Name + "[" + i + "]", c.transform, spec, depth);
+                            object one = make(elem, f.Name + "[" + i + "]", at, spec, depth);
                             if (ft.IsArray) list[i] = one; else list.Add(one);
                         }
-                        f.SetValue(c, list);
+                        f.SetValue(o, list);
                     }
-                    else if (isUnityObject(ft)) f.SetValue(c, make(ft, f.Name, c.transform, spec, depth));
+                    else if (isUnityObject(ft)) f.SetValue(o, make(ft, f.Name, at, spec, depth));
+                    // Its objects sit under an object named after the field (e.g. a screen's "viewTop" side).
+                    else if (ft.IsClass && ft.IsDefined(typeof(SerializableAttribute), false) && ft.Assembly != typeof(Object).Assembly
+                        && ft.Assembly != typeof(string).Assembly && depth < 3)
+                    {
+                        object v = f.GetValue(o) ?? Activator.CreateInstance(ft, true);
+                        fill(v, ft, fieldObject(f.Name, at, spec).transform, spec, depth + 1);
+                        f.SetValue(o, v);
+                    }
                 }
         }
 
         static object make(Type type, string name, Transform parent, SceneSpec spec, int depth)
         {
-            if (type == typeof(GameObject)) return placeholder(name, parent, !spec.Hidden.Contains(name));
+            if (type == typeof(GameObject)) return fieldObject(name, parent, spec);
             if (typeof(Component).IsAssignableFrom(type))
             {
-                GameObject go = placeholder(name, parent, !spec.Hidden.Contains(name));
+                GameObject go = fieldObject(name, parent, spec);
                 Component c = placeholderComponent(go, type);
                 // A project script on a scene object has its own fields wired in the scene too.
                 if (c != null && c.GetType().Assembly != typeof(Object).Assembly && depth < 3) fill(c, spec, depth + 1);
@@ -496,6 +534,23 @@ namespace UnityEngine
             var asset = (Object)Activator.CreateInstance(type, true);
             asset.name = name;
             return asset;
+        }
+
+        static GameObject fieldObject(string name, Transform parent, SceneSpec spec)
+        {
+            string path;
+            // Only the fields of the scene's own scripts: a script on a scene object names its own.
+            if (parent.parent == null && spec.Places.TryGetValue(name, out path))
+            {
+                GameObject at = parent.Find(path).gameObject;
+                at.active = !spec.Hidden.Contains(name);
+                return at;
+            }
+            if (parent.parent == null && spec.Parents.TryGetValue(name, out path)) parent = parent.Find(path);
+            // A path given for another field may have made this object already.
+            foreach (Transform c in parent.children)
+                if (c.name == name) { c.gameObject.active = !spec.Hidden.Contains(name); return c.gameObject; }
+            return placeholder(name, parent, !spec.Hidden.Contains(name));
         }
 
         internal static GameObject placeholder(string name, Transform parent, bool active = true)
@@ -515,7 +570,7 @@ namespace UnityEngine
             { typeof(UI.Selectable), typeof(UI.Button) },
         };
 
-        internal static Component placeholderComponent(GameObject go, Type type)
+        internal static Component placeholderComponent(GameObject go, Type type, bool wired = false)
         {
             if (type == typeof(Transform) || type == typeof(RectTransform)) return go.transform;
             if (!typeof(Component).IsAssignableFrom(type)) return null;
@@ -523,9 +578,27 @@ namespace UnityEngine
             if (concrete.TryGetValue(type, out sub)) type = sub;
             if (type.IsAbstract || type.IsInterface) return null;
             foreach (Component c in go.components) if (!c.destroyed && type.IsInstanceOfType(c)) return c;
+            if (wired && typeof(MonoBehaviour).IsAssignableFrom(type) && type.Assembly != typeof(Object).Assembly) return wiredScript(go, type);
             Component made = go.AddComponent(type);
             wire(made);
             return made;
+        }
+
+        // A project script that a scene or prefab object holds (asked for at run time) has its fields wired
+        // before its Awake, as Unity loads them; an array keeps the length the script gives it (new X[3]).
+        static Component wiredScript(GameObject go, Type type)
+        {
+            bool was = go.active;
+            go.active = false;
+            var mb = (MonoBehaviour)go.AddComponent(type);
+            var spec = new SceneSpec();
+            for (Type t = type; t != typeof(MonoBehaviour); t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (f.GetValue(mb) is IList list) spec.Array(t.Name + "." + f.Name, list.Count);
+            fill(mb, spec, 1);
+            go.active = was;
+            if (go.activeInHierarchy) { awake(mb); if (mb.enabled && !mb.destroyed) send(mb, "OnEnable"); }
+            return mb;
         }
 
         // The parts that a scene's UI object holds as children, wired as Unity's UI menu builds them.
@@ -543,6 +616,7 @@ namespace UnityEngine
                 scroll.content = (RectTransform)t.Find("Viewport/Content");
             }
             else if (c is UI.Toggle toggle) toggle.graphic = t.Find("Background/Checkmark").gameObject.GetComponent<UI.Image>();
+            else if (c is UI.Button) t.Find("Text (TMP)").gameObject.GetComponent<TMPro.TextMeshProUGUI>();
             if (c is UI.Selectable sel) sel.targetGraphic = c.gameObject.GetComponent<UI.Image>();
         }
 
@@ -570,13 +644,18 @@ namespace UnityEngine
         }
 
         /// <summary>The object at "Root/Child/..." that exists now (nothing is made), active ones first.</summary>
+        // "PATH#K" picks the K-th (from 0) of the objects at that path, e.g. the third cell of a grid.
         public static GameObject Find(string path)
         {
+            int k = 0, hash = path.LastIndexOf('#');
+            if (hash > 0 && int.TryParse(path.Substring(hash + 1), out k)) path = path.Substring(0, hash);
+            else k = 0;
             GameObject best = null;
             foreach (GameObject g in AllObjects())
                 if (PathOf(g) == path)
                 {
-                    if (g.activeInHierarchy) return g;
+                    if (hash > 0 && k-- > 0) continue;
+                    if (g.activeInHierarchy || hash > 0) return g;
                     if (best == null) best = g;
                 }
             return best;

@@ -138,7 +138,9 @@ namespace UnityEngine
         public T GetComponent<T>()
         {
             foreach (Component c in components) if (!c.destroyed && c is T t) return t;
-            if (placeholder) { Component made = EngineHost.placeholderComponent(this, typeof(T)); if (made is T t2) return t2; }
+            // A scene keeps its camera and event system on objects of their own: asking a screen's object for one finds none.
+            if (placeholder && typeof(T) != typeof(Camera) && typeof(T) != typeof(EventSystems.EventSystem))
+            { Component made = EngineHost.placeholderComponent(this, typeof(T), true); if (made is T t2) return t2; }
             return default(T);
         }
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }

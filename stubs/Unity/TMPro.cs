@@ -98,8 +98,12 @@ namespace TMPro
         public float fontSizeMin = 18f, fontSizeMax = 72f;
         public bool enableAutoSizing;
         public FontStyles fontStyle;
-        public TMP_FontAsset font;
-        public Material fontMaterial { get; set; }
+        // A new text gets TMP's default font asset (TMP Settings), as in Unity.
+        public TMP_FontAsset font = defaultFont;
+        static readonly TMP_FontAsset defaultFont = new TMP_FontAsset { name = "LiberationSans SDF" };
+        Material fontInstance;
+        // As in TMP, the first read gives the text a material instance of its own.
+        public Material fontMaterial { get { return fontInstance ?? (fontInstance = new Material()); } set { fontInstance = value; } }
         public Material fontSharedMaterial { get; set; }
         public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
         public HorizontalAlignmentOptions horizontalAlignment

@@ -127,7 +127,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Slider : Selectable
+    public class Slider : Selectable, EventSystems.IDragHandler
     {
         public class SliderEvent : UnityEvent<float> { }
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
@@ -138,6 +138,13 @@ namespace UnityEngine.UI
             set { if (current == value) return; current = value; onValueChanged.Invoke(value); }
         }
         public void SetValueWithoutNotify(float input) { current = input; }
+
+        // Dragging the handle moves the value by the distance over the slider's width (Unity's default range 0..1).
+        public void OnDrag(EventSystems.PointerEventData eventData)
+        {
+            float w = ((RectTransform)transform).rect.width;
+            if (w > 0f) value = Mathf.Clamp01(value + eventData.delta.x / w);
+        }
     }
 
     /// <summary>Scrolls its content inside the viewport: a drag moves the content, and the normalized
