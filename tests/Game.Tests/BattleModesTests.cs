@@ -18,7 +18,7 @@ namespace Game.Tests
         [Fact]
         public void CavesShowWhichAreOpenTodayAndTheRunsLeft()
         {
-            toScene("SceneTraining");
+            Run.Open("SceneTraining");
             string screen = Run.Do("show");
             Assert.Contains(text(Cave + "txtCaveName1", Lang.D("cave", "Fire Cave")), screen);
             Assert.Contains(text(Cave + "txtCaveStatus1", Lang.T("Runs: ") + "2/3"), screen);
@@ -27,15 +27,15 @@ namespace Game.Tests
             Assert.DoesNotContain("object ScrTraining/imageLoading", screen);
 
             // Without the tier table the screen keeps loading.
-            using (procedure("P4TrainStatus", null, d => { d.AsArray().RemoveAt(2); d.AsArray().RemoveAt(1); }))
-                toScene("SceneTraining");
+            using (Run.Procedure("P4TrainStatus", d => { d.AsArray().RemoveAt(2); d.AsArray().RemoveAt(1); }))
+                Run.Open("SceneTraining");
             Assert.Contains("object ScrTraining/imageLoading", Run.Do("show"));
         }
 
         [Fact]
         public void CaveShowsItsTiersForAttackAndForDefend()
         {
-            toScene("SceneTraining");
+            Run.Open("SceneTraining");
             Run.Do("click " + Cave + "btnCave1");
             string screen = Run.Do("show");
             Assert.Contains(text(Tier + "txtTierCaveName", Lang.D("cave", "Fire Cave")), screen);
@@ -58,7 +58,7 @@ namespace Game.Tests
         [Fact]
         public void StageMapFightsAStageAndReportsALossAfterTheReplay()
         {
-            toScene("SceneTraining");
+            Run.Open("SceneTraining");
             Run.Do("click " + Cave + "btnCave1");
             Run.Do("click " + Tier + "btnTier2");
             string screen = Run.Do("show");
@@ -81,7 +81,7 @@ namespace Game.Tests
         [Fact]
         public void RefusedStageSaysWhy()
         {
-            toScene("SceneTraining");
+            Run.Open("SceneTraining");
             Run.Do("click " + Cave + "btnCave1");
             Run.Do("click " + Tier + "btnTier1");
             using (Run.ServerPath("/api/battle/train", "{\"Result\":2}"))
@@ -100,11 +100,11 @@ namespace Game.Tests
         [Fact]
         public void AutoSkipShowsOnlyWhenOfferedAndIsRemembered()
         {
-            toScene("SceneTraining");
+            Run.Open("SceneTraining");
             Assert.DoesNotContain("ScrTraining/tglAutoSkip", Run.Do("show"));
 
-            using (procedure("P4MainLoad", null, d => d[0][0]["AutoSkip"] = 1))
-                toScene("SceneTraining");
+            using (Run.Procedure("P4MainLoad", d => d[0][0]["AutoSkip"] = 1))
+                Run.Open("SceneTraining");
             Assert.Contains("toggle ScrTraining/tglAutoSkip: off", Run.Do("show"));
             Run.Do("click ScrTraining/tglAutoSkip");
             Assert.Equal(1, PlayerPrefs.GetInt("autoSkipBattle"));
@@ -118,7 +118,7 @@ namespace Game.Tests
         [Fact]
         public void GuideShowsTheScheduleAndCaveInfoThenBackToTheMenu()
         {
-            toScene("SceneTraining");
+            Run.Open("SceneTraining");
             Run.Do("click ScrTraining/btnInfo");
             string screen = Run.Do("show");
             Assert.Contains(Lang.T("Sunday: all 3 caves open"), screen);
@@ -141,7 +141,7 @@ namespace Game.Tests
         [Fact]
         public void TrialModeShowsItsStatusAndTheThreeDifficulties()
         {
-            toScene("SceneUltimate");
+            Run.Open("SceneUltimate");
             Run.Do("click " + Choose + "btnEnterDef");
             string screen = Run.Do("show");
             Assert.Contains("EXECUTE dbo.P4UltimateStatus @Mode = 2", Run.Body("/api/sql/dataset"));
@@ -155,7 +155,7 @@ namespace Game.Tests
             Assert.Contains("button " + Choose + "btnEnterAtk", Run.Do("show"));
 
             // No runs left at stage 0: that mode is spent and nothing can be fought.
-            using (procedure("P4UltimateStatus", null, d => { d[0][0]["RunsLeft"] = 0; d[0][0]["StageNo"] = 0; }))
+            using (Run.Procedure("P4UltimateStatus", d => { d[0][0]["RunsLeft"] = 0; d[0][0]["StageNo"] = 0; }))
                 Run.Do("click " + Choose + "btnEnterDef");
             screen = Run.Do("show");
             Assert.Contains("button ScrUltimate/btnChallenge1 (not interactable)", screen);
@@ -168,7 +168,7 @@ namespace Game.Tests
         [Fact]
         public void ChallengeFightsAtTheDifficultyAndReportsALoss()
         {
-            toScene("SceneUltimate");
+            Run.Open("SceneUltimate");
             Run.Do("click " + Choose + "btnEnterAtk");
             using (Run.ServerPath("/api/battle/ultimate", "{\"Result\":1,\"Id\":50302,\"Star\":0,\"Error\":null}"))
                 Run.Do("click ScrUltimate/btnChallenge3");
@@ -191,8 +191,8 @@ namespace Game.Tests
         [Fact]
         public void PendingBuffIsBoughtWithStarsOrSkipped()
         {
-            using (procedure("P4UltimateStatus", null, d => d[0][0]["PendingBuff"] = 1))
-                toScene("SceneUltimate");
+            using (Run.Procedure("P4UltimateStatus", d => d[0][0]["PendingBuff"] = 1))
+                Run.Open("SceneUltimate");
             string screen = Run.Do("show");
             Assert.Contains(text(Buff + "colBuff1/txtBuffName1", Lang.D("ultimate", "ATK")), screen);
             Assert.Contains(text(Buff + "colBuff2/txtBuffPct2", "5%"), screen);
@@ -200,14 +200,14 @@ namespace Game.Tests
             Assert.Contains("button " + Buff + "colBuff3/btnBuyBuff3 (not interactable)", screen);
             Assert.Contains("button ScrUltimate/btnChallenge2 (not interactable)", screen);
 
-            using (procedure("P1UltimateBuyBuff", "[[{\"Result\":2}]]"))
+            using (Run.Procedure("P1UltimateBuyBuff", "[[{\"Result\":2}]]"))
                 Run.Do("click " + Buff + "colBuff2/btnBuyBuff2");
             Assert.Contains(Run.Text("ScrUltimate/panelNotice/txtNotice", "Not enough Star!"), Run.Do("show"));
             Run.Do("click " + Buff + "colBuff2/btnBuyBuff2");
             Assert.Contains("EXECUTE dbo.P1UltimateBuyBuff @Mode = 1, @BuffId = 2", Run.Body("/api/sql/scalar"));
             Assert.DoesNotContain(Buff, Run.Do("show"));
 
-            using (procedure("P4UltimateStatus", null, d => d[0][0]["PendingBuff"] = 1))
+            using (Run.Procedure("P4UltimateStatus", d => d[0][0]["PendingBuff"] = 1))
                 Run.Do("click " + Choose + "btnEnterAtk");
             Run.Do("click " + Buff + "btnCloseBuff");
             Assert.Contains("EXECUTE dbo.P1UltimateBuyBuff @Mode = 1, @BuffId = 0", Run.Body("/api/sql/scalar"));
@@ -217,17 +217,17 @@ namespace Game.Tests
         [Fact]
         public void FiveStageGiftIsClaimedAndRevealed()
         {
-            using (procedure("P4UltimateStatus", null, d => d[0][0]["PendingReward"] = 1))
-                toScene("SceneUltimate");
+            using (Run.Procedure("P4UltimateStatus", d => d[0][0]["PendingReward"] = 1))
+                Run.Open("SceneUltimate");
             Assert.Contains("EXECUTE dbo.P2UltimateClaim @Mode = 1", Run.Body("/api/sql/row"));
             Assert.Contains(text("ScrUltimate/panelReveal/txtRevealLabel", ScrCommon.DbName("Ninja Egg", "Trứng Ninja") + " x2"), Run.Do("show"));
             Run.Do("wait 2");
             Assert.DoesNotContain("ScrUltimate/panelReveal/", Run.Do("show"));
             Assert.Equal(2, calls("P4UltimateStatus"));
 
-            using (procedure("P4UltimateStatus", null, d => d[0][0]["PendingReward"] = 1))
-            using (procedure("P2UltimateClaim", "[[{\"Result\":0}]]"))
-                toScene("SceneUltimate");
+            using (Run.Procedure("P4UltimateStatus", d => d[0][0]["PendingReward"] = 1))
+            using (Run.Procedure("P2UltimateClaim", "[[{\"Result\":0}]]"))
+                Run.Open("SceneUltimate");
             Assert.DoesNotContain("ScrUltimate/panelReveal/", Run.Do("show"));
             Assert.Equal(1, calls("P4UltimateStatus"));
         }
@@ -235,7 +235,7 @@ namespace Game.Tests
         [Fact]
         public void TrialRankingAndGuideOpenAndClose()
         {
-            toScene("SceneUltimate");
+            Run.Open("SceneUltimate");
             Run.Do("click ScrUltimate/btnViewRank");
             string screen = Run.Do("show");
             Assert.Contains(text("ScrUltimate/panelRank/contentRank/RowRank(Clone)/txtName", "LeafGenin"), screen);
@@ -253,7 +253,7 @@ namespace Game.Tests
         [Fact]
         public void BossShowsTheBeastItsHpAndTheClosingClock()
         {
-            toScene("SceneBoss");
+            Run.Open("SceneBoss");
             string screen = Run.Do("show");
             Assert.Contains(text("ScrBoss/txtCurentBeast", ScrCommon.ItemName("Isobu")), screen);
             Assert.Contains(text("ScrBoss/txtHp", 7400000L.ToString("N0") + " / " + 10000000L.ToString("N0") + "  (74%)"), screen);
@@ -262,8 +262,8 @@ namespace Game.Tests
             Assert.Matches("txtCountdown: \"(50:00|49:5\\d)\"", screen);
             Assert.Contains("button ScrBoss/btnBattle\n", screen);
 
-            using (procedure("P2BossInfo", null, d => { d[0][0]["EventOpen"] = 0; d[0][0]["SecondsToOpen"] = 600; }))
-                toScene("SceneBoss");
+            using (Run.Procedure("P2BossInfo", d => { d[0][0]["EventOpen"] = 0; d[0][0]["SecondsToOpen"] = 600; }))
+                Run.Open("SceneBoss");
             screen = Run.Do("show");
             Assert.Matches(Regex.Escape("txtTime: \"" + Lang.T("Opens in ")) + "(10:00|09:5\\d)", screen);
             Assert.Contains("button ScrBoss/btnBattle (not interactable)", screen);
@@ -272,7 +272,7 @@ namespace Game.Tests
         [Fact]
         public void AttackPlaysTheReplayThenShowsTheHitAndItsDrops()
         {
-            toScene("SceneBoss");
+            Run.Open("SceneBoss");
             Run.Do("click ScrBoss/btnBattle");
             Assert.Equal("{}", Run.Body("/api/battle/boss"));
             Assert.Equal(50501, BattleContext.IdGame);
@@ -300,7 +300,7 @@ namespace Game.Tests
         [Fact]
         public void RefusedAttackSaysWhy()
         {
-            toScene("SceneBoss");
+            Run.Open("SceneBoss");
             using (Run.ServerPath("/api/battle/boss", "{\"Result\":5,\"Error\":null}"))
                 Run.Do("click ScrBoss/btnBattle");
             Assert.Contains(Run.Text("ScrBoss/panelNotice/txtNotice", "Beast Defeated!"), Run.Do("show"));
@@ -318,7 +318,7 @@ namespace Game.Tests
         [Fact]
         public void DamageRankingListsTheHittersAndMyRank()
         {
-            toScene("SceneBoss");
+            Run.Open("SceneBoss");
             Run.Do("click ScrBoss/btnViewRank");
             string screen = Run.Do("show");
             Assert.Contains(text("ScrBoss/panelRank/content/Row(Clone)/TextDame", "2.5M"), screen);
@@ -336,7 +336,7 @@ namespace Game.Tests
         [Fact]
         public void WorldWarListsTheRegisteredPlayersMyStatusAndTeam()
         {
-            toScene("SceneWorldWar");
+            Run.Open("SceneWorldWar");
             string screen = Run.Do("show");
             Assert.Contains("\"EXECUTE dbo.P4WorldWarStatus @UName = N'kakashi', @SvValue = 1\"", Run.Body("/api/sql/dataset"));
             Assert.Contains(text(Player + "TextName", "Lv.55 ShadowKage"), screen);
@@ -347,9 +347,9 @@ namespace Game.Tests
             Assert.Contains(Run.Text("ScrWorldWar/MyCard/TextStatus", "Not registered"), screen);
             Assert.DoesNotContain("ScrWorldWar/TextEmpty", screen);
 
-            using (procedure("P4WorldWarStatus", null, d => d[0].AsArray().Clear()))
-            using (procedure("P3WorldWarTeam", "[[]]"))
-                toScene("SceneWorldWar");
+            using (Run.Procedure("P4WorldWarStatus", d => d[0].AsArray().Clear()))
+            using (Run.Procedure("P3WorldWarTeam", "[[]]"))
+                Run.Open("SceneWorldWar");
             screen = Run.Do("show");
             Assert.Contains(Run.Text("ScrWorldWar/TextEmpty", "No players registered yet"), screen);
             Assert.Contains(text("ScrWorldWar/MyCard/txtMyName", ""), screen);
@@ -358,8 +358,8 @@ namespace Game.Tests
         [Fact]
         public void RegisterReloadsTheListWithMeRegisteredOrSaysWhyNot()
         {
-            toScene("SceneWorldWar");
-            using (procedure("P4WorldWarStatus", null, d =>
+            Run.Open("SceneWorldWar");
+            using (Run.Procedure("P4WorldWarStatus", d =>
             {
                 d[0].AsArray().Add(System.Text.Json.Nodes.JsonNode.Parse("{\"PlayerLv\":20,\"PlayerName\":\"LeafGenin\",\"ServerName\":\"S1 - Konoha\",\"Rank\":\"\",\"Img1\":\"ninja/21\",\"Img2\":null,\"Img3\":null}"));
                 d[1][0]["Rank"] = "";

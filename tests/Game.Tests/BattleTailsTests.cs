@@ -18,7 +18,7 @@ namespace Game.Tests
         [Fact]
         public void BeastsBrowseBothWaysAndShowTheirChipsOrWhatUnlocksThem()
         {
-            toScene("SceneTails");
+            Run.Open("SceneTails");
             string screen = Run.Do("show");
             Assert.Contains(text("ScrTails/panelBeastDetail/txtBeastName", Lang.D("beast", "Shukaku")), screen);
             Assert.Contains(text("ScrTails/txtLevel", Lang.T("Level: ") + "3"), screen);
@@ -36,8 +36,8 @@ namespace Game.Tests
             Assert.Contains("button " + Chips + "rootChip (not interactable)", screen);
             Assert.DoesNotContain("button ScrTails/btnUpgrade", screen);
 
-            using (procedure("P4Tails", null, d => d.AsArray().RemoveAt(3)))
-                toScene("SceneTails");
+            using (Run.Procedure("P4Tails", d => d.AsArray().RemoveAt(3)))
+                Run.Open("SceneTails");
             screen = Run.Do("show");
             Assert.Contains("object ScrTails/imageLoading", screen);
             Assert.DoesNotContain("ScrTails/panelBeastDetail/", screen);
@@ -46,11 +46,11 @@ namespace Game.Tests
         [Fact]
         public void MergeStartsThenFinishesEarlyForDiamond()
         {
-            toScene("SceneTails");
+            Run.Open("SceneTails");
             Run.Do("click ScrTails/btnUpgrade");
             Assert.Contains("EXECUTE dbo.P1TailsUpgradeStart @BeastId = 1", Run.Body("/api/sql/scalar"));
             Assert.Contains(Lang.T("Merging started!"), Run.Do("show"));
-            using (procedure("P1TailsUpgradeStart", "[[{\"Result\":2}]]"))
+            using (Run.Procedure("P1TailsUpgradeStart", "[[{\"Result\":2}]]"))
                 Run.Do("click ScrTails/btnUpgrade");
             Assert.Contains(Run.Text(Notice, "Already merging!"), Run.Do("show"));
 
@@ -59,7 +59,7 @@ namespace Game.Tests
             Run.Do("click ScrTails/btnSkip");
             Assert.Contains("EXECUTE dbo.P2TailsSkipQuote @BeastId = 2", Run.Body("/api/sql/row"));
             Assert.Contains(text("ScrTails/panelYesNo/txtYesNo", string.Format(Lang.T("Spend {0} Diamond to finish merging now?"), 60)), Run.Do("show"));
-            using (procedure("P1TailsUpgradeSkip", "[[{\"Result\":4,\"NewDiamond\":null}]]"))
+            using (Run.Procedure("P1TailsUpgradeSkip", "[[{\"Result\":4,\"NewDiamond\":null}]]"))
                 Run.Do("click ScrTails/panelYesNo/btnYesConfirm");
             Assert.Contains(Run.Text(Notice, "Not enough Diamond!"), Run.Do("show"));
             Run.Do("click ScrTails/btnSkip");
@@ -72,7 +72,7 @@ namespace Game.Tests
         [Fact]
         public void SummonSlotsBrowsePutABeastInAndTakeItOut()
         {
-            toScene("SceneTails");
+            Run.Open("SceneTails");
             Run.Do("click ScrTails/btnSummon");
             string screen = Run.Do("show");
             Assert.Contains(text(Slot + "txtSlotIndex", "1/5"), screen);
@@ -88,7 +88,7 @@ namespace Game.Tests
             const string Pick = "ScrTails/panelBeastPicker/contentBeastPicker/rootBeastPickerItem(Clone)/";
             Assert.Contains(text(Pick + "TextNameBest", "Lv.1 " + Lang.D("beast", "Matatabi")), screen);
             Assert.DoesNotContain(Lang.D("beast", "Shukaku"), screen.Substring(screen.IndexOf(Pick)));
-            using (procedure("P1TailsSummon", "[[{\"Result\":3}]]"))
+            using (Run.Procedure("P1TailsSummon", "[[{\"Result\":3}]]"))
                 Run.Do("click " + Pick + "ImageBeast");
             Assert.Contains(Run.Text(Notice, "Beast locked!"), Run.Do("show"));
             Run.Do("click " + Pick + "ImageBeast");
@@ -105,7 +105,7 @@ namespace Game.Tests
         [Fact]
         public void ChipShowsItsHoldersAndAFightStealsFromOne()
         {
-            toScene("SceneTails");
+            Run.Open("SceneTails");
             Run.Do("click " + Chips + "rootChip");
             string screen = Run.Do("show");
             Assert.Contains("EXECUTE dbo.P3TailsChipHolders @BeastId = 1, @ChipNo = 1", Run.Body("/api/sql/table"));
@@ -141,7 +141,7 @@ namespace Game.Tests
         [Fact]
         public void RefusedStealSaysWhyAndAnEmptyChipHasNoHolders()
         {
-            toScene("SceneTails");
+            Run.Open("SceneTails");
             Run.Do("click " + Chips + "rootChip");
             Run.Do("click " + Holder + "ButtonFight");
             using (Run.ServerPath("/api/battle/tails", "{\"Error\":\"NoChip\",\"ChipWon\":null,\"Id\":null}"))
@@ -151,7 +151,7 @@ namespace Game.Tests
             Assert.Equal("7", ScrMain.strBP);
 
             Run.Do("wait 2");
-            using (procedure("P3TailsChipHolders", "[[]]"))
+            using (Run.Procedure("P3TailsChipHolders", "[[]]"))
                 Run.Do("click " + Chips + "rootChip");
             string screen = Run.Do("show");
             Assert.Contains(Lang.T("No one has this chip yet"), screen);
@@ -161,8 +161,8 @@ namespace Game.Tests
         [Fact]
         public void StealNeedsTheBpForOneOrThreeFightsThenReportsTheThree()
         {
-            using (procedure("P4MainLoad", null, d => d[0][0]["BP"] = 0))
-                toScene("SceneTails");
+            using (Run.Procedure("P4MainLoad", d => d[0][0]["BP"] = 0))
+                Run.Open("SceneTails");
             Run.Do("click " + Chips + "rootChip");
             Run.Do("click " + Holder + "ButtonFight");
             Run.Do("click " + Target + "ButtonBattle");
@@ -171,15 +171,15 @@ namespace Game.Tests
             Assert.Equal(0, calls("/api/battle/tails"));
             Run.Do("click ScrTails/PrefabBeforeBattle(Clone)/btnClose");
 
-            using (procedure("P4MainLoad", null, d => d[0][0]["BP"] = 2))
-                toScene("SceneTails");
+            using (Run.Procedure("P4MainLoad", d => d[0][0]["BP"] = 2))
+                Run.Open("SceneTails");
             Run.Do("click " + Chips + "rootChip");
             Run.Do("click " + Holder + "ButtonFight");
             Run.Do("click " + Target + "ButtonBattle3");
             Assert.Contains(text("ScrTails/PrefabBeforeBattle(Clone)/txtHint", string.Format(Lang.T("Need {0} {1} to fight"), 3, "BP")), Run.Do("show"));
             Assert.Equal(0, calls("/api/battle/tails"));
 
-            toScene("SceneTails");
+            Run.Open("SceneTails");
             Run.Do("click " + Chips + "rootChip");
             Run.Do("click " + Holder + "ButtonFight");
             Run.Do("click " + Target + "ButtonBattle3");
@@ -198,12 +198,12 @@ namespace Game.Tests
         [Fact]
         public void HolderCanBeVisitedFromTheListOrTheCard()
         {
-            toScene("SceneTails");
+            Run.Open("SceneTails");
             Run.Do("click " + Chips + "rootChip");
             Run.Do("click " + Holder + "ButtonVisit");
             Assert.True(SceneManager.GetSceneByName("SceneVisit").isLoaded);
 
-            toScene("SceneTails");
+            Run.Open("SceneTails");
             Run.Do("click " + Chips + "rootChip");
             Run.Do("click " + Holder + "ButtonFight");
             Run.Do("click " + Target + "btnVisit");
@@ -214,7 +214,7 @@ namespace Game.Tests
         [Fact]
         public void InfoShowsTheBeastsEffectAndTheGuide()
         {
-            toScene("SceneTails");
+            Run.Open("SceneTails");
             Run.Do("click ScrTails/btnInfo");
             string screen = Run.Do("show");
             Assert.Contains(text("ScrTails/panelInfo/Title", Lang.D("beast", "Shukaku")), screen);

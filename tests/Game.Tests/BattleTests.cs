@@ -1,6 +1,4 @@
-using System;
 using System.Linq;
-using System.Text.Json.Nodes;
 using GameServer;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -19,49 +17,13 @@ namespace Game.Tests
         const string Popup = "ScrBattle/PrefabBeforeBattle(Clone)/";
         const string Eat = Popup + "content/rowTemplate(Clone)/ButtonEat";
 
-        /// <summary>Logs in, then opens scene the way its ToScene button does.</summary>
-        internal static void toScene(string scene)
-        {
-            Run.Player();
-            Run.Do("wait");
-            Run.Do("type ScrLogin/ipfUNameL kakashi");
-            Run.Do("type ScrLogin/ipfPassL secret");
-            Run.Do("click ScrLogin/btnLoginL");
-            Run.Do("click ScrSelectSv/StartBeat/btnSelect");
-            Run.Do("call ToScene.LoadScene " + scene);
-            Assert.Equal(scene, Run.Scene);
-        }
-
-        /// <summary>Replaces one procedure's answer (json, or the shipped one changed) for the length of a test.</summary>
-        internal static IDisposable procedure(string name, string json, Action<JsonNode> change = null)
-        {
-            Run.ServerUp();
-            var procs = (JsonObject)Server.Data["procedures"];
-            JsonNode old;
-            lock (Server.Data)
-            {
-                old = procs[name]?.DeepClone();
-                JsonNode now = json != null ? JsonNode.Parse(json) : old.DeepClone();
-                if (change != null) change(now);
-                procs[name] = now;
-            }
-            return new Undo(() => { lock (Server.Data) procs[name] = old; });
-        }
-
-        sealed class Undo : IDisposable
-        {
-            readonly Action undo;
-            public Undo(Action undo) { this.undo = undo; }
-            public void Dispose() { undo(); }
-        }
-
         internal static string text(string path, string value) { return "text " + path + ": \"" + value + "\""; }
         internal static int calls(string what) { return Server.Requests.Count(r => r.Path == what || r.Body.Contains("dbo." + what)); }
         internal static bool replayLoaded { get { return SceneManager.GetSceneByName("SceneReplay_9vs9").isLoaded; } }
 
         static void toMode(string button, string row)
         {
-            toScene("SceneBattle");
+            Run.Open("SceneBattle");
             Run.Do("click ScrBattle/panelBattleMode/" + button);
             if (row != null) Run.Do("click " + row);
             Run.Do("wait 1");
@@ -72,7 +34,7 @@ namespace Game.Tests
         [Fact]
         public void MenuShowsTheTeamThenListsRankOpponentsAndMyRank()
         {
-            toScene("SceneBattle");
+            Run.Open("SceneBattle");
             string screen = Run.Do("show");
             Assert.Contains(text("ScrBattle/txtAtk", Lang.T("Atk: ") + "15230"), screen);
             Assert.Contains(text("ScrBattle/txtDef", Lang.T("Def: ") + "12840"), screen);
@@ -128,7 +90,7 @@ namespace Game.Tests
             // A bot can't be visited.
             Run.Do("click " + Card + "ButtonClose");
             Run.Do("click ScrBattle/panelRank/buttonBackRank");
-            using (procedure("P2RankList", null, d => d[0].AsArray().RemoveAt(0)))
+            using (Run.Procedure("P2RankList", d => d[0].AsArray().RemoveAt(0)))
                 Run.Do("click ScrBattle/panelBattleMode/buttonRankBattle");
             Run.Do("click " + Rank);
             Assert.DoesNotContain("button " + Card + "btnDetailVisit", Run.Do("show"));
@@ -238,7 +200,7 @@ namespace Game.Tests
         [Fact]
         public void WithTooLittleBpTheStaminaPopupEatsARefillThenFightsThreeTimes()
         {
-            using (procedure("P4MainLoad", null, d => d[0][0]["BP"] = 2))
+            using (Run.Procedure("P4MainLoad", d => d[0][0]["BP"] = 2))
                 toMode("buttonPlunderBattle", Plunder);
             Run.Do("click " + Card + "ButtonBattle3");
             string screen = Run.Do("show");
@@ -250,7 +212,7 @@ namespace Game.Tests
             Assert.Contains("button " + Eat + " (not interactable)", screen);
             Assert.Contains("button " + Popup + "btnFight (not interactable)", screen);
 
-            using (procedure("P4StaminaStatus", null, d => d[0][0]["BP"] = 7))
+            using (Run.Procedure("P4StaminaStatus", d => d[0][0]["BP"] = 7))
                 Run.Do("click " + Eat);
             Assert.Equal("{\"item\":301,\"quantity\":1}", Run.Body("/api/reward/use-item"));
             Assert.Equal("7", ScrMain.strBP);
@@ -313,11 +275,11 @@ namespace Game.Tests
             Assert.Contains(text("ScrRank/panelRank/txtMyRank", "12"), screen);
             Assert.DoesNotContain("P2PlunderTop20", string.Concat(Server.Requests.Select(r => r.Body)));
 
-            using (procedure("P2RankTop20", null, d => d[1][0]["RankNo"] = 25))
-                toScene("SceneRank");
+            using (Run.Procedure("P2RankTop20", d => d[1][0]["RankNo"] = 25))
+                Run.Open("SceneRank");
             Assert.Contains(Run.Text("ScrRank/panelRank/RowRank(Clone)/txtLv", "Outside Top 20"), Run.Do("show"));
-            using (procedure("P2RankTop20", null, d => d[1][0]["RankNo"] = null))
-                toScene("SceneRank");
+            using (Run.Procedure("P2RankTop20", d => d[1][0]["RankNo"] = null))
+                Run.Open("SceneRank");
             screen = Run.Do("show");
             Assert.Contains(Run.Text("ScrRank/panelRank/RowRank(Clone)/txtLv", "Not ranked yet"), screen);
             Assert.Contains(text("ScrRank/panelRank/txtMyRank", "-"), screen);
@@ -343,7 +305,7 @@ namespace Game.Tests
         [Fact]
         public void VisitOpensAPlayersTeamButBotsHaveNone()
         {
-            toScene("SceneRank");
+            Run.Open("SceneRank");
             string screen = Run.Do("show");
             Assert.Equal(3, screen.Split('\n').Count(l => l.StartsWith("button " + Top + "/btnVisit")));
             Run.Do("click " + Top + "/btnVisit");

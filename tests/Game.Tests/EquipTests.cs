@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using System.Text.Json.Nodes;
 using GameServer;
@@ -10,21 +9,10 @@ namespace Game.Tests
     // Equipment and stones: equip upgrade, recasting, stone inlay, stone fusion, the legendary draw.
     public class EquipTests
     {
-        static void toMain()
-        {
-            Run.Player();
-            Run.Do("wait");
-            Run.Do("type ScrLogin/ipfUNameL kakashi");
-            Run.Do("type ScrLogin/ipfPassL secret");
-            Run.Do("click ScrLogin/btnLoginL");
-            Run.Do("click ScrSelectSv/StartBeat/btnSelect");
-            Assert.Equal("SceneMain", Run.Scene);
-        }
-
         // House 3 on the main screen opens the stone screen with its recast and fusion panels.
         static void toStone()
         {
-            toMain();
+            Run.ToMain();
             Run.Do("click ScrMain/btnHouse3");
             Run.Do("click ScrMain/btnEnter3");
             Assert.Equal("SceneStone", Run.Scene);
@@ -32,8 +20,7 @@ namespace Game.Tests
 
         static void toUpgrade()
         {
-            toMain();
-            Run.Do("call ToScene.LoadScene SceneEquipUpgrade");
+            Run.Open("SceneEquipUpgrade");
             Run.Do("click ScrEquipUpgrade/btnOpenPicker");
             Run.Do("click " + Picked);
         }
@@ -41,26 +28,6 @@ namespace Game.Tests
         const string Picked = "ScrEquipUpgrade/panelPicker/contentPicker/rootPickerItem(Clone)";
         const string Fuel = "ScrEquipUpgrade/contentFuel/rootFuelItem(Clone)";
 
-        /// <summary>Replaces one procedure's answer of the server's data for the length of a test.</summary>
-        static IDisposable proc(string name, string json) { return proc(name, n => JsonNode.Parse(json)); }
-
-        static IDisposable proc(string name, Func<JsonNode, JsonNode> change)
-        {
-            Run.ServerUp();
-            var procs = (JsonObject)Server.Data["procedures"];
-            JsonNode old;
-            lock (Server.Data) { old = procs[name]?.DeepClone(); procs[name] = change(procs[name]?.DeepClone()); }
-            return new Undo(() => { lock (Server.Data) procs[name] = old; });
-        }
-
-        sealed class Undo : IDisposable
-        {
-            readonly Action undo;
-            public Undo(Action undo) { this.undo = undo; }
-            public void Dispose() { undo(); }
-        }
-
-        static string sql(string shape, string proc) { return Server.Requests.Last(r => r.Path == "/api/sql/" + shape && r.Body.Contains(proc)).Body; }
         static int count(string proc) { return Server.Requests.Count(r => r.Body.Contains(proc)); }
         static string notice(string root, string english) { return Run.Text(root + "/panelNotice/txtNotice", english); }
 
@@ -90,8 +57,8 @@ namespace Game.Tests
             Assert.Contains("text ScrEquipUpgrade/panelReveal/txtRevealLabel: \"Lv.12\"", Run.Do("show"));
             Run.Do("wait 2");
             Assert.Contains("text ScrEquipUpgrade/txtSelectedLv: \"Lv.12\"", Run.Do("show"));
-            Assert.Equal("{\"sql\":\"EXECUTE dbo.P1EquipUpgrade @Id = 501, @FuelIds = N'701'\"}", sql("table", "P1EquipUpgrade"));
-            Assert.Equal("{\"sql\":\"EXECUTE dbo.P3EquipUpgradeFuel @ExcludeId = 501, @Page = 1\"}", sql("table", "P3EquipUpgradeFuel"));
+            Assert.Equal("EXECUTE dbo.P1EquipUpgrade @Id = 501, @FuelIds = N'701'", Run.Sql("P1EquipUpgrade"));
+            Assert.Equal("EXECUTE dbo.P3EquipUpgradeFuel @ExcludeId = 501, @Page = 1", Run.Sql("P3EquipUpgradeFuel"));
         }
 
         [Fact]
@@ -99,7 +66,7 @@ namespace Game.Tests
         {
             toUpgrade();
             Run.Do("click ScrEquipUpgrade/btnAll");
-            Assert.Contains("@TargetId = 501, @Include4 = 1, @Include5 = 1", sql("table", "P3EquipUpgradeAuto"));
+            Assert.Contains("@TargetId = 501, @Include4 = 1, @Include5 = 1", Run.Sql("P3EquipUpgradeAuto"));
             // 42 exp + 8 + 40 passes the 80 of Lv.20, the character's level.
             Run.Do("click " + Fuel);
             Assert.Contains(notice("ScrEquipUpgrade", string.Format(Lang.T("Selected fuel is already enough to reach Lv.{0}!"), 20)), Run.Do("show"));
@@ -110,7 +77,7 @@ namespace Game.Tests
 
             // A chip change re-runs an accepted auto-fill and is remembered.
             Run.Do("click ScrEquipUpgrade/Toggle4Star");
-            Assert.Contains("@Include4 = 0, @Include5 = 1", sql("table", "P3EquipUpgradeAuto"));
+            Assert.Contains("@Include4 = 0, @Include5 = 1", Run.Sql("P3EquipUpgradeAuto"));
             Assert.Equal(0, PlayerPrefs.GetInt("EquipUpgradeAuto4"));
             Run.Do("click ScrEquipUpgrade/btnClear");
             Run.Do("click ScrEquipUpgrade/Toggle5Star");
@@ -122,12 +89,12 @@ namespace Game.Tests
         {
             toUpgrade();
             Run.Do("click ScrEquipUpgrade/btnNext");
-            Assert.Contains("@Page = 2", sql("table", "P3EquipUpgradeFuel"));
+            Assert.Contains("@Page = 2", Run.Sql("P3EquipUpgradeFuel"));
             Assert.Contains("text ScrEquipUpgrade/txtPage: \"2 / 2\"", Run.Do("show"));
             Run.Do("click " + Fuel);
             foreach (var c in new[] { new { result = "0", msg = "Upgrade Failed!" },
                                       new { result = "2", msg = "Equipment level cannot exceed your character level!" } })
-                using (proc("P1EquipUpgrade", "[[{\"Result\": " + c.result + "}]]"))
+                using (Run.Procedure("P1EquipUpgrade", "[[{\"Result\": " + c.result + "}]]"))
                 {
                     Run.Do("click ScrEquipUpgrade/btnUpgrade");
                     Run.Do("click ScrEquipUpgrade/panelUpgradeYesNo/btnUpgradeConfirm");
@@ -136,7 +103,7 @@ namespace Game.Tests
                 }
 
             // Gear already at the character's level: the notice on every fuel page and no upgrade.
-            using (proc("P3EquipUpgradePicker", n => { n[0][0]["Lv"] = 20; n[0][0]["LvExp"] = 80; return n; }))
+            using (Run.Procedure("P3EquipUpgradePicker", n => { n[0][0]["Lv"] = 20; n[0][0]["LvExp"] = 80; }))
             {
                 Run.Do("click ScrEquipUpgrade/btnOpenPicker");
                 Run.Do("click " + Picked);
@@ -150,7 +117,7 @@ namespace Game.Tests
         [Fact]
         public void UpgradeArrivesFromTheTeamWithTheGearPicked()
         {
-            toMain();
+            Run.ToMain();
             Run.Do("click ScrMain/btnNinjaBar[1]");
             Run.Do("click ScrTeam/btnEquipDef");
             Run.Do("click ScrTeam/panelSlotAction/btnGotoUpgrade");
@@ -158,15 +125,14 @@ namespace Game.Tests
             string screen = Run.Do("show");
             Assert.Contains("text ScrEquipUpgrade/txtSelectedName: \"" + ScrCommon.DbName("Iron armor", "Giáp sắt") + "\"", screen);
             Assert.Contains("text ScrEquipUpgrade/txtSelectedLv: \"Lv.5\"", screen);
-            Assert.Contains("@ExcludeId = 601, @Page = 1", sql("table", "P3EquipUpgradeFuel"));
+            Assert.Contains("@ExcludeId = 601, @Page = 1", Run.Sql("P3EquipUpgradeFuel"));
             Assert.Equal(0, ScrCommon.pendingSelectId);
         }
 
         [Fact]
         public void UpgradeHelpAndBackToWhereItCameFrom()
         {
-            toMain();
-            Run.Do("call ToScene.LoadScene SceneEquipUpgrade");
+            Run.Open("SceneEquipUpgrade");
             Run.Do("click ScrEquipUpgrade/btnInfo");
             Assert.Contains("text ScrEquipUpgrade/panelInfo/txtInfo", Run.Do("show"));
             Run.Do("click ScrEquipUpgrade/panelInfo/btnCloseInfo");
@@ -195,10 +161,10 @@ namespace Game.Tests
             Assert.Contains(notice(Recast, "Recasting Success!"), screen);
             Assert.Contains("text " + Recast + "/txtDiamond: \"1,250 / 100\"", screen);
             Assert.Equal(new[] { "GemColor3", "GemColor1", "GemColor2", null }, recast.imgGemBoder.Select(i => i.sprite?.name));
-            Assert.Equal("{\"sql\":\"EXECUTE dbo.P1EquipRecasting @Id = 501\"}", sql("row", "P1EquipRecasting"));
+            Assert.Equal("EXECUTE dbo.P1EquipRecasting @Id = 501", Run.Sql("P1EquipRecasting"));
 
             // Any refusal reads as short of Diamond.
-            using (proc("P1EquipRecasting", "[[{\"Result\": 0}]]"))
+            using (Run.Procedure("P1EquipRecasting", "[[{\"Result\": 0}]]"))
             {
                 Run.Do("click " + Recast + "/btnRecasting");
                 Run.Do("click " + Recast + "/panelUpgradeYesNo/btnUpgradeConfirm");
@@ -211,7 +177,7 @@ namespace Game.Tests
         [Fact]
         public void RecastingWithoutDiamondIsTurnedAway()
         {
-            using (proc("P4MainLoad", n => { n[0][0]["Diamond"] = 60; return n; }))
+            using (Run.Procedure("P4MainLoad", n => n[0][0]["Diamond"] = 60))
                 toStone();
             Run.Do("click " + Recast + "/btnOpenPicker");
             Run.Do("click " + Recast + "/panelPicker/contentPicker/rootPickerItem(Clone)");
@@ -231,10 +197,10 @@ namespace Game.Tests
         [Fact]
         public void StoneOpensOnTheCurrentTeamWithEachEquipmentsStatsAndGems()
         {
-            using (proc("P1GetTeam", "[[{\"Team\": \"B\"}]]"))
+            using (Run.Procedure("P1GetTeam", "[[{\"Team\": \"B\"}]]"))
                 toStone();
-            Assert.Contains("@Team = 'B'", sql("table", "P3Stone"));
-            Assert.Contains("@Team = 'B'", sql("table", "P3StoneNinja"));
+            Assert.Contains("@Team = 'B'", Run.Sql("P3Stone"));
+            Assert.Contains("@Team = 'B'", Run.Sql("P3StoneNinja"));
             string screen = Run.Do("show");
             Assert.Contains(slot(1), screen);
             Assert.Contains(stat("txtEquipAtkAtk", "Atk ", "1,200"), screen);
@@ -249,7 +215,7 @@ namespace Game.Tests
             Assert.Equal(new[] { false, false }, stone.objAtkEmpty.Select(o => o.activeSelf));
 
             Run.Do("click ScrStone/btnTeam[0]");
-            Assert.Contains("@Team = 'A'", sql("table", "P3Stone"));
+            Assert.Contains("@Team = 'A'", Run.Sql("P3Stone"));
             Run.Do("click ScrStone/btnTeam[0]");
             Assert.Equal(2, count("P3Stone @"));
         }
@@ -257,7 +223,7 @@ namespace Game.Tests
         [Fact]
         public void StoneOverTheTeamOpensOnItsSlotAndHandsBackOnClose()
         {
-            toMain();
+            Run.ToMain();
             Run.Do("click ScrMain/btnNinjaBar[1]");
             Run.Do("click ScrTeam/btnStone");
             Assert.Equal("SceneTeam", Run.Scene);
@@ -272,7 +238,7 @@ namespace Game.Tests
         [Fact]
         public void StoneBrowsesSlotsBySwipeAndCard()
         {
-            using (proc("P4MainLoad", n => { n[0][0]["UnlockedSlots"] = 0; return n; }))
+            using (Run.Procedure("P4MainLoad", n => n[0][0]["UnlockedSlots"] = 0))
                 toStone();
             Run.Do("call ScrStone.OnSwipeDrag -300");
             Run.Do("call ScrStone.OnSwipeEnd -300 100");
@@ -312,23 +278,23 @@ namespace Game.Tests
         {
             toStone();
             Run.Do("click ScrStone/btnEquipAtkGem[1]");
-            Assert.Equal("{\"sql\":\"EXECUTE dbo.P3StoneGemList @GemColor = 2\"}", sql("table", "P3StoneGemList"));
+            Assert.Equal("EXECUTE dbo.P3StoneGemList @GemColor = 2", Run.Sql("P3StoneGemList"));
             Assert.Contains("text ScrStone/panelGemPicker/contentGem/rootGemItem(Clone)/TextQuantity: \"x3\"", Run.Do("show"));
             Run.Do("click ScrStone/panelGemPicker/contentGem/rootGemItem(Clone)");
-            Assert.Equal("{\"sql\":\"EXECUTE dbo.P1StoneSetGem @EquipId = 501, @GemSlot = 2, @GemTypeId = 11\"}", sql("scalar", "P1StoneSetGem"));
+            Assert.Equal("EXECUTE dbo.P1StoneSetGem @EquipId = 501, @GemSlot = 2, @GemTypeId = 11", Run.Sql("P1StoneSetGem"));
             Assert.False(stone.panelGemPicker.activeSelf);
             Assert.Equal(2, count("P3StoneNinja"));
 
             Run.Do("click ScrStone/btnEquipAtkGem[3]");
             Assert.Contains(notice("ScrStone", "This gear has no gem socket here - Recast to roll new sockets!"), Run.Do("show"));
-            using (proc("P3StoneGemList", "[[]]"))
+            using (Run.Procedure("P3StoneGemList", "[[]]"))
             {
                 Run.Do("click ScrStone/btnEquipAtkGem[2]");
                 Assert.Contains(notice("ScrStone", "You have no gem of this color!"), Run.Do("show"));
                 Assert.False(stone.panelGemPicker.activeSelf);
             }
             foreach (var c in new[] { new { result = "4", msg = "Wrong gem color!" }, new { result = "5", msg = "Not enough gem!" }, new { result = "0", msg = "Failed!" } })
-                using (proc("P1StoneSetGem", "[[{\"Result\": " + c.result + "}]]"))
+                using (Run.Procedure("P1StoneSetGem", "[[{\"Result\": " + c.result + "}]]"))
                 {
                     Run.Do("click ScrStone/btnEquipAtkGem[2]");
                     Run.Do("click ScrStone/panelGemPicker/contentGem/rootGemItem(Clone)");
@@ -349,12 +315,12 @@ namespace Game.Tests
 
             Run.Do("click ScrStone/btnEquipDefGem[0]");
             Run.Do("click ScrStone/panelGemAction/btnGemRemove");
-            Assert.Equal("{\"sql\":\"EXECUTE dbo.P1StoneSetGem @EquipId = 601, @GemSlot = 1, @GemTypeId = 0\"}", sql("scalar", "P1StoneSetGem"));
+            Assert.Equal("EXECUTE dbo.P1StoneSetGem @EquipId = 601, @GemSlot = 1, @GemTypeId = 0", Run.Sql("P1StoneSetGem"));
             Run.Do("click ScrStone/btnEquipAtkGem[0]");
             Run.Do("click ScrStone/panelGemAction/btnGemChange");
-            Assert.Contains("@GemColor = 1", sql("table", "P3StoneGemList"));
+            Assert.Contains("@GemColor = 1", Run.Sql("P3StoneGemList"));
             Run.Do("click ScrStone/panelGemPicker/contentGem/rootGemItem(Clone)");
-            Assert.Contains("@EquipId = 501, @GemSlot = 1, @GemTypeId = 11", sql("scalar", "P1StoneSetGem"));
+            Assert.Contains("@EquipId = 501, @GemSlot = 1, @GemTypeId = 11", Run.Sql("P1StoneSetGem"));
             Run.Do("click ScrStone/btnInfo");
             Assert.Contains("text ScrStone/panelInfo/txtInfo", Run.Do("show"));
         }
@@ -379,12 +345,12 @@ namespace Game.Tests
             Assert.Contains("text " + Fuse + "/txtSelectedName: \"" + ScrCommon.ItemName("Ruby") + "\"", screen);
             Assert.Contains("text " + Fuse + "/txtChance: \"75%\"", screen);
             Assert.Contains("text " + Fuse + "/txtGold: \"125,400 / 10,000\"", screen);
-            Assert.Equal("{\"sql\":\"EXECUTE dbo.P2StoneUpgradeInfo @Gem = 11\"}", sql("row", "P2StoneUpgradeInfo"));
+            Assert.Equal("EXECUTE dbo.P2StoneUpgradeInfo @Gem = 11", Run.Sql("P2StoneUpgradeInfo"));
             Run.Do("click " + Fuse + "/btnUpgrade");
             Assert.Contains("text " + Fuse + "/panelUpgradeYesNo/txtUpgradeYesNo: \"" + Lang.T("Upgrade ") + ScrCommon.ItemName("Ruby") + "?\"", Run.Do("show"));
             Run.Do("click " + Fuse + "/panelUpgradeYesNo/btnUpgradeConfirm");
             Assert.Contains("text " + Fuse + "/panelReveal/txtRevealLabel: \"" + ScrCommon.ItemName("Ruby") + "\"", Run.Do("show"));
-            Assert.Equal("{\"sql\":\"EXECUTE dbo.P1StoneUpgrade @Gem = 11\"}", sql("row", "P1StoneUpgrade"));
+            Assert.Equal("EXECUTE dbo.P1StoneUpgrade @Gem = 11", Run.Sql("P1StoneUpgrade"));
             Run.Do("wait 2");
             Assert.Equal(2, count("P2StoneUpgradeInfo"));
             Run.Do("click " + Fuse + "/btnInfo");
@@ -395,14 +361,14 @@ namespace Game.Tests
         public void FusionWithoutWhatItNeedsIsTurnedAway()
         {
             toStone();
-            using (proc("P2StoneUpgradeInfo", "[[{\"Chance\": 35, \"Gold\": 10000, \"GoldOwned\": 5000}]]"))
+            using (Run.Procedure("P2StoneUpgradeInfo", "[[{\"Chance\": 35, \"Gold\": 10000, \"GoldOwned\": 5000}]]"))
                 pickGem();
             string screen = Run.Do("show");
             Assert.Contains(Run.Text(Fuse + "/txtReason", "Not enough Gold"), screen);
             Assert.Contains("button " + Fuse + "/btnUpgrade (not interactable)", screen);
 
             // A Lv.3 gem makes Lv.4, over the cap of a Lv.20 character.
-            using (proc("P3StoneUpgradePicker", n => { n[0][0]["Lv"] = 3; return n; }))
+            using (Run.Procedure("P3StoneUpgradePicker", n => n[0][0]["Lv"] = 3))
                 pickGem();
             string cap = string.Format(Lang.T("Need character Lv.{0} to fuse Lv.{1} gems!"), 30, 4);
             screen = Run.Do("show");
@@ -411,7 +377,7 @@ namespace Game.Tests
             Assert.Contains("button " + Fuse + "/btnUpgrade (not interactable)", screen);
 
             pickGem();
-            using (proc("P1StoneUpgrade", "[[{\"Result\": 2}]]"))
+            using (Run.Procedure("P1StoneUpgrade", "[[{\"Result\": 2}]]"))
             {
                 Run.Do("click " + Fuse + "/btnUpgrade");
                 Run.Do("click " + Fuse + "/panelUpgradeYesNo/btnUpgradeConfirm");
@@ -420,13 +386,13 @@ namespace Game.Tests
             Run.Do("click " + Fuse + "/panelNoticeClose/btnNoticeClose");
             Assert.DoesNotContain(Fuse + "/panelNoticeClose/", Run.Do("show"));
             foreach (var c in new[] { new { result = "0", msg = Lang.T("Not enough materials!") }, new { result = "3", msg = string.Format(Lang.T("Need character Lv.{0} to fuse Lv.{1} gems!"), 10, 2) } })
-                using (proc("P1StoneUpgrade", "[[{\"Result\": " + c.result + "}]]"))
+                using (Run.Procedure("P1StoneUpgrade", "[[{\"Result\": " + c.result + "}]]"))
                 {
                     Run.Do("click " + Fuse + "/btnUpgrade");
                     Run.Do("click " + Fuse + "/panelUpgradeYesNo/btnUpgradeConfirm");
                     Assert.Contains("text " + Fuse + "/panelNotice/txtNotice: \"" + c.msg + "\"", Run.Do("show"));
                 }
-            using (proc("P2StoneUpgradeInfo", "[[{\"Error\": \"no gem\"}]]"))
+            using (Run.Procedure("P2StoneUpgradeInfo", "[[{\"Error\": \"no gem\"}]]"))
                 pickGem();
             Assert.Contains(Run.Text(Fuse + "/txtSelectedName", "Tap to select a gem"), Run.Do("show"));
         }
@@ -437,7 +403,7 @@ namespace Game.Tests
 
         static void toLegendary()
         {
-            toMain();
+            Run.ToMain();
             Run.Do("click ScrMain/btnLegendary");
             Assert.Equal("SceneLegendary", Run.Scene);
         }
@@ -458,8 +424,8 @@ namespace Game.Tests
             Assert.Contains("text " + Leg + "/panelInfo/txtInfo", Run.Do("show"));
 
             // An ended event with nobody ranked and no prize set: draws are off.
-            using (proc("P2LegendaryStatus", n => { n[0] = new JsonArray(); n[1][0]["EventOpen"] = 0; n[1][0]["NinjaName"] = null;
-                n[1][0]["EventToText"] = null; n[1][0]["FreeDrawCount"] = 0; n[1][0]["FreeDrawRemain"] = 3725; return n; }))
+            using (Run.Procedure("P2LegendaryStatus", n => { n[0] = new JsonArray(); n[1][0]["EventOpen"] = 0; n[1][0]["NinjaName"] = null;
+                n[1][0]["EventToText"] = null; n[1][0]["FreeDrawCount"] = 0; n[1][0]["FreeDrawRemain"] = 3725; }))
                 toLegendary();
             screen = Run.Do("show");
             Assert.Contains(Run.Text(Leg + "/Period/State/Text", "Ended"), screen);
@@ -476,13 +442,13 @@ namespace Game.Tests
         {
             toLegendary();
             Run.Do("click " + Leg + "/Spin/btnFree");
-            Assert.Equal("{\"sql\":\"EXECUTE dbo.P1LegendaryDraw @Type = 1\"}", sql("row", "P1LegendaryDraw"));
+            Assert.Equal("EXECUTE dbo.P1LegendaryDraw @Type = 1", Run.Sql("P1LegendaryDraw"));
             Assert.Contains("text " + Leg + "/panelReveal/txtRevealLabel: \"" + ScrCommon.ItemName("Weapon egg 5*") + "\"", Run.Do("show"));
             Run.Do("wait 2");
             Assert.Equal(2, count("P2LegendaryStatus"));
             foreach (var c in new[] { new { result = "2", msg = "No Free Draw left!" }, new { result = "3", msg = "Full slot!" },
                                       new { result = "4", msg = "Event Closed!" }, new { result = "9", msg = "Failed!" } })
-                using (proc("P1LegendaryDraw", "[[{\"Result\": " + c.result + "}]]"))
+                using (Run.Procedure("P1LegendaryDraw", "[[{\"Result\": " + c.result + "}]]"))
                 {
                     Run.Do("click " + Leg + "/Spin/btnFree");
                     Assert.Contains(notice(Leg, c.msg), Run.Do("show"));
@@ -495,28 +461,28 @@ namespace Game.Tests
             toLegendary();
             Run.Do("click " + Leg + "/Spin/btnDiamond");
             Assert.Contains("text " + Leg + "/panelYesNo/TextUpgradeYesNo: \"" + Lang.T("This will cost {0} Diamond. Continue?").Replace("{0}", 350.ToString("N0")) + "\"", Run.Do("show"));
-            using (proc("P1LegendaryDraw", "[[{\"Result\": 2}]]"))
+            using (Run.Procedure("P1LegendaryDraw", "[[{\"Result\": 2}]]"))
             {
                 Run.Do("click " + Leg + "/panelYesNo/ButtonUpgradeConfirm");
                 Assert.Contains(notice(Leg, "Not enough Diamond!"), Run.Do("show"));
             }
-            Assert.Contains("@Type = 2", sql("row", "P1LegendaryDraw"));
+            Assert.Contains("@Type = 2", Run.Sql("P1LegendaryDraw"));
 
             Run.Do("click " + Leg + "/Spin/tglX10");
             Assert.Contains("text " + Leg + "/Spin/PriceChip/txtDiamond: \"3500\"", Run.Do("show"));
             Run.Do("click " + Leg + "/Spin/btnDiamond");
             Run.Do("click " + Leg + "/panelYesNo/ButtonUpgradeConfirm");
-            Assert.Equal("{\"sql\":\"EXECUTE dbo.P1LegendaryDrawX10\"}", sql("row", "P1LegendaryDrawX10"));
+            Assert.Equal("EXECUTE dbo.P1LegendaryDrawX10", Run.Sql("P1LegendaryDrawX10"));
             Assert.Contains("text " + Leg + "/panelReveal/txtRevealLabel: \"" + ScrCommon.ItemName("Armor egg 5*") + "\"", Run.Do("show"));
             Run.Do("wait 2");
 
             // Bonus draws: a single one is free and asks nothing; ten cost less.
-            using (proc("P2LegendaryStatus", n => { n[1][0]["BonusDraw"] = 2; return n; }))
+            using (Run.Procedure("P2LegendaryStatus", n => n[1][0]["BonusDraw"] = 2))
             {
                 toLegendary();
                 Assert.Contains("text " + Leg + "/Spin/PriceChip/txtDiamond: \"" + Lang.T("Free x") + "2\"", Run.Do("show"));
                 Run.Do("click " + Leg + "/Spin/btnDiamond");
-                Assert.Contains("@Type = 2", sql("row", "P1LegendaryDraw"));
+                Assert.Contains("@Type = 2", Run.Sql("P1LegendaryDraw"));
                 Run.Do("wait 2");
                 Run.Do("click " + Leg + "/Spin/tglX10");
                 Assert.Contains("text " + Leg + "/Spin/PriceChip/txtDiamond: \"2800\"", Run.Do("show"));

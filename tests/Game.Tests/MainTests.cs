@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
-using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading;
 using ConnectSv;
@@ -19,40 +18,7 @@ namespace Game.Tests
         public void Dispose() { ScrNewbie.FromMain = false; }
 
         /// <summary>From the start to SceneMain, as on a fresh start (the tutorial check has not run yet).</summary>
-        internal static void Login()
-        {
-            ScrNewbie.LastChecked = null;
-            Run.Player();
-            Run.Do("wait");
-            Run.Do("type ScrLogin/ipfUNameL kakashi");
-            Run.Do("type ScrLogin/ipfPassL secret");
-            Run.Do("click ScrLogin/btnLoginL");
-            Run.Do("click ScrSelectSv/StartBeat/btnSelect");
-            Assert.Equal("SceneMain", Run.Scene);
-        }
-
-        /// <summary>Answers the procedure with its first row changed in the given columns (null json: no entry)
-        /// for the length of a test.</summary>
-        internal static IDisposable Proc(string name, string columns)
-        {
-            Run.ServerUp();
-            var procs = (JsonObject)Server.Data["procedures"];
-            JsonNode old;
-            lock (Server.Data)
-            {
-                old = procs[name].DeepClone();
-                if (columns == null) procs.Remove(name);
-                else foreach (var c in JsonNode.Parse(columns).AsObject()) procs[name][0][0][c.Key] = c.Value?.DeepClone();
-            }
-            return new Undo(() => { lock (Server.Data) procs[name] = old; });
-        }
-
-        sealed class Undo : IDisposable
-        {
-            readonly Action undo;
-            public Undo(Action undo) { this.undo = undo; }
-            public void Dispose() { undo(); }
-        }
+        internal static void Login() { ScrNewbie.LastChecked = null; Run.ToMain(); }
 
         /// <summary>The text that `show` prints for path (it may run over several lines), or null.</summary>
         internal static string Shown(string path)
@@ -103,10 +69,10 @@ namespace Game.Tests
         [Fact]
         public void BadgesHideWhenTheServerHasNothing()
         {
-            using (Proc("P1MailHasGift", "{\"HasGift\":0}"))
-            using (Proc("P1MissionHasReward", "{\"HasReward\":0}"))
-            using (Proc("P1RelationshipPending", "{\"Pending\":0}"))
-            using (Proc("P4MainLoad", "{\"ScratchFreeAvailable\":0,\"GiftDayUnclaimedCount\":0,\"GiftUnclaimedCount\":0,\"CatOpen\":0}"))
+            using (Run.Procedure("P1MailHasGift", "[[{\"HasGift\":0}]]"))
+            using (Run.Procedure("P1MissionHasReward", "[[{\"HasReward\":0}]]"))
+            using (Run.Procedure("P1RelationshipPending", "[[{\"Pending\":0}]]"))
+            using (Run.Procedure("P4MainLoad", d => { foreach (string c in new[] { "ScratchFreeAvailable", "GiftDayUnclaimedCount", "GiftUnclaimedCount", "CatOpen" }) d[0][0][c] = 0; }))
                 Login();
             string screen = Run.Do("show");
             foreach (string badge in new[] { "ImageIcon5/ImageNoticeGift", "ImageIcon6/ImageNoticeMission", "ImageIcon8" })
@@ -161,7 +127,7 @@ namespace Game.Tests
         [Fact]
         public void FailedBroadcastIsAskedAgainOnTheNextTick()
         {
-            using (Proc("P4BroadcastNotice", null))
+            using (Run.Procedure("P4BroadcastNotice", json: null))
             {
                 Login();
                 Assert.Null(Shown(ticker));
@@ -229,15 +195,15 @@ namespace Game.Tests
         {
             Login();
             // refused with savings held back: already full; without: not enough time
-            using (Proc("P2GetEnergy", "{\"Result\":0,\"Energy\":60,\"Gained\":0,\"Saved\":5}"))
+            using (Run.Procedure("P2GetEnergy", "[[{\"Result\":0,\"Gold\":126600,\"Energy\":60,\"Gained\":0,\"Saved\":5}]]"))
                 collect(4, "Already full");
-            using (Proc("P2GetBP", "{\"Result\":0,\"Gained\":0,\"Saved\":0}"))
+            using (Run.Procedure("P2GetBP", "[[{\"Result\":0,\"Gold\":125400,\"BP\":9,\"Gained\":0,\"Saved\":0}]]"))
                 collect(5, "Not enough time");
             // accepted but nothing gained and no gold: the same notices
-            using (Proc("P2GetEnergy", "{\"Gold\":125400,\"Gained\":0,\"Saved\":3}"))
+            using (Run.Procedure("P2GetEnergy", "[[{\"Result\":1,\"Gold\":125400,\"Energy\":52,\"Gained\":0,\"Saved\":3}]]"))
                 collect(4, "Already full");
             // accepted with gold only: the gold line alone
-            using (Proc("P2GetEnergy", "{\"Gold\":2125400,\"Gained\":0}"))
+            using (Run.Procedure("P2GetEnergy", "[[{\"Result\":1,\"Gold\":2125400,\"Energy\":52,\"Gained\":0,\"Saved\":0}]]"))
                 collect(4, null);
             Assert.Contains("text ScrMain/txtNotice: \"+2M " + Lang.T("Gold") + "\"", Run.Do("show"));
             Assert.Contains("text ScrMain/txtGold: \"2.1M\"", Run.Do("show"));
@@ -291,7 +257,7 @@ namespace Game.Tests
             Run.Do("call ToScene.LoadScene SceneSetting");
             Run.Do("call ToScene.LoadScene SceneMain");
             Assert.False(newbieOpen);
-            using (Proc("P2Main", "{\"Lv\":21}"))
+            using (Run.Procedure("P2Main", d => d[0][0]["Lv"] = 21))
             {
                 Run.Do("call ToScene.LoadScene SceneSetting");
                 Run.Do("call ToScene.LoadScene SceneMain");
@@ -383,7 +349,7 @@ namespace Game.Tests
             Assert.Equal(Lang.T("Received"), Shown("ScrSetting/txtNotice"));
             Assert.Equal("{\"sql\":\"EXECUTE dbo.P1Code @Code = N'NINJA''26'\"}", Run.Body("/api/sql/scalar"));
             foreach (var answer in new[] { "2 Previously used code!", "0 Failed!" })
-                using (Proc("P1Code", "{\"Result\":" + answer.Substring(0, 1) + "}"))
+                using (Run.Procedure("P1Code", "[[{\"Result\":" + answer.Substring(0, 1) + "}]]"))
                 {
                     Run.Do("click ScrSetting/btnCode");
                     Assert.Equal(Lang.T(answer.Substring(2)), Shown("ScrSetting/txtNotice"));
@@ -439,7 +405,7 @@ namespace Game.Tests
         [Fact]
         public void ProfileShowsTheGuildAndAnEmptyRecord()
         {
-            using (Proc("P2Info", "{\"GuildName\":\"Akatsuki\",\"GuildEmblemImg\":\"ninja/21\",\"DefWin\":0,\"DefLose\":0}"))
+            using (Run.Procedure("P2Info", d => { var r = d[0][0]; r["GuildName"] = "Akatsuki"; r["GuildEmblemImg"] = "ninja/21"; r["DefWin"] = 0; r["DefLose"] = 0; }))
                 toInfo();
             Assert.Equal("Akatsuki", Shown("ScrInfo/txtGuild"));
             Assert.Equal("0%", Shown("ScrInfo/txtRateDef"));
@@ -459,12 +425,12 @@ namespace Game.Tests
             toInfo();
             rename(null);
             Assert.Equal(Lang.T("Please enter your name!"), Shown("ScrInfo/txtError"));
-            using (Proc("P1UserNameCheck", "{\"Result\":2}"))
+            using (Run.Procedure("P1UserNameCheck", "[[{\"Result\":2}]]"))
                 rename("Itachi");
             Assert.Equal(Lang.T("Name already exists!"), Shown("ScrInfo/txtError"));
             Assert.DoesNotContain("object ScrInfo/panelYesNo", Run.Do("show"));
             foreach (var answer in new[] { "3 Not enough Diamond!", "2 Name already exists!", "0 Rename failed!" })
-                using (Proc("P1UserRename", "{\"Result\":" + answer.Substring(0, 1) + "}"))
+                using (Run.Procedure("P1UserRename", "[[{\"Result\":" + answer.Substring(0, 1) + ",\"NewDiamond\":350}]]"))
                 {
                     rename("Itachi");
                     Run.Do("click ScrInfo/btnYesNoConfirm");

@@ -1,8 +1,5 @@
-using System;
 using System.Linq;
-using System.Text.Json.Nodes;
 using GameServer;
-using UnityEngine;
 using Xunit;
 
 namespace Game.Tests
@@ -11,43 +8,7 @@ namespace Game.Tests
     /// player's team), the 3x3 formation. The upgrade screens are in NinjaTrainingTests.</summary>
     public class NinjaTests
     {
-        internal static void toMain()
-        {
-            Run.Player();
-            Run.Do("wait");
-            Run.Do("type ScrLogin/ipfUNameL kakashi");
-            Run.Do("type ScrLogin/ipfPassL secret");
-            Run.Do("click ScrLogin/btnLoginL");
-            Run.Do("click ScrSelectSv/StartBeat/btnSelect");
-            Assert.Equal("SceneMain", Run.Scene);
-        }
-
-        internal static void open(string scene)
-        {
-            toMain();
-            Run.Do("call ToScene.LoadScene " + scene);
-            Assert.Equal(scene, Run.Scene);
-        }
-
-        /// <summary>Replaces one procedure's answer for the length of a test.</summary>
-        internal static IDisposable proc(string name, string json)
-        {
-            Run.ServerUp();
-            var procs = (JsonObject)Server.Data["procedures"];
-            JsonNode old;
-            lock (Server.Data) { old = procs[name]?.DeepClone(); procs[name] = JsonNode.Parse(json); }
-            return new Undo(() => { lock (Server.Data) procs[name] = old; });
-        }
-
-        internal sealed class Undo : IDisposable
-        {
-            readonly Action undo;
-            public Undo(Action undo) { this.undo = undo; }
-            public void Dispose() { undo(); }
-        }
-
-        /// <summary>The SQL of the last request that ran the procedure, and how many did.</summary>
-        internal static string sql(string name) { return Server.Requests.Last(r => ran(r, name)).Body; }
+        /// <summary>How many requests ran the procedure.</summary>
         internal static int count(string name) { return Server.Requests.Count(r => ran(r, name)); }
         static bool ran(Request r, string name) { return r.Body != null && (r.Body.Contains("dbo." + name + " ") || r.Body.Contains("dbo." + name + "\"")); }
 
@@ -62,7 +23,7 @@ namespace Game.Tests
         [Fact]
         public void BagTabsLoadOnceEachWithTheTotals()
         {
-            open("SceneBag");
+            Run.Open("SceneBag");
             string screen = Run.Do("show");
             Assert.Contains("text " + Item + "/TextNameVi: \"Cuộn ninja\"", screen);
             Assert.Contains("text " + Item + "/TextQuantity: \"20\"", screen);
@@ -89,7 +50,7 @@ namespace Game.Tests
         [Fact]
         public void UsingAnItemAsksHowManyWithinWhatIsOwnedAndShowsWhatCameOut()
         {
-            open("SceneBag");
+            Run.Open("SceneBag");
             doubleClick(Item);
             string screen = Run.Do("show");
             Assert.Contains("text ScrBag/popupQuantity/txtInfo: \"" + Lang.T("Owned: ") + "3\"", screen);
@@ -117,20 +78,20 @@ namespace Game.Tests
         [Fact]
         public void MaterialsCantBeUsedAndConsumablesSayWhatTheyGave()
         {
-            using (proc("P4BagItem", "[[{\"Gold\":1,\"Diamond\":2,\"Energy\":3,\"BP\":4}],"
+            using (Run.Procedure("P4BagItem", "[[{\"Gold\":1,\"Diamond\":2,\"Energy\":3,\"BP\":4}],"
                 + "[{\"Item\":55,\"Name\":\"Sage Herb\",\"Quantity\":20,\"Img\":\"item/55\",\"UseType\":0,\"UseValue\":0,\"HasRate\":0}]]"))
             {
-                open("SceneBag");
+                Run.Open("SceneBag");
                 Run.Do("click " + Item);
                 Assert.DoesNotContain("cellAction/btnUseQuick", Run.Do("show"));   // no Use button on a material
                 Run.Do("click " + Item);
                 Assert.Contains(notice("ScrBag", "This item is a material and can't be used directly"), Run.Do("show"));
                 Assert.DoesNotContain("popupQuantity/btnConfirm", Run.Do("show"));
             }
-            using (proc("P4BagItem", "[[{\"Gold\":1,\"Diamond\":2,\"Energy\":3,\"BP\":4}],"
+            using (Run.Procedure("P4BagItem", "[[{\"Gold\":1,\"Diamond\":2,\"Energy\":3,\"BP\":4}],"
                 + "[{\"Item\":11,\"Name\":\"Gold Pouch\",\"Quantity\":5,\"Img\":\"item/11\",\"UseType\":1,\"UseValue\":10000}]]"))
             {
-                open("SceneBag");
+                Run.Open("SceneBag");
                 Run.Do("click " + Item);
                 Run.Do("click " + Item + "/cellAction/btnUseQuick");
                 Assert.Contains("text ScrBag/popupQuantity/txtName: \"" + Lang.Any("Gold Pouch") + " (10,000 " + Lang.T("Gold") + ")\"", Run.Do("show"));
@@ -144,7 +105,7 @@ namespace Game.Tests
         [Fact]
         public void UseAndRatesReportWhatTheServerTurnedDown()
         {
-            open("SceneBag");
+            Run.Open("SceneBag");
             string[][] cases = {
                 new[] { "[{\"Result\":\"0\"}]", "Use Failed!" }, new[] { "[{\"Result\":\"3\"}]", "Full slot!" },
                 new[] { "[{\"Result\":\"4\"}]", "No unlocked tailed beast yet!" },
@@ -175,7 +136,7 @@ namespace Game.Tests
         [Fact]
         public void NinjaDetailSellsOneAndTheSellPanelSellsAllOfAStar()
         {
-            open("SceneBag");
+            Run.Open("SceneBag");
             ninjaDetail();
             string screen = Run.Do("show");
             Assert.Contains("text ScrBag/panelDetail/txtDetailName: \"Kakashi\"", screen);
@@ -183,12 +144,12 @@ namespace Game.Tests
             Assert.Contains("text ScrBag/panelDetail/txtComboInfo1Vi: \"Cùng Naruto: Công +10%\"", screen);
             Assert.Contains("button ScrBag/panelDetail/btnUpgradeGoto", screen);
             Assert.DoesNotContain("btnAscendGoto", screen);
-            Assert.Contains("EXECUTE dbo.P2Detail @Detail = 31, @Type = 1", sql("P2Detail"));
+            Assert.Contains("EXECUTE dbo.P2Detail @Detail = 31, @Type = 1", Run.Sql("P2Detail"));
 
             Run.Do("click ScrBag/panelDetail/btnSellDetail");
             Assert.Contains("text ScrBag/panelSellYesNo/txtSellYesNo: \"" + Lang.T("Sell ") + "Kakashi" + Lang.T(", receive ") + "2000" + Lang.T(" Gold?") + "\"", Run.Do("show"));
             Run.Do("click ScrBag/panelSellYesNo/btnSellConfirm");
-            Assert.Contains("EXECUTE dbo.P1Sell @Id = 31, @Type = 1", sql("P1Sell"));
+            Assert.Contains("EXECUTE dbo.P1Sell @Id = 31, @Type = 1", Run.Sql("P1Sell"));
             screen = Run.Do("show");
             Assert.Contains(notice("ScrBag", "Done"), screen);
             Assert.DoesNotContain("object ScrBag/panelDetail", screen);
@@ -197,23 +158,23 @@ namespace Game.Tests
             Run.Do("click ScrBag/panelNinja/sell1");
             Assert.Contains(Run.Text("ScrBag/panelSell/txtSell", "Sell all ninja?"), Run.Do("show"));
             Run.Do("click ScrBag/panelSell/btnSell3");
-            Assert.Contains("EXECUTE dbo.P1Clear @Star = 3, @Type = 1", sql("P1Clear"));
+            Assert.Contains("EXECUTE dbo.P1Clear @Star = 3, @Type = 1", Run.Sql("P1Clear"));
 
             Run.Do("wait 2");
             Run.Do("call ScrBag.equip");
             Run.Do("click " + Equip);
             Run.Do("click " + Equip + "/cellAction/btnDetailQuick");
-            Assert.Contains("EXECUTE dbo.P2Detail @Detail = 503, @Type = 2", sql("P2Detail"));
+            Assert.Contains("EXECUTE dbo.P2Detail @Detail = 503, @Type = 2", Run.Sql("P2Detail"));
             Run.Do("click ScrBag/panelEquip/sell2");
-            using (proc("P1Clear", "[[{\"Result\":0}]]")) Run.Do("click ScrBag/panelSell/btnSell1");
-            Assert.Contains("EXECUTE dbo.P1Clear @Star = 1, @Type = 2", sql("P1Clear"));
+            using (Run.Procedure("P1Clear", "[[{\"Result\":0}]]")) Run.Do("click ScrBag/panelSell/btnSell1");
+            Assert.Contains("EXECUTE dbo.P1Clear @Star = 1, @Type = 2", Run.Sql("P1Clear"));
             Assert.Contains(notice("ScrBag", "Sell Failed!"), Run.Do("show"));
         }
 
         [Fact]
         public void ExtractTakesOnlyUnequippedUnascendedFourAndFiveStars()
         {
-            open("SceneBag");
+            Run.Open("SceneBag");
             Run.Do("call ScrBag.ninja");
             Run.Do("click ScrBag/panelNinja/extractAll1");
             Assert.Contains(notice("ScrBag", "Select a ninja first!"), Run.Do("show"));
@@ -221,7 +182,7 @@ namespace Game.Tests
             Run.Do("click ScrBag/panelNinja/extractAll1");
             Assert.Contains("text ScrBag/panelDisassembleYesNo/txtDisassembleYesNo: \"" + Lang.T("Extract, receive ") + "2-4" + Lang.T(" Ninja Soul?") + "\"", Run.Do("show"));
             Run.Do("click ScrBag/panelDisassembleYesNo/btnDisassembleConfirm");
-            Assert.Contains("EXECUTE dbo.P1Disassemble @Id = 31, @Type = 1", sql("P1Disassemble"));
+            Assert.Contains("EXECUTE dbo.P1Disassemble @Id = 31, @Type = 1", Run.Sql("P1Disassemble"));
             Assert.Contains("text ScrBag/panelReveal/txtRevealLabel: \"" + Lang.Ninja("Ninja Soul") + " +3\"", Run.Do("show"));
             Run.Do("call ScrBag.item");
             Assert.Equal(2, count("P4BagItem"));   // souls land in the items: that tab loads again
@@ -231,25 +192,25 @@ namespace Game.Tests
                 "{\"Star\":5,\"Ascend\":2,\"Id\":30,\"Name\":\"Itachi\",\"IsEquip\":false,\"Img\":\"ninja/30\",\"Lv\":60,\"Cnt\":1}",
                 "{\"Star\":3,\"Ascend\":0,\"Id\":22,\"Name\":\"Sasuke\",\"IsEquip\":false,\"Img\":\"ninja/22\",\"Lv\":15,\"Cnt\":1}" };
             foreach (string row in refused)
-                using (proc("P4BagNinjaStack", "[[{\"Gold\":1,\"Diamond\":2,\"Energy\":3,\"BP\":4}],[" + row + "]]"))
+                using (Run.Procedure("P4BagNinjaStack", "[[{\"Gold\":1,\"Diamond\":2,\"Energy\":3,\"BP\":4}],[" + row + "]]"))
                 {
-                    open("SceneBag");
+                    Run.Open("SceneBag");
                     Run.Do("call ScrBag.ninja");
                     Run.Do("click " + Ninja);
                     Run.Do("click ScrBag/panelNinja/extractAll1");
                     Assert.Contains(notice("ScrBag", "Only unequipped, non-ascended 4-5 star ninja can be extracted!"), Run.Do("show"));
                 }
-            open("SceneBag");
+            Run.Open("SceneBag");
             ninjaDetail();
             Run.Do("click ScrBag/panelDetail/btnDisassemble");
-            using (proc("P1Disassemble", "[[{\"Result\":0}]]")) Run.Do("click ScrBag/panelDisassembleYesNo/btnDisassembleConfirm");
+            using (Run.Procedure("P1Disassemble", "[[{\"Result\":0}]]")) Run.Do("click ScrBag/panelDisassembleYesNo/btnDisassembleConfirm");
             Assert.Contains(notice("ScrBag", "Ninja cannot be extracted!"), Run.Do("show"));
         }
 
         [Fact]
         public void DetailGoesToUpgradeAndBackOrToAscend()
         {
-            open("SceneBag");
+            Run.Open("SceneBag");
             ninjaDetail();
             Run.Do("click ScrBag/panelDetail/btnUpgradeGoto");
             Assert.Equal("SceneNinjaUpgrade", Run.Scene);
@@ -257,9 +218,9 @@ namespace Game.Tests
             Run.Do("click ScrNinjaUpgrade/btnBack");
             Assert.Equal("SceneBag", Run.Scene);
 
-            using (proc("P4BagNinjaStack", "[[{\"Gold\":1,\"Diamond\":2,\"Energy\":3,\"BP\":4}],"
+            using (Run.Procedure("P4BagNinjaStack", "[[{\"Gold\":1,\"Diamond\":2,\"Energy\":3,\"BP\":4}],"
                 + "[{\"Star\":5,\"Ascend\":0,\"Id\":40,\"Name\":\"Minato\",\"IsEquip\":false,\"Img\":\"ninja/40\",\"Lv\":60,\"Cnt\":1}]]"))
-            using (proc("P2Detail", "[[{\"Name\":\"Minato\",\"Lv\":60,\"Atk\":1,\"Def\":1,\"Skill1Info\":null,\"Skill2Info\":null,\"Skill1InfoVi\":null,"
+            using (Run.Procedure("P2Detail", "[[{\"Name\":\"Minato\",\"Lv\":60,\"Atk\":1,\"Def\":1,\"Skill1Info\":null,\"Skill2Info\":null,\"Skill1InfoVi\":null,"
                 + "\"Skill2InfoVi\":null,\"Ascend\":0,\"Img\":\"ninja/40\",\"Star\":5,\"Attribute\":4,\"IsEquip\":false,\"Sell\":9000,"
                 + "\"CanUpgrade\":1,\"CanDisassemble\":1,\"CanAscend\":1}]]"))
             {
@@ -280,7 +241,7 @@ namespace Game.Tests
 
         static void team(int bar)
         {
-            toMain();
+            Run.ToMain();
             Run.Do("click ScrMain/btnNinjaBar[" + bar + "]");
             Assert.Equal("SceneTeam", Run.Scene);
         }
@@ -297,7 +258,7 @@ namespace Game.Tests
             Assert.Contains("text ScrTeam/txtTotalPower: \"9,870\"", screen);
             Assert.Contains("text ScrTeam/txtEquipDefLv: \"" + Lang.T("Lv ") + "8\"", screen);
             Assert.Equal(10, screen.Split('\n').Count(l => l == "button " + Card));
-            Assert.Contains("EXECUTE dbo.P1GetTeam", sql("P1GetTeam"));
+            Assert.Contains("EXECUTE dbo.P1GetTeam", Run.Sql("P1GetTeam"));
 
             Run.Do("call ScrTeam.OnSwipeDrag -200");
             Run.Do("call ScrTeam.OnSwipeEnd -200 100");
@@ -320,9 +281,9 @@ namespace Game.Tests
         {
             team(0);
             Run.Do("type ScrTeam/ddTeam B");
-            Assert.Contains("EXECUTE dbo.P1SetTeam @Team = 'B'", sql("P1SetTeam"));
+            Assert.Contains("EXECUTE dbo.P1SetTeam @Team = 'B'", Run.Sql("P1SetTeam"));
             Assert.Equal(2, count("P3TeamPower"));
-            using (proc("P1SetTeam", "[[{\"Result\":0}]]")) Run.Do("type ScrTeam/ddTeam C");
+            using (Run.Procedure("P1SetTeam", "[[{\"Result\":0}]]")) Run.Do("type ScrTeam/ddTeam C");
             Assert.Equal(2, count("P3TeamPower"));
             Assert.Contains("dropdown ScrTeam/ddTeam: 2 \"C\"", Run.Do("show"));   // the dropdown stays where it was put
         }
@@ -342,7 +303,7 @@ namespace Game.Tests
             Assert.Contains("text " + EmptyList + "/CountBadge/Text: \"x2\"", screen);
             Assert.DoesNotContain("/TextName: \"Naruto\"", screen);   // ninja already in a team are left out
             pick(EmptyList);
-            Assert.Contains("EXECUTE dbo.P1TeamSetNinja @Slot = 4, @NinjaId = 31", sql("P1TeamSetNinja"));
+            Assert.Contains("EXECUTE dbo.P1TeamSetNinja @Slot = 4, @NinjaId = 31", Run.Sql("P1TeamSetNinja"));
 
             Run.Do("click " + Card);
             Run.Do("call ScrTeam.OnPortraitTap");
@@ -350,13 +311,13 @@ namespace Game.Tests
             Run.Do("click ScrTeam/panelSlotAction/btnSwitch");
             Assert.Contains("text " + Picker + "/TextName: \"Hinata\"", Run.Do("show"));
             pick(Picker);
-            Assert.Contains("EXECUTE dbo.P1TeamSetNinja @Slot = 1, @NinjaId = 31", sql("P1TeamSetNinja"));
+            Assert.Contains("EXECUTE dbo.P1TeamSetNinja @Slot = 1, @NinjaId = 31", Run.Sql("P1TeamSetNinja"));
             Assert.DoesNotContain("object ScrTeam/panelNinjaPicker", Run.Do("show"));
 
             Run.Do("call ScrTeam.OnPortraitTap");
             Run.Do("click ScrTeam/panelSlotAction/btnSwitch");
             Run.Do("click ScrTeam/panelNinjaPicker/btnRemoveNinjaCurrent");
-            Assert.Contains("EXECUTE dbo.P1TeamSetNinja @Slot = 1, @NinjaId = 0", sql("P1TeamSetNinja"));
+            Assert.Contains("EXECUTE dbo.P1TeamSetNinja @Slot = 1, @NinjaId = 0", Run.Sql("P1TeamSetNinja"));
         }
 
         [Fact]
@@ -367,7 +328,7 @@ namespace Game.Tests
             {
                 Run.Do("call ScrTeam.OnPortraitTap");
                 Run.Do("click ScrTeam/panelSlotAction/btnSwitch");
-                using (proc("P1TeamSetNinja", "[[{\"Result\":" + c[0] + "}]]")) pick(Picker);
+                using (Run.Procedure("P1TeamSetNinja", "[[{\"Result\":" + c[0] + "}]]")) pick(Picker);
                 Assert.Contains(notice("ScrTeam", c[1]), Run.Do("show"));
                 Run.Do("click ScrTeam/panelNinjaPicker/btnCloseNinjaPicker");
                 Run.Do("wait 0.5");
@@ -375,10 +336,10 @@ namespace Game.Tests
             int sets = count("P1TeamSetNinja");
 
             Run.Do("drag " + Card + " 139 0");   // card 1 onto card 2
-            Assert.Contains("EXECUTE dbo.P1TeamSwap @SlotA = 1, @SlotB = 2", sql("P1TeamSwap"));
+            Assert.Contains("EXECUTE dbo.P1TeamSwap @SlotA = 1, @SlotB = 2", Run.Sql("P1TeamSwap"));
             Run.Do("drag " + Card + " 418 0");   // onto the empty card 4: nothing
             Assert.Equal(1, count("P1TeamSwap"));
-            using (proc("P1TeamSwap", "[[{\"Result\":4}]]")) Run.Do("drag " + Card + " 278 0");
+            using (Run.Procedure("P1TeamSwap", "[[{\"Result\":4}]]")) Run.Do("drag " + Card + " 278 0");
             Assert.Contains(notice("ScrTeam", "Slot locked!"), Run.Do("show"));
 
             Run.Do("wait 2");
@@ -390,7 +351,7 @@ namespace Game.Tests
             Assert.Equal(sets, count("P1TeamSetNinja"));
             Assert.DoesNotContain("panelEmptyNinja/contentEmptyNinja", Run.Do("show"));
 
-            using (proc("P3TeamNinjaList", "[[{\"Id\":21,\"Img\":\"ninja/21\",\"Name\":\"Naruto\",\"Star\":4,\"Tier\":0,\"Lv\":20,\"Ascend\":0,\"Attribute\":2,\"IsEquip\":true}]]"))
+            using (Run.Procedure("P3TeamNinjaList", "[[{\"Id\":21,\"Img\":\"ninja/21\",\"Name\":\"Naruto\",\"Star\":4,\"Tier\":0,\"Lv\":20,\"Ascend\":0,\"Attribute\":2,\"IsEquip\":true}]]"))
                 team(3);
             Assert.Contains(Run.Text("ScrTeam/panelEmptyNinja/txtEmptyNinjaNone", "No ninja available"), Run.Do("show"));
         }
@@ -401,22 +362,22 @@ namespace Game.Tests
             team(0);
             Run.Do("click ScrTeam/btnEquipDef");   // no armor yet: the picker
             string screen = Run.Do("show");
-            Assert.Contains("EXECUTE dbo.P3TeamEquipList @EquipType = 2", sql("P3TeamEquipList"));
+            Assert.Contains("EXECUTE dbo.P3TeamEquipList @EquipType = 2", Run.Sql("P3TeamEquipList"));
             Assert.Contains("text ScrTeam/panelEquipPicker/contentEquip/rootEquipItem(Clone)/CountBadge/Text: \"x2\"", screen);
             Assert.Equal(1, screen.Split('\n').Count(l => l == "button ScrTeam/panelEquipPicker/contentEquip/rootEquipItem(Clone)"));   // the equipped blade is left out
             Run.Do("click ScrTeam/panelEquipPicker/contentEquip/rootEquipItem(Clone)");
-            Assert.Contains("EXECUTE dbo.P1TeamSetEquip @Slot = 1, @EquipSlot = 2, @EquipId = 502", sql("P1TeamSetEquip"));
+            Assert.Contains("EXECUTE dbo.P1TeamSetEquip @Slot = 1, @EquipSlot = 2, @EquipId = 502", Run.Sql("P1TeamSetEquip"));
             Assert.DoesNotContain("object ScrTeam/panelEquipPicker", Run.Do("show"));
 
             Run.Do("click ScrTeam/btnEquipAtk");   // a weapon on: the slot actions
             Assert.Contains("button ScrTeam/panelSlotAction/btnUnequip", Run.Do("show"));
             Run.Do("click ScrTeam/panelSlotAction/btnUnequip");
-            Assert.Contains("EXECUTE dbo.P1TeamSetEquip @Slot = 1, @EquipSlot = 1, @EquipId = 0", sql("P1TeamSetEquip"));
+            Assert.Contains("EXECUTE dbo.P1TeamSetEquip @Slot = 1, @EquipSlot = 1, @EquipId = 0", Run.Sql("P1TeamSetEquip"));
 
             Run.Do("click ScrTeam/btnEquipAtk");
             Run.Do("click ScrTeam/panelSlotAction/btnSwitch");
-            Assert.Contains("EXECUTE dbo.P3TeamEquipList @EquipType = 1", sql("P3TeamEquipList"));
-            using (proc("P1TeamSetEquip", "[[{\"Result\":3}]]")) Run.Do("click ScrTeam/panelEquipPicker/contentEquip/rootEquipItem(Clone)");
+            Assert.Contains("EXECUTE dbo.P3TeamEquipList @EquipType = 1", Run.Sql("P3TeamEquipList"));
+            using (Run.Procedure("P1TeamSetEquip", "[[{\"Result\":3}]]")) Run.Do("click ScrTeam/panelEquipPicker/contentEquip/rootEquipItem(Clone)");
             Assert.Contains(notice("ScrTeam", "Wrong equip type!"), Run.Do("show"));
             Assert.Contains("object ScrTeam/panelEquipPicker", Run.Do("show"));
         }
@@ -455,7 +416,7 @@ namespace Game.Tests
         [Fact]
         public void MaxLevelFiveStarsGoToAscendInstead()
         {
-            using (proc("P3Team", "[[{\"Slot\":1,\"NinjaId\":40,\"NinjaImg\":\"ninja/40\",\"NinjaName\":\"Minato\",\"Star\":5,\"Tier\":0,\"Lv\":60,"
+            using (Run.Procedure("P3Team", "[[{\"Slot\":1,\"NinjaId\":40,\"NinjaImg\":\"ninja/40\",\"NinjaName\":\"Minato\",\"Star\":5,\"Tier\":0,\"Lv\":60,"
                 + "\"Ascend\":0,\"TotalAtk\":5200,\"TotalDef\":4100,\"Attribute\":4,\"Skill1Name\":null,\"Skill1Img\":null,\"Skill1TierImg\":null,"
                 + "\"Skill1Info\":null,\"Skill1InfoVi\":null,\"Skill2Name\":null,\"Skill2Img\":null,\"Skill2TierImg\":null,\"Skill2Info\":null,"
                 + "\"Skill2InfoVi\":null,\"EquipAtkId\":null,\"EquipAtkImg\":null,\"EquipAtkLv\":null,\"EquipDefId\":null,\"EquipDefImg\":null,"
@@ -496,7 +457,7 @@ namespace Game.Tests
         [Fact]
         public void VisitShowsAnotherPlayersTeamReadOnly()
         {
-            open("SceneRelationship");
+            Run.Open("SceneRelationship");
             Run.Do("call ScrRelationship.visit 1002 Sakura");
             Assert.True(UnityEngine.SceneManagement.SceneManager.GetSceneByName("SceneVisit").isLoaded);
             string screen = Run.Do("show");
@@ -505,10 +466,10 @@ namespace Game.Tests
             Assert.Contains("dropdown ScrTeam/ddTeam: 1 \"B\"", screen);   // the team the player fights with
             Assert.DoesNotContain("ScrTeam/btnStone", screen);
             Assert.DoesNotContain("ScrTeam/btnFormation", screen);
-            Assert.Contains("EXECUTE dbo.P3TeamVisit @TargetUserId = 1002, @Team = ''", sql("P3TeamVisit"));
+            Assert.Contains("EXECUTE dbo.P3TeamVisit @TargetUserId = 1002, @Team = ''", Run.Sql("P3TeamVisit"));
 
             Run.Do("type ScrTeam/ddTeam A");
-            Assert.Contains("EXECUTE dbo.P3TeamLoreVisit @TargetUserId = 1002, @Team = 'A'", sql("P3TeamLoreVisit"));
+            Assert.Contains("EXECUTE dbo.P3TeamLoreVisit @TargetUserId = 1002, @Team = 'A'", Run.Sql("P3TeamLoreVisit"));
             int before = Server.Requests.Count;
             Run.Do("call ScrTeam.OnPortraitTap");
             Run.Do("click ScrTeam/btnEquipAtk");
@@ -535,22 +496,22 @@ namespace Game.Tests
         {
             formation();
             string screen = Run.Do("show");
-            Assert.Contains("EXECUTE dbo.P3Team3x3 @Team = 'A'", sql("P3Team3x3"));
+            Assert.Contains("EXECUTE dbo.P3Team3x3 @Team = 'A'", Run.Sql("P3Team3x3"));
             Assert.Contains("text ScrTeam3x3/Ninja1/Lv: \"" + Lang.T("Lv.") + "20\"", screen);
             Assert.Contains("text ScrTeam3x3/PlayerName: \"LeafGenin " + Lang.T("Lv.") + "20\"", screen);
             Assert.Contains("button " + Rest, screen);
 
             Run.Do("drag ScrTeam3x3/Ninja1 0 0");   // onto cell 5, where slot 2 stands: they swap
-            Assert.Contains("@Team = 'A', @Cells = '5,2,0,0,0,0,0,0,0,0'", sql("P1Team3x3Set"));
+            Assert.Contains("@Team = 'A', @Cells = '5,2,0,0,0,0,0,0,0,0'", Run.Sql("P1Team3x3Set"));
             Run.Do("drag " + Rest + " -210 -210");   // the resting slot 3 onto cell 1
-            Assert.Contains("@Cells = '5,2,1,0,0,0,0,0,0,0'", sql("P1Team3x3Set"));
+            Assert.Contains("@Cells = '5,2,1,0,0,0,0,0,0,0'", Run.Sql("P1Team3x3Set"));
             Run.Do("drag ScrTeam3x3/Ninja2 0 -520");   // into the rest list
-            Assert.Contains("@Cells = '5,0,1,0,0,0,0,0,0,0'", sql("P1Team3x3Set"));
+            Assert.Contains("@Cells = '5,0,1,0,0,0,0,0,0,0'", Run.Sql("P1Team3x3Set"));
             Run.Do("drag ScrTeam3x3/Ninja1 900 900");   // nowhere: snaps back, nothing saved
             Assert.Equal(3, count("P1Team3x3Set"));
             Assert.Equal(1, count("P3Team3x3"));
 
-            using (proc("P1Team3x3Set", "[[{\"Result\":0}]]")) Run.Do("drag ScrTeam3x3/Ninja1 210 210");
+            using (Run.Procedure("P1Team3x3Set", "[[{\"Result\":0}]]")) Run.Do("drag ScrTeam3x3/Ninja1 210 210");
             Assert.Equal(2, count("P3Team3x3"));   // refused: the server's layout comes back
         }
 
@@ -559,10 +520,10 @@ namespace Game.Tests
         {
             formation();
             int sets = count("P1SetTeam");
-            using (proc("P3Team3x3", "[[{\"Slot\":1,\"Cell\":5,\"Img\":\"ninja/21\",\"Team\":\"c\",\"UserName\":\"LeafGenin\",\"UserLv\":20}]]"))
+            using (Run.Procedure("P3Team3x3", "[[{\"Slot\":1,\"Cell\":5,\"Img\":\"ninja/21\",\"Team\":\"c\",\"UserName\":\"LeafGenin\",\"UserLv\":20}]]"))
                 Run.Do("type ScrTeam3x3/ddTeam C");
-            Assert.Contains("EXECUTE dbo.P1SetTeam @Team = 'C'", sql("P1SetTeam"));
-            Assert.Contains("EXECUTE dbo.P3Team3x3 @Team = 'C'", sql("P3Team3x3"));
+            Assert.Contains("EXECUTE dbo.P1SetTeam @Team = 'C'", Run.Sql("P1SetTeam"));
+            Assert.Contains("EXECUTE dbo.P3Team3x3 @Team = 'C'", Run.Sql("P3Team3x3"));
             Run.Do("click ScrTeam3x3/btnInfo");
             Assert.Contains("text ScrTeam3x3/panelInfo/txtInfo:", Run.Do("show"));
             Run.Do("click ScrTeam3x3/panelInfo/btnCloseInfo");

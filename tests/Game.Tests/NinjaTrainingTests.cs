@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using System.Text.Json.Nodes;
 using GameServer;
@@ -20,23 +19,13 @@ namespace Game.Tests
         }
         static int calls(string path) { return Server.Requests.Count(r => r.Path == path); }
 
-        /// <summary>Changes one procedure's answer in place for the length of a test.</summary>
-        static IDisposable edit(string name, Action<JsonNode> change)
-        {
-            Run.ServerUp();
-            JsonNode now;
-            lock (Server.Data) { now = Server.Data["procedures"][name].DeepClone(); }
-            change(now);
-            return proc(name, now.ToJsonString());
-        }
-
         // ========== upgrade ==========
 
         const string Fuel = "ScrNinjaUpgrade/contentFuel/rootFuelItem(Clone)";
 
         static void upgradeFromTeam(int bar)
         {
-            toMain();
+            Run.ToMain();
             Run.Do("click ScrMain/btnNinjaBar[" + bar + "]");
             Run.Do("call ScrTeam.OnPortraitTap");
             Run.Do("click ScrTeam/panelSlotAction/btnGotoUpgrade");
@@ -52,7 +41,7 @@ namespace Game.Tests
             Assert.Contains("text " + Fuel + "/CountBadge/Text: \"x3\"", screen);
             Assert.Contains("text ScrNinjaUpgrade/txtPage: \"1 / 2\"", screen);
             Assert.Contains("button ScrNinjaUpgrade/btnUpgrade (not interactable)", screen);   // no fuel yet
-            Assert.Contains("EXECUTE dbo.P3NinjaUpgradeFuel @ExcludeId = 22, @Page = 1", sql("P3NinjaUpgradeFuel"));
+            Assert.Contains("EXECUTE dbo.P3NinjaUpgradeFuel @ExcludeId = 22, @Page = 1", Run.Sql("P3NinjaUpgradeFuel"));
 
             Run.Do("click " + Fuel);
             Run.Do("click " + Fuel);   // each tap takes one more of the group
@@ -63,7 +52,7 @@ namespace Game.Tests
             Run.Do("click ScrNinjaUpgrade/btnUpgrade");
             Assert.Contains("text ScrNinjaUpgrade/panelUpgradeYesNo/txtUpgradeYesNo: \"" + Lang.T("Upgrade ") + "Sasuke?\"", Run.Do("show"));
             Run.Do("click ScrNinjaUpgrade/panelUpgradeYesNo/btnUpgradeConfirm");
-            Assert.Contains("EXECUTE dbo.P1NinjaUpgrade @Id = 22, @FuelIds = N'101,102'", sql("P1NinjaUpgrade"));
+            Assert.Contains("EXECUTE dbo.P1NinjaUpgrade @Id = 22, @FuelIds = N'101,102'", Run.Sql("P1NinjaUpgrade"));
             Assert.Contains("text ScrNinjaUpgrade/panelReveal/txtRevealLabel: \"Lv.19\"", Run.Do("show"));
             Run.Do("wait 3");
             Assert.Equal(2, count("P3NinjaUpgradeFuel"));   // the fuel list comes again, nothing picked
@@ -71,7 +60,7 @@ namespace Game.Tests
 
             Run.Do("click ScrNinjaUpgrade/btnNext");
             screen = Run.Do("show");
-            Assert.Contains("EXECUTE dbo.P3NinjaUpgradeFuel @ExcludeId = 22, @Page = 2", sql("P3NinjaUpgradeFuel"));
+            Assert.Contains("EXECUTE dbo.P3NinjaUpgradeFuel @ExcludeId = 22, @Page = 2", Run.Sql("P3NinjaUpgradeFuel"));
             Assert.Contains("text ScrNinjaUpgrade/txtPage: \"2 / 2\"", screen);
             Assert.Contains("button ScrNinjaUpgrade/btnPrevious", screen);
             Assert.DoesNotContain("button ScrNinjaUpgrade/btnNext", screen);
@@ -88,14 +77,14 @@ namespace Game.Tests
         {
             upgradeFromTeam(2);
             Run.Do("click ScrNinjaUpgrade/btnAll");
-            Assert.Contains("EXECUTE dbo.P3NinjaUpgradeAuto @TargetId = 22, @Include4 = 1, @Include5 = 1", sql("P3NinjaUpgradeAuto"));
+            Assert.Contains("EXECUTE dbo.P3NinjaUpgradeAuto @TargetId = 22, @Include4 = 1, @Include5 = 1", Run.Sql("P3NinjaUpgradeAuto"));
             string screen = Run.Do("show");
             Assert.Contains("text " + Fuel + "/CountBadge/Text: \"3/3\"", screen);
             Assert.Contains("text ScrNinjaUpgrade/txtSelectedLv: \"Lv.15 -> Lv.20\"", screen);
             Assert.Contains("button ScrNinjaUpgrade/btnUpgrade", screen);
 
             Run.Do("click ScrNinjaUpgrade/Toggle4Star");   // while auto is on, a toggle picks again
-            Assert.Contains("@Include4 = 0, @Include5 = 1", sql("P3NinjaUpgradeAuto"));
+            Assert.Contains("@Include4 = 0, @Include5 = 1", Run.Sql("P3NinjaUpgradeAuto"));
             Assert.Equal(0, PlayerPrefs.GetInt("NinjaUpgradeAuto4", 1));
 
             Run.Do("click ScrNinjaUpgrade/btnClear");
@@ -107,7 +96,7 @@ namespace Game.Tests
         [Fact]
         public void FuelStopsAtTheCapAndWarnsOfRareOrWastedFuel()
         {
-            using (edit("P3NinjaUpgradeFuel", f => { foreach (JsonNode r in f[0].AsArray()) { r["FuelExp"] = 12; r["Valuable"] = "1"; } }))
+            using (Run.Procedure("P3NinjaUpgradeFuel", f => { foreach (JsonNode r in f[0].AsArray()) { r["FuelExp"] = 12; r["Valuable"] = "1"; } }))
                 upgradeFromTeam(2);
             Run.Do("click " + Fuel);
             Run.Do("click " + Fuel);
@@ -125,7 +114,7 @@ namespace Game.Tests
             {
                 Run.Do("wait 2");
                 Run.Do("click ScrNinjaUpgrade/btnUpgrade");
-                using (proc("P1NinjaUpgrade", "[[{\"Result\":" + c[0] + "}]]")) Run.Do("click ScrNinjaUpgrade/panelUpgradeYesNo/btnUpgradeConfirm");
+                using (Run.Procedure("P1NinjaUpgrade", "[[{\"Result\":" + c[0] + "}]]")) Run.Do("click ScrNinjaUpgrade/panelUpgradeYesNo/btnUpgradeConfirm");
                 Assert.Contains(notice("ScrNinjaUpgrade", c[1]), Run.Do("show"));
             }
         }
@@ -144,7 +133,7 @@ namespace Game.Tests
             Run.Do("click ScrNinjaUpgrade/panelPicker/contentPicker/rootPickerItem(Clone)");
             Assert.Contains("text ScrNinjaUpgrade/txtSelectedName: \"Sasuke\"", Run.Do("show"));
 
-            using (proc("P3NinjaUpgradePicker", "[[{\"Id\":40,\"Img\":\"ninja/40\",\"Name\":\"Minato\",\"Star\":5,\"Lv\":60,\"LvExp\":960}]]"))
+            using (Run.Procedure("P3NinjaUpgradePicker", "[[{\"Id\":40,\"Img\":\"ninja/40\",\"Name\":\"Minato\",\"Star\":5,\"Lv\":60,\"LvExp\":960}]]"))
                 Run.Do("click ScrNinjaUpgrade/btnOpenPicker");
             Run.Do("click ScrNinjaUpgrade/panelPicker/contentPicker/rootPickerItem(Clone)");
             Assert.Contains("button ScrNinjaUpgrade/btnToScene", Run.Do("show"));
@@ -159,7 +148,7 @@ namespace Game.Tests
 
         static void pickAscend()
         {
-            open("SceneNinjaAscend");
+            Run.Open("SceneNinjaAscend");
             Run.Do("click ScrNinjaAscend/btnOpenPicker");
             Run.Do("click ScrNinjaAscend/panelPicker/contentPicker/rootPickerItem(Clone)");
         }
@@ -266,7 +255,7 @@ namespace Game.Tests
         [Fact]
         public void AttributeModesEvolveWithFuelOrRerollForDiamond()
         {
-            open("SceneNinjaAttribute");
+            Run.Open("SceneNinjaAttribute");
             string screen = Run.Do("show");
             Assert.Contains("object ScrNinjaAttribute/goSuperHighlight", screen);
             Assert.DoesNotContain("ScrNinjaAttribute/btnSuper", screen);
@@ -278,23 +267,23 @@ namespace Game.Tests
             Run.Do("click ScrNinjaAttribute/btnAttribute");
             Assert.DoesNotContain("object ScrNinjaAttribute/scrollFuel", Run.Do("show"));
             pickAttribute();
-            Assert.Contains("EXECUTE dbo.P3NinjaAttributePicker @Mode = 3", sql("P3NinjaAttributePicker"));
+            Assert.Contains("EXECUTE dbo.P3NinjaAttributePicker @Mode = 3", Run.Sql("P3NinjaAttributePicker"));
             Assert.Contains("text ScrNinjaAttribute/txtDiamondConver: \"" + Lang.T("Diamond: ") + "1,350 / 100\"", Run.Do("show"));
             Run.Do("click ScrNinjaAttribute/btnConversion");
             Assert.Contains("text ScrNinjaAttribute/panelConversionYesNo/txtConversionYesNo: \"" + Lang.T("Convert ") + "Kakashi?\"", Run.Do("show"));
             Run.Do("click ScrNinjaAttribute/panelConversionYesNo/btnConversionConfirm");
-            Assert.Contains("EXECUTE dbo.P1NinjaAttribute @Id = 31, @Mode = 3, @FuelIds = N''", sql("P1NinjaAttribute"));
+            Assert.Contains("EXECUTE dbo.P1NinjaAttribute @Id = 31, @Mode = 3, @FuelIds = N''", Run.Sql("P1NinjaAttribute"));
             Run.Do("wait 3");
             Assert.Equal("1250", ScrMain.strDiamond);
 
             Run.Do("click ScrNinjaAttribute/btnSuper");
             pickAttribute();
-            Assert.Contains("EXECUTE dbo.P3NinjaAttributeFuel @ExcludeId = 31, @Mode = 1, @Page = 1", sql("P3NinjaAttributeFuel"));
+            Assert.Contains("EXECUTE dbo.P3NinjaAttributeFuel @ExcludeId = 31, @Mode = 1, @Page = 1", Run.Sql("P3NinjaAttributeFuel"));
             Assert.Contains("button ScrNinjaAttribute/btnConversion (not interactable)", Run.Do("show"));
             Run.Do("click ScrNinjaAttribute/btnAll");
             Run.Do("click ScrNinjaAttribute/btnConversion");
             Run.Do("click ScrNinjaAttribute/panelConversionYesNo/btnConversionConfirm");
-            Assert.Contains("EXECUTE dbo.P1NinjaAttribute @Id = 31, @Mode = 1, @FuelIds = N'32,34'", sql("P1NinjaAttribute"));
+            Assert.Contains("EXECUTE dbo.P1NinjaAttribute @Id = 31, @Mode = 1, @FuelIds = N'32,34'", Run.Sql("P1NinjaAttribute"));
             Run.Do("wait 6");
             Assert.Contains(Run.Text("ScrNinjaAttribute/txtSelectedName", "Tap to choose a ninja"), Run.Do("show"));   // a Super goes no further here
         }
@@ -302,7 +291,7 @@ namespace Game.Tests
         [Fact]
         public void FuelMustMatchTheModeAndARerollNeedsDiamond()
         {
-            open("SceneNinjaAttribute");
+            Run.Open("SceneNinjaAttribute");
             Run.Do("click ScrNinjaAttribute/btnKage");
             pickAttribute();
             Run.Do("click " + AttrFuel);   // the same attribute as the ninja: refused
@@ -311,7 +300,7 @@ namespace Game.Tests
             Assert.Contains("button ScrNinjaAttribute/btnConversion (not interactable)", Run.Do("show"));
             Run.Do("click ScrNinjaAttribute/btnClear");
 
-            using (proc("P1NinjaAttribute", "[[{\"Result\":0}]]"))
+            using (Run.Procedure("P1NinjaAttribute", "[[{\"Result\":0}]]"))
             {
                 Run.Do("click ScrNinjaAttribute/btnSuper");
                 pickAttribute();
@@ -321,14 +310,14 @@ namespace Game.Tests
             }
             Assert.Contains(notice("ScrNinjaAttribute", "Conversion Failed!"), Run.Do("show"));
 
-            using (proc("P3NinjaAttributePicker", "[[]]"))
+            using (Run.Procedure("P3NinjaAttributePicker", "[[]]"))
             {
                 Run.Do("wait 2");
                 Run.Do("click ScrNinjaAttribute/btnOpenPicker");
             }
             Assert.Contains(notice("ScrNinjaAttribute", "No eligible ninja."), Run.Do("show"));
 
-            using (edit("P4MainLoad", m => m[0][0]["Diamond"] = 50)) open("SceneNinjaAttribute");
+            using (Run.Procedure("P4MainLoad", m => m[0][0]["Diamond"] = 50)) Run.Open("SceneNinjaAttribute");
             Run.Do("click ScrNinjaAttribute/btnAttribute");
             pickAttribute();
             Assert.Contains(Run.Text("ScrNinjaAttribute/TextReason", "Need 100 Diamond"), Run.Do("show"));
@@ -342,7 +331,7 @@ namespace Game.Tests
         [Fact]
         public void PotentialTrainsAtkAndDefByOneTenOrAHundredAndRefunds()
         {
-            open("ScenePotential");
+            Run.Open("ScenePotential");
             string screen = Run.Do("show");
             Assert.Contains("text ScrPotential/txtChak: \"30\"", screen);
             Assert.Contains("text ScrPotential/txtGold: \"125.4K\"", screen);
@@ -351,10 +340,10 @@ namespace Game.Tests
             screen = Run.Do("show");
             Assert.Contains("text ScrPotential/txtAtk: \"1500<color=#7CFC00>+12</color>\"", screen);
             Assert.Contains("text ScrPotential/txtChance: \"" + string.Format(Lang.T("Success rate: {0}%"), 90) + "\"", screen);
-            Assert.Contains("EXECUTE dbo.P2PotentialNinja @NinjaId = 21", sql("P2PotentialNinja"));
+            Assert.Contains("EXECUTE dbo.P2PotentialNinja @NinjaId = 21", Run.Sql("P2PotentialNinja"));
 
             Run.Do("click ScrPotential/imgAtkAdd");
-            Assert.Contains("EXECUTE dbo.P1PotentialAdd @NinjaId = 21, @Stat = 1, @Times = 1", sql("P1PotentialAdd"));
+            Assert.Contains("EXECUTE dbo.P1PotentialAdd @NinjaId = 21, @Stat = 1, @Times = 1", Run.Sql("P1PotentialAdd"));
             screen = Run.Do("show");
             Assert.Contains("text ScrPotential/panelNotice/txtNotice: \"Atk +1\"", screen);
             Assert.Contains("text ScrPotential/txtAtk: \"1500<color=#7CFC00>+13</color>\"", screen);
@@ -362,19 +351,19 @@ namespace Game.Tests
             Run.Do("wait 2");
             Run.Do("click ScrPotential/tglX10");
             Run.Do("click ScrPotential/imgDefAdd");
-            Assert.Contains("@Stat = 2, @Times = 10", sql("P1PotentialAdd"));
+            Assert.Contains("@Stat = 2, @Times = 10", Run.Sql("P1PotentialAdd"));
             Run.Do("wait 2");
             Run.Do("click ScrPotential/tglX100");
             Assert.Contains("toggle ScrPotential/tglX10: off", Run.Do("show"));   // a radio pair
             Run.Do("click ScrPotential/imgDefAdd");
-            Assert.Contains("@Stat = 2, @Times = 100", sql("P1PotentialAdd"));
+            Assert.Contains("@Stat = 2, @Times = 100", Run.Sql("P1PotentialAdd"));
 
             Run.Do("wait 2");
             Run.Do("click ScrPotential/btnRestore");
             Assert.Contains("text ScrPotential/panelRestoreYesNo/txtRestoreYesNo: \""
                 + string.Format(Lang.T("Restore {0} points and get {0} Chakra Pills back for 1000 Diamond?"), 18) + "\"", Run.Do("show"));
             Run.Do("click ScrPotential/panelRestoreYesNo/btnRestoreConfirm");
-            Assert.Contains("EXECUTE dbo.P1PotentialRestore @NinjaId = 21", sql("P1PotentialRestore"));
+            Assert.Contains("EXECUTE dbo.P1PotentialRestore @NinjaId = 21", Run.Sql("P1PotentialRestore"));
             screen = Run.Do("show");
             Assert.Contains(shows("ScrPotential/panelNotice/txtNotice", string.Format(Lang.T("Got {0} Chakra Pills back!"), 17)), screen);
             Assert.Contains("text ScrPotential/txtChak: \"47\"", screen);
@@ -387,7 +376,7 @@ namespace Game.Tests
         [Fact]
         public void PotentialNeedsANinjaPillsGoldAndDiamond()
         {
-            open("ScenePotential");
+            Run.Open("ScenePotential");
             Run.Do("click ScrPotential/imgAtkAdd");
             Assert.Contains(notice("ScrPotential", "Select a ninja first!"), Run.Do("show"));
             Assert.Equal(0, count("P1PotentialAdd"));
@@ -395,14 +384,14 @@ namespace Game.Tests
             Run.Do("click " + Team);
             foreach (var c in new[] { new[] { "2", "Not enough Chakra Pills!" }, new[] { "3", "Not enough Gold!" }, new[] { "9", "Failed!" } })
             {
-                using (proc("P1PotentialAdd", "[[{\"Result\":" + c[0] + ",\"AtkPotential\":12,\"DefPotential\":5,\"Gold\":900,\"Pill\":0,\"Chance\":90}]]"))
+                using (Run.Procedure("P1PotentialAdd", "[[{\"Result\":" + c[0] + ",\"AtkPotential\":12,\"DefPotential\":5,\"Gold\":900,\"Pill\":0,\"Chance\":90}]]"))
                     Run.Do("click ScrPotential/imgAtkAdd");
                 Assert.Contains(notice("ScrPotential", c[1]), Run.Do("show"));
                 Run.Do("wait 2");
             }
             Assert.Contains("text ScrPotential/txtChak: \"0\"", Run.Do("show"));
             Run.Do("click ScrPotential/btnRestore");
-            using (proc("P1PotentialRestore", "[[{\"Result\":3}]]")) Run.Do("click ScrPotential/panelRestoreYesNo/btnRestoreConfirm");
+            using (Run.Procedure("P1PotentialRestore", "[[{\"Result\":3}]]")) Run.Do("click ScrPotential/panelRestoreYesNo/btnRestoreConfirm");
             Assert.Contains(notice("ScrPotential", "Not enough Diamond!"), Run.Do("show"));
         }
 
@@ -417,7 +406,7 @@ namespace Game.Tests
         [Fact]
         public void SenjutsuShowsTheSageLevelAndItsMaterialsAndUpgrades()
         {
-            open("SceneSenjutsu");
+            Run.Open("SceneSenjutsu");
             Assert.Contains("button ScrSenjutsu/btnUpgrade (not interactable)", Run.Do("show"));
             Run.Do("click ScrSenjutsu/btnOpenPicker");
             Assert.Contains("text ScrSenjutsu/panelPicker/contentPicker/rootPickerItem(Clone)/TextName: \"Naruto  [1]\"", Run.Do("show"));
@@ -427,12 +416,12 @@ namespace Game.Tests
                 + string.Format(Lang.T("Self +{0}% HP, team +{1}% HP"), 2, 1) + "\"", screen);
             Assert.Contains("text ScrSenjutsu/txtQuantity55: \"20 / 10\"", screen);
             Assert.Contains("text ScrSenjutsu/txtQuantity57: \"3 / 2\"", screen);
-            Assert.Contains("EXECUTE dbo.P4SenjutsuInfo @NinjaId = 21", sql("P4SenjutsuInfo"));
+            Assert.Contains("EXECUTE dbo.P4SenjutsuInfo @NinjaId = 21", Run.Sql("P4SenjutsuInfo"));
 
             Run.Do("click ScrSenjutsu/btnUpgrade");
             Assert.Contains("text ScrSenjutsu/panelUpgradeYesNo/txtUpgradeYesNo: \"" + string.Format(Lang.T("Upgrade {0} to Sage Lv {1}?"), "Naruto", 2) + "\"", Run.Do("show"));
             Run.Do("click ScrSenjutsu/panelUpgradeYesNo/btnUpgradeConfirm");
-            Assert.Contains("EXECUTE dbo.P1SenjutsuUpgrade @NinjaId = 21", sql("P1SenjutsuUpgrade"));
+            Assert.Contains("EXECUTE dbo.P1SenjutsuUpgrade @NinjaId = 21", Run.Sql("P1SenjutsuUpgrade"));
             Assert.Contains("text ScrSenjutsu/panelReveal/txtRevealLabel: \"Naruto +2\"", Run.Do("show"));
             Run.Do("wait 3");
             Assert.Equal(2, count("P4SenjutsuInfo"));
@@ -443,9 +432,9 @@ namespace Game.Tests
         [Fact]
         public void SenjutsuUpgradeNeedsEveryMaterialAndStopsAtTheTop()
         {
-            using (edit("P4SenjutsuInfo", d => d[1][2]["Owned"] = 1))
+            using (Run.Procedure("P4SenjutsuInfo", d => d[1][2]["Owned"] = 1))
             {
-                open("SceneSenjutsu");
+                Run.Open("SceneSenjutsu");
                 pickSenjutsu();
             }
             Assert.Contains("text ScrSenjutsu/txtQuantity57: \"1 / 2\"", Run.Do("show"));
@@ -455,15 +444,15 @@ namespace Game.Tests
             foreach (var c in new[] { new[] { "3", "Not enough materials!" }, new[] { "2", "Max level reached!" }, new[] { "0", "Upgrade Failed!" } })
             {
                 Run.Do("click ScrSenjutsu/btnUpgrade");
-                using (proc("P1SenjutsuUpgrade", "[[{\"Result\":" + c[0] + "}]]")) Run.Do("click ScrSenjutsu/panelUpgradeYesNo/btnUpgradeConfirm");
+                using (Run.Procedure("P1SenjutsuUpgrade", "[[{\"Result\":" + c[0] + "}]]")) Run.Do("click ScrSenjutsu/panelUpgradeYesNo/btnUpgradeConfirm");
                 Assert.Contains(notice("ScrSenjutsu", c[1]), Run.Do("show"));
                 Run.Do("wait 2.5");
             }
             Assert.Equal(3, count("P4SenjutsuInfo"));   // only a lack of materials reads the needs again
 
-            using (edit("P4SenjutsuInfo", d => d[0][0]["SenjutsuLv"] = 5)) pickSenjutsu();
+            using (Run.Procedure("P4SenjutsuInfo", d => d[0][0]["SenjutsuLv"] = 5)) pickSenjutsu();
             Assert.Contains("button ScrSenjutsu/btnUpgrade (not interactable)", Run.Do("show"));
-            using (proc("P4SenjutsuInfo", "[[]]")) pickSenjutsu();
+            using (Run.Procedure("P4SenjutsuInfo", "[[]]")) pickSenjutsu();
             Assert.Contains("text ScrSenjutsu/txtSelectedName: \"\"", Run.Do("show"));
         }
     }

@@ -20,16 +20,11 @@ namespace Game.Tests
         static bool up(string path) { GameObject go = EngineHost.Find(path); return go != null && go.activeInHierarchy; }
         static int asked(string path) { return Run.Paths.Count(p => p == path); }
 
-        static void toMain()
+        /// <summary>SceneMain with no guide chapter open over it.</summary>
+        static void toMainWithoutGuide()
         {
-            Run.Player();
-            Run.Do("wait");
-            Run.Do("type ScrLogin/ipfUNameL kakashi");
-            Run.Do("type ScrLogin/ipfPassL secret");
-            Run.Do("click ScrLogin/btnLoginL");
-            Run.Do("click ScrSelectSv/StartBeat/btnSelect");
+            Run.ToMain();
             if (ScrNewbie.Instance != null) Run.Do("call ScrNewbie.Close");
-            Assert.Equal("SceneMain", Run.Scene);
         }
 
         /// <summary>Opens a replay over the main screen the way a caller does: the battle's id, the close callback, then the scene on top.</summary>
@@ -59,22 +54,8 @@ namespace Game.Tests
             return Run.ServerPath(path, o.ToJsonString());
         }
 
-        /// <summary>A procedure answering one row (null: no row) for the length of a test.</summary>
-        static IDisposable procedure(string name, JsonObject row)
-        {
-            Run.ServerUp();
-            var procs = (JsonObject)Server.Data["procedures"];
-            JsonNode old;
-            lock (Server.Data) { old = procs[name]?.DeepClone(); procs[name] = new JsonArray(row == null ? new JsonArray() : new JsonArray(row.DeepClone())); }
-            return new Undo(() => { lock (Server.Data) procs[name] = old; });
-        }
-
-        sealed class Undo : IDisposable
-        {
-            readonly Action undo;
-            public Undo(Action undo) { this.undo = undo; }
-            public void Dispose() { undo(); }
-        }
+        /// <summary>A procedure's answer of one table holding row.</summary>
+        static string oneRow(JsonObject row) { return "[[" + row.ToJsonString() + "]]"; }
 
         static JsonObject shippedRow(string procedureName)
         {
@@ -89,7 +70,7 @@ namespace Game.Tests
         [Fact]
         public void NineReplayPlaysTheBattleToItsEndThenClosesBackToTheCaller()
         {
-            toMain();
+            toMainWithoutGuide();
             int closed = 0;
             open("SceneReplay_9vs9", 9101, () => closed++);
             Assert.Equal("{\"id\":9101}", Run.Body(LogPath));
@@ -123,7 +104,7 @@ namespace Game.Tests
         {
             using (answer(LogPath, o => o["MeTeam"] = 2))
             {
-                toMain();
+                toMainWithoutGuide();
                 open("SceneReplay_9vs9", 9101);
                 Run.Do("click " + Stage + "ButtonBack");
                 Run.Do("wait 1");
@@ -139,7 +120,7 @@ namespace Game.Tests
                 Run.Do("click " + Nine + "panelEnd/btnSummon");
                 Assert.Equal("SceneHouse1", Run.Scene);
 
-                toMain();
+                toMainWithoutGuide();
                 open("SceneReplay_9vs9", 9101, () => { });
                 Run.Do("click " + Stage + "ButtonBack");
                 Run.Do("wait 1");
@@ -151,7 +132,7 @@ namespace Game.Tests
         [Fact]
         public void NineSkipSnapsEveryUnitToTheHpTheLogEndsWith()
         {
-            toMain();
+            toMainWithoutGuide();
             open("SceneReplay_9vs9", 9101);
             Run.Do("wait 1");
             Run.Do("click " + Stage + "ButtonBack");
@@ -171,7 +152,7 @@ namespace Game.Tests
         [Fact]
         public void NineSpeedTogglesBetweenX1AndX2()
         {
-            toMain();
+            toMainWithoutGuide();
             open("SceneReplay_9vs9", 9101);
             Run.Do("click " + Stage + "ButtonSpeed");
             Assert.Contains(line(Stage + "ButtonSpeed/Text", "x2"), Run.Do("show"));
@@ -189,7 +170,7 @@ namespace Game.Tests
         [Fact]
         public void NineWatchAgainReplaysTheSameLogWithItsTitleWithoutTheServer()
         {
-            toMain();
+            toMainWithoutGuide();
             BattleContext.EndTitle = "Tower 5";
             open("SceneReplay_9vs9", 9101);
             Run.Do("click " + Stage + "ButtonBack");
@@ -211,7 +192,7 @@ namespace Game.Tests
         [Fact]
         public void NineResultTabsShowTheStatsTheMvpAndTheBeasts()
         {
-            toMain();
+            toMainWithoutGuide();
             open("SceneReplay_9vs9", 9101);
             Run.Do("click " + Stage + "ButtonBack");
             Run.Do("wait 1");
@@ -242,10 +223,10 @@ namespace Game.Tests
         [Fact]
         public void WorldWarMailPlaysItsPresetLogOnTheOtherSide()
         {
-            toMain();
+            toMainWithoutGuide();
             Run.Do("call ToScene.LoadScene SceneMail");
             var row = new JsonObject { ["Id"] = 7001, ["Log"] = shippedNineLog(), ["MeAtk"] = false, ["Round"] = 2 };
-            using (procedure("P2BattleWorldWarLog", row))
+            using (Run.Procedure("P2BattleWorldWarLog", oneRow(row)))
             {
                 int n = asked(LogPath);
                 Run.Do("call ScrMail.OpenWorldWar 7001");
@@ -260,7 +241,7 @@ namespace Game.Tests
                 Run.Do("click " + Nine + "panelEnd/buttonClose");
             }
             // A log in the old format opens nothing.
-            using (procedure("P2BattleWorldWarLog", shippedRow("P4BattleLog")))
+            using (Run.Procedure("P2BattleWorldWarLog", oneRow(shippedRow("P4BattleLog"))))
             {
                 Run.Do("call ScrMail.OpenWorldWar 7001");
                 Assert.False(SceneManager.GetSceneByName("SceneReplay_9vs9").isLoaded);
@@ -270,7 +251,7 @@ namespace Game.Tests
         [Fact]
         public void NineReplayClosesAtOnceOnALogItCannotRead()
         {
-            toMain();
+            toMainWithoutGuide();
             int closed = 0;
             foreach (string bad in new[] { "{\"$status\":404}", "{\"MeTeam\":1}", "{\"BattleLog\":\"V8|1\\nU|11|1001|1|0|500|A|B\\nW|1\"}",
                 "{\"BattleLog\":\"V9|1\\nU|11|1001|1|0|500|A\\nW|1\"}", "{\"BattleLog\":\"V9|1\\nW|1\"}" })
@@ -304,7 +285,7 @@ namespace Game.Tests
                 "G|11|1|21:-50|0;21|0|12:-100|0");                  // no W line: team 1 wins
             using (answer(LogPath, o => { o["BattleLog"] = log; o["MeTeam"] = 7; }))
             {
-                toMain();
+                toMainWithoutGuide();
                 open("SceneReplay_9vs9", 9101);
                 Run.Do("click " + Stage + "ButtonBack");
                 Run.Do("wait 1");
@@ -338,7 +319,7 @@ namespace Game.Tests
 
         static void oldOpen(string scene, Action onClose = null)
         {
-            toMain();
+            toMainWithoutGuide();
             open(scene, 7101, onClose);
         }
 
@@ -357,7 +338,7 @@ namespace Game.Tests
         {
             string r = root(scene);
             int closed = 0;
-            using (procedure(proc, oldRow()))
+            using (Run.Procedure(proc, oneRow(oldRow())))
             {
                 oldOpen(scene, () => closed++);
                 Assert.True(sent("EXECUTE dbo." + proc + " @Id = 7101"));
@@ -387,7 +368,7 @@ namespace Game.Tests
         [InlineData("SceneReplayWorldWar", "P2BattleWorldWarLog")]
         public void OldReplaySkipJumpsToTheEnd(string scene, string proc)
         {
-            using (procedure(proc, oldRow()))
+            using (Run.Procedure(proc, oneRow(oldRow())))
             {
                 oldOpen(scene);
                 Assert.True(up(root(scene) + "panelBattle/buttonSkip"));
@@ -403,7 +384,7 @@ namespace Game.Tests
         public void OldReplaySpeedCyclesX1ToX3AndIsKept(string scene, string proc)
         {
             string speed = root(scene) + "panelBattle/buttonSpeed";
-            using (procedure(proc, oldRow()))
+            using (Run.Procedure(proc, oneRow(oldRow())))
             {
                 oldOpen(scene);
                 Assert.Contains(line(speed + "/txtSpeed", "x1"), Run.Do("show"));
@@ -427,7 +408,7 @@ namespace Game.Tests
         [InlineData("SceneReplayWorldWar", "P2BattleWorldWarLog")]
         public void OldReplayWatchAgainFetchesTheBattleAgainAndReplaysIt(string scene, string proc)
         {
-            using (procedure(proc, oldRow()))
+            using (Run.Procedure(proc, oneRow(oldRow())))
             {
                 oldOpen(scene);
                 oldSkip(scene);
@@ -446,7 +427,7 @@ namespace Game.Tests
         public void OldReplayResultTabsShowTheStatsTheMvpAndTheBeasts(string scene, string proc)
         {
             string end = root(scene) + "panelEnd/", rows = end + "panelTabSummary/contentStats/Row(Clone)/";
-            using (procedure(proc, oldRow()))
+            using (Run.Procedure(proc, oneRow(oldRow())))
             {
                 oldOpen(scene);
                 oldSkip(scene);
@@ -474,7 +455,7 @@ namespace Game.Tests
         [InlineData("SceneReplayWorldWar", "P2BattleWorldWarLog")]
         public void OldReplayLossOffersTheTeamAndTheSummonHouse(string scene, string proc)
         {
-            using (procedure(proc, oldRow(o => o["Win"] = false)))
+            using (Run.Procedure(proc, oneRow(oldRow(o => o["Win"] = false))))
             {
                 oldOpen(scene, () => { });
                 oldSkip(scene);
@@ -494,7 +475,7 @@ namespace Game.Tests
         public void OldReplayShowsLoadFailedWithoutARowAndTheEndAtOnceWithoutALog(string scene, string proc)
         {
             string r = root(scene);
-            using (procedure(proc, null))
+            using (Run.Procedure(proc, "[[]]"))
             {
                 oldOpen(scene);
                 Assert.Contains(line(r + "panelEnd/textWinLose", Lang.T("Load failed!")), Run.Do("show"));
@@ -502,14 +483,14 @@ namespace Game.Tests
                 Assert.False(up(r + "panelEnd/buttonReplay"));
                 Assert.True(up(r + "panelEnd/buttonClose"));
             }
-            using (procedure(proc, oldRow(o => o["Log"] = null)))
+            using (Run.Procedure(proc, oneRow(oldRow(o => o["Log"] = null))))
             {
                 oldOpen(scene);
                 Assert.True(up(r + "panelEnd"));
                 Assert.True(up(r + "panelEnd/imgBannerWin"));
                 Assert.False(up(r + "panelEnd/txtSumMe"));   // no roster: no totals
             }
-            using (procedure(proc, oldRow(o => o.Remove("Id"))))
+            using (Run.Procedure(proc, oneRow(oldRow(o => o.Remove("Id")))))
             {
                 oldOpen(scene);
                 Assert.False(up(r + "panelEnd"));
@@ -527,7 +508,7 @@ namespace Game.Tests
                 + "K:1:9:0:0:0:0:0:0:0:0;"                                     // both fall: a kill each
                 + "S2:4:0:0:0:0:0:0:0:0;F:2:9:800:900:0:0:0:0:0:0;K:2:9:500:0:0:0:0:0:0:0";   // "4": a revive
             string end = root(scene) + "panelEnd/", rows = end + "panelTabSummary/contentStats/Row(Clone)/";
-            using (procedure(proc, oldRow(o => o["Log"] = log)))
+            using (Run.Procedure(proc, oneRow(oldRow(o => o["Log"] = log))))
             {
                 oldOpen(scene);
                 oldSkip(scene);
@@ -554,7 +535,7 @@ namespace Game.Tests
                 o["IsMine"] = true; o["Round"] = 3; o["PlayerName1"] = "LeafGenin"; o["PlayerName2"] = "SandRival"; o["PlayerLv1"] = 20;
                 o["ServerName1"] = "S1 - Konoha"; o["ServerName2"] = "S2 - Suna"; o["WinnerStt"] = 2; o["Stt1"] = 1;
             });
-            using (procedure("P2BattleWorldWarLog", spectated))
+            using (Run.Procedure("P2BattleWorldWarLog", oneRow(spectated)))
             {
                 oldOpen("SceneReplayWorldWar", () => { });
                 Assert.Contains(line(r + "panelBattle/viewTop/txtRole", "S2 - Suna - SandRival"), Run.Do("show"));
@@ -567,7 +548,7 @@ namespace Game.Tests
             }
             spectated["IsMine"] = 1;
             spectated["WinnerStt"] = 1;
-            using (procedure("P2BattleWorldWarLog", spectated))
+            using (Run.Procedure("P2BattleWorldWarLog", oneRow(spectated)))
             {
                 oldOpen("SceneReplayWorldWar");
                 Assert.Contains(line(r + "panelBattle/viewTop/txtRole", Lang.T("Enemy") + " - SandRival"), Run.Do("show"));
@@ -579,7 +560,7 @@ namespace Game.Tests
         [Fact]
         public void ClashAnimatorStepsThroughItsSlashFramesAtEachKnockout()
         {
-            using (procedure("P4BattleLog", oldRow()))
+            using (Run.Procedure("P4BattleLog", oneRow(oldRow())))
             {
                 oldOpen("SceneReplay");
                 var slash = EngineHost.Find("ScrReplay/panelBattle/clashAnimator/fightImage").GetComponent<Image>();
@@ -600,7 +581,7 @@ namespace Game.Tests
 
         static void toDemo()
         {
-            toMain();
+            toMainWithoutGuide();
             Run.Do("call ToScene.LoadScene SceneDemo");
             Assert.Equal("SceneDemo", Run.Scene);
         }
@@ -723,7 +704,7 @@ namespace Game.Tests
         [Fact]
         public void AnimationTableLoadsFromEitherServerAndLooksUpByCode()
         {
-            toMain();
+            toMainWithoutGuide();
             Assert.Contains("/api/animation", Run.Paths);
             Assert.Equal("Images/animation/40005_a", AniTable.Get("A4").img1);
             Assert.Equal(6, AniTable.Get("A4").frame2);

@@ -30,7 +30,7 @@ namespace Game.Tests
             Assert.DoesNotContain(Ladder + "5/Body/ButtonClaim", screen);
 
             Run.Do("click " + Ladder + "2/Body/ButtonClaim");
-            Assert.Equal("EXECUTE dbo.P1GiftClaim @Tier = 2", sql("P1GiftClaim"));
+            Assert.Equal("EXECUTE dbo.P1GiftClaim @Tier = 2", Run.Sql("P1GiftClaim"));
             screen = Run.Do("show");
             Assert.Contains(Run.Text(Ladder + "2/Body/TextClaimed", "Claimed"), screen);
             Assert.Contains(text("ScrGift/GiftHeader/TextReady", "2 " + Lang.T("gifts ready")), screen);
@@ -54,7 +54,7 @@ namespace Game.Tests
             Assert.Contains(text("ScrGift/ButtonClaimAll/Text (TMP)", Lang.T("Reach Lv ") + "25"), screen);
 
             toScene("SceneGift");
-            using (procedure("P1GiftClaim", "[[{\"Result\": 0}]]"))
+            using (Run.Procedure("P1GiftClaim", "[[{\"Result\": 0}]]"))
                 Run.Do("click ScrGift/ButtonClaimAll");
             screen = Run.Do("show");
             Assert.Contains(notice("ScrGift", "Claim failed!"), screen);
@@ -78,7 +78,7 @@ namespace Game.Tests
             Assert.Contains(text("ScrGiftDay/txtTo", Lang.T("To: ") + "20/12/2026"), screen);
 
             Run.Do("click " + Days + "3]");
-            Assert.Equal("EXECUTE dbo.P1GiftDayClaim @Day = 4", sql("P1GiftDayClaim"));
+            Assert.Equal("EXECUTE dbo.P1GiftDayClaim @Day = 4", Run.Sql("P1GiftDayClaim"));
             Assert.Contains(Run.Text("ScrGiftDay/panelReveal/TextRevealLabel", "Claimed!"), Run.Do("show"));
             Run.Do("wait 2");
 
@@ -94,7 +94,7 @@ namespace Game.Tests
             Assert.Equal(1, calls("P1GiftDayClaim"));
             Run.Do("wait 2.5");
 
-            using (procedure("P1GiftDayClaim", "[[{\"Result\": 0}]]"))
+            using (Run.Procedure("P1GiftDayClaim", "[[{\"Result\": 0}]]"))
                 Run.Do("click " + Days + "3]");
             Assert.Contains(notice("ScrGiftDay", "Claim failed!"), Run.Do("show"));
             Run.Do("click ScrGiftDay/btnInfo");
@@ -116,7 +116,7 @@ namespace Game.Tests
             Assert.Equal(2, calls("P3GiftDay"));
             Run.Do("wait 2.5");
 
-            using (procedure("P1GiftDayMakeup", "[[{\"Result\": 0}]]"))
+            using (Run.Procedure("P1GiftDayMakeup", "[[{\"Result\": 0}]]"))
             {
                 Run.Do("click ScrGiftDay/btnMakeup");
                 Run.Do("click ScrGiftDay/panelYesNo/btnYesConfirm");
@@ -125,7 +125,7 @@ namespace Game.Tests
 
             // Every day unlocked: nothing to make up.
             string week = string.Join(", ", Enumerable.Range(1, 7).Select(d => "{\"Day\": " + d + ", \"Unlocked\": 1, \"Claimed\": 1, \"GiftImg\": null, \"Today\": 7, \"WeekStartText\": \"14/12/2026\", \"WeekEndText\": \"20/12/2026\"}"));
-            using (procedure("P3GiftDay", "[[" + week + "]]"))
+            using (Run.Procedure("P3GiftDay", "[[" + week + "]]"))
                 toScene("SceneGiftDay");
             Assert.DoesNotContain("button ScrGiftDay/btnMakeup", Run.Do("show"));
         }
@@ -180,7 +180,7 @@ namespace Game.Tests
             Assert.Contains(text("ScrMission/ClaimPopup/Panel/Gift/Name", ScrCommon.ItemName("Sushi")), screen);
             Assert.Equal(0, calls("P1MissionClaim2"));
             Run.Do("click ScrMission/ClaimPopup/Panel/ButtonClaim");
-            Assert.Equal("EXECUTE dbo.P1MissionClaim2 @MissionId = 101", sql("P1MissionClaim2"));
+            Assert.Equal("EXECUTE dbo.P1MissionClaim2 @MissionId = 101", Run.Sql("P1MissionClaim2"));
             Assert.Contains(notice("ScrMission", "Received"), Run.Do("show"));
             Assert.Equal(2, calls("P3MissionList"));
             Run.Do("wait 2.5");
@@ -188,11 +188,11 @@ namespace Game.Tests
             Run.Do("click ScrMission/btnTabs[2]");
             Run.Do("click ScrMission/PanelTop/ButtonClaimAll");
             Run.Do("click ScrMission/ClaimPopup/Panel/ButtonClaim");
-            Assert.Equal("EXECUTE dbo.P2MissionClaimAll @Tab = 2", sql("P2MissionClaimAll"));
+            Assert.Equal("EXECUTE dbo.P2MissionClaimAll @Tab = 2", Run.Sql("P2MissionClaimAll"));
             Assert.Contains(text("ScrMission/panelNotice/txtNotice", Lang.T("Claimed rewards from ") + "1" + Lang.T(" missions")), Run.Do("show"));
             Run.Do("wait 2.5");
 
-            using (procedure("P1MissionClaim2", "[[{\"Result\": 2}]]"))
+            using (Run.Procedure("P1MissionClaim2", "[[{\"Result\": 2}]]"))
             {
                 Run.Do("click " + Row + "btnAct");
                 Run.Do("click ScrMission/ClaimPopup/Panel/ButtonClaim");
@@ -270,7 +270,7 @@ namespace Game.Tests
 
             // Progress in the second chapter: it opens there, and the first chapter's button switches back.
             Run.Do("click " + Detail + "btnBack");
-            using (procedure("P1GetTaskProgress", "[[{\"Scid\": 4}]]"))
+            using (Run.Procedure("P1GetTaskProgress", "[[{\"Scid\": 4}]]"))
                 Run.Do("call ScrTaskDetail.OpenTask 1");
             screen = Run.Do("show");
             Assert.Contains(text(Mission + "TextNo", "2-1"), screen);
@@ -293,7 +293,7 @@ namespace Game.Tests
             try
             {
                 // An account with auto-skip: the toggle's panel shows and the choice goes to the replay.
-                using (procedure("P4MainLoad", d => d[0][0]["AutoSkip"] = 1))
+                using (Run.Procedure("P4MainLoad", d => d[0][0]["AutoSkip"] = 1))
                     toScene("SceneStory");
                 Assert.Contains("object ScrTaskDetail/panelAutoSkip", Run.Do("show"));
                 Run.Do("call ScrTaskDetail.OpenTask 1");
@@ -309,7 +309,7 @@ namespace Game.Tests
 
                 // Closing the replay refreshes the progress and the main data, then shows the item won.
                 int progress = calls("P1GetTaskProgress"), main = calls("P2Main");
-                using (procedure("P1GetTaskProgress", "[[{\"Scid\": 3}]]"))
+                using (Run.Procedure("P1GetTaskProgress", "[[{\"Scid\": 3}]]"))
                     Run.Do("call ScrReplay_9vs9.close");
                 Assert.Equal(progress + 1, calls("P1GetTaskProgress"));
                 Assert.Equal(main + 1, calls("P2Main"));
@@ -349,7 +349,7 @@ namespace Game.Tests
             toScene("SceneStory");
             var detail = Object.FindObjectsByType<ScrTaskDetail>()[0];
             detail.taskXml = new TextAsset(cut);
-            using (procedure("P1GetTaskProgress", "[[{\"Scid\": 99}]]"))
+            using (Run.Procedure("P1GetTaskProgress", "[[{\"Scid\": 99}]]"))
             {
                 Run.Do("call ScrTaskDetail.ParseXml");
                 Run.Do("call ScrTaskDetail.OpenTask 1");

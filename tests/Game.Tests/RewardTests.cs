@@ -1,6 +1,4 @@
-using System;
 using System.Linq;
-using System.Text.Json.Nodes;
 using GameServer;
 using UnityEngine;
 using Xunit;
@@ -13,60 +11,15 @@ namespace Game.Tests
         const string Draw = "/api/reward/house-draw";
         const string Keys = "/api/reward/key-open";
 
-        static void toMain()
-        {
-            Run.Player();
-            Run.Do("wait");
-            Run.Do("type ScrLogin/ipfUNameL kakashi");
-            Run.Do("type ScrLogin/ipfPassL secret");
-            Run.Do("click ScrLogin/btnLoginL");
-            Run.Do("click ScrSelectSv/StartBeat/btnSelect");
-            Assert.Equal("SceneMain", Run.Scene);
-        }
-
         internal static void toScene(string scene)
         {
-            toMain();
+            Run.ToMain();
             if (scene == "SceneHouse1") { Run.Do("click ScrMain/btnHouse1"); Run.Do("click ScrMain/btnEnter1"); }
             else if (scene == "SceneScratch") Run.Do("click ScrMain/btnScratch");
             else if (scene == "SceneGiftDay") Run.Do("click ScrMain/btnGiftDay");
             else Run.Do("call ToScene.LoadScene " + scene);
             Run.Do("wait 1");
             Assert.Equal(scene, Run.Scene);
-        }
-
-        /// <summary>Replaces one procedure's answer of the server's data for the length of a test.</summary>
-        internal static IDisposable procedure(string name, string json)
-        {
-            Run.ServerUp();
-            var procs = (JsonObject)Server.Data["procedures"];
-            JsonNode old;
-            lock (Server.Data) { old = procs[name]?.DeepClone(); procs[name] = JsonNode.Parse(json); }
-            return new Undo(() => { lock (Server.Data) procs[name] = old; });
-        }
-
-        /// <summary>Changes one procedure's shipped answer for the length of a test.</summary>
-        internal static IDisposable procedure(string name, Action<JsonNode> change)
-        {
-            Run.ServerUp();
-            JsonNode changed;
-            lock (Server.Data) changed = Server.Data["procedures"][name].DeepClone();
-            change(changed);
-            return procedure(name, changed.ToJsonString());
-        }
-
-        sealed class Undo : IDisposable
-        {
-            readonly Action undo;
-            public Undo(Action undo) { this.undo = undo; }
-            public void Dispose() { undo(); }
-        }
-
-        /// <summary>The SQL of the last call of a procedure.</summary>
-        internal static string sql(string proc)
-        {
-            var r = Server.Requests.LastOrDefault(q => q.Body.Contains("dbo." + proc + " ") || q.Body.Contains("dbo." + proc + "\""));
-            return r == null ? null : (string)JsonNode.Parse(r.Body)["sql"];
         }
 
         internal static int calls(string pathOrProc)
@@ -193,7 +146,7 @@ namespace Game.Tests
         [Fact]
         public void HouseDeckStepsWithTheArrowsAndADragPastAFifthOfAPageTurnsIt()
         {
-            toMain();
+            Run.ToMain();
             // Lands on page 2 of 0..4: both arrows show; the arrows hide at the ends.
             Run.Do("click HouseCarousel/btnNext");
             Run.Do("click HouseCarousel/btnNext");
@@ -248,7 +201,7 @@ namespace Game.Tests
             Run.Do("wait 2");
 
             // No gold key left: the chest cannot be opened.
-            using (procedure("P2KeyStatus", "[[{\"Bronze\": 2, \"Silver\": 0, \"Gold\": 0, \"MultBronze\": 1, \"MultSilver\": 1, \"MultGold\": 1}]]"))
+            using (Run.Procedure("P2KeyStatus", "[[{\"Bronze\": 2, \"Silver\": 0, \"Gold\": 0, \"MultBronze\": 1, \"MultSilver\": 1, \"MultGold\": 1}]]"))
             {
                 Run.Do("click ScrKey/CardBronze/btnBronze");
                 Run.Do("wait 3");
@@ -320,7 +273,7 @@ namespace Game.Tests
             Assert.Contains(text("ScrScratch/textYourDiamond", "350"), screen);
 
             Run.Do("click " + Cells + "4]");
-            Assert.Equal("EXECUTE dbo.P1Scratch", sql("P1Scratch"));
+            Assert.Equal("EXECUTE dbo.P1Scratch", Run.Sql("P1Scratch"));
             Run.Do("wait 1");
             screen = Run.Do("show");
             Assert.Contains(text("ScrScratch/cellTexts[4]", "100"), screen);
@@ -354,7 +307,7 @@ namespace Game.Tests
         public void ScratchWithoutDiamondIsRefusedAndTheBoardStaysShut()
         {
             toScene("SceneScratch");
-            using (procedure("P1Scratch", "[[{\"Result\": 0}]]"))
+            using (Run.Procedure("P1Scratch", "[[{\"Result\": 0}]]"))
                 Run.Do("click " + Cells + "2]");
             string screen = Run.Do("show");
             Assert.Contains(notice("ScrScratch", "Not enough Diamond!"), screen);
@@ -371,7 +324,7 @@ namespace Game.Tests
                 "{\"Pos\": " + p + ", \"Img\": \"ninja/head/2" + p + "\", \"Diamond\": " + p * 10 + ", \"Tier\": " + (p % 3 + 1)
                 + ", \"Result\": 1, \"WinTier\": 0, \"WinDiamond\": 0, \"IsFree\": 0, \"NewDiamond\": 330}"));
             toScene("SceneScratch");
-            using (procedure("P1Scratch", "[[" + cells + "]]"))
+            using (Run.Procedure("P1Scratch", "[[" + cells + "]]"))
                 Run.Do("click " + Cells + "8]");
             scratchAll(8);
             string screen = waitFor(notice("ScrScratch", "Sorry, better luck next time!"));
@@ -412,7 +365,7 @@ namespace Game.Tests
             Assert.Contains(info("ScrTurnplate"), Run.Do("show"));
 
             // Closed: the spin buttons are off, and the clock counts to the opening.
-            using (procedure("P2TurnplateStatus", "[[{\"EventOpen\": 0, \"EventFrom\": \"2099-01-01 00:00:00\", \"EventTo\": \"2099-01-03 00:00:00\", \"Diamond\": 1350, \"Jackpot\": 125000, \"EquipName\": null, \"EquipImg\": null}]]"))
+            using (Run.Procedure("P2TurnplateStatus", "[[{\"EventOpen\": 0, \"EventFrom\": \"2099-01-01 00:00:00\", \"EventTo\": \"2099-01-03 00:00:00\", \"Diamond\": 1350, \"Jackpot\": 125000, \"EquipName\": null, \"EquipImg\": null}]]"))
                 toScene("SceneTurnplate");
             screen = Run.Do("show");
             Assert.Contains("button ScrTurnplate/btn1Time (not interactable)", screen);
@@ -427,7 +380,7 @@ namespace Game.Tests
             Run.Do("click ScrTurnplate/btn1Time");
             Assert.Contains(text("ScrTurnplate/panelYesNo/TextUpgradeYesNo", Lang.T("This will cost {0} Diamond. Continue?").Replace("{0}", "350")), Run.Do("show"));
             Run.Do("click ScrTurnplate/panelYesNo/ButtonUpgradeConfirm");
-            Assert.Equal("EXECUTE dbo.P1TurnplateSpin @Times = 1", sql("P1TurnplateSpin"));
+            Assert.Equal("EXECUTE dbo.P1TurnplateSpin @Times = 1", Run.Sql("P1TurnplateSpin"));
             Assert.Contains("button ScrTurnplate/btn1Time (not interactable)", Run.Do("show"));
             string reveal = text("ScrTurnplate/panelReveal/txtRevealLabel", ScrCommon.ItemName("Ninja chest"));
             Assert.Contains(reveal, waitFor(reveal));
@@ -438,13 +391,13 @@ namespace Game.Tests
 
             Run.Do("click ScrTurnplate/btn10Time");
             Assert.Contains(text("ScrTurnplate/panelYesNo/TextUpgradeYesNo", Lang.T("This will cost {0} Diamond. Continue?").Replace("{0}", "3,500")), Run.Do("show"));
-            using (procedure("P1TurnplateSpin", "[[{\"Result\": 2}]]"))
+            using (Run.Procedure("P1TurnplateSpin", "[[{\"Result\": 2}]]"))
                 Run.Do("click ScrTurnplate/panelYesNo/ButtonUpgradeConfirm");
-            Assert.Equal("EXECUTE dbo.P1TurnplateSpin @Times = 10", sql("P1TurnplateSpin"));
+            Assert.Equal("EXECUTE dbo.P1TurnplateSpin @Times = 10", Run.Sql("P1TurnplateSpin"));
             Assert.Contains(notice("ScrTurnplate", "Not enough Diamond!"), Run.Do("show"));
             Assert.Equal(2, calls("P3TurnplateLog"));
             Run.Do("wait 2.5");
-            using (procedure("P1TurnplateSpin", "[[{\"Result\": 4}]]"))
+            using (Run.Procedure("P1TurnplateSpin", "[[{\"Result\": 4}]]"))
             {
                 Run.Do("click ScrTurnplate/btn1Time");
                 Run.Do("click ScrTurnplate/panelYesNo/ButtonUpgradeConfirm");
@@ -461,7 +414,7 @@ namespace Game.Tests
         {
             toScene("SceneTurnplate");
             var wheel = UnityEngine.Object.FindObjectsByType<ScrTurnplate>()[0];
-            using (procedure("P1TurnplateSpin", "[[{\"Result\": 1, \"Position\": 9, \"IsJackpot\": 0, \"RewardImg\": \"item/3\", \"RewardName\": \"Weapon egg 5*\", \"RewardQty\": 1}]]"))
+            using (Run.Procedure("P1TurnplateSpin", "[[{\"Result\": 1, \"Position\": 9, \"IsJackpot\": 0, \"RewardImg\": \"item/3\", \"RewardName\": \"Weapon egg 5*\", \"RewardQty\": 1}]]"))
             {
                 Run.Do("click ScrTurnplate/btn1Time");
                 Run.Do("click ScrTurnplate/panelYesNo/ButtonUpgradeConfirm");
@@ -472,7 +425,7 @@ namespace Game.Tests
             waitFor("button ScrTurnplate/btn1Time\n");
 
             // Past the last cell: it lands on the jackpot cell, and the reveal stays until Keep.
-            using (procedure("P1TurnplateSpin", "[[{\"Result\": 1, \"Position\": 15, \"IsJackpot\": 1, \"RewardImg\": \"newui/diamond\", \"RewardQty\": 5000}]]"))
+            using (Run.Procedure("P1TurnplateSpin", "[[{\"Result\": 1, \"Position\": 15, \"IsJackpot\": 1, \"RewardImg\": \"newui/diamond\", \"RewardQty\": 5000}]]"))
             {
                 Run.Do("click ScrTurnplate/btn1Time");
                 Run.Do("click ScrTurnplate/panelYesNo/ButtonUpgradeConfirm");
@@ -510,7 +463,7 @@ namespace Game.Tests
             Assert.Contains(info("ScrCulture"), Run.Do("show"));
 
             // Closed: every gift reads Not open, and the clock counts to the opening.
-            using (procedure("P2CultureStatus", "[[{\"EventOpen\": 0, \"Round\": 1, \"RemainSeconds\": 3600, \"PillOwned\": 0, \"DiamondOwned\": 0, \"ChestOwned\": 0}],"
+            using (Run.Procedure("P2CultureStatus", "[[{\"EventOpen\": 0, \"Round\": 1, \"RemainSeconds\": 3600, \"PillOwned\": 0, \"DiamondOwned\": 0, \"ChestOwned\": 0}],"
                 + " [{\"GiftSlot\": 1, \"Img\": \"equip/41\", \"Name\": \"Susanoo blade\", \"CostPill\": 8, \"CostDiamond\": 800, \"CostChest\": 2, \"Exchanged\": 0}]]"))
                 toScene("SceneCulture");
             screen = Run.Do("show");
@@ -524,14 +477,14 @@ namespace Game.Tests
         {
             toScene("SceneCulture");
             Run.Do("click " + Gifts + "1]/ButtonExchange");
-            Assert.Equal("EXECUTE dbo.P1CultureExchange @GiftSlot = 2", sql("P1CultureExchange"));
+            Assert.Equal("EXECUTE dbo.P1CultureExchange @GiftSlot = 2", Run.Sql("P1CultureExchange"));
             Run.Do("wait 0.5");
             Assert.Contains(text("ScrCulture/panelReveal/txtRevealLabel", ScrCommon.DbName("Susanoo blade", "Kiếm Susanoo")), Run.Do("show"));
             Run.Do("wait 2");
             Assert.Equal(2, calls("P2CultureStatus"));
 
             // Hashirama costs 20 pills, 2000 diamond material and 5 chests against 12, 1500 and 3.
-            using (procedure("P1CultureExchange", "[[{\"Result\": 3}]]"))
+            using (Run.Procedure("P1CultureExchange", "[[{\"Result\": 3}]]"))
                 Run.Do("click " + Gifts + "2]/ButtonExchange");
             string screen = Run.Do("show");
             Assert.Contains(text("ScrCulture/panelNotice/txtNotice", Lang.T("Not enough materials!") + "\n" + Lang.T("Missing: ")
@@ -539,7 +492,7 @@ namespace Game.Tests
             Assert.Contains(Run.Text(Gifts + "2]/ButtonExchange/Text", "Exchange"), screen);
             Assert.Contains("button " + Gifts + "2]/ButtonExchange", screen);
             Run.Do("wait 2.5");
-            using (procedure("P1CultureExchange", "[[{\"Result\": 2}]]"))
+            using (Run.Procedure("P1CultureExchange", "[[{\"Result\": 2}]]"))
                 Run.Do("click " + Gifts + "3]/ButtonExchange");
             Assert.Contains(notice("ScrCulture", "Already exchanged this round!"), Run.Do("show"));
             Assert.Equal(2, calls("P2CultureStatus"));
@@ -560,7 +513,7 @@ namespace Game.Tests
             Run.Do("click ScrCat/btnPlay");
             Assert.Contains(text("ScrCat/panelYesNo/TextUpgradeYesNo", Lang.T("This will cost {0} Diamond. Continue?").Replace("{0}", "1,000")), Run.Do("show"));
             Run.Do("click ScrCat/panelYesNo/ButtonUpgradeConfirm");
-            Assert.Equal("EXECUTE dbo.P1CatPlay", sql("P1CatPlay"));
+            Assert.Equal("EXECUTE dbo.P1CatPlay", Run.Sql("P1CatPlay"));
             Run.Do("wait 3.5");
             screen = Run.Do("show");
             Assert.Contains(text("ScrCat/panelReturn/textDiamond1", "1250"), screen);
@@ -579,7 +532,7 @@ namespace Game.Tests
         public void CatTurnsAwayAShortBalanceAndHidesPlayAfterTheLastTurn()
         {
             toScene("SceneCat");
-            using (procedure("P1CatPlay", "[[{\"Result\": 0}]]"))
+            using (Run.Procedure("P1CatPlay", "[[{\"Result\": 0}]]"))
             {
                 Run.Do("click ScrCat/btnPlay");
                 Run.Do("click ScrCat/panelYesNo/ButtonUpgradeConfirm");
@@ -587,10 +540,10 @@ namespace Game.Tests
             Assert.Contains(notice("ScrCat", "Not enough Diamond!"), Run.Do("show"));
             Assert.DoesNotContain("ScrCat/panelReturn/btnKeep", Run.Do("show"));
 
-            using (procedure("P2Cat", "[[{\"CatLevel\": 3, \"DiamondOwned\": 500, \"CatFrom\": null, \"CatTo\": null, \"DiamondCost\": 1000}]]"))
+            using (Run.Procedure("P2Cat", "[[{\"CatLevel\": 3, \"DiamondOwned\": 500, \"CatFrom\": null, \"CatTo\": null, \"DiamondCost\": 1000}]]"))
                 toScene("SceneCat");
             Assert.Contains("button ScrCat/btnPlay (not interactable)", Run.Do("show"));
-            using (procedure("P2Cat", "[[{\"CatLevel\": 8, \"DiamondOwned\": 500, \"CatFrom\": null, \"CatTo\": null, \"DiamondCost\": null}]]"))
+            using (Run.Procedure("P2Cat", "[[{\"CatLevel\": 8, \"DiamondOwned\": 500, \"CatFrom\": null, \"CatTo\": null, \"DiamondCost\": null}]]"))
                 toScene("SceneCat");
             string screen = Run.Do("show");
             Assert.DoesNotContain("button ScrCat/btnPlay", screen);

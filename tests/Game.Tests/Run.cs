@@ -76,14 +76,58 @@ namespace Game.Tests
         public static string Scene { get { return SceneManager.GetActiveScene().name; } }
         public static string[] Paths { get { return Server.Requests.Select(r => r.Path).ToArray(); } }
 
+        /// <summary>Logs in and enters server S1, which lands on SceneMain.</summary>
+        public static void ToMain()
+        {
+            Player();
+            Do("wait");
+            Do("type ScrLogin/ipfUNameL kakashi");
+            Do("type ScrLogin/ipfPassL secret");
+            Do("click ScrLogin/btnLoginL");
+            Do("click ScrSelectSv/StartBeat/btnSelect");
+            Assert.Equal("SceneMain", Scene);
+        }
+
+        /// <summary>From the start to SceneMain, then opens scene the way the main screen's ToScene does.</summary>
+        public static void Open(string scene)
+        {
+            ToMain();
+            Do("call ToScene.LoadScene " + scene);
+            Assert.Equal(scene, Scene);
+        }
+
         /// <summary>Replaces one path entry of the server's data for the length of a test.</summary>
-        public static IDisposable ServerPath(string path, string json)
+        public static IDisposable ServerPath(string path, string json) { return swap("paths", path, shipped => JsonNode.Parse(json)); }
+
+        /// <summary>Replaces one procedure's answer, its tables (null: no entry), for the length of a test.</summary>
+        public static IDisposable Procedure(string name, string json)
+        {
+            return swap("procedures", name, shipped => json == null ? null : JsonNode.Parse(json));
+        }
+
+        /// <summary>Changes one procedure's shipped answer for the length of a test.</summary>
+        public static IDisposable Procedure(string name, Action<JsonNode> change)
+        {
+            return swap("procedures", name, shipped => { change(shipped); return shipped; });
+        }
+
+        /// <summary>The SQL text of the last request that ran the procedure, or null.</summary>
+        public static string Sql(string procedure)
+        {
+            var last = Server.Requests.LastOrDefault(r => r.Body.Contains("dbo." + procedure + " ") || r.Body.Contains("dbo." + procedure + "\""));
+            return last == null ? null : (string)JsonNode.Parse(last.Body)["sql"];
+        }
+
+        /// <summary>Puts what replace makes of a copy of the entry (null: no entry) in a section of the
+        /// server's data, until disposed.</summary>
+        static IDisposable swap(string section, string key, Func<JsonNode, JsonNode> replace)
         {
             ServerUp();
-            var paths = (JsonObject)Server.Data["paths"];
+            var entries = (JsonObject)Server.Data[section];
             JsonNode old;
-            lock (Server.Data) { old = paths[path]?.DeepClone(); paths[path] = JsonNode.Parse(json); }
-            return new Restore(() => { lock (Server.Data) paths[path] = old; });
+            Action<JsonNode> put = node => { if (node == null) entries.Remove(key); else entries[key] = node; };
+            lock (Server.Data) { old = entries[key]?.DeepClone(); put(replace(old?.DeepClone())); }
+            return new Restore(() => { lock (Server.Data) put(old); });
         }
 
         sealed class Restore : IDisposable

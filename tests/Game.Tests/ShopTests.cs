@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text.Json.Nodes;
 using GameServer;
 using UnityEngine;
 using Xunit;
@@ -20,40 +19,10 @@ namespace Game.Tests
 
         static void toScene(string scene)
         {
-            Run.Player();
-            Run.Do("wait");
-            Run.Do("type ScrLogin/ipfUNameL kakashi");
-            Run.Do("type ScrLogin/ipfPassL secret");
-            Run.Do("click ScrLogin/btnLoginL");
-            Run.Do("click ScrSelectSv/StartBeat/btnSelect");
-            Assert.Equal("SceneMain", Run.Scene);
+            Run.ToMain();
             Run.Do(scene == "SceneRecharge" ? "click ScrMain/btnAccount" : "call ToScene.LoadScene " + scene);
             Run.Do("wait 1");
             Assert.Equal(scene, Run.Scene);
-        }
-
-        /// <summary>Replaces one procedure's answer of the server's data for the length of a test.</summary>
-        static IDisposable procedure(string name, string json)
-        {
-            Run.ServerUp();
-            var procs = (JsonObject)Server.Data["procedures"];
-            JsonNode old;
-            lock (Server.Data) { old = procs[name]?.DeepClone(); procs[name] = JsonNode.Parse(json); }
-            return new Undo(() => { lock (Server.Data) procs[name] = old; });
-        }
-
-        sealed class Undo : IDisposable
-        {
-            readonly Action undo;
-            public Undo(Action undo) { this.undo = undo; }
-            public void Dispose() { undo(); }
-        }
-
-        /// <summary>The SQL of the last call of a procedure.</summary>
-        static string sql(string proc)
-        {
-            var r = Server.Requests.LastOrDefault(q => q.Body.Contains("dbo." + proc + " ") || q.Body.Contains("dbo." + proc + "\""));
-            return r == null ? null : (string)JsonNode.Parse(r.Body)["sql"];
         }
 
         static int calls(string proc) { return Server.Requests.Count(q => q.Body.Contains("dbo." + proc + " ") || q.Body.Contains("dbo." + proc + "\"")); }
@@ -98,7 +67,7 @@ namespace Game.Tests
             Assert.Contains(Lang.T("Star ") + "4  <color=#b8860b><b>17.5%", screen);
 
             Run.Do("click " + Popup + "/btnConfirm");
-            Assert.Equal("EXECUTE dbo.P2BuyItemQty @Buy = 1, @Quantity = 3", sql("P2BuyItemQty"));
+            Assert.Equal("EXECUTE dbo.P2BuyItemQty @Buy = 1, @Quantity = 3", Run.Sql("P2BuyItemQty"));
             screen = Run.Do("show");
             Assert.Contains(text("ScrShop/tabItem/txtGold", "65,400"), screen);
             Assert.Contains(text("ScrShop/panelReveal/txtRevealLabel", "Rương nhẫn giả X3"), screen);
@@ -146,7 +115,7 @@ namespace Game.Tests
             Assert.Contains(text(Popup + "/txtInfo", Lang.T("Total: ") + "100"), screen);
             Assert.Contains("button " + Popup + "/btnPlus (not interactable)", screen);
             Run.Do("click " + Popup + "/btnConfirm");
-            Assert.Equal("EXECUTE dbo.P2BuyVip @Buy = 21", sql("P2BuyVip"));
+            Assert.Equal("EXECUTE dbo.P2BuyVip @Buy = 21", Run.Sql("P2BuyVip"));
             Run.Do("wait 2");
             Assert.Contains(text("ScrShop/tabVip/txtDiamondVip", "1,250"), Run.Do("show"));
             Assert.Equal(2, calls("P3ShopVip"));
@@ -159,7 +128,7 @@ namespace Game.Tests
         public void ShopCapsTheQuantityByTheBalanceAndShowsEachRefusal()
         {
             // Worth more diamonds than the account has: the popup opens at 1 and will not confirm.
-            using (procedure("P3Shop", "[[{\"Id\": 3, \"Name\": \"Scroll of wisdom\", \"Name2\": \"Cuộn bí kíp\", \"Quantity\": 1, \"Price\": 2000, \"ImgPrice\": \"newui/diamond\", \"Img\": \"item/9\", \"Item\": 9}]]"))
+            using (Run.Procedure("P3Shop", "[[{\"Id\": 3, \"Name\": \"Scroll of wisdom\", \"Name2\": \"Cuộn bí kíp\", \"Quantity\": 1, \"Price\": 2000, \"ImgPrice\": \"newui/diamond\", \"Img\": \"item/9\", \"Item\": 9}]]"))
                 toScene("SceneShop");
             Run.Do("click " + Item);
             Run.Do("click " + Item);
@@ -167,7 +136,7 @@ namespace Game.Tests
             Assert.Contains("button " + Popup + "/btnConfirm (not interactable)", screen);
             Assert.DoesNotContain("button " + Popup + "/btnRate", screen);
             Assert.Equal(Popup + "/btnConfirm is not interactable", Run.Do("click " + Popup + "/btnConfirm"));
-            Assert.Null(sql("P2BuyItemQty"));
+            Assert.Null(Run.Sql("P2BuyItemQty"));
 
             // A typed number above what the gold buys (125400 / 20000 = 6) comes back to 6.
             toScene("SceneShop");
@@ -175,20 +144,20 @@ namespace Game.Tests
             Run.Do("click " + Item);
             Run.Do("type " + Popup + "/ipfQuantity 9");
             Assert.Contains(text(Popup + "/txtInfo", Lang.T("Total: ") + "120000"), Run.Do("show"));
-            using (procedure("P2BuyItemQty", "[[{\"Result\": 2}]]"))
+            using (Run.Procedure("P2BuyItemQty", "[[{\"Result\": 2}]]"))
                 Run.Do("click " + Popup + "/btnConfirm");
             Assert.Contains(Run.Text("ScrShop/panelNotice/txtNotice", "Not enough Gold/Diamond!"), Run.Do("show"));
-            Assert.Equal("EXECUTE dbo.P2BuyItemQty @Buy = 1, @Quantity = 6", sql("P2BuyItemQty"));
+            Assert.Equal("EXECUTE dbo.P2BuyItemQty @Buy = 1, @Quantity = 6", Run.Sql("P2BuyItemQty"));
 
             Run.Do("click ScrShop/btnBattleTab");
             Run.Do("click " + Fame);
             Run.Do("click " + Fame);
             // Exec2Last: the first table's Result is not the answer.
-            using (procedure("P2BuyBattleQty", "[[{\"Result\": 1}], [{\"Result\": 3}]]"))
+            using (Run.Procedure("P2BuyBattleQty", "[[{\"Result\": 1}], [{\"Result\": 3}]]"))
                 Run.Do("click " + Popup + "/btnConfirm");
             Assert.Contains(Run.Text("ScrShop/panelNotice/txtNotice", "Full slot!"), Run.Do("show"));
 
-            using (procedure("P3ShopVip", "[[{\"Id\": 23, \"Img\": \"item/3\", \"Name\": \"Weapon egg 5*\", \"Quantity\": 1, \"PriceDiamond\": 900, \"Locked\": 1, \"Claimed\": 0, \"RequireVip\": 2}]]"))
+            using (Run.Procedure("P3ShopVip", "[[{\"Id\": 23, \"Img\": \"item/3\", \"Name\": \"Weapon egg 5*\", \"Quantity\": 1, \"PriceDiamond\": 900, \"Locked\": 1, \"Claimed\": 0, \"RequireVip\": 2}]]"))
                 Run.Do("click ScrShop/btnVipTab");
             Run.Do("click " + Vip);
             screen = Run.Do("show");
@@ -198,7 +167,7 @@ namespace Game.Tests
             Run.Do("click ScrShop/btnVipTab");
             Run.Do("click " + Vip);
             Run.Do("click " + Vip);
-            using (procedure("P2BuyVip", "[[{\"Result\": 4}]]"))
+            using (Run.Procedure("P2BuyVip", "[[{\"Result\": 4}]]"))
                 Run.Do("click " + Popup + "/btnConfirm");
             Assert.Contains(Run.Text("ScrShop/panelNotice/txtNotice", "Not enough Diamond!"), Run.Do("show"));
             Assert.Equal(1, calls("P2BuyVip"));
@@ -223,7 +192,7 @@ namespace Game.Tests
             Assert.Contains(text(Gifts + "Gift10000/Body/Slot/TextQty", "x1M"), screen);
 
             Run.Do("click " + Gifts + "Gift500/Body/ButtonClaim");
-            Assert.Equal("EXECUTE dbo.P1DiamondSpendingClaim @Milestone = 500", sql("P1DiamondSpendingClaim"));
+            Assert.Equal("EXECUTE dbo.P1DiamondSpendingClaim @Milestone = 500", Run.Sql("P1DiamondSpendingClaim"));
             Assert.Equal(2, calls("P4DiamondSpending"));
             screen = Run.Do("show");
             Assert.Contains(Run.Text("ScrDiamond/RewardPopup/Card/Title", "Rewards received"), screen);
@@ -244,7 +213,7 @@ namespace Game.Tests
             string[] notices = { "Milestone not reached yet!", "Ninja/Equip storage full!", "Too late, the gift is being sent to your Mail!", "Claim failed!" };
             for (int i = 0; i < results.Length; i++)
             {
-                using (procedure("P1DiamondSpendingClaim", "[[{\"Result\": " + results[i] + "}]]"))
+                using (Run.Procedure("P1DiamondSpendingClaim", "[[{\"Result\": " + results[i] + "}]]"))
                     Run.Do("click " + Gifts + "Gift500/Body/ButtonClaim");
                 Assert.Contains(Run.Text("ScrDiamond/panelNotice/txtNotice", notices[i]), Run.Do("show"));
                 Assert.DoesNotContain("ScrDiamond/RewardPopup", Run.Do("show"));
@@ -253,7 +222,7 @@ namespace Game.Tests
             Assert.Equal(4, calls("P1DiamondSpendingClaim"));
 
             // every milestone reached and claimed: no next one, nothing to claim
-            using (procedure("P4DiamondSpending", "[[{\"TodaySpent\": 12000, \"NextMilestone\": null}], [{\"Milestone\": 300, \"Reached\": true, \"Claimed\": true, \"Item\": 1, \"Quantity\": 5, \"Img\": null, \"Name\": \"Sushi\"}, {\"Milestone\": 10000, \"Reached\": \"True\", \"Claimed\": \"True\", \"Item\": 3, \"Quantity\": 1, \"Img\": \"item/3\", \"Name\": \"Weapon egg 5*\"}]]"))
+            using (Run.Procedure("P4DiamondSpending", "[[{\"TodaySpent\": 12000, \"NextMilestone\": null}], [{\"Milestone\": 300, \"Reached\": true, \"Claimed\": true, \"Item\": 1, \"Quantity\": 5, \"Img\": null, \"Name\": \"Sushi\"}, {\"Milestone\": 10000, \"Reached\": \"True\", \"Claimed\": \"True\", \"Item\": 3, \"Quantity\": 1, \"Img\": \"item/3\", \"Name\": \"Weapon egg 5*\"}]]"))
                 toScene("SceneDiamond");
             string screen = Run.Do("show");
             Assert.Contains(Run.Text("ScrDiamond/SpendHeader/TextNext", "All milestones reached!"), screen);
@@ -262,7 +231,7 @@ namespace Game.Tests
             Assert.DoesNotContain("ButtonClaim", screen);
             Assert.Contains(Run.Text(Gifts + "Gift10000/Body/TextClaimed", "Claimed"), screen);
 
-            using (procedure("P4DiamondSpending", "[[]]"))
+            using (Run.Procedure("P4DiamondSpending", "[[]]"))
                 toScene("SceneDiamond");
             Assert.Contains(Run.Text("ScrDiamond/panelNotice/txtNotice", "Could not load data!"), Run.Do("show"));
         }
@@ -312,10 +281,10 @@ namespace Game.Tests
             Run.Do("type ScrRecharge/tabVN/ipfPriceVN 100000");
             Run.Do("click ScrRecharge/tabVN/btnSubmitVN");
             Assert.Contains(Run.Text("ScrRecharge/panelYesNo/txtYesNo", "Confirm submit this top-up request?"), Run.Do("show"));
-            Assert.Null(sql("P1Pay"));
+            Assert.Null(Run.Sql("P1Pay"));
             Run.Do("click ScrRecharge/panelYesNo/btnYesNoConfirm");
             Assert.Equal("EXECUTE dbo.P1Pay @UName = N'kakashi', @PayType = 2, @Card = N'Techcombank', @Seri = N'NGUYEN VAN A', "
-                + "@Pin = N'0123456789', @Price = 100000, @SubAdmin = NULL, @ServerId = 1", sql("P1Pay"));
+                + "@Pin = N'0123456789', @Price = 100000, @SubAdmin = NULL, @ServerId = 1", Run.Sql("P1Pay"));
             string screen = Run.Do("show");
             Assert.Contains(Run.Text("ScrRecharge/panelNotice/txtNotice", "Recorded. Please wait for approval."), screen);
             Assert.Contains("input ScrRecharge/tabVN/ipfNameVN: \"\"", screen);
@@ -329,7 +298,7 @@ namespace Game.Tests
             Run.Do("click ScrRecharge/tabVNCard/btnSubmitCard");
             Run.Do("click ScrRecharge/panelYesNo/btnYesNoConfirm");
             Assert.Equal("EXECUTE dbo.P1Pay @UName = N'kakashi', @PayType = 1, @Card = N'VIETTEL', @Seri = N'10001234567', "
-                + "@Pin = N'912345678901', @Price = 100000, @SubAdmin = NULL, @ServerId = 1", sql("P1Pay"));
+                + "@Pin = N'912345678901', @Price = 100000, @SubAdmin = NULL, @ServerId = 1", Run.Sql("P1Pay"));
             Assert.Contains(Run.Text("ScrRecharge/panelNotice/txtNotice", "Recorded. Please wait for approval."), Run.Do("show"));
         }
 
@@ -349,13 +318,13 @@ namespace Game.Tests
             Run.Do("type ScrRecharge/tabIndo/ipfPriceIndo 500000");
             Run.Do("click ScrRecharge/tabIndo/btnSubmitIndo");
             Run.Do("click ScrRecharge/panelYesNo/btnYesNoReject");
-            Assert.Null(sql("P1Pay"));
+            Assert.Null(Run.Sql("P1Pay"));
 
             Run.Do("click ScrRecharge/tabIndo/btnSubmitIndo");
-            using (procedure("P1Pay", "[[{\"Result\": 0}]]"))
+            using (Run.Procedure("P1Pay", "[[{\"Result\": 0}]]"))
                 Run.Do("click ScrRecharge/panelYesNo/btnYesNoConfirm");
             Assert.Equal("EXECUTE dbo.P1Pay @UName = N'kakashi', @PayType = 2, @Card = N'Bank Central Asia (BCA)', @Seri = N'O''Neil', "
-                + "@Pin = N'8800', @Price = 500000, @SubAdmin = N'01', @ServerId = 1", sql("P1Pay"));
+                + "@Pin = N'8800', @Price = 500000, @SubAdmin = N'01', @ServerId = 1", Run.Sql("P1Pay"));
             string screen = Run.Do("show");
             Assert.Contains(Run.Text("ScrRecharge/panelNotice/txtNotice", "Invalid information!"), screen);
             Assert.Contains("input ScrRecharge/tabIndo/ipfPriceIndo: \"500000\"", screen);
@@ -367,7 +336,7 @@ namespace Game.Tests
             Run.Do("type ScrRecharge/tabTL/ipfPriceTL 1000");
             Run.Do("click ScrRecharge/tabTL/btnSubmitTL");
             Run.Do("click ScrRecharge/panelYesNo/btnYesNoConfirm");
-            Assert.EndsWith("@Price = 1000, @SubAdmin = N'02', @ServerId = 1", sql("P1Pay"));
+            Assert.EndsWith("@Price = 1000, @SubAdmin = N'02', @ServerId = 1", Run.Sql("P1Pay"));
 
             Run.Do("wait 2");
             Run.Do("click ScrRecharge/btnVNCard");
@@ -482,7 +451,7 @@ namespace Game.Tests
             Assert.Contains("button ScrRecharge/panelMenuClose/btnCloseMenu", Run.Do("show"));
             Assert.DoesNotContain("object ScrVip/eventSystem", Run.Do("show"));
             Run.Do("click ScrRecharge/panelMenuClose/btnCloseMenu");
-            Assert.Equal("EXECUTE dbo.P2Main", sql("P2Main"));
+            Assert.Equal("EXECUTE dbo.P2Main", Run.Sql("P2Main"));
             Assert.Contains("object ScrVip/eventSystem", Run.Do("show"));
 
             Run.Do("click ScrVip/btnInfo");
@@ -493,7 +462,7 @@ namespace Game.Tests
         public void VipProgressRunsFromTheLevelsNeedToTheNextAndStopsAtTheTop()
         {
             toScene("SceneVip");
-            using (procedure("P2Main", "[[{\"Vip\": 1, \"VipExp\": 300}]]"))
+            using (Run.Procedure("P2Main", "[[{\"Vip\": 1, \"VipExp\": 300}]]"))
             {
                 Run.Do("click ScrVip/HeroCard/btnRecharge");
                 Run.Do("click ScrRecharge/panelMenuClose/btnCloseMenu");
@@ -506,7 +475,7 @@ namespace Game.Tests
             Assert.Contains(text("ScrVip/HeroCard/TextNeed", string.Format(Lang.T("Top up <color=#f3c14a><b>{0}</b></color> more VIP EXP to reach VIP {1}"), "200", 2)), screen);
             Assert.Contains(text(Rows + "Row0/Chip/Text", "✓ " + Lang.T("Reached")), screen);
 
-            using (procedure("P2Main", "[[{\"Vip\": 4, \"VipExp\": 3200}]]"))
+            using (Run.Procedure("P2Main", "[[{\"Vip\": 4, \"VipExp\": 3200}]]"))
             {
                 Run.Do("click ScrVip/HeroCard/btnRecharge");
                 Run.Do("click ScrRecharge/panelMenuClose/btnCloseMenu");

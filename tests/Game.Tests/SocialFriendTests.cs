@@ -25,7 +25,7 @@ namespace Game.Tests
         [Fact]
         public void FriendListLoadsWithTheRequestCount()
         {
-            Social.Open("SceneRelationship");
+            Run.Open("SceneRelationship");
             string[] screen = lines();
             Assert.Contains("EXECUTE dbo.P4Relationship", Social.Sql);
             Assert.Contains("EXECUTE dbo.P0TeamBattleRefresh", Social.Sql);
@@ -41,8 +41,8 @@ namespace Game.Tests
         public void EmptyListsSayWhyAndTheBadgeCapsAtNine()
         {
             string requests = string.Join(", ", Enumerable.Range(1, 12).Select(i => "{\"Id\": " + (3000 + i) + ", \"Name\": \"R" + i + "\", \"RankNo\": null, \"Lv\": 5, \"Vip\": null}"));
-            using (Social.Proc("P4Relationship", "[[], [" + requests + "], []]"))
-                Social.Open("SceneRelationship");
+            using (Run.Procedure("P4Relationship", "[[], [" + requests + "], []]"))
+                Run.Open("SceneRelationship");
             string[] screen = lines();
             Assert.Contains(Run.Text("ScrRelationship/tabFriend/panelFriend/Empty", "No friends yet. Find ninjas in the Search tab!"), screen);
             Assert.Contains("text ScrRelationship/btnRequest/Badge/Text: \"9+\"", screen);
@@ -53,7 +53,7 @@ namespace Game.Tests
         [Fact]
         public void TabsSwitchWithoutLoadingAgain()
         {
-            Social.Open("SceneRelationship");
+            Run.Open("SceneRelationship");
             Run.Do("click ScrRelationship/btnRival");
             string[] screen = lines();
             Assert.Contains("text " + Rival + "/TextName: \"AkatsukiRed\"", screen);
@@ -69,7 +69,7 @@ namespace Game.Tests
         [Fact]
         public void SearchNeedsANameAndListsWhatIsFound()
         {
-            Social.Open("SceneRelationship");
+            Run.Open("SceneRelationship");
             search("");
             Assert.Contains(notice("Please enter a name!"), lines());
             Assert.DoesNotContain(Social.Sql, s => s.StartsWith("EXECUTE dbo.P3Search"));
@@ -78,7 +78,7 @@ namespace Game.Tests
             Assert.Contains("EXECUTE dbo.P3Search @Name = N'Naruto'", Social.Sql);
             Assert.Contains("text " + Found + "/TextName: \"NarutoFan\"", screen);
             Assert.Contains("text " + Found + "/TextName: \"NarutoKun\"", screen);
-            using (Social.Proc("P3Search", "[[]]"))
+            using (Run.Procedure("P3Search", "[[]]"))
                 search("O'Brien");
             Assert.Contains("EXECUTE dbo.P3Search @Name = N'O''Brien'", Social.Sql);
             Assert.Contains(Run.Text("ScrRelationship/tabSearch/panelSearch/Empty", "No results"), lines());
@@ -87,7 +87,7 @@ namespace Game.Tests
         [Fact]
         public void FoundPlayerIsAddedAsFriend()
         {
-            Social.Open("SceneRelationship");
+            Run.Open("SceneRelationship");
             search("Naruto");
             Run.Do("click " + Found + button("Add Friend"));
             Run.Do("wait 1");
@@ -101,7 +101,7 @@ namespace Game.Tests
         [Fact]
         public void FoundPlayerIsAddedAsRival()
         {
-            Social.Open("SceneRelationship");
+            Run.Open("SceneRelationship");
             search("Naruto");
             Run.Do("click " + Found + button("Add Rival"));
             Run.Do("wait 1");
@@ -112,7 +112,7 @@ namespace Game.Tests
         [Fact]
         public void FriendRequestsAreAcceptedOrRejected()
         {
-            Social.Open("SceneRelationship");
+            Run.Open("SceneRelationship");
             Run.Do("click ScrRelationship/btnRequest");
             string row = "ScrRelationship/tabRequest/panelRequest/Item";
             Run.Do("click " + row + button("Accept"));
@@ -129,7 +129,7 @@ namespace Game.Tests
         [Fact]
         public void PlayerCardOpensAndClosesOnTheBackdrop()
         {
-            Social.Open("SceneRelationship");
+            Run.Open("SceneRelationship");
             Run.Do("click " + Friend);
             string[] screen = lines();
             Assert.Contains("text " + Card + "TextName: \"KonohaFox\"", screen);
@@ -143,7 +143,7 @@ namespace Game.Tests
         [Fact]
         public void MailFromTheCardNeedsWords()
         {
-            Social.Open("SceneRelationship");
+            Run.Open("SceneRelationship");
             Run.Do("click " + Friend);
             Run.Do("click " + Card + "Button" + Lang.T("Mail"));
             Run.Do("click ScrRelationship/panelMail/btnSendMail");
@@ -160,7 +160,7 @@ namespace Game.Tests
         [Fact]
         public void UnfriendAsksFirst()
         {
-            Social.Open("SceneRelationship");
+            Run.Open("SceneRelationship");
             Run.Do("click " + Friend);
             Run.Do("click " + Card + "Button" + Lang.T("Delete"));
             Run.Do("click ScrRelationship/panelUnFriend/btnUnFriend2");
@@ -177,7 +177,7 @@ namespace Game.Tests
         [Fact]
         public void UnrivalAsksOnTheRivalTab()
         {
-            Social.Open("SceneRelationship");
+            Run.Open("SceneRelationship");
             Run.Do("click ScrRelationship/btnRival");
             Run.Do("click " + Rival);
             Run.Do("click " + Card + "Button" + Lang.T("Delete"));
@@ -193,7 +193,7 @@ namespace Game.Tests
         [Fact]
         public void BattleOpensTheReplay()
         {
-            Social.Open("SceneRelationship");
+            Run.Open("SceneRelationship");
             Run.Do("click " + Friend + button("Battle"));
             Assert.Contains("{\"opponentId\":2001,\"isBot\":false,\"atkOrDef\":0,", Run.Body("/api/battle"));
             Assert.True(Social.Loaded("SceneReplay_9vs9"));
@@ -204,7 +204,7 @@ namespace Game.Tests
         [Fact]
         public void BattleRefusalsSayWhyOrOfferBp()
         {
-            Social.Open("SceneRelationship");
+            Run.Open("SceneRelationship");
             foreach (var c in new[] { Tuple.Create("NoNinja", "Team has no ninja!"), Tuple.Create("NoTarget", "Target not available!"),
                 Tuple.Create("Busy", "Battle failed!") })
             {
@@ -224,7 +224,7 @@ namespace Game.Tests
         [Fact]
         public void ChatOpensFromTheRowAndFromTheCard()
         {
-            Social.Open("SceneRelationship");
+            Run.Open("SceneRelationship");
             Run.Do("click " + Friend + button("Chat"));
             Assert.True(Social.Loaded("SceneChat"));
             Assert.Equal("SceneRelationship", Run.Scene);
@@ -237,7 +237,7 @@ namespace Game.Tests
         [Fact]
         public void VisitOpensThePlayersTeam()
         {
-            Social.Open("SceneRelationship");
+            Run.Open("SceneRelationship");
             Run.Do("click " + Friend + "/Slot1");
             Assert.True(Social.Loaded("SceneVisit"));
             Assert.Equal("SceneRelationship", Run.Scene);
@@ -246,7 +246,7 @@ namespace Game.Tests
         [Fact]
         public void BackGoesToTheMainScreen()
         {
-            Social.Open("SceneRelationship");
+            Run.Open("SceneRelationship");
             Run.Do("click ScrRelationship/ButtonBack");
             Assert.Equal("SceneMain", Run.Scene);
         }
@@ -254,7 +254,7 @@ namespace Game.Tests
         [Fact]
         public void HelpOpensAndCloses()
         {
-            Social.Open("SceneRelationship");
+            Run.Open("SceneRelationship");
             Run.Do("click ScrRelationship/btnInfo");
             Assert.Contains("text ScrRelationship/panelInfo/txtInfo:", Run.Do("show"));
             Run.Do("click ScrRelationship/panelInfo/btnCloseInfo");

@@ -22,20 +22,20 @@ namespace Game.Tests
 
         static IDisposable noGuild()
         {
-            return Social.Proc("P2MyGuildInfo", "[[{\"GuildId\": null, \"IsLeader\": 0, \"Role\": null, \"GuildName\": null, \"GuildLv\": null}]]");
+            return Run.Procedure("P2MyGuildInfo", "[[{\"GuildId\": null, \"IsLeader\": 0, \"Role\": null, \"GuildName\": null, \"GuildLv\": null}]]");
         }
 
         static void openWithoutGuild()
         {
             using (noGuild())
             using (Run.ServerPath("/api/guild/info", "{\"Error\": \"NoGuild\"}"))
-                Social.Open("SceneGuild");
+                Run.Open("SceneGuild");
         }
 
         [Fact]
         public void OpensOnMembersWithAGuildAndOnSearchWithout()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             string[] screen = lines();
             Assert.Contains("EXECUTE dbo.P0TeamBattleRefresh", Social.Sql);
             Assert.Contains("EXECUTE dbo.P3GuildMemberList", Social.Sql);
@@ -58,7 +58,7 @@ namespace Game.Tests
         [Fact]
         public void HeaderShowsTheGuildOrACreateButton()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             string[] screen = lines();
             Assert.Contains("text ScrGuild/panelHeader/txtHeaderName: \"Hidden Leaf\"", screen);
             Assert.Contains("text ScrGuild/panelHeader/objHeaderLv/txtHeaderLv: \"Lv.3\"", screen);
@@ -88,7 +88,7 @@ namespace Game.Tests
             Assert.Contains(Run.Text(Guild + "/TextFull", "Full"), screen);
             Assert.Contains(Run.Text(Guild + "/TextFull", "Requested"), screen);
             Run.Do("type ScrGuild/tabGuild/inputFieldName Sand");
-            using (Social.Proc("P3GuildList", "[[]]"))
+            using (Run.Procedure("P3GuildList", "[[]]"))
                 Run.Do("click ScrGuild/tabGuild/btnEnter");
             Assert.Contains("EXECUTE dbo.P3GuildList @Name = N'Sand'", Social.Sql);
             Assert.Contains(Run.Text("ScrGuild/tabGuild/textEmptyGuild", "No guild found"), lines());
@@ -98,10 +98,10 @@ namespace Game.Tests
         public void JoinRequestIsSentOrTurnedAway()
         {
             openWithoutGuild();
-            using (Social.Proc("P1GuildRequestJoin", "[[{\"Result\": 3}]]"))
+            using (Run.Procedure("P1GuildRequestJoin", "[[{\"Result\": 3}]]"))
                 Run.Do("click " + Guild + "/ButtonJoinRequest");
             Assert.Contains(notice("Guild is full!"), lines());
-            using (Social.Proc("P1GuildRequestJoin", "[[{\"Result\": 4}]]"))
+            using (Run.Procedure("P1GuildRequestJoin", "[[{\"Result\": 4}]]"))
                 Run.Do("click " + Guild + "/ButtonJoinRequest");
             Assert.Contains(notice("Too many pending requests!"), lines());
             Run.Do("click " + Guild + "/ButtonJoinRequest");
@@ -128,7 +128,7 @@ namespace Game.Tests
             Assert.Contains(Run.Text("ScrGuild/panelCreateGuild/textErrorCreateGuild", "Not enough Diamond!"), lines());
             Assert.Contains("EXECUTE dbo.P1GuildCreate @Name = N'Leaf Village'", Social.Sql);
 
-            using (Social.Proc("P1GuildCreate", "[[{\"Result\": 1, \"NewDiamond\": 350}]]"))
+            using (Run.Procedure("P1GuildCreate", "[[{\"Result\": 1, \"NewDiamond\": 350}]]"))
             {
                 Run.Do("click ScrGuild/panelCreateGuild/btnCreateConfirm");
                 Run.Do("click " + Yes);
@@ -142,7 +142,7 @@ namespace Game.Tests
         [Fact]
         public void MemberRowsAndAMembersDetail()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             string[] screen = lines();
             Assert.Contains("text " + Member + "/TextSub: \"Lv.22  ·  VIP 1  ·  " + Lang.T("Rank: ") + "15\"", screen);
             Assert.Contains("text " + Member + "/TextContrib: \"1,500\"", screen);
@@ -161,8 +161,8 @@ namespace Game.Tests
         {
             string row = "[[{\"Id\": 2002, \"IsSelf\": " + (self ? "true" : "false") + ", \"Role\": " + role
                 + ", \"Name\": \"SandWall\", \"Lv\": 22, \"Vip\": 1, \"RankNo\": 15, \"Contribution\": 800, \"Img1\": null}]]";
-            using (Social.Proc("P2MyGuildInfo", myInfo(myRole)))
-            using (Social.Proc("P3GuildMemberList", row))
+            using (Run.Procedure("P2MyGuildInfo", myInfo(myRole)))
+            using (Run.Procedure("P3GuildMemberList", row))
             {
                 // Away and back: the role and the list load again.
                 Run.Do("click ScrGuild/btnBoss");
@@ -178,7 +178,7 @@ namespace Game.Tests
         [Fact]
         public void MemberDetailOffersWhatTheRoleAllows()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             Assert.Equal("Mail Battle Delete AddFriend Role Transfer Chat", offers(2, 0, false));
             Assert.Equal("Mail Battle Delete AddFriend Role Transfer Chat", offers(2, 1, false));
             Assert.Equal("", offers(2, 2, true));
@@ -191,7 +191,7 @@ namespace Game.Tests
         [Fact]
         public void MailToAMemberNeedsWords()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             Run.Do("click " + Member);
             Run.Do("click " + Detail + "btnDetailMail");
             Run.Do("click ScrGuild/panelMail/btnMailSend");
@@ -205,7 +205,7 @@ namespace Game.Tests
         [Fact]
         public void BattleWithAMemberOpensTheReplayOrQuietlyStops()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             Run.Do("click " + Member);
             using (Run.ServerPath("/api/battle", "{\"Error\": \"NoTeam\", \"Id\": 0}"))
                 Run.Do("click " + Detail + "btnDetailBattle");
@@ -220,7 +220,7 @@ namespace Game.Tests
         [Fact]
         public void BefriendAMember()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             Run.Do("click " + Member);
             Run.Do("click " + Detail + "btnDetailAddFriend");
             Assert.Contains(notice("Added"), lines());
@@ -230,7 +230,7 @@ namespace Game.Tests
         [Fact]
         public void ChatWithAMemberOpensTheChatOverTheGuild()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             Run.Do("click " + Member);
             Run.Do("click " + Detail + "btnDetailChat");
             Assert.True(Social.Loaded("SceneChat"));
@@ -241,12 +241,12 @@ namespace Game.Tests
         [Fact]
         public void KickAsksAndReportsTheResult()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             Run.Do("click " + Member);
             Run.Do("click " + Detail + "btnDetailDelete");
             Assert.Contains(Run.Text("ScrGuild/panelYesNoGuild/txtYesNoGuild", "Remove this member from Guild?"), lines());
             Run.Do("click ScrGuild/panelYesNoGuild/btnYesNoReject");
-            using (Social.Proc("P1GuildKickMember", "[[{\"Result\": 0}]]"))
+            using (Run.Procedure("P1GuildKickMember", "[[{\"Result\": 0}]]"))
             {
                 Run.Do("click " + Detail + "btnDetailDelete");
                 Run.Do("click " + Yes);
@@ -262,11 +262,11 @@ namespace Game.Tests
         [Fact]
         public void DeputyIsMadeAndRemoved()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             Run.Do("click " + Member);
             Run.Do("click " + Detail + "btnDetailRole");
             Assert.Contains(Run.Text("ScrGuild/panelYesNoGuild/txtYesNoGuild", "Make this member Deputy?"), lines());
-            using (Social.Proc("P1GuildSetRole", "[[{\"Result\": 3}]]"))
+            using (Run.Procedure("P1GuildSetRole", "[[{\"Result\": 3}]]"))
                 Run.Do("click " + Yes);
             Assert.Contains(notice("Deputy slots are full!"), lines());
             Run.Do("click " + Detail + "btnDetailRole");
@@ -274,7 +274,7 @@ namespace Game.Tests
             Assert.Contains(notice("Done"), lines());
             Assert.Equal(2, Social.Count("EXECUTE dbo.P1GuildSetRole @TargetUserId = 2002, @Role = 1"));
 
-            using (Social.Proc("P3GuildMemberList", "[[{\"Id\": 2001, \"IsSelf\": false, \"Role\": 1, \"Name\": \"KonohaFox\", \"Lv\": 25, \"Vip\": 2, \"RankNo\": 8, \"Contribution\": 1500, \"Img1\": null}]]"))
+            using (Run.Procedure("P3GuildMemberList", "[[{\"Id\": 2001, \"IsSelf\": false, \"Role\": 1, \"Name\": \"KonohaFox\", \"Lv\": 25, \"Vip\": 2, \"RankNo\": 8, \"Contribution\": 1500, \"Img1\": null}]]"))
             {
                 Run.Do("click ScrGuild/btnBoss");
                 Run.Do("click ScrGuild/btnMember");
@@ -289,7 +289,7 @@ namespace Game.Tests
         [Fact]
         public void LeadershipIsTransferredAfterAsking()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             Run.Do("click " + Member);
             Run.Do("click " + Detail + "btnDetailTransfer");
             Assert.Contains(Run.Text("ScrGuild/panelYesNoGuild/txtYesNoGuild", "Transfer Leader to this member?"), lines());
@@ -303,13 +303,13 @@ namespace Game.Tests
         [Fact]
         public void RequestsAreAcceptedAndRejected()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             Run.Do("click ScrGuild/btnRequest");
             string[] screen = lines();
             Assert.Equal(2, screen.Count(l => l == "button " + Request + "/ButtonConfirm"));
             Assert.Contains("text " + Request + "/TextSub: \"Lv.5  ·  <color=#ff8c80>" + Lang.T("Rejected") + "</color>\"", screen);
             Assert.Contains("text " + Request + "/TextSub: \"Lv.8  ·  <color=#8ccbff>" + Lang.T("Pending") + "</color>\"", screen);
-            using (Social.Proc("P1GuildAcceptMember", "[[{\"Result\": 3}]]"))
+            using (Run.Procedure("P1GuildAcceptMember", "[[{\"Result\": 3}]]"))
                 Run.Do("click " + Request + "/ButtonConfirm");
             Assert.Contains(notice("Guild is full!"), lines());
             Run.Do("click " + Request + "/ButtonConfirm");
@@ -323,11 +323,11 @@ namespace Game.Tests
         [Fact]
         public void OwnRequestsAreResentOrCancelled()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             Run.Do("click ScrGuild/btnRequest");
             Run.Do("click " + Request + "/ButtonResend");
             Assert.Contains(notice("Try again 24h after rejection"), lines());   // still rejected
-            using (Social.Proc("P3GuildRequestList", "[[{\"Mode\": 1, \"GuildId\": 302, \"UserId\": 1001, \"IsReject\": 0, \"Name\": \"Sand Siblings\", \"Lv\": 5}]]"))
+            using (Run.Procedure("P3GuildRequestList", "[[{\"Mode\": 1, \"GuildId\": 302, \"UserId\": 1001, \"IsReject\": 0, \"Name\": \"Sand Siblings\", \"Lv\": 5}]]"))
                 Run.Do("click " + Request + "/ButtonResend");
             Assert.Contains(notice("Request sent!"), lines());
             Assert.Equal(2, Social.Count("EXECUTE dbo.P1GuildRequestResend @GuildId = 302"));
@@ -339,9 +339,9 @@ namespace Game.Tests
         [Fact]
         public void RequestTabEmptyTextFollowsTheRole()
         {
-            using (Social.Proc("P3GuildRequestList", "[[]]"))
+            using (Run.Procedure("P3GuildRequestList", "[[]]"))
             {
-                Social.Open("SceneGuild");
+                Run.Open("SceneGuild");
                 Run.Do("click ScrGuild/btnRequest");
                 Assert.Contains(Run.Text("ScrGuild/tabRequest/textEmptyRequest", "No pending requests"), lines());
                 using (noGuild())
@@ -356,7 +356,7 @@ namespace Game.Tests
         [Fact]
         public void SettingsShowTheLeadersButtonsAndTheDonateCards()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             Run.Do("click ScrGuild/btnSetting");
             string[] screen = lines();
             Assert.Contains("button ScrGuild/tabSetting/btnRenameGuild", screen);
@@ -369,7 +369,7 @@ namespace Game.Tests
             Assert.Contains("text ScrGuild/tabSetting/cardDonate[1]/txtDonateTitle[1]: \"20 " + Lang.T("Diamond") + "\"", screen);
             Assert.Contains(Run.Text("ScrGuild/tabSetting/cardDonate[2]/txtDonateLeft[2]", "Donate limit reached today!"), screen);
 
-            using (Social.Proc("P2MyGuildInfo", myInfo(0)))
+            using (Run.Procedure("P2MyGuildInfo", myInfo(0)))
             {
                 Run.Do("click ScrGuild/btnMember");
                 Run.Do("click ScrGuild/btnSetting");
@@ -382,7 +382,7 @@ namespace Game.Tests
         [Fact]
         public void EachDonationIsSentUntilTheDaysLimit()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             Run.Do("click ScrGuild/btnSetting");
             Run.Do("click ScrGuild/tabSetting/cardDonate[0]/btnDonate1");
             Assert.Contains(notice("Donated!"), lines());
@@ -397,7 +397,7 @@ namespace Game.Tests
         [Fact]
         public void DonationRefusals()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             Run.Do("click ScrGuild/btnSetting");
             foreach (var c in new[] { Tuple.Create("2", "Donate limit reached today!"), Tuple.Create("3", "Not enough Gold!"),
                 Tuple.Create("4", "Not enough Diamond!"), Tuple.Create("9", "Action failed!") })
@@ -411,13 +411,13 @@ namespace Game.Tests
         [Fact]
         public void RenameNeedsANameAndAsksFirst()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             Run.Do("click ScrGuild/btnSetting");
             Run.Do("click ScrGuild/tabSetting/btnRenameGuild");
             Run.Do("click ScrGuild/panelRenameGuild/btnRenameConfirm");
             Assert.Contains(Run.Text("ScrGuild/panelRenameGuild/textErrorRenameGuild", "Please enter Guild name!"), lines());
             Run.Do("type ScrGuild/panelRenameGuild/inputFieldRenameGuild Leaf Village");
-            using (Social.Proc("P1GuildRename", "[[{\"Result\": 2, \"NewDiamond\": 1350}]]"))
+            using (Run.Procedure("P1GuildRename", "[[{\"Result\": 2, \"NewDiamond\": 1350}]]"))
             {
                 Run.Do("click ScrGuild/panelRenameGuild/btnRenameConfirm");
                 Run.Do("click " + Yes);
@@ -434,11 +434,11 @@ namespace Game.Tests
         [Fact]
         public void DisbandAsksThenGoesToTheSearch()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             Run.Do("click ScrGuild/btnSetting");
             Run.Do("click ScrGuild/tabSetting/btnDeleteGuild");
             Assert.Contains(Run.Text("ScrGuild/panelYesNoGuild/txtYesNoGuild", "Delete Guild? All members will leave."), lines());
-            using (Social.Proc("P1GuildDelete", "[[{\"Result\": 0}]]"))
+            using (Run.Procedure("P1GuildDelete", "[[{\"Result\": 0}]]"))
                 Run.Do("click " + Yes);
             Assert.Contains(notice("Action failed!"), lines());
             Run.Do("click ScrGuild/tabSetting/btnDeleteGuild");
@@ -451,13 +451,13 @@ namespace Game.Tests
         [Fact]
         public void MemberLeavesButALeaderMustHandOverFirst()
         {
-            using (Social.Proc("P2MyGuildInfo", myInfo(0)))
+            using (Run.Procedure("P2MyGuildInfo", myInfo(0)))
             {
-                Social.Open("SceneGuild");
+                Run.Open("SceneGuild");
                 Run.Do("click ScrGuild/btnSetting");
                 Run.Do("click ScrGuild/tabSetting/btnLeaveGuild");
                 Assert.Contains(Run.Text("ScrGuild/panelYesNoGuild/txtYesNoGuild", "Leave Guild?"), lines());
-                using (Social.Proc("P1GuildLeave", "[[{\"Result\": 2}]]"))
+                using (Run.Procedure("P1GuildLeave", "[[{\"Result\": 2}]]"))
                     Run.Do("click " + Yes);
                 Assert.Contains(notice("Transfer leadership before leaving!"), lines());
                 Run.Do("click ScrGuild/tabSetting/btnLeaveGuild");
@@ -480,7 +480,7 @@ namespace Game.Tests
         [Fact]
         public void BossTabShowsTheBeastAndAnAttackOpensTheReplay()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             Run.Do("click ScrGuild/btnBoss");
             string[] screen = lines();
             Assert.Contains("text " + Boss + "txtBossName: \"Shukaku\"", screen);
@@ -500,9 +500,9 @@ namespace Game.Tests
         [Fact]
         public void BossAttackWaitsOutItsCooldown()
         {
-            using (Social.Proc("P2GuildBossInfo", bossInfo(1, 0, 30)))
+            using (Run.Procedure("P2GuildBossInfo", bossInfo(1, 0, 30)))
             {
-                Social.Open("SceneGuild");
+                Run.Open("SceneGuild");
                 Run.Do("click ScrGuild/btnBoss");
             }
             string label = "text " + Boss + "btnBossAttack/Text (TMP): \"" + Lang.T("Attack");
@@ -524,11 +524,11 @@ namespace Game.Tests
         [Fact]
         public void BossCannotBeAttackedWithoutHitsALiveBossOrAGuild()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             foreach (var c in new[] { Tuple.Create(bossInfo(3, 0, 0), "No hits left today!"),
                 Tuple.Create(bossInfo(1, 1, 0), "Boss defeated!") })
             {
-                using (Social.Proc("P2GuildBossInfo", c.Item1))
+                using (Run.Procedure("P2GuildBossInfo", c.Item1))
                 {
                     Run.Do("click ScrGuild/btnSetting");
                     Run.Do("click ScrGuild/btnBoss");
@@ -536,7 +536,7 @@ namespace Game.Tests
                 Assert.Contains("button " + Boss + "btnBossAttack (not interactable)", lines());
                 Assert.Contains(Run.Text(Boss + "btnBossAttack/Text (TMP)", c.Item2), lines());
             }
-            using (Social.Proc("P2GuildBossInfo", "[[{\"Result\": 0}]]"))
+            using (Run.Procedure("P2GuildBossInfo", "[[{\"Result\": 0}]]"))
             {
                 Run.Do("click ScrGuild/btnSetting");
                 Run.Do("click ScrGuild/btnBoss");
@@ -548,7 +548,7 @@ namespace Game.Tests
         [Fact]
         public void BossAttackRefusals()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             Run.Do("click ScrGuild/btnBoss");
             foreach (var c in new[] { Tuple.Create("{\"Result\": 4, \"Error\": null}", "Join a guild first!"),
                 Tuple.Create("{\"Result\": 0, \"Error\": \"Busy\"}", "Server busy, try again!"),
@@ -566,7 +566,7 @@ namespace Game.Tests
         [Fact]
         public void EmblemPickerEquipsAnUnlockedDesign()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             Run.Do("click ScrGuild/panelHeader/btnHeaderEmblem");
             string[] screen = lines();
             Assert.Equal(4, screen.Count(l => l == "button " + Emblem + "contentEmblem/itemEmblem(Clone)"));
@@ -590,7 +590,7 @@ namespace Game.Tests
         {
             using (Run.ServerPath("/api/guild/emblems", "[{\"Ninja\": 22, \"State\": 2, \"Star\": 3, \"Tier\": 0, \"Img\": \"ninja/22\", \"Name\": \"Sasuke\", \"Price\": 500, \"UnlockLv\": 5}]"))
             {
-                Social.Open("SceneGuild");
+                Run.Open("SceneGuild");
                 Run.Do("click ScrGuild/panelHeader/btnHeaderEmblem");
                 Assert.Contains("text " + Emblem + "btnEmblemAction/Text (TMP): \"" + Lang.T("Buy") + " 500\"", lines());
                 Run.Do("click " + Emblem + "btnEmblemAction");
@@ -608,7 +608,7 @@ namespace Game.Tests
         [Fact]
         public void HelpOpensAndCloses()
         {
-            Social.Open("SceneGuild");
+            Run.Open("SceneGuild");
             Run.Do("click ScrGuild/btnInfo");
             Assert.Contains("text ScrGuild/panelInfo/txtInfo:", string.Join("\n", lines()));
             Run.Do("click ScrGuild/panelInfo/btnCloseInfo");

@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using System.Text.Json.Nodes;
 using GameServer;
@@ -7,23 +6,9 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>What the social screens' tests share: the way in from the start, the SQL the stand-in
-    /// received, and a procedure's answer swapped for one test.</summary>
+    /// <summary>What the social screens' tests share: the SQL the stand-in received.</summary>
     static class Social
     {
-        /// <summary>Logs in, enters server S1 and opens the screen with the main screen's ToScene.</summary>
-        public static void Open(string scene)
-        {
-            Run.Player();
-            Run.Do("wait");
-            Run.Do("type ScrLogin/ipfUNameL kakashi");
-            Run.Do("type ScrLogin/ipfPassL secret");
-            Run.Do("click ScrLogin/btnLoginL");
-            Run.Do("click ScrSelectSv/StartBeat/btnSelect");
-            Run.Do("call ToScene.LoadScene " + scene);
-            Assert.Equal(scene, Run.Scene);
-        }
-
         public static string[] Sql
         {
             get { return Server.Requests.Where(r => r.Path.StartsWith("/api/sql/")).Select(r => (string)JsonNode.Parse(r.Body)["sql"]).ToArray(); }
@@ -32,23 +17,6 @@ namespace Game.Tests
         public static int Count(string sql) { return Sql.Count(s => s == sql); }
 
         public static bool Loaded(string scene) { return SceneManager.GetSceneByName(scene).isLoaded; }
-
-        /// <summary>Replaces one procedure's answer (its tables) for the length of a test.</summary>
-        public static IDisposable Proc(string name, string json)
-        {
-            Run.ServerUp();
-            var procs = (JsonObject)Server.Data["procedures"];
-            JsonNode old;
-            lock (Server.Data) { old = procs[name]?.DeepClone(); procs[name] = JsonNode.Parse(json); }
-            return new Undo(() => { lock (Server.Data) { if (old == null) procs.Remove(name); else procs[name] = old; } });
-        }
-
-        sealed class Undo : IDisposable
-        {
-            readonly Action undo;
-            public Undo(Action undo) { this.undo = undo; }
-            public void Dispose() { undo(); }
-        }
     }
 
     public class SocialTests
@@ -64,7 +32,7 @@ namespace Game.Tests
         [Fact]
         public void MailboxListsGiftMailFirstAndCountsIt()
         {
-            Social.Open("SceneMail");
+            Run.Open("SceneMail");
             string screen = Run.Do("show");
             Assert.Contains("EXECUTE dbo.P4Mail_9vs9", Social.Sql);
             int a = screen.IndexOf(Row + "/idSystem: \"501\""), b = screen.IndexOf(Row + "/idSystem: \"502\""), c = screen.IndexOf(Row + "/idSystem: \"503\"");
@@ -79,7 +47,7 @@ namespace Game.Tests
         [Fact]
         public void OpeningAGiftMailShowsItsGifts()
         {
-            Social.Open("SceneMail");
+            Run.Open("SceneMail");
             Run.Do("click " + Row);
             string screen = Run.Do("show");
             Assert.Contains("EXECUTE dbo.P3MailGift @MailId = N'501'", Social.Sql);
@@ -96,7 +64,7 @@ namespace Game.Tests
         [Fact]
         public void ClaimingOneMailTellsWhetherItCameThrough()
         {
-            Social.Open("SceneMail");
+            Run.Open("SceneMail");
             Run.Do("click " + Row);
             Run.Do("click " + Body + "/btnClaim");
             string screen = Run.Do("show");
@@ -104,7 +72,7 @@ namespace Game.Tests
             Assert.DoesNotContain("ScrMail/panelDetail", screen);
             Assert.Contains("EXECUTE dbo.P1MailClaim @MailId = N'501'", Social.Sql);
             Assert.Equal(2, Social.Count("EXECUTE dbo.P4Mail_9vs9"));
-            using (Social.Proc("P1MailClaim", "[[{\"Result\": 0}]]"))
+            using (Run.Procedure("P1MailClaim", "[[{\"Result\": 0}]]"))
             {
                 Run.Do("click " + Row);
                 Run.Do("click " + Body + "/btnClaim");
@@ -115,7 +83,7 @@ namespace Game.Tests
         [Fact]
         public void ClaimAllCountsTheMails()
         {
-            Social.Open("SceneMail");
+            Run.Open("SceneMail");
             Run.Do("click ScrMail/btnClaimAll");
             Assert.Contains(said(Lang.T("Claimed gifts from ") + "2" + Lang.T(" mails")), Run.Do("show"));
             Assert.Contains("EXECUTE dbo.P1MailClaimAll", Social.Sql);
@@ -125,18 +93,18 @@ namespace Game.Tests
         [Fact]
         public void ClaimAllStates()
         {
-            Social.Open("SceneMail");
-            using (Social.Proc("P1MailClaimAll", "[[{\"Result\": 1, \"Claimed\": 1, \"Full\": 2}]]"))
+            Run.Open("SceneMail");
+            using (Run.Procedure("P1MailClaimAll", "[[{\"Result\": 1, \"Claimed\": 1, \"Full\": 2}]]"))
             {
                 Run.Do("click ScrMail/btnClaimAll");
                 Assert.Contains(said(Lang.T("Claimed gifts from ") + "1" + Lang.T(" mails") + "\n" + Lang.T("Full slot!")), Run.Do("show"));
             }
-            using (Social.Proc("P1MailClaimAll", "[[{\"Result\": 2, \"Claimed\": 0, \"Full\": 1}]]"))
+            using (Run.Procedure("P1MailClaimAll", "[[{\"Result\": 2, \"Claimed\": 0, \"Full\": 1}]]"))
             {
                 Run.Do("click ScrMail/btnClaimAll");
                 Assert.Contains(notice("Full slot!"), Run.Do("show"));
             }
-            using (Social.Proc("P1MailClaimAll", "[[{\"Result\": 0, \"Claimed\": 0, \"Full\": 0}]]"))
+            using (Run.Procedure("P1MailClaimAll", "[[{\"Result\": 0, \"Claimed\": 0, \"Full\": 0}]]"))
             {
                 Run.Do("click ScrMail/btnClaimAll");
                 Assert.Contains(notice("No gifts to claim"), Run.Do("show"));
@@ -146,8 +114,8 @@ namespace Game.Tests
         [Fact]
         public void EmptyTabsSayNoMailAndHideClaimAll()
         {
-            using (Social.Proc("P4Mail_9vs9", "[[], [], [], []]"))
-                Social.Open("SceneMail");
+            using (Run.Procedure("P4Mail_9vs9", "[[], [], [], []]"))
+                Run.Open("SceneMail");
             string screen = Run.Do("show");
             Assert.Contains(Run.Text("ScrMail/tabSystem/Text", "No mail"), screen);
             Assert.DoesNotContain("ScrMail/ChipGift/Dot", screen);
@@ -160,9 +128,9 @@ namespace Game.Tests
         [Fact]
         public void MailWithoutGiftsIsDeletedAfterAsking()
         {
-            using (Social.Proc("P4Mail_9vs9", "[[], [" + Plain + "], [], []]"))
+            using (Run.Procedure("P4Mail_9vs9", "[[], [" + Plain + "], [], []]"))
             {
-                Social.Open("SceneMail");
+                Run.Open("SceneMail");
                 Run.Do("click " + Row);
                 string screen = Run.Do("show");
                 Assert.Contains("button " + Body + "/btnShowDelete", screen);
@@ -180,7 +148,7 @@ namespace Game.Tests
         [Fact]
         public void DeleteAllAsksFirst()
         {
-            Social.Open("SceneMail");
+            Run.Open("SceneMail");
             Run.Do("click ScrMail/ButtonDeleteAll");
             Assert.Contains(Lang.T("Delete all mails without gifts?"), Run.Do("show"));
             Run.Do("click ScrMail/panelDelete/btnReject");
@@ -194,7 +162,7 @@ namespace Game.Tests
         [Fact]
         public void BattleMailReplaysTheBattle()
         {
-            Social.Open("SceneMail");
+            Run.Open("SceneMail");
             Run.Do("click ScrMail/ChipBattle");
             string row = "ScrMail/tabBattle/panelBattle/itemBattle(Clone)";
             string screen = Run.Do("show");
@@ -210,11 +178,11 @@ namespace Game.Tests
         [Fact]
         public void WorldWarMailReplaysOnlyAV9Log()
         {
-            Social.Open("SceneMail");
+            Run.Open("SceneMail");
             Run.Do("click ScrMail/ChipWorldWar");
             string row = "ScrMail/tabWorldWar/panelWorldWar/itemWorldWar(Clone)";
             Assert.Contains("text " + row + "/contentWorldWar2: \"<noparse>Đại chiến vòng 1: Konoha vs Suna</noparse>\"", Run.Do("show"));
-            using (Social.Proc("P2BattleWorldWarLog", "[[{\"Id\": 7001, \"Log\": \"V8|old\"}]]"))
+            using (Run.Procedure("P2BattleWorldWarLog", "[[{\"Id\": 7001, \"Log\": \"V8|old\"}]]"))
                 Run.Do("click " + row + "/ButtonReplay");
             Assert.False(Social.Loaded("SceneReplay_9vs9"));
             Run.Do("click " + row + "/ButtonReplay");
@@ -226,7 +194,7 @@ namespace Game.Tests
         [Fact]
         public void PlayerMailIsAnsweredFromItsRow()
         {
-            Social.Open("SceneMail");
+            Run.Open("SceneMail");
             // The player-mail tab's own button is hidden at start; its handler draws the rows.
             Run.Do("call ScrMail.Chat");
             string row = "ScrMail/tabChat/panelChat/itemChat(Clone)";
