@@ -233,11 +233,12 @@ namespace Game.Tests
                 MainTests.Until(() => polls() > n, 3, "wait 0.05");
                 n = polls();
                 var clock = Stopwatch.StartNew();
-                runUntil(clock, 0.7);
+                // the waits are 1 s, then 2 s, then 4 s: each check sits half a second or more from a poll
+                runUntil(clock, 0.5);
                 Assert.Equal(n, polls());
-                runUntil(clock, 2.5);
+                runUntil(clock, 2.3);
                 Assert.Equal(n + 1, polls());
-                runUntil(clock, 3.6);
+                runUntil(clock, 4.5);
                 Assert.Equal(n + 2, polls());
             }
         }
