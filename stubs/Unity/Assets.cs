@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: assets (textures, sprites, text) and the math types they use. Art is
+// Stand-in for the Unity engine: assets (textures, sprites, text). Art is
 // blank: a texture keeps its size and settings, nothing is drawn.
 using System;
 
