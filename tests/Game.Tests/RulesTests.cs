@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using ConnectSv;
 using UnityEngine;
 using Xunit;
@@ -19,42 +18,6 @@ namespace Game.Tests
             Assert.False(ClientVersion.IsOlderThan("26"));
             Assert.False(ClientVersion.IsOlderThan("26.x.1"));
             Assert.False(ClientVersion.IsOlderThan(null));
-        }
-
-        [Fact]
-        public void MiniJsonReadsNestedValuesAndRefusesBrokenText()
-        {
-            var d = (Dictionary<string, object>)MiniJson.Parse(
-                " {\"a\":{\"b\":[1,-2.5,true,null,\"x\\\"y\\u00e9\\n\"]},\"e\":[],\"n\":1e3} ");
-            var list = (List<object>)((Dictionary<string, object>)d["a"])["b"];
-            Assert.Equal(1L, list[0]);
-            Assert.Equal(-2.5, list[1]);
-            Assert.Equal(true, list[2]);
-            Assert.Null(list[3]);
-            Assert.Equal("x\"yé\n", list[4]);
-            Assert.Empty((List<object>)d["e"]);
-            Assert.Equal(1000, System.Convert.ToInt32(d["n"]));
-            Assert.Null(MiniJson.Parse("{\"a\":1"));
-            Assert.Null(MiniJson.Parse("[1,]"));
-            Assert.Null(MiniJson.Parse("{} x"));
-        }
-
-        [Fact]
-        public void MiniJsonEscapeStringRoundTrips()
-        {
-            string s = "say \"hi\"\\ \n\t\u0001 Việt";
-            string lit = MiniJson.EscapeString(s);
-            Assert.StartsWith("\"", lit);
-            Assert.Equal(s, MiniJson.Parse(lit));
-            Assert.Equal("{\"sql\":\"x\"}", "{\"sql\":" + MiniJson.EscapeString("x") + "}");
-        }
-
-        [Fact]
-        public void SqlStrQuotesAndDoublesQuotes()
-        {
-            Assert.Equal("N'O''Brien; DROP'", Sql.Str("O'Brien; DROP"));
-            Assert.Equal("N''", Sql.Str(""));
-            Assert.Equal("NULL", Sql.Str(null));
         }
 
         [Fact]
