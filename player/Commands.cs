@@ -255,6 +255,8 @@ namespace Player
             try { r = m.Invoke(self, values); }
             catch (TargetInvocationException e) { Console.WriteLine("Exception: " + e.InnerException); return "exception: " + e.InnerException.Message; }
             if (r is IEnumerator routine && self is MonoBehaviour mb) mb.StartCoroutine(routine);
+            // What a method gives back is printed, a sprite with its size (e.g. ScrCommon.LoadSprite PATH).
+            else if (m.ReturnType != typeof(void)) return r is Sprite sp ? sp + " " + sp.rect.width + "x" + sp.rect.height : r + "";
             return "";
         }
 

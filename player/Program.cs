@@ -31,6 +31,8 @@ namespace Player
                 string output = Commands.Execute(line);
                 if (output.Length > 0) Console.Write(output.EndsWith("\n") ? output : output + "\n");
             }
+            // Unity writes PlayerPrefs when the application quits.
+            UnityEngine.PlayerPrefs.Save();
             return 0;
         }
     }

@@ -88,6 +88,12 @@ namespace GameServer
                 write(res, 404, Text, "no entry for " + path);
                 return;
             }
+            // {"$base64": ..., "$type": ...} is a file's bytes (an image) and its content type.
+            if (entry is JsonObject file && file.ContainsKey("$base64"))
+            {
+                write(res, 200, (string)file["$type"], Convert.FromBase64String((string)file["$base64"]));
+                return;
+            }
             // {"$status": ..., "$body": ..., "$headers": {...}} lets the data file stage errors and redirects.
             if (entry is JsonObject o && o.ContainsKey("$status"))
             {
@@ -147,7 +153,11 @@ namespace GameServer
 
         static void write(HttpListenerResponse res, int status, string contentType, string text)
         {
-            byte[] bytes = Encoding.UTF8.GetBytes(text);
+            write(res, status, contentType, Encoding.UTF8.GetBytes(text));
+        }
+
+        static void write(HttpListenerResponse res, int status, string contentType, byte[] bytes)
+        {
             res.StatusCode = status;
             res.ContentType = contentType;
             res.ContentLength64 = bytes.Length;

@@ -127,7 +127,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Slider : Selectable, EventSystems.IDragHandler
+    public class Slider : Selectable, IBeginDragHandler, IDragHandler
     {
         public class SliderEvent : UnityEvent<float> { }
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
@@ -139,11 +139,15 @@ namespace UnityEngine.UI
         }
         public void SetValueWithoutNotify(float input) { current = input; }
 
-        // Dragging the handle moves the value by the distance over the slider's width (Unity's default range 0..1).
-        public void OnDrag(EventSystems.PointerEventData eventData)
+        // As in Unity the value comes from the pointer's place (the handle's place when the drag began, moved
+        // with the pointer) over the slider's width, range 0..1, so its ends are exact.
+        float dragFrom;
+        Vector2 pointerFrom;
+        public void OnBeginDrag(PointerEventData eventData) { dragFrom = value; pointerFrom = eventData.position; }
+        public void OnDrag(PointerEventData eventData)
         {
             float w = ((RectTransform)transform).rect.width;
-            if (w > 0f) value = Mathf.Clamp01(value + eventData.delta.x / w);
+            if (w > 0f) value = Mathf.Clamp01(dragFrom + (eventData.position.x - pointerFrom.x) / w);
         }
     }
 

@@ -1,6 +1,8 @@
 using System.Linq;
 using GameServer;
+using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Game.Tests
@@ -49,6 +51,8 @@ namespace Game.Tests
             Assert.Contains(text("ScrBattle/panelMyCard/txtMyValue", "#12"), screen);
             Assert.Contains(text("ScrBattle/panelMyCard/txtMyBP", "7"), screen);
             Assert.DoesNotContain("button ScrBattle/panelBattleMode/buttonRankBattle", screen);
+            // the top rank's hat is the start-up override of the shipped manifest, a 4 x 4 blank image
+            Assert.Equal(new Rect(0, 0, 4, 4), EngineHost.Find(Rank + "/Hat").GetComponent<Image>().sprite.rect);
         }
 
         [Fact]

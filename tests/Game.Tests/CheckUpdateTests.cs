@@ -14,7 +14,7 @@ namespace Game.Tests
             Assert.Contains("text ScrCheckUpdate/txtVersion: \"" + Lang.T("Current version:") + " V26.11.04\"", Run.Do("show"));
             Run.Do("wait");
             Assert.Equal("SceneLogin", Run.Scene);
-            Assert.Equal(new[] { "/health", "/api/version", "/img-override/manifest.json" }, Run.Paths);
+            Assert.Equal(new[] { "/health", "/api/version", "/img-override/manifest.json", "/img-override/blank.png" }, Run.Paths);
         }
 
         [Fact]

@@ -311,6 +311,12 @@ namespace Game.Tests
             Assert.Equal(1, PlayerPrefs.GetInt("sound"));
             Run.Do("click ScrSetting/btnSoundIcon");
             Assert.Equal("10%", Shown("ScrSetting/txtSound"));
+
+            // a slider's ends are exact: fully right is 100%, fully left is muted
+            Run.Do("drag ScrSetting/sldSound 100 0");
+            Assert.Equal("100%", Shown("ScrSetting/txtSound"));
+            Run.Do("drag ScrSetting/sldSound -100 0");
+            Assert.Equal(1, PlayerPrefs.GetInt("sound"));
         }
 
         [Fact]

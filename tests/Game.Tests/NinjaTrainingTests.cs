@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
 using GameServer;
@@ -213,6 +215,34 @@ namespace Game.Tests
                 Run.Do("wait 1");
             }
             Assert.Contains(notice("ScrNinjaAscend", "Not enough materials!"), Run.Do("show"));
+        }
+
+        [Fact]
+        public void AutoRetryIsStillOnAfterQuitAndStartAgain()
+        {
+            Run.ServerUp();
+            string prefs = Path.GetTempFileName();
+            string toAscend = "wait\ntype ScrLogin/ipfUNameL kakashi\ntype ScrLogin/ipfPassL secret\nclick ScrLogin/btnLoginL\n"
+                + "click ScrSelectSv/StartBeat/btnSelect\ncall ToScene.LoadScene SceneNinjaAscend\nclick ScrNinjaAscend/btnOpenPicker\n"
+                + "click ScrNinjaAscend/panelPicker/contentPicker/rootPickerItem(Clone)\n";
+            player(prefs, toAscend + "click ScrNinjaAscend/ToggleAuto\nquit\n");
+            Assert.Contains("toggle ScrNinjaAscend/ToggleAuto: on", player(prefs, toAscend + "show\nquit\n"));
+        }
+
+        // The player's command line on a prefs file, fed the lines; what it printed.
+        static string player(string prefs, string lines)
+        {
+            TextReader input = Console.In;
+            TextWriter output = Console.Out;
+            var printed = new StringWriter();
+            try
+            {
+                Console.SetIn(new StringReader(lines));
+                Console.SetOut(printed);
+                Player.Program.Main(new[] { "--prefs", prefs, "--pref", LocalApi.EditorKey + "=1" });
+            }
+            finally { Console.SetIn(input); Console.SetOut(output); }
+            return printed.ToString();
         }
 
         [Fact]
