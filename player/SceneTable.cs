@@ -25,7 +25,8 @@ namespace Player
                     .Array("imgNinjaBar", 10).Array("imgNinjaBarBorder", 10).Array("btnNinjaBar", 10).Array("imgNinjaBarLock", 10)
                     .Inactive("panelHouse2", "panelHouse3", "panelHouse4", "panelHouse5", "panelNotice", "panelTool",
                         "panelActivity", "panelEvent", "panelEventCatcher", "panelHideTool", "panelHideActivity",
-                        "btnEnter1", "btnEnter2", "btnEnter3", "btnEnter4", "btnEnter5") },
+                        "btnEnter1", "btnEnter2", "btnEnter3", "btnEnter4", "btnEnter5")
+                    .Place("HouseCarousel/Viewport/Content", 0f, 0f, 5 * 720f, 100f) },
                 { "SceneChat", new SceneSpec(typeof(ScrChat)).Inactive("panelNotice", "panelThread").Under("contentList/Row") },
                 { "SceneSetting", new SceneSpec(typeof(ScrSetting)).Inactive("panelNotice") },
                 { "SceneInfo", new SceneSpec(typeof(ScrInfo)).Inactive("panelRename", "panelYesNo", "panelNotice")
@@ -133,7 +134,7 @@ namespace Player
                     .Under("panelInfo", "txtInfo", "btnCloseInfo").Under("panelNotice", "txtNotice").Under("panelNoticeClose", "txtNoticeClose", "btnNoticeClose")
                     .Under("panelUpgradeYesNo", "txtUpgradeYesNo", "btnUpgradeConfirm", "btnUpgradeReject")
                     .Under("panelReveal", "imgRevealBg", "imgRevealIcon", "txtRevealLabel")
-                    .Inactive("panelNotice") },
+                    .Inactive("panelNotice").Holds("panelDetail", typeof(UiSwipeSlot)) },
                 { "SceneLegendary", new SceneSpec(typeof(ScrLegendary)).Under("content/Row")
                     .Under("panelInfo", "txtInfo", "btnCloseInfo").Under("panelNotice", "txtNotice").Under("panelReveal", "imgRevealBg", "imgRevealIcon", "txtRevealLabel")
                     .Inactive("panelInfo", "panelNotice", "panelReveal", "panelYesNo") },
@@ -181,7 +182,7 @@ namespace Player
                     .Under("panelReveal", "imgRevealBg", "imgRevealIcon", "txtRevealLabel") },
                 { "SceneStory", new SceneSpec(typeof(ScrTaskDetail)).Holds("", typeof(Canvas)).File("taskXml", "Resources/TaskSheet.xml")
                     .Inactive("panelTaskDetail", "panelNotice", "panelReveal")
-                    .Under("panelTask", "story", "contentTask")
+                    .Under("panelTask", "story", "contentTask").Holds("panelTask/story", typeof(UiSwipeSlot))
                     .Under("panelTaskDetail", "btnBack", "tglAutoSkip")
                     .Under("panelTaskDetail/ScrollHeader/Viewport", "contentChapterHeader")
                     .Under("panelTaskDetail/ScrollHeader/Viewport/contentChapterHeader/ButtonChapter")
@@ -237,6 +238,7 @@ namespace Player
                     .Under("panelSummon", "panelSlotDetail", "txtSlotIndex", "btnAssignBeast", "btnRemoveBeast", "btnCloseSummon",
                         "btnNextDetail", "btnPreviousDetail")
                     .Under("panelSummon/panelSlotDetail", "imgSlotBeast", "imgSlotLock", "txtSlotBeast", "btnSlotBeast")
+                    .Holds("panelBeastDetail", typeof(UiSwipeSlot)).Holds("panelSummon/panelSlotDetail", typeof(UiSwipeSlot))
                     .Under("panelBeastPicker", "contentBeastPicker", "btnCloseBeastPicker")
                     .Under("panelBeastPicker/contentBeastPicker", "rootBeastPickerItem")
                     .Under("panelChipBattle", "contentChipBattle", "txtChipBattleTitle", "imgChipBattleIcon", "btnCloseChipBattle",
@@ -356,7 +358,7 @@ namespace Player
                 .Under("panelBond", "txtCombo1", "txtCombo2", "txtCombo3", "txtCombo4", "txtComboInfo1", "txtComboInfo2", "txtComboInfo3",
                     "txtComboInfo4", "txtComboInfo1Vi", "txtComboInfo2Vi", "txtComboInfo3Vi", "txtComboInfo4Vi")
                 .Under("panelSkill", "txtSkillTitle1", "txtSkillRow1", "txtSkillTitle2", "txtSkillRow2")
-                .Under("panelLore", "txtLore", "txtLoreVi").Under("panelNotice", "txtNotice");
+                .Under("panelLore", "txtLore", "txtLoreVi").Under("panelNotice", "txtNotice").Holds("panelDetail", typeof(UiSwipeSlot));
         }
     }
 }

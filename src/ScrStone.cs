@@ -9,7 +9,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Random = UnityEngine.Random;
 
-public partial class ScrStone : MonoBehaviour
+public partial class ScrStone : MonoBehaviour, ISwipeSlotTarget
 {
     private static Action onCloseCallback = null;
     public static int InitialSlot = 1; // which avatar slot the panel opens on

@@ -2,7 +2,7 @@ using System.Collections;
 using UnityEngine;
 using UnityEngine.UI;
 
-public class ScrStory : MonoBehaviour
+public class ScrStory : MonoBehaviour, ISwipeSlotTarget
 {
 
     [Header("References")]

@@ -41,8 +41,9 @@ namespace UnityEngine
         /// another name, e.g. a cell template's label "panel1/rootItem1/TextId" that the script finds by name.</summary>
         public SceneSpec At(string path, string field) { Places[field] = path; return this; }
         public readonly Dictionary<string, string> Places = new Dictionary<string, string>();
-        /// <summary>Where the scene lays out an object (a path under the first root): its anchored position and
-        /// size, for a screen whose drops depend on where its areas are, e.g. a list below a grid.</summary>
+        /// <summary>Where the scene lays out an object (a path under the first root, or under another root from its
+        /// name): its anchored position and size, for a screen whose drops depend on where its areas are, e.g. a
+        /// list below a grid, or a scroll view's content as wide as its pages.</summary>
         public SceneSpec Place(string path, float x, float y, float width, float height) { Layout[path] = new Rect(x, y, width, height); return this; }
         public readonly Dictionary<string, Rect> Layout = new Dictionary<string, Rect>();
     }
@@ -365,7 +366,9 @@ namespace UnityEngine
             if (roots.Count > 0)
                 foreach (var l in spec.Layout)
                 {
-                    var rt = (RectTransform)roots[0].transform.Find(l.Key);
+                    // A path that starts with another root's name is under that root (a second script's object).
+                    GameObject other = roots.Find(r => r != roots[0] && l.Key.StartsWith(r.name + "/"));
+                    var rt = (RectTransform)(other != null ? other.transform.Find(l.Key.Substring(other.name.Length + 1)) : roots[0].transform.Find(l.Key));
                     rt.anchoredPosition = new Vector2(l.Value.x, l.Value.y);
                     rt.sizeDelta = l.Value.size;
                 }

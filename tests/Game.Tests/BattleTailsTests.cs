@@ -14,6 +14,7 @@ namespace Game.Tests
         const string Notice = "ScrTails/panelNotice/txtNotice";
 
         static void next(string button) { Run.Do("click ScrTails/" + button); Run.Do("wait 0.5"); }
+        static void drag(string panel, int dx) { Run.Do("drag ScrTails/" + panel + " " + dx + " 0"); Run.Do("wait 0.5"); }
 
         [Fact]
         public void BeastsBrowseBothWaysAndShowTheirChipsOrWhatUnlocksThem()
@@ -35,6 +36,10 @@ namespace Game.Tests
             Assert.Contains(text("ScrTails/txtUpgradeStatus", "<color=#ffb3a7>" + Lang.T("Unlock at Level ") + "60</color>"), screen);
             Assert.Contains("button " + Chips + "rootChip (not interactable)", screen);
             Assert.DoesNotContain("button ScrTails/btnUpgrade", screen);
+            // A drag left goes on from Jubi round to Shukaku; a short one snaps back.
+            drag("panelBeastDetail", -300);
+            drag("panelBeastDetail", 60);
+            Assert.Contains(text("ScrTails/panelBeastDetail/txtBeastName", Lang.D("beast", "Shukaku")), Run.Do("show"));
 
             using (Run.Procedure("P4Tails", d => d.AsArray().RemoveAt(3)))
                 Run.Open("SceneTails");
@@ -98,6 +103,9 @@ namespace Game.Tests
             next("panelSummon/btnPreviousDetail");
             Run.Do("click " + Slot + "btnRemoveBeast");
             Assert.Contains("EXECUTE dbo.P1TailsSummon @Slot = 1, @BeastId = 0", Run.Body("/api/sql/scalar"));
+            drag("panelSummon/panelSlotDetail", 300);   // right from slot 1 round to 5
+            drag("panelSummon/panelSlotDetail", -60);
+            Assert.Contains(text(Slot + "txtSlotIndex", "5/5"), Run.Do("show"));
             Run.Do("click " + Slot + "btnCloseSummon");
             Assert.DoesNotContain(Slot, Run.Do("show"));
         }

@@ -240,8 +240,7 @@ namespace Game.Tests
         {
             using (Run.Procedure("P4MainLoad", n => n[0][0]["UnlockedSlots"] = 0))
                 toStone();
-            Run.Do("call ScrStone.OnSwipeDrag -300");
-            Run.Do("call ScrStone.OnSwipeEnd -300 100");
+            Run.Do("drag ScrStone/panelDetail -300 0");
             Run.Do("wait 1");
             string screen = Run.Do("show");
             Assert.Contains(slot(2), screen);
@@ -252,13 +251,12 @@ namespace Game.Tests
             Assert.Contains(notice("ScrStone", "This ninja has no Armor equipped!"), Run.Do("show"));
 
             // A short drag snaps back; a drag right goes back one, and wraps from 1 to 10.
-            Run.Do("call ScrStone.OnSwipeDrag 50");
-            Run.Do("call ScrStone.OnSwipeEnd 50 100");
+            Run.Do("drag ScrStone/panelDetail 50 0");
             Run.Do("wait 1");
             Assert.Contains(slot(2), Run.Do("show"));
-            Run.Do("call ScrStone.OnSwipeEnd 300 100");
+            Run.Do("drag ScrStone/panelDetail 300 0");
             Run.Do("wait 1");
-            Run.Do("call ScrStone.OnSwipeEnd 300 100");
+            Run.Do("drag ScrStone/panelDetail 300 0");
             Run.Do("wait 1");
             screen = Run.Do("show");
             Assert.Contains(slot(10), screen);

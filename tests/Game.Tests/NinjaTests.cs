@@ -260,16 +260,15 @@ namespace Game.Tests
             Assert.Equal(10, screen.Split('\n').Count(l => l == "button " + Card));
             Assert.Contains("EXECUTE dbo.P1GetTeam", Run.Sql("P1GetTeam"));
 
-            Run.Do("call ScrTeam.OnSwipeDrag -200");
-            Run.Do("call ScrTeam.OnSwipeEnd -200 100");
+            Run.Do("drag ScrTeam/panelDetail -200 0");
             Run.Do("wait 0.5");
             Assert.Contains("text ScrTeam/txtSlot: \"3/10\"", Run.Do("show"));
-            Run.Do("call ScrTeam.OnSwipeEnd 50 100");   // short of the threshold: snaps back
+            Run.Do("drag ScrTeam/panelDetail 50 0");   // short of the threshold: snaps back
             Run.Do("wait 0.5");
             Assert.Contains("text ScrTeam/txtSlot: \"3/10\"", Run.Do("show"));
             Run.Do("click " + Card);
             Assert.Contains("text ScrTeam/txtSlot: \"1/10\"", Run.Do("show"));
-            Run.Do("call ScrTeam.OnSwipeEnd 200 100");   // back past slot 1 wraps to 10, locked
+            Run.Do("drag ScrTeam/panelDetail 200 0");   // back past slot 1 wraps to 10, locked
             Run.Do("wait 0.5");
             screen = Run.Do("show");
             Assert.Contains("text ScrTeam/txtSlot: \"10/10\"", screen);
@@ -344,7 +343,7 @@ namespace Game.Tests
 
             Run.Do("wait 2");
             Run.Do("click " + Card);
-            for (int i = 0; i < 5; i++) { Run.Do("call ScrTeam.OnSwipeEnd -200 100"); Run.Do("wait 0.4"); }
+            for (int i = 0; i < 5; i++) { Run.Do("drag ScrTeam/panelDetail -200 0"); Run.Do("wait 0.4"); }
             Assert.Contains("text ScrTeam/txtSlot: \"6/10\"", Run.Do("show"));   // past the 5 open slots
             Run.Do("call ScrTeam.OnPortraitTap");
             Assert.Contains(notice("ScrTeam", "Slot locked!"), Run.Do("show"));

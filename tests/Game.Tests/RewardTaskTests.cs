@@ -242,13 +242,13 @@ namespace Game.Tests
             Assert.DoesNotContain("button " + Map + "story/btnNext", screen);
             Assert.Contains("button " + Map + "story/btnPrevious", screen);
 
-            // The map's drag forwarder hands the swipe over: short swipes snap back, long ones turn the page.
-            Run.Do("call ScrStory.OnSwipeDrag 60");
-            Run.Do("call ScrStory.OnSwipeEnd 60 100");
+            // A drag on the map: short ones snap back, long ones turn the page.
+            Run.Do("drag " + Map + "story 60 0");
+            Run.Do("wait 1");
+            Run.Do("drag " + Map + "story -300 0");   // not past the last page
             Run.Do("wait 1");
             Assert.DoesNotContain("button " + Map + "story/btnNext", Run.Do("show"));
-            Run.Do("call ScrStory.OnSwipeDrag 300");
-            Run.Do("call ScrStory.OnSwipeEnd 300 100");
+            Run.Do("drag " + Map + "story 300 0");
             Run.Do("wait 1");
             Assert.Contains("button " + Map + "story/btnNext", Run.Do("show"));
         }

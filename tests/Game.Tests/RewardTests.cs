@@ -158,9 +158,7 @@ namespace Game.Tests
             Assert.DoesNotContain("button HouseCarousel/btnPrev", screen);
             Assert.Contains("button HouseCarousel/btnNext", screen);
 
-            // The deck's content is five pages wide in the scene.
             var content = (RectTransform)UnityEngine.Object.FindObjectsByType<HouseCarousel>()[0].GetComponent<UnityEngine.UI.ScrollRect>().content;
-            content.sizeDelta = new Vector2(5 * 720f, content.sizeDelta.y);
             Run.Do("drag HouseCarousel -100 0");
             Run.Do("wait 2");
             Assert.DoesNotContain("button HouseCarousel/btnPrev", Run.Do("show"));
