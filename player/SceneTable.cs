@@ -123,8 +123,8 @@ namespace Player
                     .Under("panelUpgradeYesNo", "txtUpgradeYesNo", "btnUpgradeConfirm", "btnUpgradeReject")
                     .Under("panelReveal", "imgRevealBg", "imgRevealIcon", "txtRevealLabel")
                     .Inactive("panelPicker", "panelInfo", "panelUpgradeYesNo", "panelReveal", "panelNotice") },
-                // The stone screen with its recast and fusion panels (they share its gear and gem picker prefab).
-                { "SceneStone", new SceneSpec(typeof(ScrStone), typeof(ScrEquipRecasting), typeof(ScrStoneUpgrade))
+                // The stone screen with its recast and fusion panels (they share its gear and gem picker prefab) and its way back.
+                { "SceneStone", new SceneSpec(typeof(ScrStone), typeof(ScrEquipRecasting), typeof(ScrStoneUpgrade), typeof(UiStoneNav))
                     .Array("imgEquipAtkGem", 4).Array("imgEquipAtkGemBoder", 4).Array("btnEquipAtkGem", 4).Array("imgEquipAtkGemHint", 4)
                     .Array("imgEquipDefGem", 4).Array("imgEquipDefGemBoder", 4).Array("btnEquipDefGem", 4).Array("imgEquipDefGemHint", 4)
                     .Array("spLvDigits", 10).Array("objAtkEmpty", 2).Array("btnTeam", 3).Array("imgTeamSel", 3).Array("imgGemBoder", 4)

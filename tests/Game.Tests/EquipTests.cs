@@ -229,10 +229,22 @@ namespace Game.Tests
             Assert.Equal("SceneTeam", Run.Scene);
             Assert.Contains(slot(2), Run.Do("show"));
             int teams = count("P3Team\"");
-            Run.Do("call ScrStone.CloseAdditive");
+            Run.Do("click UiStoneNav/btnBack");
             Assert.DoesNotContain("ScrStone/", Run.Do("show"));
             Assert.Equal(teams + 1, count("P3Team\""));
             Assert.Equal(1, ScrStone.InitialSlot);
+            // A second round trip reloads the team once more, not twice.
+            Run.Do("click ScrTeam/btnStone");
+            Run.Do("click UiStoneNav/btnBack");
+            Assert.Equal(teams + 2, count("P3Team\""));
+        }
+
+        [Fact]
+        public void StoneFromTheHouseGoesBackToMain()
+        {
+            toStone();
+            Run.Do("click UiStoneNav/btnBack");
+            Assert.Equal("SceneMain", Run.Scene);
         }
 
         [Fact]
