@@ -212,6 +212,7 @@ public class ScrBag : MonoBehaviour
         btnAscendGoto.onClick.AddListener(delegate ()
         {
             ScrCommon.pendingSelectId = int.Parse(itemId);
+            ScrCommon.returnScene = "SceneBag";
             SceneManager.LoadScene("SceneNinjaAscend");
         });
         btnSell1.onClick.AddListener(delegate ()
@@ -582,9 +583,7 @@ public class ScrBag : MonoBehaviour
                 ascendDetail = ascendK;
                 txtId2.text = dr["Id"].ToString();
                 txtName2.text = Lang.Any(dr["Name"].ToString());
-                // Only the exact lowercase "true" counts here, unlike detail(), which also accepts
-                // "True".
-                txtQuantity2.text = dr["IsEquip"].ToString() == "true" ? "0" : "1";
+                txtQuantity2.text = dr["IsEquip"].ToString().ToLower() == "true" ? "0" : "1";
                 GameObject newItem = Instantiate(rootItem2);
                 newItem.transform.SetParent(panel2.transform, false);
                 newItem.transform.position = new Vector2(x, y);
@@ -720,7 +719,7 @@ public class ScrBag : MonoBehaviour
                 starDetail = star;
                 txtId3.text = dr["Id"].ToString();
                 txtName3.text = ScrCommon.NameOf(dr);
-                txtQuantity3.text = dr["IsEquip"].ToString() == "true" ? "0" : "1";
+                txtQuantity3.text = dr["IsEquip"].ToString().ToLower() == "true" ? "0" : "1";
                 GameObject newItem = Instantiate(rootItem3);
                 newItem.transform.SetParent(panel3.transform, false);
                 newItem.transform.position = new Vector2(x, y);

@@ -238,6 +238,8 @@ public class ScrReplay_9vs9 : UnityEngine.MonoBehaviour
 	/// Only the server path validates MeTeam; the other two copy it as given.
 	/// </summary>
 	private System.Collections.IEnumerator load() {
+		bool skipAnimation = BattleContext.SkipAnimation;
+		BattleContext.SkipAnimation = false;
 		opponentName = BattleContext.OpponentName;
 		endTitle = BattleContext.EndTitle;
 		BattleContext.OpponentName = null;
@@ -269,7 +271,7 @@ public class ScrReplay_9vs9 : UnityEngine.MonoBehaviour
 		if (!parse(log)) { close(); yield break; }
 		buildStage();
 		prewarm();
-		StartCoroutine(play());
+		if (skipAnimation) skip(); else StartCoroutine(play());
 	}
 
 	/// <summary>

@@ -291,11 +291,13 @@ public class ScrTeam : MonoBehaviour, ISwipeSlotTarget
             else if (m == 2 && r["EquipAtkId"] != System.DBNull.Value)
             {
                 ScrCommon.pendingSelectId = int.Parse(r["EquipAtkId"].ToString());
+                ScrCommon.returnScene = "SceneTeam";
                 UnityEngine.SceneManagement.SceneManager.LoadScene("SceneEquipUpgrade");
             }
             else if (m == 3 && r["EquipDefId"] != System.DBNull.Value)
             {
                 ScrCommon.pendingSelectId = int.Parse(r["EquipDefId"].ToString());
+                ScrCommon.returnScene = "SceneTeam";
                 UnityEngine.SceneManagement.SceneManager.LoadScene("SceneEquipUpgrade");
             }
         });
@@ -391,6 +393,8 @@ public class ScrTeam : MonoBehaviour, ISwipeSlotTarget
         btnEquipAtk.onClick.RemoveAllListeners();
         btnEquipDef.onClick.RemoveAllListeners();
         btnStone.onClick.RemoveAllListeners();
+        foreach (UnityEngine.UI.Image icon in new UnityEngine.UI.Image[] { imgAtkAdd, imgDefAdd })
+            if (icon != null) icon.GetComponent<UnityEngine.UI.Button>().onClick.RemoveAllListeners();
         btnStone.gameObject.SetActive(false);
         if (btnFormation != null) btnFormation.gameObject.SetActive(false);
         foreach (GameObject go in new GameObject[] { panelEquipPicker, panelNinjaPicker, panelSlotAction, panelSlotActionCatcher })

@@ -473,6 +473,7 @@ namespace ConnectSv
                     yield break;
                 }
 
+                Notify.LastRequestAt = Time.unscaledTime;
                 // thong bao do server gui.
                 string notify = request.GetResponseHeader("X-Notify");
                 if (!string.IsNullOrEmpty(notify)) Notify.OnHeader(notify);

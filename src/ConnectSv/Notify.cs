@@ -1,17 +1,14 @@
-using UnityEngine;
-
 namespace ConnectSv
 {
     // Header X-Notify server gui kem response: danh sach cach nhau dau phay,
     // "mail" = hop thu doi, "broadcast" = tin the gioi doi.
     public static class Notify
     {
-        public static float LastRequestAt { get; private set; }
+        public static float LastRequestAt { get; internal set; }
         static bool changed, broadcastChanged;
 
         public static void OnHeader(string value)
         {
-            LastRequestAt = Time.unscaledTime;
             foreach (string part in value.Split(','))
             {
                 string p = part.Trim();

@@ -111,8 +111,12 @@ namespace Game.Tests
             Run.Do("click " + Cave + "btnCave1");
             Run.Do("click " + Tier + "btnTier1");
             Run.Do("click " + Stage + "btnStage1");
-            Assert.True(BattleContext.SkipAnimation);
-            BattleContext.SkipAnimation = false;
+            Run.Do("wait 0.5");
+            Assert.Contains("button ScrReplay_9vs9/panelEnd/buttonClose", Run.Do("show"));   // at the end at once
+            Assert.False(BattleContext.SkipAnimation);
+            Run.Do("click ScrReplay_9vs9/panelEnd/buttonReplay");   // watched again: it plays through
+            Run.Do("wait 0.5");
+            Assert.DoesNotContain("ScrReplay_9vs9/panelEnd", Run.Do("show"));
         }
 
         [Fact]

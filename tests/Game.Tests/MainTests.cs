@@ -247,6 +247,26 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void KeepAlivePingsOnlyAfterAQuietSpell()
+        {
+            using (Run.ServerPath("/api/chat/poll", "{\"$status\":500}"))   // the chat's polls fail: only the screens talk
+            {
+                Run.ToMain();
+                if (newbieOpen) Run.Do("call ScrNewbie.Close");
+                Func<int> pings = () => Server.Requests.Count(r => r.Path == "/api/ping");
+                Run.Do("wait 31");
+                Assert.Equal(0, pings());   // main loaded under 30 s ago
+                Run.Do("wait 30");
+                Assert.Equal(1, pings());
+                Run.Do("call ToScene.LoadScene SceneBag");
+                Run.Do("wait 60");
+                Assert.Equal(1, pings());   // elsewhere: 60 s
+                Run.Do("wait 30");
+                Assert.Equal(2, pings());
+            }
+        }
+
+        [Fact]
         public void NewbieChapterOpensOncePerNameAndLevel()
         {
             Login();

@@ -33,10 +33,13 @@ namespace Game.Tests
             Run.Do("call ScrBag.ninja");
             screen = Run.Do("show");
             Assert.Contains("text " + Ninja + "/TextCount: \"x2\"", screen);
+            Assert.Contains(Ninja + "/TextName: \"Naruto\"\ntext " + Ninja + "/TextQuantity: \"0\"", screen);   // equipped
             Assert.Contains("text ScrBag/panelNinja/panel2/imgStar2(Clone)/TextAscend: \"+2\"", screen);   // a banner per star and ascend
             Assert.DoesNotContain("object ScrBag/panelItem", screen);
             Run.Do("call ScrBag.equip");
-            Assert.Contains("text " + Equip + "/TextCount: \"x2\"", Run.Do("show"));
+            screen = Run.Do("show");
+            Assert.Contains("text " + Equip + "/TextCount: \"x2\"", screen);
+            Assert.Contains(Equip + "/TextName: \"" + ScrCommon.DbName("Wind Blade", "Phong kiếm") + "\"\ntext " + Equip + "/TextQuantity: \"0\"", screen);
             Run.Do("call ScrBag.gem");
             Assert.Contains("text ScrBag/panelGem/panel4/rootItem4(Clone)/TextNameVi: \"Lv.2 Lam ngọc\"", Run.Do("show"));
 
@@ -232,7 +235,7 @@ namespace Game.Tests
             Assert.Equal("SceneNinjaAscend", Run.Scene);
             Assert.Contains("text ScrNinjaAscend/StageGroup/txtSelectedName: \"Minato\"", Run.Do("show"));
             Run.Do("click ScrNinjaAscend/btnBack");
-            Assert.Equal("SceneMain", Run.Scene);   // the bag's ascend button sets no return scene
+            Assert.Equal("SceneBag", Run.Scene);
         }
 
         // ========== team ==========
@@ -404,6 +407,15 @@ namespace Game.Tests
             Run.Do("click ScrTeam/btnEquipAtk");
             Run.Do("click ScrTeam/panelSlotAction/btnGotoUpgrade");
             Assert.Equal("SceneEquipUpgrade", Run.Scene);
+            Run.Do("click ScrEquipUpgrade/btnBack");
+            Assert.Equal("SceneTeam", Run.Scene);
+            Run.Do("call ScrTeam.OnSwipeEnd -200 100");   // Gaara: armour
+            Run.Do("wait 1");
+            Run.Do("click ScrTeam/btnEquipDef");
+            Run.Do("click ScrTeam/panelSlotAction/btnGotoUpgrade");
+            Assert.Equal("SceneEquipUpgrade", Run.Scene);
+            Run.Do("click ScrEquipUpgrade/btnBack");
+            Assert.Equal("SceneTeam", Run.Scene);
 
             team(0);
             Run.Do("click ScrTeam/btnStone");
@@ -473,6 +485,8 @@ namespace Game.Tests
             int before = Server.Requests.Count;
             Run.Do("call ScrTeam.OnPortraitTap");
             Run.Do("click ScrTeam/btnEquipAtk");
+            Run.Do("click ScrTeam/imgAtkAdd");
+            Run.Do("click ScrTeam/imgDefAdd");
             Assert.Equal(before, Server.Requests.Count);
             Assert.DoesNotContain("panelNinjaPicker", Run.Do("show"));
             Run.Do("click ScrTeam/btnClose");

@@ -305,7 +305,8 @@ namespace Game.Tests
                 Assert.True(SceneManager.GetSceneByName("SceneReplay_9vs9").IsValid());
                 Assert.Equal("SceneStory", Run.Scene);
                 Assert.Equal(9201, BattleContext.IdGame);
-                    Assert.True(BattleContext.SkipAnimation);
+                Run.Do("wait 0.5");
+                Assert.Contains("button ScrReplay_9vs9/panelEnd/buttonClose", Run.Do("show"));
 
                 // Closing the replay refreshes the progress and the main data, then shows the item won.
                 int progress = calls("P1GetTaskProgress"), main = calls("P2Main");
