@@ -33,6 +33,7 @@ namespace Player
                 else if (float.TryParse(p.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out f)) PlayerPrefs.SetFloat(p.Key, f);
                 else PlayerPrefs.SetString(p.Key, p.Value);
             }
+            EngineHost.Prefabs = SceneTable.Prefabs();
             EngineHost.Start(SceneTable.All(), SceneTable.FirstScene);
             // One frame, so the first scene has started and can be looked at before it moves on.
             EngineHost.Frame();

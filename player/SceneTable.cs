@@ -16,20 +16,39 @@ namespace Player
         {
             return new Dictionary<string, SceneSpec>
             {
-                { "SceneCheckUpdate", new SceneSpec(typeof(ScrCheckUpdate)).Inactive("panelNotice") },
-                { "SceneLogin", new SceneSpec(typeof(ScrLogin)).Inactive("panelFogot", "panelRegister", "panelNotice") },
-                { "SceneSelectSv", new SceneSpec(typeof(ScrSelectSv)).Inactive("panelChangePass", "panelNotice") },
-                { "SceneNewUser", new SceneSpec(typeof(ScrNewUser)).Inactive("panelNotice") },
+                { "SceneCheckUpdate", new SceneSpec(typeof(ScrCheckUpdate), typeof(AudioPlayerManager)).Inactive("panelNotice")
+                    .Set<AudioPlayerManager>(m => { music(m.bgSound); music(m.bgSound2); }) },
+                { "SceneLogin", new SceneSpec(typeof(ScrLogin)).Inactive("panelFogot", "panelRegister", "panelNotice")
+                    .Under("ipfPassL", "eyeToggleL").Under("panelFogot", "btnLoginF").Under("panelNotice", "txtNotice")
+                    .Under("panelRegister", "ipfUNameR", "ipfPassR", "ipfPass2R", "btnRegisterR", "btnLoginR")
+                    .Set<ScrLogin>(s => { password(s.ipfPassL, s.ipfPassR, s.ipfPass2R); s.ddLanguage.AddOptions(new List<string> { "English", "Tiếng Việt" }); }) },
+                { "SceneSelectSv", new SceneSpec(typeof(ScrSelectSv)).Inactive("panelChangePass", "panelNotice").Under("panelNotice", "txtNotice")
+                    .Under("panelChangePass", "ipfOldPass", "ipfNewPass", "ipfNewPass2", "btnChangePass", "btnBack")
+                    .Set<ScrSelectSv>(s => password(s.ipfOldPass, s.ipfNewPass, s.ipfNewPass2)) },
+                { "SceneNewUser", new SceneSpec(typeof(ScrNewUser)).Inactive("panelNotice").Under("panelNotice", "txtNotice") },
                 { "SceneNewbie", new SceneSpec(typeof(ScrNewbie)) },
                 { "SceneMain", new SceneSpec(typeof(ScrMain), typeof(UiChatTicker), typeof(HouseCarousel)).Holds("", typeof(ToScene))
                     .Array("imgNinjaBar", 10).Array("imgNinjaBarBorder", 10).Array("btnNinjaBar", 10).Array("imgNinjaBarLock", 10)
+                    .Under("panelHouse2", "btnClosePanel2Stone1", "btnClosePanel2Stone2", "btnClosePanel2Stone3", "btnClosePanel2")
+                    .Under("panelHouse3", "btnClosePanel3Stone1", "btnClosePanel3Stone2", "btnClosePanel3Stone3", "btnClosePanel3")
+                    .Under("panelNoticeNo3", "txtNo3").Under("panelNoticeNo8", "txtNo8").Under("panelNoticeNoTotal", "txtNoTotal")
+                    .Under("panelNoticeNoTool", "txtNoTool").Under("panelNoticeNoFriend", "txtNoFriend").Under("panelNotice", "txtNotice")
+                    .Under("panelEvent", "scrollViewEnglish", "scrollViewVietnam")
+                    .Under("panelEvent/scrollViewEnglish", "txtNoticeEvent").Under("panelEvent/scrollViewVietnam", "txtNoticeEventVietnam")
                     .Inactive("panelHouse2", "panelHouse3", "panelHouse4", "panelHouse5", "panelNotice", "panelTool",
                         "panelActivity", "panelEvent", "panelEventCatcher", "panelHideTool", "panelHideActivity",
                         "btnEnter1", "btnEnter2", "btnEnter3", "btnEnter4", "btnEnter5") },
-                { "SceneChat", new SceneSpec(typeof(ScrChat)).Inactive("panelNotice", "panelThread").Under("contentList/Row") },
-                { "SceneSetting", new SceneSpec(typeof(ScrSetting)).Inactive("panelNotice") },
+                { "SceneChat", new SceneSpec(typeof(ScrChat)).Inactive("panelNotice", "panelThread").Under("panelDm/panelList/contentList/Row")
+                    .Under("panelSv", "scrollSv", "txtSv").Under("panelGuild", "scrollGuild", "txtGuild").Under("panelDm", "panelList", "panelThread")
+                    .Under("panelDm/panelList", "contentList", "txtEmptyList")
+                    .Under("panelDm/panelThread", "scrollThread", "txtThread", "txtPeer", "btnBack", "btnBlockPeer", "txtBlockPeer")
+                    .Under("panelUser", "txtUserName", "btnUserMessage", "btnUserBlock", "txtUserBlock", "btnUserClose")
+                    .Under("panelNotice", "txtNotice").Under("badgeGuild", "txtBadgeGuild").Under("badgeDm", "txtBadgeDm") },
+                { "SceneSetting", new SceneSpec(typeof(ScrSetting)).Inactive("panelNotice").Under("panelNotice", "txtNotice") },
                 { "SceneInfo", new SceneSpec(typeof(ScrInfo)).Inactive("panelRename", "panelYesNo", "panelNotice")
-                    .Under("Panel/RecordAtk", "barAtk").Under("Panel/RecordDef", "barDef") },
+                    .Under("Panel/RecordAtk", "barAtk").Under("Panel/RecordDef", "barDef").Under("panelNotice", "txtNotice")
+                    .Under("panelRename", "ipfRename", "txtError", "btnRenameConfirm", "btnCloseRename")
+                    .Under("panelYesNo", "txtYesNo", "btnYesNoConfirm", "btnYesNoReject") },
                 { "SceneTutorial", new SceneSpec(typeof(ScrTutorial)).Array("sectionIcons", 11)
                     .Under("scrollViewEnglish/Viewport/Content/Card").Holds("scrollViewEnglish", typeof(ScrollRect))
                     .Under("scrollViewVietnam/Viewport/Content/Card").Holds("scrollViewVietnam", typeof(ScrollRect)) },
@@ -46,7 +65,8 @@ namespace Player
                     .Under("panelDelete", "btnConfirm", "btnReject").Under("panelMail", "btnSendMail", "btnCloseMail", "content")
                     .Under("panelNotice", "txtNotice").Under("panelDetail", "btnCloseDetail")
                     .Under("panelDetail/Body", "btnShowDelete", "btnShowMail", "btnClaim", "scrollViewGift")
-                    .Under("panelDetail/Body/scrollViewGift", "contentGift").Under("panelDetail/Body/scrollViewGift/contentGift", "rootGift") },
+                    .Under("panelDetail/Body/scrollViewGift", "contentGift").Under("panelDetail/Body/scrollViewGift/contentGift", "rootGift")
+                    .Set<ScrMail>(s => label(s.panelDelete, "TextQuestion", "Delete?")) },
                 { "SceneGuild", new SceneSpec(typeof(ScrGuild))
                     .Array("cardDonate", 3).Array("txtDonateTitle", 3).Array("txtDonateSub", 3).Array("txtDonateLeft", 3)
                     .Inactive("panelEmblem", "panelInfo", "panelCreateGuild", "panelYesNoGuild", "panelDetail", "panelMail",
@@ -206,9 +226,12 @@ namespace Player
                     .Holds("panelPlunder/contentPlunder/RowPlunder/TagRichest/Text", typeof(TMPro.TextMeshProUGUI))
                     .Under("panelGuildBattle", "buttonBackGuild", "contentGuildBattle", "txtGuildName", "imgMyGuildEmblem")
                     .Under("panelGuildBattle/contentGuildBattle/RowGuild").Under("panelMyCard", "imgMyBadge", "txtMyLabel", "txtMyValue", "txtMyBP")
-                    .Under("panelDetail", "txtDetailName", "txtDetailLv", "txtDetailHint", "imgDetailBadge", "imgDetailBurst", "btnDetailVisit",
-                        "imgDetailNinja[0]", "imgDetailNinja[1]", "imgDetailNinja[2]")
-                    .Under("panelDetail/BarValue", "txtDetailValue").Under("panelNotice", "txtNotice") },
+                    // The card's objects, at the names its UiBattleDetail looks them up by.
+                    .Holds("panelDetail", typeof(UiBattleDetail)).At("panelDetail/TextName", "txtDetailName").At("panelDetail/TextLv", "txtDetailLv")
+                    .At("panelDetail/TextHint", "txtDetailHint").At("panelDetail/ImageBadge", "imgDetailBadge").At("panelDetail/ImageBurst", "imgDetailBurst")
+                    .At("panelDetail/ButtonVisit", "btnDetailVisit").At("panelDetail/BarValue/TextValue", "txtDetailValue")
+                    .At("panelDetail/ImageNinja1", "imgDetailNinja[0]").At("panelDetail/ImageNinja2", "imgDetailNinja[1]")
+                    .At("panelDetail/ImageNinja3", "imgDetailNinja[2]").Under("panelNotice", "txtNotice") },
                 { "SceneRank", new SceneSpec(typeof(ScrRank)).Inactive("btnRank", "panelPlunder")
                     .Under("panelRank", "txtMyRank", "contentRank").Under("panelRank/contentRank/RowRank")
                     .Under("panelPlunder", "txtMyRank2", "contentPlunder").Under("panelPlunder/contentPlunder/RowPlunder") },
@@ -317,6 +340,31 @@ namespace Player
             };
         }
 
+        /// <summary>What the prefabs that the scripts load hold beyond placeholders, where a job needs it.</summary>
+        public static Dictionary<string, System.Action<GameObject>> Prefabs()
+        {
+            return new Dictionary<string, System.Action<GameObject>>
+            {
+                // The Energy popup: the stamina popup with isBp off.
+                { "Prefabs/PrefabBeforePlot", p => p.GetComponent<UiStaminaPopup>().isBp = false },
+            };
+        }
+
+        // Password fields, as the scenes set them: what is typed shows as stars.
+        static void password(params TMP_InputField[] fields) { foreach (TMP_InputField f in fields) f.contentType = TMP_InputField.ContentType.Password; }
+
+        // A music source with its track (a blank clip: the sound is not here).
+        static void music(GameObject source) { source.GetComponent<AudioSource>().clip = new AudioClip { name = source.name }; }
+
+        // A panel's own label, first among its children, with the English that the scene gives it.
+        static void label(GameObject panel, string name, string english)
+        {
+            Transform t = panel.transform.Find(name);
+            t.SetAsFirstSibling();
+            t.gameObject.AddComponent<TextMeshProUGUI>().text = english;
+            t.gameObject.AddComponent<LocalizedText>().english = english;
+        }
+
         // The replays' end panel: the result, the tabs with the stats list's row template and the MVP, and the
         // level digits and beast icons of both sides.
         static SceneSpec endPanel(SceneSpec spec)
@@ -338,7 +386,8 @@ namespace Player
                 .Array("slotHead", 3).Array("slotFrame", 3).Array("slotGlow", 3).Array("slotLv", 3).Array("imgBeast", 5).Array("fightFrames", 6)
                 .Under("panelBattle", "viewTop", "viewBottom", "clashAnimator", "buttonSkip", "buttonSpeed", "txtPopupTemplate", "imgVs", "imgBg",
                     "imgIntroVs", "imgIntroStart", "imgClashAtk", "imgClashDef", "imgClashKunai", "imgFlash", "txtCounter")
-                .Under("panelBattle/buttonSpeed", "txtSpeed");
+                .Under("panelBattle/buttonSpeed", "txtSpeed")
+                .Place("panelBattle/viewTop/rect", 0f, 320f, 600f, 360f).Place("panelBattle/viewBottom/rect", 0f, -320f, 600f, 360f);
         }
 
         // The team screen, also loaded as SceneVisit: its strip of ten cards, the detail panel with its tabs, the

@@ -45,6 +45,10 @@ namespace UnityEngine
         /// size, for a screen whose drops depend on where its areas are, e.g. a list below a grid.</summary>
         public SceneSpec Place(string path, float x, float y, float width, float height) { Layout[path] = new Rect(x, y, width, height); return this; }
         public readonly Dictionary<string, Rect> Layout = new Dictionary<string, Rect>();
+        /// <summary>Values the scene gives a root's script and the objects it points at (a password field's
+        /// content type, a dropdown's options, a label's text), set once its fields are filled, before any Awake.</summary>
+        public SceneSpec Set<T>(Action<T> set) where T : Component { Values.Add(new KeyValuePair<Type, Action<Component>>(typeof(T), c => set((T)c))); return this; }
+        public readonly List<KeyValuePair<Type, Action<Component>>> Values = new List<KeyValuePair<Type, Action<Component>>>();
     }
 
     internal sealed class SceneData
@@ -62,6 +66,8 @@ namespace UnityEngine
         public const float FrameTime = 1f / 60f;
 
         public static IDictionary<string, SceneSpec> Scenes = new Dictionary<string, SceneSpec>();
+        /// <summary>What a prefab that Resources.Load gives holds beyond placeholders, by its path.</summary>
+        public static IDictionary<string, Action<GameObject>> Prefabs = new Dictionary<string, Action<GameObject>>();
         /// <summary>File that PlayerPrefs reads at start and writes on Save.</summary>
         public static string PrefsFile = "PlayerPrefs.json";
         /// <summary>Every exception a script threw inside a message or coroutine (Unity logs and goes on).</summary>
@@ -369,6 +375,7 @@ namespace UnityEngine
                     rt.anchoredPosition = new Vector2(l.Value.x, l.Value.y);
                     rt.sizeDelta = l.Value.size;
                 }
+            foreach (var v in spec.Values) v.Value(roots[System.Array.IndexOf(spec.Scripts, v.Key)].components.Find(v.Key.IsInstanceOfType));
             foreach (GameObject go in roots) go.SetActive(true);
             SceneManager.raiseLoaded(new Scene(scene), mode);
         }

@@ -126,8 +126,12 @@ namespace UnityEngine
             if (typeof(T) == typeof(GameObject))
             {
                 // A prefab is in no scene until it is instantiated.
-                GameObject prefab = EngineHost.placeholder(Path.GetFileName(path), null);
+                GameObject prefab = EngineHost.placeholder(Path.GetFileName(path), null, false);
                 prefab.moveToScene(null);
+                // Held off while it is filled: a prefab's scripts wake only in its copies.
+                Action<GameObject> holds;
+                if (EngineHost.Prefabs.TryGetValue(path, out holds)) holds(prefab);
+                prefab.active = true;
                 return (T)(Object)prefab;
             }
             if (typeof(T).IsAbstract) return null;

@@ -1,5 +1,6 @@
 using System.Linq;
 using GameServer;
+using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
@@ -81,10 +82,10 @@ namespace Game.Tests
         {
             toMode("buttonRankBattle", Rank + "/ButtonChallenge");
             string screen = Run.Do("show");
-            Assert.Contains(text(Card + "txtDetailName", "ShadowKage"), screen);
-            Assert.Contains(text(Card + "BarValue/txtDetailValue", "#1"), screen);
-            Assert.Contains(text(Card + "txtDetailHint", string.Format(Lang.T("Win to take rank #{0}"), 1)), screen);
-            Assert.Contains("button " + Card + "btnDetailVisit", screen);
+            Assert.Contains(text(Card + "TextName", "ShadowKage"), screen);
+            Assert.Contains(text(Card + "BarValue/TextValue", "#1"), screen);
+            Assert.Contains(text(Card + "TextHint", string.Format(Lang.T("Win to take rank #{0}"), 1)), screen);
+            Assert.Contains("button " + Card + "ButtonVisit", screen);
             Assert.DoesNotContain("button " + Card + "ButtonBattle3", screen);
 
             // A bot can't be visited.
@@ -93,7 +94,7 @@ namespace Game.Tests
             using (Run.Procedure("P2RankList", d => d[0].AsArray().RemoveAt(0)))
                 Run.Do("click ScrBattle/panelBattleMode/buttonRankBattle");
             Run.Do("click " + Rank);
-            Assert.DoesNotContain("button " + Card + "btnDetailVisit", Run.Do("show"));
+            Assert.DoesNotContain("button " + Card + "ButtonVisit", Run.Do("show"));
 
             Run.Do("click " + Card + "ButtonClose");
             Run.Do("click ScrBattle/panelRank/buttonBackRank");
@@ -101,18 +102,27 @@ namespace Game.Tests
             Run.Do("click " + Plunder);
             Run.Do("wait 1");
             screen = Run.Do("show");
-            Assert.Contains(text(Card + "BarValue/txtDetailValue", 85000L.ToString("N0")), screen);
-            Assert.Contains(Run.Text(Card + "txtDetailHint", "Win to plunder their Gold!"), screen);
+            Assert.Contains(text(Card + "BarValue/TextValue", 85000L.ToString("N0")), screen);
+            Assert.Contains(Run.Text(Card + "TextHint", "Win to plunder their Gold!"), screen);
             Assert.Contains("button " + Card + "ButtonBattle3", screen);
 
             Run.Do("click ScrBattle/panelPlunder/buttonBackPlunder");
             Run.Do("click ScrBattle/panelBattleMode/buttonGuildBattle");
             Run.Do("click " + Guild);
             screen = Run.Do("show");
-            Assert.Contains(text(Card + "txtDetailHint", Lang.T("Guild: ") + "Rock Clan"), screen);
-            Assert.DoesNotContain(Card + "BarValue/txtDetailValue", screen);
-            Assert.DoesNotContain("button " + Card + "btnDetailVisit", screen);
+            Assert.Contains(text(Card + "TextHint", Lang.T("Guild: ") + "Rock Clan"), screen);
+            Assert.DoesNotContain(Card + "BarValue/TextValue", screen);
+            Assert.DoesNotContain("button " + Card + "ButtonVisit", screen);
             Assert.Contains("button " + Card + "ButtonBattle3", screen);
+
+            // Back on a rank card, the burst that the guild card hid shows again, and its Visit opens the player's team.
+            Run.Do("click ScrBattle/panelGuildBattle/buttonBackGuild");
+            Run.Do("click ScrBattle/panelBattleMode/buttonRankBattle");
+            Run.Do("click " + Rank);
+            Assert.True(EngineHost.Find(Card + "ImageBurst").activeInHierarchy);
+            Assert.Contains(Run.Text(Card + "ButtonVisit/Text (TMP)", "Visit"), Run.Do("show"));
+            Run.Do("click " + Card + "ButtonVisit");
+            Assert.True(SceneManager.GetSceneByName("SceneVisit").isLoaded);
         }
 
         [Fact]

@@ -17,7 +17,7 @@ namespace Game.Tests
         {
             MainTests.Login();
             Run.Do("click UiChatTicker/btnOpen");
-            Assert.Contains("object ScrChat/panelSv", Run.Do("show"));
+            Assert.Contains("ScrChat/panelSv/", Run.Do("show"));
         }
 
         static string shown(string path) { return MainTests.Shown(path); }
@@ -34,21 +34,21 @@ namespace Game.Tests
         public void OpenShowsWorldGuildAndPrivateMessages()
         {
             openChat();
-            string world = shown("ScrChat/txtSv");
+            string world = shown("ScrChat/panelSv/txtSv");
             Assert.Contains("<noparse>KonohaFox</noparse></color></b></link> <size=72%><color=#8a6a42>19:42</color></size>  <noparse>Anyone up for the boss at 20:00?</noparse>", world);
             Assert.Contains("<link=\"2002\">", world);
-            Assert.Equal("1", shown("ScrChat/txtBadgeDm"));
+            Assert.Equal("1", shown("ScrChat/badgeDm/txtBadgeDm"));
 
             Run.Do("click ScrChat/btnGuild");
             string screen = Run.Do("show");
-            Assert.Contains(Run.Text("ScrChat/txtGuild", "Join a guild to chat with your guild members."), screen);
+            Assert.Contains(Run.Text("ScrChat/panelGuild/txtGuild", "Join a guild to chat with your guild members."), screen);
             Assert.Contains("object ScrChat/btnFindGuild", screen);
             Assert.Contains("button ScrChat/btnEnter (not interactable)", screen);
 
             Run.Do("click ScrChat/btnDm");
-            Assert.Equal("<noparse>KonohaFox</noparse>", shown("ScrChat/contentList/Row(Clone)/TxtName"));
-            Assert.Equal("<noparse>Hi, want to join our guild?</noparse>", shown("ScrChat/contentList/Row(Clone)/TxtPreview"));
-            Assert.Equal("1", shown("ScrChat/contentList/Row(Clone)/Badge/TxtCount"));
+            Assert.Equal("<noparse>KonohaFox</noparse>", shown("ScrChat/panelDm/panelList/contentList/Row(Clone)/TxtName"));
+            Assert.Equal("<noparse>Hi, want to join our guild?</noparse>", shown("ScrChat/panelDm/panelList/contentList/Row(Clone)/TxtPreview"));
+            Assert.Equal("1", shown("ScrChat/panelDm/panelList/contentList/Row(Clone)/Badge/TxtCount"));
             // the list alone takes no typing: a thread has to be picked
             Assert.Contains("button ScrChat/btnEnter (not interactable)", Run.Do("show"));
         }
@@ -84,7 +84,7 @@ namespace Game.Tests
                 using (Run.ServerPath("/api/chat/send", refusals[i]))
                 {
                     say("hi");
-                    Assert.Equal(refusals[i + 1], shown("ScrChat/txtNotice"));
+                    Assert.Equal(refusals[i + 1], shown("ScrChat/panelNotice/txtNotice"));
                     Assert.Contains("input ScrChat/ipfChat: \"hi\"", Run.Do("show"));
                     Run.Do("wait 2");
                 }
@@ -104,18 +104,18 @@ namespace Game.Tests
         {
             openChat();
             Run.Do("click ScrChat/btnDm");
-            Run.Do("click ScrChat/contentList/Row(Clone)");
+            Run.Do("click ScrChat/panelDm/panelList/contentList/Row(Clone)");
             string screen = Run.Do("show");
-            Assert.Contains("object ScrChat/panelThread", screen);
-            Assert.Equal("<noparse>KonohaFox</noparse>", shown("ScrChat/txtPeer"));
-            Assert.Contains("<noparse>Hi, want to join our guild?</noparse>", shown("ScrChat/txtThread"));
-            Assert.Equal(Lang.T("Block"), shown("ScrChat/txtBlockPeer"));
-            Assert.DoesNotContain("object ScrChat/badgeDm", screen);
+            Assert.Contains("ScrChat/panelDm/panelThread/", screen);
+            Assert.Equal("<noparse>KonohaFox</noparse>", shown("ScrChat/panelDm/panelThread/txtPeer"));
+            Assert.Contains("<noparse>Hi, want to join our guild?</noparse>", shown("ScrChat/panelDm/panelThread/txtThread"));
+            Assert.Equal(Lang.T("Block"), shown("ScrChat/panelDm/panelThread/txtBlockPeer"));
+            Assert.DoesNotContain("ScrChat/badgeDm/", screen);
             Assert.Equal(55, PlayerPrefs.GetInt("chat_read_1001_3_2001"));
             say("sure");
             Assert.Equal("{\"type\":3,\"toUserId\":2001,\"text\":\"sure\"}", Run.Body("/api/chat/send"));
-            Run.Do("click ScrChat/btnBack");
-            Assert.Contains("object ScrChat/panelList", Run.Do("show"));
+            Run.Do("click ScrChat/panelDm/panelThread/btnBack");
+            Assert.Contains("ScrChat/panelDm/panelList/", Run.Do("show"));
             Assert.DoesNotContain("Row(Clone)/Badge", Run.Do("show"));
         }
 
@@ -124,46 +124,46 @@ namespace Game.Tests
         {
             openChat();
             // beside the name (on the time): nothing
-            Run.Do("click ScrChat/txtSv 200 20");
-            Assert.DoesNotContain("object ScrChat/panelUser", Run.Do("show"));
-            Run.Do("click ScrChat/txtSv 10 20");
-            Assert.Contains("object ScrChat/panelUser", Run.Do("show"));
-            Assert.Equal("<noparse>KonohaFox</noparse>", shown("ScrChat/txtUserName"));
-            Assert.Equal(Lang.T("Block"), shown("ScrChat/txtUserBlock"));
-            Run.Do("click ScrChat/btnUserClose");
-            Assert.DoesNotContain("object ScrChat/panelUser", Run.Do("show"));
+            Run.Do("click ScrChat/panelSv/txtSv 200 20");
+            Assert.DoesNotContain("ScrChat/panelUser/", Run.Do("show"));
+            Run.Do("click ScrChat/panelSv/txtSv 10 20");
+            Assert.Contains("ScrChat/panelUser/", Run.Do("show"));
+            Assert.Equal("<noparse>KonohaFox</noparse>", shown("ScrChat/panelUser/txtUserName"));
+            Assert.Equal(Lang.T("Block"), shown("ScrChat/panelUser/txtUserBlock"));
+            Run.Do("click ScrChat/panelUser/btnUserClose");
+            Assert.DoesNotContain("ScrChat/panelUser/", Run.Do("show"));
             // Message opens the thread with them
-            Run.Do("click ScrChat/txtSv 10 20");
-            Run.Do("click ScrChat/btnUserMessage");
-            Assert.DoesNotContain("object ScrChat/panelUser", Run.Do("show"));
-            Assert.Contains("object ScrChat/panelThread", Run.Do("show"));
-            Assert.Equal("<noparse>KonohaFox</noparse>", shown("ScrChat/txtPeer"));
+            Run.Do("click ScrChat/panelSv/txtSv 10 20");
+            Run.Do("click ScrChat/panelUser/btnUserMessage");
+            Assert.DoesNotContain("ScrChat/panelUser/", Run.Do("show"));
+            Assert.Contains("ScrChat/panelDm/panelThread/", Run.Do("show"));
+            Assert.Equal("<noparse>KonohaFox</noparse>", shown("ScrChat/panelDm/panelThread/txtPeer"));
         }
 
         [Fact]
         public void BlockHidesThePlayerAndUnblockBringsThemBack()
         {
             openChat();
-            Run.Do("click ScrChat/txtSv 10 20");
-            Run.Do("click ScrChat/btnUserBlock");
+            Run.Do("click ScrChat/panelSv/txtSv 10 20");
+            Run.Do("click ScrChat/panelUser/btnUserBlock");
             Assert.Equal("{\"userId\":2001,\"block\":true}", Run.Body("/api/chat/block"));
-            Assert.Equal(Lang.T("Player blocked."), shown("ScrChat/txtNotice"));
-            Assert.DoesNotContain("KonohaFox", shown("ScrChat/txtSv"));
-            Assert.DoesNotContain("object ScrChat/badgeDm", Run.Do("show"));
+            Assert.Equal(Lang.T("Player blocked."), shown("ScrChat/panelNotice/txtNotice"));
+            Assert.DoesNotContain("KonohaFox", shown("ScrChat/panelSv/txtSv"));
+            Assert.DoesNotContain("ScrChat/badgeDm/", Run.Do("show"));
             Run.Do("wait 2");
             // their thread, opened by another screen, offers the unblock
             Run.Do("call ScrChat.Open 3 2001 KonohaFox");
-            Assert.Equal(Lang.T("Unblock"), shown("ScrChat/txtBlockPeer"));
+            Assert.Equal(Lang.T("Unblock"), shown("ScrChat/panelDm/panelThread/txtBlockPeer"));
             using (Run.ServerPath("/api/chat/block", "{\"Result\":0}"))
-                Run.Do("click ScrChat/btnBlockPeer");
-            Assert.Equal(Lang.T("Connection error, please try again."), shown("ScrChat/txtNotice"));
+                Run.Do("click ScrChat/panelDm/panelThread/btnBlockPeer");
+            Assert.Equal(Lang.T("Connection error, please try again."), shown("ScrChat/panelNotice/txtNotice"));
             Run.Do("wait 2");
-            Run.Do("click ScrChat/btnBlockPeer");
+            Run.Do("click ScrChat/panelDm/panelThread/btnBlockPeer");
             Assert.Equal("{\"userId\":2001,\"block\":false}", Run.Body("/api/chat/block"));
-            Assert.Equal(Lang.T("Player unblocked."), shown("ScrChat/txtNotice"));
-            Assert.Equal(Lang.T("Block"), shown("ScrChat/txtBlockPeer"));
+            Assert.Equal(Lang.T("Player unblocked."), shown("ScrChat/panelNotice/txtNotice"));
+            Assert.Equal(Lang.T("Block"), shown("ScrChat/panelDm/panelThread/txtBlockPeer"));
             Run.Do("click ScrChat/btnSv");
-            Assert.Contains("KonohaFox", shown("ScrChat/txtSv"));
+            Assert.Contains("KonohaFox", shown("ScrChat/panelSv/txtSv"));
         }
 
         [Fact]
@@ -180,7 +180,7 @@ namespace Game.Tests
             // a short swipe springs back
             Run.Do("drag ScrChat/panelSlide -100 0");
             Run.Do("wait 1");
-            Assert.Contains("object ScrChat/panelSv", Run.Do("show"));
+            Assert.Contains("ScrChat/panelSv/", Run.Do("show"));
             Run.Do("drag ScrChat/panelSlide -300 0");
             Run.Do("wait 1");
             Assert.DoesNotContain("ScrChat/", Run.Do("show"));
@@ -206,13 +206,13 @@ namespace Game.Tests
                 Assert.DoesNotContain("buy gold", shown("UiChatTicker/txtLine"));
                 // opened with no channel asked for: the private messages, since one is unread
                 Run.Do("call ScrChat.Open 0 0 -");
-                Assert.Contains("object ScrChat/panelDm", Run.Do("show"));
-                Assert.Equal("1", shown("ScrChat/txtBadgeDm"));
-                Assert.Equal("<noparse>SandWall</noparse>", shown("ScrChat/contentList/Row(Clone)/TxtName"));
-                Assert.Equal(Lang.T("You") + ": <noparse>np</noparse>", shown("ScrChat/contentList/Row(Clone)/TxtPreview"));
-                Assert.Equal("1", shown("ScrChat/contentList/Row(Clone)/Badge/TxtCount"));
+                Assert.Contains("ScrChat/panelDm/", Run.Do("show"));
+                Assert.Equal("1", shown("ScrChat/badgeDm/txtBadgeDm"));
+                Assert.Equal("<noparse>SandWall</noparse>", shown("ScrChat/panelDm/panelList/contentList/Row(Clone)/TxtName"));
+                Assert.Equal(Lang.T("You") + ": <noparse>np</noparse>", shown("ScrChat/panelDm/panelList/contentList/Row(Clone)/TxtPreview"));
+                Assert.Equal("1", shown("ScrChat/panelDm/panelList/contentList/Row(Clone)/Badge/TxtCount"));
                 Run.Do("click ScrChat/btnSv");
-                string world = shown("ScrChat/txtSv");
+                string world = shown("ScrChat/panelSv/txtSv");
                 Assert.Contains("Count me in!", world);
                 Assert.Contains("New here!", world);
                 Assert.DoesNotContain("Anyone up", world);

@@ -54,9 +54,9 @@ namespace Game.Tests
                 "text ScrMain/txtGold: \"125.4K\"", "text ScrMain/txtDiamond: \"1350\"", "text ScrMain/txtEnergy: \"42/60\"",
                 "text ScrMain/txtBP: \"7/10\"",
                 // gift-day 1 and gifts 2; the total adds scratch (1) and gifts only
-                "text ScrMain/txtNo3: \"1\"", "text ScrMain/txtNo8: \"2\"", "text ScrMain/txtNoTotal: \"3\"",
+                "text ScrMain/panelNoticeNo3/txtNo3: \"1\"", "text ScrMain/panelNoticeNo8/txtNo8: \"2\"", "text ScrMain/panelNoticeNoTotal/txtNoTotal: \"3\"",
                 "object ScrMain/panelNoticeNo2", "object ScrMain/PanelMainContent/PanelIcon/ImageIcon8",
-                "text ScrMain/txtNoTool: \"2\"", "text ScrMain/txtNoFriend: \"2\"",
+                "text ScrMain/panelNoticeNoTool/txtNoTool: \"2\"", "text ScrMain/panelNoticeNoFriend/txtNoFriend: \"2\"",
                 "object ScrMain/PanelMainContent/PanelIcon/ImageIcon5/ImageNoticeGift",
                 "object ScrMain/PanelMainContent/PanelIcon/ImageIcon6/ImageNoticeMission",
                 // five slots unlocked: cards 6-10 locked
@@ -78,7 +78,7 @@ namespace Game.Tests
             foreach (string badge in new[] { "ImageIcon5/ImageNoticeGift", "ImageIcon6/ImageNoticeMission", "ImageIcon8" })
                 Assert.DoesNotContain("object ScrMain/PanelMainContent/PanelIcon/" + badge + "\n", screen);
             foreach (string panel in new[] { "panelNoticeNo2", "panelNoticeNo3", "panelNoticeNo8", "panelNoticeNoTotal", "panelNoticeNoTool", "panelNoticeNoFriend" })
-                Assert.DoesNotContain("object ScrMain/" + panel + "\n", screen);
+                Assert.DoesNotContain(" ScrMain/" + panel + (panel == "panelNoticeNo2" ? "\n" : "/"), screen);
         }
 
         [Fact]
@@ -144,9 +144,9 @@ namespace Game.Tests
             Run.Do("call ScrNewbie.Close");
             Run.Do("click ScrMain/btnHouse2");
             Run.Do("click ScrMain/btnEnter2");
-            Assert.Contains("object ScrMain/panelHouse2", Run.Do("show"));
-            Run.Do("click ScrMain/btnClosePanel2");
-            Assert.DoesNotContain("object ScrMain/panelHouse2", Run.Do("show"));
+            Assert.Contains("ScrMain/panelHouse2/", Run.Do("show"));
+            Run.Do("click ScrMain/panelHouse2/btnClosePanel2");
+            Assert.DoesNotContain("ScrMain/panelHouse2/", Run.Do("show"));
 
             Run.Do("click ScrMain/btnHouse1");
             Run.Do("wait 6");
@@ -179,14 +179,14 @@ namespace Game.Tests
             Run.Do("click ScrMain/btnHouse4");
             Run.Do("click ScrMain/btnEnter4");
             string screen = Run.Do("show");
-            Assert.Contains("text ScrMain/txtNotice: \"+10 " + Lang.T("Energy") + "   +1,200 " + Lang.T("Gold") + "\"", screen);
+            Assert.Contains("text ScrMain/panelNotice/txtNotice: \"+10 " + Lang.T("Energy") + "   +1,200 " + Lang.T("Gold") + "\"", screen);
             Assert.Contains("text ScrMain/txtEnergy: \"52/60\"", screen);
             Assert.Contains("text ScrMain/txtGold: \"126.6K\"", screen);
             Run.Do("wait 2");
             Run.Do("click ScrMain/btnHouse5");
             Run.Do("click ScrMain/btnEnter5");
             screen = Run.Do("show");
-            Assert.Contains("text ScrMain/txtNotice: \"+2 BP\"", screen);
+            Assert.Contains("text ScrMain/panelNotice/txtNotice: \"+2 BP\"", screen);
             Assert.Contains("text ScrMain/txtBP: \"9/10\"", screen);
         }
 
@@ -205,7 +205,7 @@ namespace Game.Tests
             // accepted with gold only: the gold line alone
             using (Run.Procedure("P2GetEnergy", "[[{\"Result\":1,\"Gold\":2125400,\"Energy\":52,\"Gained\":0,\"Saved\":0}]]"))
                 collect(4, null);
-            Assert.Contains("text ScrMain/txtNotice: \"+2M " + Lang.T("Gold") + "\"", Run.Do("show"));
+            Assert.Contains("text ScrMain/panelNotice/txtNotice: \"+2M " + Lang.T("Gold") + "\"", Run.Do("show"));
             Assert.Contains("text ScrMain/txtGold: \"2.1M\"", Run.Do("show"));
         }
 
@@ -214,7 +214,7 @@ namespace Game.Tests
             Run.Do("wait 2");
             Run.Do("click ScrMain/btnHouse" + house);
             Run.Do("click ScrMain/btnEnter" + house);
-            if (notice != null) Assert.Equal(Lang.T(notice), Shown("ScrMain/txtNotice"));
+            if (notice != null) Assert.Equal(Lang.T(notice), Shown("ScrMain/panelNotice/txtNotice"));
         }
 
         [Fact]
@@ -296,10 +296,14 @@ namespace Game.Tests
             Run.Do("drag ScrSetting/sldMusic -60 0");
             Assert.Equal("40%", Shown("ScrSetting/txtMusic"));
             Assert.Equal(0.4f, PlayerPrefs.GetFloat("musicVol"), 3);
+            // the main screen's music plays at that volume
+            Assert.True(AudioPlayerManager.bgAudio2.isPlaying);
+            Assert.Equal(0.4f, AudioPlayerManager.bgAudio2.volume, 3);
             Run.Do("click ScrSetting/btnMusicIcon");
             Assert.Equal("0%", Shown("ScrSetting/txtMusic"));
             Assert.Contains("object ScrSetting/imgMusicMute", Run.Do("show"));
             Assert.Equal(1, PlayerPrefs.GetInt("music"));
+            Assert.False(AudioPlayerManager.bgAudio2.isPlaying);
             // unmuting brings back the volume before the mute
             Run.Do("click ScrSetting/btnMusicIcon");
             Assert.Equal("40%", Shown("ScrSetting/txtMusic"));
@@ -346,13 +350,13 @@ namespace Game.Tests
             Assert.DoesNotContain("P1Code", string.Join(" ", Server.Requests.Select(r => r.Body)));
             Run.Do("type ScrSetting/ipfCode NINJA'26");
             Run.Do("click ScrSetting/btnCode");
-            Assert.Equal(Lang.T("Received"), Shown("ScrSetting/txtNotice"));
+            Assert.Equal(Lang.T("Received"), Shown("ScrSetting/panelNotice/txtNotice"));
             Assert.Equal("{\"sql\":\"EXECUTE dbo.P1Code @Code = N'NINJA''26'\"}", Run.Body("/api/sql/scalar"));
             foreach (var answer in new[] { "2 Previously used code!", "0 Failed!" })
                 using (Run.Procedure("P1Code", "[[{\"Result\":" + answer.Substring(0, 1) + "}]]"))
                 {
                     Run.Do("click ScrSetting/btnCode");
-                    Assert.Equal(Lang.T(answer.Substring(2)), Shown("ScrSetting/txtNotice"));
+                    Assert.Equal(Lang.T(answer.Substring(2)), Shown("ScrSetting/panelNotice/txtNotice"));
                 }
         }
 
@@ -415,8 +419,8 @@ namespace Game.Tests
         static void rename(string name)
         {
             Run.Do("click ScrInfo/btnRename");
-            if (name != null) Run.Do("type ScrInfo/ipfRename " + name);
-            Run.Do("click ScrInfo/btnRenameConfirm");
+            if (name != null) Run.Do("type ScrInfo/panelRename/ipfRename " + name);
+            Run.Do("click ScrInfo/panelRename/btnRenameConfirm");
         }
 
         [Fact]
@@ -424,33 +428,34 @@ namespace Game.Tests
         {
             toInfo();
             rename(null);
-            Assert.Equal(Lang.T("Please enter your name!"), Shown("ScrInfo/txtError"));
+            Assert.Equal(Lang.T("Please enter your name!"), Shown("ScrInfo/panelRename/txtError"));
             using (Run.Procedure("P1UserNameCheck", "[[{\"Result\":2}]]"))
                 rename("Itachi");
-            Assert.Equal(Lang.T("Name already exists!"), Shown("ScrInfo/txtError"));
-            Assert.DoesNotContain("object ScrInfo/panelYesNo", Run.Do("show"));
+            Assert.Equal(Lang.T("Name already exists!"), Shown("ScrInfo/panelRename/txtError"));
+            // the question's Confirm is hidden with it
+            Assert.Equal("ScrInfo/panelYesNo/btnYesNoConfirm is not active", Run.Do("click ScrInfo/panelYesNo/btnYesNoConfirm"));
             foreach (var answer in new[] { "3 Not enough Diamond!", "2 Name already exists!", "0 Rename failed!" })
                 using (Run.Procedure("P1UserRename", "[[{\"Result\":" + answer.Substring(0, 1) + ",\"NewDiamond\":350}]]"))
                 {
                     rename("Itachi");
-                    Run.Do("click ScrInfo/btnYesNoConfirm");
-                    Assert.Equal(Lang.T(answer.Substring(2)), Shown("ScrInfo/txtError"));
+                    Run.Do("click ScrInfo/panelYesNo/btnYesNoConfirm");
+                    Assert.Equal(Lang.T(answer.Substring(2)), Shown("ScrInfo/panelRename/txtError"));
                 }
             // no: the dialog closes and nothing is spent
             rename("Sasuke");
-            Assert.Equal(Lang.T("Use 1000 Diamond to change your name?"), Shown("ScrInfo/txtYesNo"));
-            Run.Do("click ScrInfo/btnYesNoReject");
-            Assert.DoesNotContain("object ScrInfo/panelYesNo", Run.Do("show"));
+            Assert.Equal(Lang.T("Use 1000 Diamond to change your name?"), Shown("ScrInfo/panelYesNo/txtYesNo"));
+            Run.Do("click ScrInfo/panelYesNo/btnYesNoReject");
+            Assert.DoesNotContain("ScrInfo/panelYesNo/", Run.Do("show"));
             Assert.Equal("{\"sql\":\"EXECUTE dbo.P1UserNameCheck @Name = N'Sasuke'\"}", Run.Body("/api/sql/row"));
 
-            Run.Do("click ScrInfo/btnRenameConfirm");
-            Run.Do("click ScrInfo/btnYesNoConfirm");
+            Run.Do("click ScrInfo/panelRename/btnRenameConfirm");
+            Run.Do("click ScrInfo/panelYesNo/btnYesNoConfirm");
             Assert.Equal("{\"sql\":\"EXECUTE dbo.P1UserRename @Name = N'Sasuke'\"}", Run.Body("/api/sql/row"));
             string screen = Run.Do("show");
-            Assert.Contains(Run.Text("ScrInfo/txtNotice", "Name changed successfully!"), screen);
+            Assert.Contains(Run.Text("ScrInfo/panelNotice/txtNotice", "Name changed successfully!"), screen);
             Assert.Contains("text ScrInfo/txtName: \"Sasuke\"", screen);
             Assert.Contains("text ScrInfo/txtDiamond: \"350\"", screen);
-            Assert.DoesNotContain("object ScrInfo/panelRename", screen);
+            Assert.DoesNotContain("ScrInfo/panelRename/", screen);
             // the main bars follow
             Assert.Contains("text ScrMain/txtName: \"Sasuke\"", screen);
             Assert.Contains("text ScrMain/txtDiamond: \"350\"", screen);

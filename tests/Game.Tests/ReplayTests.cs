@@ -564,16 +564,22 @@ namespace Game.Tests
             {
                 oldOpen("SceneReplay");
                 var slash = EngineHost.Find("ScrReplay/panelBattle/clashAnimator/fightImage").GetComponent<Image>();
+                var me = (RectTransform)EngineHost.Find("ScrReplay/panelBattle/viewBottom/rect").transform;
+                float home = me.anchoredPosition.y, reach = home;
                 var seen = new System.Collections.Generic.List<string>();
                 var clock = Stopwatch.StartNew();
                 while (!up("ScrReplay/panelEnd") && clock.Elapsed.TotalSeconds < 30)
                 {
                     EngineHost.Frame();
+                    reach = Mathf.Max(reach, me.anchoredPosition.y);
                     if (slash.enabled && (seen.Count == 0 || seen[seen.Count - 1] != slash.sprite.name)) seen.Add(slash.sprite.name);
                 }
                 // Two knockouts, each 6 frames over 0.6 s.
                 var frames = Enumerable.Range(0, 6).Select(i => "fightFrames[" + i + "]");
                 Assert.Equal(frames.Concat(frames), seen);
+                // My fighter rushed up at the enemy's side and came back.
+                Assert.True(reach > home + 200f);
+                Assert.Equal(home, me.anchoredPosition.y);
             }
         }
 

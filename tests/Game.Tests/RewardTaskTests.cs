@@ -336,7 +336,9 @@ namespace Game.Tests
             using (Run.ServerPath("/api/battle", "{\"Error\": \"NoEnergy\", \"Id\": 0}"))
                 Run.Do("click " + Mission + "ButtonExecute");
             Assert.False(SceneManager.GetSceneByName("SceneReplay_9vs9").IsValid());
-            Assert.Contains(Run.Text("ScrTaskDetail/PrefabBeforePlot(Clone)/txtFight", "Fight"), Run.Do("show"));
+            string screen = Run.Do("show");
+            Assert.Contains(Run.Text("ScrTaskDetail/PrefabBeforePlot(Clone)/txtFight", "Fight"), screen);
+            Assert.Contains(Run.Text("ScrTaskDetail/PrefabBeforePlot(Clone)/txtTitle", "Not enough Energy!"), screen);
         }
 
         [Fact]

@@ -29,10 +29,19 @@ namespace Game.Tests
             toLogin();
             Run.Do("type ScrLogin/ipfUNameL kakashi");
             Run.Do("click ScrLogin/btnLoginL");
-            Assert.Contains(Run.Text("ScrLogin/txtNotice", "Login failed!"), Run.Do("show"));
+            Assert.Contains(Run.Text("ScrLogin/panelNotice/txtNotice", "Login failed!"), Run.Do("show"));
             Assert.DoesNotContain("/api/session/login", Run.Paths);
 
             Run.Do("type ScrLogin/ipfPassL secret");
+            // The eye shows the typed password and hides it again.
+            const string Mirror = "text InputMirrorCanvas/Panel/Value: \"<noparse>";
+            Assert.Contains(Mirror + "******<", Run.Do("show"));
+            Run.Do("click ScrLogin/ipfPassL/eyeToggleL");
+            Run.Do("click ScrLogin/ipfPassL");
+            Assert.Contains(Mirror + "secret<", Run.Do("show"));
+            Run.Do("click ScrLogin/ipfPassL/eyeToggleL");
+            Run.Do("click ScrLogin/ipfPassL");
+            Assert.Contains(Mirror + "******<", Run.Do("show"));
             Run.Do("click ScrLogin/tglRememberL");
             Run.Do("click ScrLogin/btnLoginL");
             Assert.Equal("SceneSelectSv", Run.Scene);
@@ -59,18 +68,18 @@ namespace Game.Tests
             using (Run.ServerPath("/api/session/login", "{\"result\":\"2\"}"))
             {
                 loginAttempt();
-                Assert.Contains(Run.Text("ScrLogin/txtNotice", "Account is locked!"), Run.Do("show"));
+                Assert.Contains(Run.Text("ScrLogin/panelNotice/txtNotice", "Account is locked!"), Run.Do("show"));
             }
             using (Run.ServerPath("/api/session/login", "{\"$status\":429}"))
             {
                 loginAttempt();
-                Assert.Contains(Run.Text("ScrLogin/txtNotice", "Too many attempts, please wait a minute!"), Run.Do("show"));
+                Assert.Contains(Run.Text("ScrLogin/panelNotice/txtNotice", "Too many attempts, please wait a minute!"), Run.Do("show"));
             }
             Run.ServerDown();
             try
             {
                 loginAttempt();
-                Assert.Contains(Run.Text("ScrLogin/txtNotice", "Can't connect server!"), Run.Do("show"));
+                Assert.Contains(Run.Text("ScrLogin/panelNotice/txtNotice", "Can't connect server!"), Run.Do("show"));
             }
             finally { Run.ServerUp(); }
         }
@@ -92,11 +101,11 @@ namespace Game.Tests
             {
                 Lang.SetVietnamese(false);
                 toLogin();
-                Run.Do("type ScrLogin/ddLanguage 1");
+                Run.Do("type ScrLogin/ddLanguage Tiếng Việt");
                 Assert.True(Lang.IsVietnamese);
                 Assert.Equal(1, PlayerPrefs.GetInt("Lang_IsVietnamese"));
                 Assert.Equal("SceneLogin", Run.Scene);
-                Assert.Contains("dropdown ScrLogin/ddLanguage: 1", Run.Do("show"));
+                Assert.Contains("dropdown ScrLogin/ddLanguage: 1 \"Tiếng Việt\"", Run.Do("show"));
             }
             finally { Lang.SetVietnamese(was); }
         }
@@ -106,20 +115,20 @@ namespace Game.Tests
         {
             toLogin();
             Run.Do("click ScrLogin/btnRegisterL");
-            Assert.Contains("object ScrLogin/panelRegister", Run.Do("show"));
-            Run.Do("type ScrLogin/ipfUNameR sakura");
-            Run.Do("type ScrLogin/ipfPassR abc123");
-            Run.Do("type ScrLogin/ipfPass2R abc124");
-            Run.Do("click ScrLogin/btnRegisterR");
-            Assert.Contains(Run.Text("ScrLogin/txtNotice", "Register failed!"), Run.Do("show"));
+            Assert.Contains("ScrLogin/panelRegister/", Run.Do("show"));
+            Run.Do("type ScrLogin/panelRegister/ipfUNameR sakura");
+            Run.Do("type ScrLogin/panelRegister/ipfPassR abc123");
+            Run.Do("type ScrLogin/panelRegister/ipfPass2R abc124");
+            Run.Do("click ScrLogin/panelRegister/btnRegisterR");
+            Assert.Contains(Run.Text("ScrLogin/panelNotice/txtNotice", "Register failed!"), Run.Do("show"));
             Assert.DoesNotContain("/api/session/register", Run.Paths);
 
-            Run.Do("type ScrLogin/ipfPass2R abc123");
-            Run.Do("click ScrLogin/btnRegisterR");
+            Run.Do("type ScrLogin/panelRegister/ipfPass2R abc123");
+            Run.Do("click ScrLogin/panelRegister/btnRegisterR");
             string screen = Run.Do("show");
-            Assert.Contains(Run.Text("ScrLogin/txtNotice", "Registered!"), screen);
+            Assert.Contains(Run.Text("ScrLogin/panelNotice/txtNotice", "Registered!"), screen);
             Assert.Contains("input ScrLogin/ipfUNameL: \"sakura\"", screen);
-            Assert.DoesNotContain("object ScrLogin/panelRegister", screen);
+            Assert.DoesNotContain("ScrLogin/panelRegister/", screen);
         }
 
         [Fact]
@@ -128,9 +137,9 @@ namespace Game.Tests
             toLogin();
             Run.Do("click ScrLogin/btnFogotL");
             string screen = Run.Do("show");
-            Assert.Contains("object ScrLogin/panelFogot", screen);
+            Assert.Contains("ScrLogin/panelFogot/", screen);
             Assert.DoesNotContain("object ScrLogin/panelLogin", screen);
-            Run.Do("click ScrLogin/btnLoginF");
+            Run.Do("click ScrLogin/panelFogot/btnLoginF");
             Assert.Contains("object ScrLogin/panelLogin", Run.Do("show"));
         }
 
@@ -141,7 +150,7 @@ namespace Game.Tests
             Assert.Contains("dropdown ScrSelectSv/drdServer: 0 \"S1 - Konoha\"", Run.Do("show"));
             Run.Do("type ScrSelectSv/drdServer S2 - Suna");
             Run.Do("click ScrSelectSv/StartBeat/btnSelect");
-            Assert.Contains(Run.Text("ScrSelectSv/txtNotice", "Server under maintenance!"), Run.Do("show"));
+            Assert.Contains(Run.Text("ScrSelectSv/panelNotice/txtNotice", "Server under maintenance!"), Run.Do("show"));
             Run.Do("type ScrSelectSv/drdServer S3 - Kiri");
             Run.Do("click ScrSelectSv/StartBeat/btnSelect");
             Assert.Contains(string.Format(Lang.T("Server opens at: {0} on {1}."), "19h30", "01/03/2027"), Run.Do("show"));
@@ -149,7 +158,7 @@ namespace Game.Tests
             {
                 Run.Do("type ScrSelectSv/drdServer S1 - Konoha");
                 Run.Do("click ScrSelectSv/StartBeat/btnSelect");
-                Assert.Contains(Run.Text("ScrSelectSv/txtNotice", "Account is being used on this server!"), Run.Do("show"));
+                Assert.Contains(Run.Text("ScrSelectSv/panelNotice/txtNotice", "Account is being used on this server!"), Run.Do("show"));
             }
             Run.Do("click ScrSelectSv/StartBeat/btnSelect");
             Assert.Equal("SceneMain", Run.Scene);
@@ -160,10 +169,10 @@ namespace Game.Tests
         static void changePass(string newPass, string repeat)
         {
             Run.Do("click ScrSelectSv/btnToChangePass");
-            Run.Do("type ScrSelectSv/ipfOldPass secret");
-            Run.Do("type ScrSelectSv/ipfNewPass " + newPass);
-            Run.Do("type ScrSelectSv/ipfNewPass2 " + repeat);
-            Run.Do("click ScrSelectSv/btnChangePass");
+            Run.Do("type ScrSelectSv/panelChangePass/ipfOldPass secret");
+            Run.Do("type ScrSelectSv/panelChangePass/ipfNewPass " + newPass);
+            Run.Do("type ScrSelectSv/panelChangePass/ipfNewPass2 " + repeat);
+            Run.Do("click ScrSelectSv/panelChangePass/btnChangePass");
         }
 
         [Fact]
@@ -172,9 +181,9 @@ namespace Game.Tests
             login();
             PlayerPrefs.SetString("RememberToken", "remember-token-1");
             changePass("secret2", "secret3");
-            Assert.Contains(Run.Text("ScrSelectSv/txtNotice", "Change password failed!"), Run.Do("show"));
+            Assert.Contains(Run.Text("ScrSelectSv/panelNotice/txtNotice", "Change password failed!"), Run.Do("show"));
             changePass("secret2", "secret2");
-            Assert.Contains(Run.Text("ScrSelectSv/txtNotice", "Changed"), Run.Do("show"));
+            Assert.Contains(Run.Text("ScrSelectSv/panelNotice/txtNotice", "Changed"), Run.Do("show"));
             Assert.False(PlayerPrefs.HasKey("RememberToken"));
         }
 
@@ -189,7 +198,7 @@ namespace Game.Tests
             Assert.Equal("SceneNewUser", Run.Scene);
             Run.Do("wait 2");
             Run.Do("click ScrNewUser/btnNewUser");
-            Assert.Contains(Run.Text("ScrNewUser/txtNotice", "Create failed!"), Run.Do("show"));
+            Assert.Contains(Run.Text("ScrNewUser/panelNotice/txtNotice", "Create failed!"), Run.Do("show"));
             Run.Do("click ScrNewUser/Cards/Card1");
             Run.Do("wait 1");
             Run.Do("type ScrNewUser/ipfName Sasuke99");
@@ -211,7 +220,7 @@ namespace Game.Tests
             Assert.Null(Session.Token);
             Assert.Null(Session.UName);
             Assert.False(Session.Expired);
-            Assert.Contains(Run.Text("ScrLogin/txtNotice", "Session expired, please login again!"), Run.Do("show"));
+            Assert.Contains(Run.Text("ScrLogin/panelNotice/txtNotice", "Session expired, please login again!"), Run.Do("show"));
         }
 
         [Fact]

@@ -136,6 +136,7 @@ namespace Game.Tests
                 Assert.Contains("button " + Body + "/btnShowDelete", screen);
                 Assert.DoesNotContain(Body + "/btnClaim", screen);
                 Run.Do("click " + Body + "/btnShowDelete");
+                Assert.Contains(Run.Text("ScrMail/panelDelete/TextQuestion", "Delete?"), Run.Do("show"));
                 Run.Do("click ScrMail/panelDelete/btnReject");
                 Assert.DoesNotContain("ScrMail/panelDelete", Run.Do("show"));
                 Run.Do("click " + Body + "/btnShowDelete");
@@ -150,7 +151,7 @@ namespace Game.Tests
         {
             Run.Open("SceneMail");
             Run.Do("click ScrMail/ButtonDeleteAll");
-            Assert.Contains(Lang.T("Delete all mails without gifts?"), Run.Do("show"));
+            Assert.Contains(Run.Text("ScrMail/panelDelete/TextQuestion", "Delete all mails without gifts?"), Run.Do("show"));
             Run.Do("click ScrMail/panelDelete/btnReject");
             Assert.DoesNotContain("EXECUTE dbo.P0DeleteMailAll", Social.Sql);
             Run.Do("click ScrMail/ButtonDeleteAll");
