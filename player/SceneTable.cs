@@ -19,10 +19,12 @@ namespace Player
                 { "SceneCheckUpdate", new SceneSpec(typeof(ScrCheckUpdate), typeof(AudioPlayerManager)).Inactive("panelNotice")
                     .Set<AudioPlayerManager>(m => { music(m.bgSound); music(m.bgSound2); }) },
                 { "SceneLogin", new SceneSpec(typeof(ScrLogin)).Inactive("panelFogot", "panelRegister", "panelNotice")
-                    .Under("ipfPassL", "eyeToggleL").Under("panelFogot", "btnLoginF").Under("panelNotice", "txtNotice")
+                    .Under("panelLogin", "ipfUNameL", "ipfPassL", "tglRememberL", "btnLoginL", "btnRegisterL", "btnFogotL")
+                    .Under("panelLogin/ipfPassL", "eyeToggleL").Under("panelFogot", "btnLoginF").Under("panelNotice", "txtNotice")
                     .Under("panelRegister", "ipfUNameR", "ipfPassR", "ipfPass2R", "btnRegisterR", "btnLoginR")
                     .Set<ScrLogin>(s => { password(s.ipfPassL, s.ipfPassR, s.ipfPass2R); s.ddLanguage.AddOptions(new List<string> { "English", "Tiếng Việt" }); }) },
                 { "SceneSelectSv", new SceneSpec(typeof(ScrSelectSv)).Inactive("panelChangePass", "panelNotice").Under("panelNotice", "txtNotice")
+                    .Under("panelSv", "drdServer", "btnSelect", "btnToChangePass", "btnBack2")
                     .Under("panelChangePass", "ipfOldPass", "ipfNewPass", "ipfNewPass2", "btnChangePass", "btnBack")
                     .Set<ScrSelectSv>(s => password(s.ipfOldPass, s.ipfNewPass, s.ipfNewPass2)) },
                 { "SceneNewUser", new SceneSpec(typeof(ScrNewUser)).Inactive("panelNotice").Under("panelNotice", "txtNotice") },

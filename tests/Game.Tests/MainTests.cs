@@ -395,10 +395,10 @@ namespace Game.Tests
             Assert.Null(Session.Token);
             Assert.Equal(0, ScrSelectSv.SvValue);
             Assert.Contains("/api/session/logout", Run.Paths);
-            Run.Do("type ScrLogin/ipfUNameL kakashi");
-            Run.Do("type ScrLogin/ipfPassL secret");
-            Run.Do("click ScrLogin/btnLoginL");
-            Run.Do("click ScrSelectSv/StartBeat/btnSelect");
+            Run.Do("type ScrLogin/panelLogin/ipfUNameL kakashi");
+            Run.Do("type ScrLogin/panelLogin/ipfPassL secret");
+            Run.Do("click ScrLogin/panelLogin/btnLoginL");
+            Run.Do("click ScrSelectSv/panelSv/StartBeat/btnSelect");
             Assert.Equal("SceneMain", Run.Scene);
             string[] paths = Run.Paths;
             int logout = Array.LastIndexOf(paths, "/api/session/logout");

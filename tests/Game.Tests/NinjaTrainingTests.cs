@@ -222,8 +222,8 @@ namespace Game.Tests
         {
             Run.ServerUp();
             string prefs = Path.GetTempFileName();
-            string toAscend = "wait\ntype ScrLogin/ipfUNameL kakashi\ntype ScrLogin/ipfPassL secret\nclick ScrLogin/btnLoginL\n"
-                + "click ScrSelectSv/StartBeat/btnSelect\ncall ToScene.LoadScene SceneNinjaAscend\nclick ScrNinjaAscend/btnOpenPicker\n"
+            string toAscend = "wait\ntype ScrLogin/panelLogin/ipfUNameL kakashi\ntype ScrLogin/panelLogin/ipfPassL secret\nclick ScrLogin/panelLogin/btnLoginL\n"
+                + "click ScrSelectSv/panelSv/StartBeat/btnSelect\ncall ToScene.LoadScene SceneNinjaAscend\nclick ScrNinjaAscend/btnOpenPicker\n"
                 + "click ScrNinjaAscend/panelPicker/contentPicker/rootPickerItem(Clone)\n";
             player(prefs, toAscend + "click ScrNinjaAscend/ToggleAuto\nquit\n");
             Assert.Contains("toggle ScrNinjaAscend/ToggleAuto: on", player(prefs, toAscend + "show\nquit\n"));

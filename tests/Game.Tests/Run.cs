@@ -81,10 +81,10 @@ namespace Game.Tests
         {
             Player();
             Do("wait");
-            Do("type ScrLogin/ipfUNameL kakashi");
-            Do("type ScrLogin/ipfPassL secret");
-            Do("click ScrLogin/btnLoginL");
-            Do("click ScrSelectSv/StartBeat/btnSelect");
+            Do("type ScrLogin/panelLogin/ipfUNameL kakashi");
+            Do("type ScrLogin/panelLogin/ipfPassL secret");
+            Do("click ScrLogin/panelLogin/btnLoginL");
+            Do("click ScrSelectSv/panelSv/StartBeat/btnSelect");
             Assert.Equal("SceneMain", Scene);
         }
 

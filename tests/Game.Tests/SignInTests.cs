@@ -17,9 +17,9 @@ namespace Game.Tests
         static void login()
         {
             toLogin();
-            Run.Do("type ScrLogin/ipfUNameL kakashi");
-            Run.Do("type ScrLogin/ipfPassL secret");
-            Run.Do("click ScrLogin/btnLoginL");
+            Run.Do("type ScrLogin/panelLogin/ipfUNameL kakashi");
+            Run.Do("type ScrLogin/panelLogin/ipfPassL secret");
+            Run.Do("click ScrLogin/panelLogin/btnLoginL");
             Assert.Equal("SceneSelectSv", Run.Scene);
         }
 
@@ -27,23 +27,23 @@ namespace Game.Tests
         public void LoginRemembersTheTokenAndTurnsAwayAnEmptyPassword()
         {
             toLogin();
-            Run.Do("type ScrLogin/ipfUNameL kakashi");
-            Run.Do("click ScrLogin/btnLoginL");
+            Run.Do("type ScrLogin/panelLogin/ipfUNameL kakashi");
+            Run.Do("click ScrLogin/panelLogin/btnLoginL");
             Assert.Contains(Run.Text("ScrLogin/panelNotice/txtNotice", "Login failed!"), Run.Do("show"));
             Assert.DoesNotContain("/api/session/login", Run.Paths);
 
-            Run.Do("type ScrLogin/ipfPassL secret");
+            Run.Do("type ScrLogin/panelLogin/ipfPassL secret");
             // The eye shows the typed password and hides it again.
             const string Mirror = "text InputMirrorCanvas/Panel/Value: \"<noparse>";
             Assert.Contains(Mirror + "******<", Run.Do("show"));
-            Run.Do("click ScrLogin/ipfPassL/eyeToggleL");
-            Run.Do("click ScrLogin/ipfPassL");
+            Run.Do("click ScrLogin/panelLogin/ipfPassL/eyeToggleL");
+            Run.Do("click ScrLogin/panelLogin/ipfPassL");
             Assert.Contains(Mirror + "secret<", Run.Do("show"));
-            Run.Do("click ScrLogin/ipfPassL/eyeToggleL");
-            Run.Do("click ScrLogin/ipfPassL");
+            Run.Do("click ScrLogin/panelLogin/ipfPassL/eyeToggleL");
+            Run.Do("click ScrLogin/panelLogin/ipfPassL");
             Assert.Contains(Mirror + "******<", Run.Do("show"));
-            Run.Do("click ScrLogin/tglRememberL");
-            Run.Do("click ScrLogin/btnLoginL");
+            Run.Do("click ScrLogin/panelLogin/tglRememberL");
+            Run.Do("click ScrLogin/panelLogin/btnLoginL");
             Assert.Equal("SceneSelectSv", Run.Scene);
             Assert.Equal("{\"uname\":\"kakashi\",\"remember\":true,\"password\":\"secret\"}", Run.Body("/api/session/login"));
             Assert.Equal("kakashi", Session.UName);
@@ -55,9 +55,9 @@ namespace Game.Tests
         {
             toLogin("UName=kakashi", "RememberToken=remember-token-1");
             string screen = Run.Do("show");
-            Assert.Contains("input ScrLogin/ipfPassL: \"********\"", screen);
-            Assert.Contains("toggle ScrLogin/tglRememberL: on", screen);
-            Run.Do("click ScrLogin/btnLoginL");
+            Assert.Contains("input ScrLogin/panelLogin/ipfPassL: \"********\"", screen);
+            Assert.Contains("toggle ScrLogin/panelLogin/tglRememberL: on", screen);
+            Run.Do("click ScrLogin/panelLogin/btnLoginL");
             Assert.Equal("SceneSelectSv", Run.Scene);
             Assert.Contains("\"rememberToken\":\"remember-token-1\"", Run.Body("/api/session/login"));
         }
@@ -87,9 +87,9 @@ namespace Game.Tests
         static void loginAttempt()
         {
             if (Run.Scene != "SceneLogin") toLogin();
-            Run.Do("type ScrLogin/ipfUNameL kakashi");
-            Run.Do("type ScrLogin/ipfPassL secret");
-            Run.Do("click ScrLogin/btnLoginL");
+            Run.Do("type ScrLogin/panelLogin/ipfUNameL kakashi");
+            Run.Do("type ScrLogin/panelLogin/ipfPassL secret");
+            Run.Do("click ScrLogin/panelLogin/btnLoginL");
             Assert.Equal("SceneLogin", Run.Scene);
         }
 
@@ -114,7 +114,7 @@ namespace Game.Tests
         public void RegisterChecksTheRepeatAndFillsTheLogin()
         {
             toLogin();
-            Run.Do("click ScrLogin/btnRegisterL");
+            Run.Do("click ScrLogin/panelLogin/btnRegisterL");
             Assert.Contains("ScrLogin/panelRegister/", Run.Do("show"));
             Run.Do("type ScrLogin/panelRegister/ipfUNameR sakura");
             Run.Do("type ScrLogin/panelRegister/ipfPassR abc123");
@@ -127,7 +127,7 @@ namespace Game.Tests
             Run.Do("click ScrLogin/panelRegister/btnRegisterR");
             string screen = Run.Do("show");
             Assert.Contains(Run.Text("ScrLogin/panelNotice/txtNotice", "Registered!"), screen);
-            Assert.Contains("input ScrLogin/ipfUNameL: \"sakura\"", screen);
+            Assert.Contains("input ScrLogin/panelLogin/ipfUNameL: \"sakura\"", screen);
             Assert.DoesNotContain("ScrLogin/panelRegister/", screen);
         }
 
@@ -135,32 +135,32 @@ namespace Game.Tests
         public void ForgotPasswordPanelOpensAndGoesBack()
         {
             toLogin();
-            Run.Do("click ScrLogin/btnFogotL");
+            Run.Do("click ScrLogin/panelLogin/btnFogotL");
             string screen = Run.Do("show");
             Assert.Contains("ScrLogin/panelFogot/", screen);
-            Assert.DoesNotContain("object ScrLogin/panelLogin", screen);
+            Assert.DoesNotContain("ScrLogin/panelLogin/", screen);
             Run.Do("click ScrLogin/panelFogot/btnLoginF");
-            Assert.Contains("object ScrLogin/panelLogin", Run.Do("show"));
+            Assert.Contains("ScrLogin/panelLogin/", Run.Do("show"));
         }
 
         [Fact]
         public void ServerSelectTurnsAwayClosedAndBusyServersAndEntersAnOpenOne()
         {
             login();
-            Assert.Contains("dropdown ScrSelectSv/drdServer: 0 \"S1 - Konoha\"", Run.Do("show"));
-            Run.Do("type ScrSelectSv/drdServer S2 - Suna");
-            Run.Do("click ScrSelectSv/StartBeat/btnSelect");
+            Assert.Contains("dropdown ScrSelectSv/panelSv/drdServer: 0 \"S1 - Konoha\"", Run.Do("show"));
+            Run.Do("type ScrSelectSv/panelSv/drdServer S2 - Suna");
+            Run.Do("click ScrSelectSv/panelSv/StartBeat/btnSelect");
             Assert.Contains(Run.Text("ScrSelectSv/panelNotice/txtNotice", "Server under maintenance!"), Run.Do("show"));
-            Run.Do("type ScrSelectSv/drdServer S3 - Kiri");
-            Run.Do("click ScrSelectSv/StartBeat/btnSelect");
+            Run.Do("type ScrSelectSv/panelSv/drdServer S3 - Kiri");
+            Run.Do("click ScrSelectSv/panelSv/StartBeat/btnSelect");
             Assert.Contains(string.Format(Lang.T("Server opens at: {0} on {1}."), "19h30", "01/03/2027"), Run.Do("show"));
             using (Run.ServerPath("/api/session/select-server", "{\"result\":\"-1\"}"))
             {
-                Run.Do("type ScrSelectSv/drdServer S1 - Konoha");
-                Run.Do("click ScrSelectSv/StartBeat/btnSelect");
+                Run.Do("type ScrSelectSv/panelSv/drdServer S1 - Konoha");
+                Run.Do("click ScrSelectSv/panelSv/StartBeat/btnSelect");
                 Assert.Contains(Run.Text("ScrSelectSv/panelNotice/txtNotice", "Account is being used on this server!"), Run.Do("show"));
             }
-            Run.Do("click ScrSelectSv/StartBeat/btnSelect");
+            Run.Do("click ScrSelectSv/panelSv/StartBeat/btnSelect");
             Assert.Equal("SceneMain", Run.Scene);
             Assert.Equal("{\"sql\":\"EXECUTE dbo.P0SelectSv @UName = N'kakashi', @SvValue = 1, @Id = 1001\"}", Run.Body("/api/sql/nonquery"));
             Assert.Contains("/api/animation", Run.Paths);
@@ -168,7 +168,7 @@ namespace Game.Tests
 
         static void changePass(string newPass, string repeat)
         {
-            Run.Do("click ScrSelectSv/btnToChangePass");
+            Run.Do("click ScrSelectSv/panelSv/btnToChangePass");
             Run.Do("type ScrSelectSv/panelChangePass/ipfOldPass secret");
             Run.Do("type ScrSelectSv/panelChangePass/ipfNewPass " + newPass);
             Run.Do("type ScrSelectSv/panelChangePass/ipfNewPass2 " + repeat);
@@ -193,7 +193,7 @@ namespace Game.Tests
             using (Run.ServerPath("/api/session/select-server", "{\"result\":\"0\"}"))
             {
                 login();
-                Run.Do("click ScrSelectSv/StartBeat/btnSelect");
+                Run.Do("click ScrSelectSv/panelSv/StartBeat/btnSelect");
             }
             Assert.Equal("SceneNewUser", Run.Scene);
             Run.Do("wait 2");
