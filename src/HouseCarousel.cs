@@ -33,7 +33,7 @@ public class HouseCarousel : MonoBehaviour, IBeginDragHandler, IEndDragHandler
 
     void Start()
     {
-        scroll.inertia = false;          // the snap animation replaces inertia
+        scroll.inertia = true;           // kept on so the drag velocity is tracked; OnEndDrag zeroes it and the snap animates
         setX(-page * pageWidth);
         refreshArrows();
     }
