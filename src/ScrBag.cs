@@ -494,6 +494,7 @@ public class ScrBag : MonoBehaviour
         for (int i = panel2.childCount - 1; i >= 2; i--)
             Destroy(panel2.GetChild(i).gameObject);
         rootItem2.SetActive(true);
+        imgStar2.SetActive(true);
         x0 = rootItem2.transform.position.x;
         y0 = rootItem2.transform.position.y;
         x = x0;
@@ -663,6 +664,7 @@ public class ScrBag : MonoBehaviour
         for (int i = panel3.childCount - 1; i >= 2; i--)
             Destroy(panel3.GetChild(i).gameObject);
         rootItem3.SetActive(true);
+        imgStar3.SetActive(true);
         x0 = rootItem3.transform.position.x;
         y0 = rootItem3.transform.position.y;
         x = x0;
