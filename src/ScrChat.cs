@@ -379,9 +379,9 @@ public class ScrChat : MonoBehaviour
             if (onlyPeer > 0 && l.PeerId(ChatClient.Me) != onlyPeer) continue;
             sb.Append("<link=\"").Append(l.UserId).Append("\">")
               .Append("<b><color=").Append(isMe ? MeColor : NameColor).Append("><noparse>")
-              .Append(l.Name).Append("</noparse></color></b></link>")
+              .Append(esc(l.Name)).Append("</noparse></color></b></link>")
               .Append(" <size=72%><color=").Append(TimeColor).Append(">").Append(l.Time).Append("</color></size>")
-              .Append("  <noparse>").Append(l.Text).Append("</noparse>\n");
+              .Append("  <noparse>").Append(esc(l.Text)).Append("</noparse>\n");
         }
         txt.text = sb.ToString();
 
@@ -393,11 +393,17 @@ public class ScrChat : MonoBehaviour
         }
     }
 
+    // a zero-width space after each '<' keeps user text from closing the noparse block
+    internal static string esc(string s)
+    {
+        return s == null ? "" : s.Replace("<", "<\u200B");
+    }
+
     void drawThread()
     {
         panelList.SetActive(false);
         panelThread.SetActive(true);
-        txtPeer.text = "<noparse>" + openPeerName + "</noparse>";
+        txtPeer.text = "<noparse>" + esc(openPeerName) + "</noparse>";
         txtBlockPeer.text = Lang.T(ChatClient.Blocked.Contains(openPeer) ? "Unblock" : "Block");
         draw(txtThread, scrollThread, ChatClient.DmLines, openPeer);
     }
@@ -423,10 +429,10 @@ public class ScrChat : MonoBehaviour
             row.SetActive(true);
             row.transform.GetComponent<RectTransform>().anchoredPosition = new Vector2(0f, -i * (RowH + RowGap));
 
-            row.transform.Find("TxtName").GetComponent<TextMeshProUGUI>().text = "<noparse>" + c.PeerName + "</noparse>";
+            row.transform.Find("TxtName").GetComponent<TextMeshProUGUI>().text = "<noparse>" + esc(c.PeerName) + "</noparse>";
             string pre = c.Last.UserId == ChatClient.Me ? Lang.T("You") + ": " : "";
             string body = c.Last.Text.Length > 28 ? c.Last.Text.Substring(0, 28) + "..." : c.Last.Text;
-            row.transform.Find("TxtPreview").GetComponent<TextMeshProUGUI>().text = pre + "<noparse>" + body + "</noparse>";
+            row.transform.Find("TxtPreview").GetComponent<TextMeshProUGUI>().text = pre + "<noparse>" + esc(body) + "</noparse>";
 
             Transform badge = row.transform.Find("Badge");
             badge.gameObject.SetActive(c.Unread > 0);
@@ -479,7 +485,7 @@ public class ScrChat : MonoBehaviour
         if (userId <= 0 || userId == ChatClient.Me) return;
         popupUser = userId;
         popupName = nameOf(userId);
-        txtUserName.text = "<noparse>" + popupName + "</noparse>";
+        txtUserName.text = "<noparse>" + esc(popupName) + "</noparse>";
         txtUserBlock.text = Lang.T(ChatClient.Blocked.Contains(userId) ? "Unblock" : "Block");
         panelUser.SetActive(true);
     }

@@ -580,9 +580,9 @@ public class ScrMail : MonoBehaviour
             {
                 idChat.text = r["Id"].ToString();
                 idS1.text = r["S1"].ToString();
-                nameS1.text = Lang.T("From: ") + "<noparse>" + r["Name"].ToString() + "</noparse>";
+                nameS1.text = Lang.T("From: ") + "<noparse>" + ScrChat.esc(r["Name"].ToString()) + "</noparse>";
                 createdAt.text = Lang.T("At: ") + r["CreatedAt"].ToString();
-                contentChat.text = "<noparse>" + r["Content"].ToString() + "</noparse>";
+                contentChat.text = "<noparse>" + ScrChat.esc(r["Content"].ToString()) + "</noparse>";
 
                 GameObject o = Instantiate(itemChat);
                 o.transform.SetParent(panelChat.transform, false);

@@ -118,7 +118,7 @@ public class UiChatTicker : MonoBehaviour
     static string format(ChatLine l)
     {
         // noparse keeps rich-text tags typed in a name or message from being rendered.
-        return "<b><noparse>" + l.Name + "</noparse></b>: <noparse>" + l.Text + "</noparse>";
+        return "<b><noparse>" + ScrChat.esc(l.Name) + "</noparse></b>: <noparse>" + ScrChat.esc(l.Text) + "</noparse>";
     }
 
     bool add(ChatLine l)
