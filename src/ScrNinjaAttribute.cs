@@ -1192,6 +1192,10 @@ public class ScrNinjaAttribute : MonoBehaviour
 		selectedName = name;
 		pickerStats.TryGetValue(id, out selectedStats);
 		fuelLoaded = false;
+		selectedFuelIds.Clear();
+		selectedFuelAttr.Clear();
+		selectedFuelHead.Clear();
+		refreshConversionButton();
 
 		imgSelected.sprite = ScrCommon.LoadSprite("Images/" + img.Replace("ninja/", "ninja/head/"));
 		imgSelected.color = Color.white;

@@ -311,6 +311,9 @@ namespace Game.Tests
             Assert.Contains("EXECUTE dbo.P3NinjaAttributeFuel @ExcludeId = 31, @Mode = 1, @Page = 1", Run.Sql("P3NinjaAttributeFuel"));
             Assert.Contains("button ScrNinjaAttribute/btnConversion (not interactable)", Run.Do("show"));
             Run.Do("click ScrNinjaAttribute/btnAll");
+            pickAttribute();   // a new choice starts without the fuel picked before
+            Assert.Contains("button ScrNinjaAttribute/btnConversion (not interactable)", Run.Do("show"));
+            Run.Do("click ScrNinjaAttribute/btnAll");
             Run.Do("click ScrNinjaAttribute/btnConversion");
             Run.Do("click ScrNinjaAttribute/panelConversionYesNo/btnConversionConfirm");
             Assert.Contains("EXECUTE dbo.P1NinjaAttribute @Id = 31, @Mode = 1, @FuelIds = N'32,34'", Run.Sql("P1NinjaAttribute"));
