@@ -120,7 +120,7 @@ public class ScrRank : MonoBehaviour
         // rank. This keeps a bot that shares the number from being marked as "You". A myRank of 0
         // means unranked and matches nothing.
         buildList(contentRank, rootRowRank, ds.Tables[0], setDetailRank,
-            row => myRank > 0 && !isBotRow(row) && int.Parse(row["RankNo"].ToString()) == myRank);
+            row => myRank > 0 && !isBotRow(row) && int.TryParse(row["RankNo"].ToString(), out int rn) && rn == myRank);
 
         showMyCard(ds.Tables[0], myRank, setDetailRank);
     }
@@ -335,7 +335,7 @@ public class ScrRank : MonoBehaviour
         {
             // This uses the same own-row test as the highlight in buildList, so the pinned card
             // and the highlighted list row always refer to the same row.
-            if (myRank > 0 && !isBotRow(row) && int.Parse(row["RankNo"].ToString()) == myRank)
+            if (myRank > 0 && !isBotRow(row) && int.TryParse(row["RankNo"].ToString(), out int rn) && rn == myRank)
             {
                 found = row;
                 break;

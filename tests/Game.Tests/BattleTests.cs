@@ -291,6 +291,9 @@ namespace Game.Tests
             using (Run.Procedure("P2RankTop20", d => d[1][0]["RankNo"] = 25))
                 Run.Open("SceneRank");
             Assert.Contains(Run.Text("ScrRank/panelRank/RowRank(Clone)/txtLv", "Outside Top 20"), Run.Do("show"));
+            using (Run.Procedure("P2RankTop20", d => d[0][2]["RankNo"] = null))   // a player's row without a number
+                Run.Open("SceneRank");
+            Assert.Contains(text("ScrRank/panelRank/RowRank(Clone)/txtName", "LeafGenin" + Lang.T(" (You)")), Run.Do("show"));
             using (Run.Procedure("P2RankTop20", d => d[1][0]["RankNo"] = null))
                 Run.Open("SceneRank");
             screen = Run.Do("show");
