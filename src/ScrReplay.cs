@@ -485,6 +485,9 @@ public class ScrReplay : MonoBehaviour
                     }
                     prevAtk = evv.atkVal;
                     prevDef = evv.defVal;
+                    if (curAtkSlots == null) break;
+                    evv.atkSlotState = (int[])curAtkSlots.Clone();
+                    evv.defSlotState = (int[])curDefSlots.Clone();
                     break;
                 case "H1":
                 case "H2": // hook: H1:bapic:...
