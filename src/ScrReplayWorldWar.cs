@@ -645,6 +645,11 @@ public class ScrReplayWorldWar : MonoBehaviour
                     if (ev.beastId >= 1 && ev.beastId <= 10)
                         { if (p[0] == "B1") atkPool = withBeast(atkPool, ev.beastId); else defPool = withBeast(defPool, ev.beastId); }
                     prevAtk = ev.atkVal; prevDef = ev.defVal;
+                    if (atkInQueue != null)
+                    {
+                        ev.atkSlotState = (int[])atkInQueue.Clone();
+                        ev.defSlotState = (int[])defInQueue.Clone();
+                    }
                     break;
                 case "H1":
                 case "H2":
