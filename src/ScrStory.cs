@@ -45,6 +45,14 @@ public class ScrStory : MonoBehaviour, ISwipeSlotTarget
         }
     }
 
+    private void OnDisable()
+    {
+        // Coroutines stop when the object is disabled without running finally, so input is
+        // unlocked here.
+        isSwipeAnimating = false;
+        swipeDragX = 0f;
+    }
+
     private void updateNavButtons()
     {
         if (btnPrevious != null)
@@ -113,8 +121,8 @@ public class ScrStory : MonoBehaviour, ISwipeSlotTarget
     private IEnumerator animateSnapBack()
     {
         isSwipeAnimating = true;
-        // The flag is cleared in finally, so stopping the coroutine or destroying the object can't
-        // leave input locked.
+        // The flag is cleared in finally on completion, and OnDisable clears it because a stopped
+        // coroutine skips finally.
         try
         {
             float from = -(currentPage - 1) * SwipeWidth + swipeDragX;
