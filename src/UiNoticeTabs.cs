@@ -201,6 +201,7 @@ public class UiNoticeTabs : MonoBehaviour
         {
             // Stops any running fade so two coroutines never fight over alpha and position.
             StopAllCoroutines();
+            detail.anchoredPosition = new Vector2(0f, -70f);
             StartCoroutine(fadeIn());
         }
         else detailGroup.alpha = 1f;
