@@ -70,9 +70,9 @@ public class UiPowerBody : MonoBehaviour
         int last = anim.frames.Length - 1;
         // The body fades as the blend approaches the last frame and is hidden on it.
         float body = anim.Index == last ? 0f : (anim.NextIndex == last ? 1f - anim.Blend : 1f);
-        // The minimum guards against division by zero when openFade is 0; the switch is then
-        // instant.
-        var t01 = openT < 0f ? 0f : Mathf.Clamp01(openT / Mathf.Max(0.001f, openFade));
+        // When openFade is 0 or less the switch is instant; the minimum guards against division
+        // by zero.
+        var t01 = openT < 0f ? 0f : (openFade <= 0f ? 1f : Mathf.Clamp01(openT / Mathf.Max(0.001f, openFade)));
         t01 = t01 * t01 * (3f - 2f * t01);
         // a zárt réteg az áttűnés végéig teljesen látszik a nyitott alatt,
         // így közben nem tűnik át rajtuk a háttér
