@@ -471,7 +471,7 @@ public class ScrVip : MonoBehaviour
         // Header: VIP crest badge + level number
         float badgeX = -260f;
         RectTransform badgeRT = topRect("Badge", rt, badgeX, 65f, new Vector2(88f, 88f));
-        Sprite crest = ScrCommon.LoadSprite("Images/rank/vip_" + Mathf.Clamp(rowVip, 1, 10));
+        Sprite crest = rowVip >= 1 ? ScrCommon.LoadSprite("Images/rank/vip_" + Mathf.Clamp(rowVip, 1, 10)) : null;
         if (crest != null)
         {
             Image ci = ScrCommon.NewImage("Crest", badgeRT, crest, locked ? new Color(0.55f, 0.55f, 0.55f, 1f) : Color.white, Vector2.zero, new Vector2(92f, 92f));
