@@ -54,6 +54,9 @@ namespace Game.Tests
         public void UsingAnItemAsksHowManyWithinWhatIsOwnedAndShowsWhatCameOut()
         {
             Run.Open("SceneBag");
+            using (Run.Procedure("P4BagNinjaStack", "[[{\"Gold\":1,\"Diamond\":2,\"Energy\":3,\"BP\":4}],[]]"))
+                Run.Do("call ScrBag.ninja");   // no ninja yet
+            Run.Do("call ScrBag.item");
             doubleClick(Item);
             string screen = Run.Do("show");
             Assert.Contains("text ScrBag/popupQuantity/txtInfo: \"" + Lang.T("Owned: ") + "3\"", screen);
@@ -76,6 +79,8 @@ namespace Game.Tests
             Run.Do("click ScrBag/panelRevealKeep/btnRevealKeep");
             Assert.DoesNotContain("object ScrBag/panelRevealKeep", Run.Do("show"));
             Assert.Equal(2, count("P4BagItem"));   // every tab is flagged and the items come again
+            Run.Do("call ScrBag.ninja");
+            Assert.Contains("text ScrBag/panelNinja/panel2/imgStar2(Clone)/TextAscend: \"+2\"", Run.Do("show"));   // the banners are back
         }
 
         [Fact]
