@@ -1217,17 +1217,17 @@ public class ScrReplay : MonoBehaviour
         clashAnimator.ResetPositions();
         if (info.events.Count == 0) return;
         Ev last = info.events[info.events.Count - 1];
-        Ev gear = null;
+        Ev lastFight = null;
         // The last F or K decides which ninjas stand on the field. Later skill, clash or beast
         // events carry no ninja ids.
-        for (int i = info.events.Count - 1; i >= 0 && gear == null; i--)
-            if (info.events[i].kind == "F" || info.events[i].kind == "K") gear = info.events[i];
-        if (gear != null)
+        for (int i = info.events.Count - 1; i >= 0 && lastFight == null; i--)
+            if (info.events[i].kind == "F" || info.events[i].kind == "K") lastFight = info.events[i];
+        if (lastFight != null)
         {
-            viewAtk.img.sprite = loadNinjaSprite(gear.atkNinja);
-            viewDef.img.sprite = loadNinjaSprite(gear.defNinja);
-            setFighterInfo(viewAtk, info.atk, gear.atkNinja);
-            setFighterInfo(viewDef, info.def, gear.defNinja);
+            viewAtk.img.sprite = loadNinjaSprite(lastFight.atkNinja);
+            viewDef.img.sprite = loadNinjaSprite(lastFight.defNinja);
+            setFighterInfo(viewAtk, info.atk, lastFight.atkNinja);
+            setFighterInfo(viewDef, info.def, lastFight.defNinja);
         }
         clashAnimator.ShowNinjas();
         // A ninja is hidden at the end only when the very last event is a knockout of that side.
@@ -1251,11 +1251,11 @@ public class ScrReplay : MonoBehaviour
         setHudVisible(false);
         // The banner images are used only when no custom title was passed and both banners exist.
         // Otherwise the text title and glow are shown.
-        bool custom = string.IsNullOrEmpty(endTitle) && imgBannerWin != null && imgBannerLose != null;
-        setActive(imgBannerWin, custom && win);
-        setActive(imgBannerLose, custom && !win);
-        setActive(textWinLose, !custom);
-        setActive(imgBannerGlow, !custom);
+        bool banner = string.IsNullOrEmpty(endTitle) && imgBannerWin != null && imgBannerLose != null;
+        setActive(imgBannerWin, banner && win);
+        setActive(imgBannerLose, banner && !win);
+        setActive(textWinLose, !banner);
+        setActive(imgBannerGlow, !banner);
         textWinLose.text = string.IsNullOrEmpty(endTitle) ? Lang.T(win ? "WIN" : "FAIL") : endTitle;
         if (!string.IsNullOrEmpty(endTitle))
         {
@@ -1328,7 +1328,7 @@ public class ScrReplay : MonoBehaviour
         selectTab(0);
         buttonReplay.gameObject.SetActive(true);
         ScrCommon.ShowPanel(this, panelEnd);
-        if (custom) StartCoroutine(ScrCommon.PopIn((win ? imgBannerWin : imgBannerLose).transform));
+        if (banner) StartCoroutine(ScrCommon.PopIn((win ? imgBannerWin : imgBannerLose).transform));
         setActive(imgPowerRing, win);
         outline(textWinLose, 0.3f);
     }
