@@ -1757,7 +1757,7 @@ public class ScrReplay : MonoBehaviour
         UiNinjaCard.LvBadge(head, f != null ? f.lv : -1);
         Transform lvBadge = head.transform.Find("LvBadge");
         if (lvBadge != null)
-            lvBadge.GetComponent<Image>().color = new Color(1f, 1f, 1f, 0.35f);
+            lvBadge.GetComponent<Image>().color = new Color(1f, 1f, 1f, LvBadgeBgAlpha);
         placeElemCorner(elem, head, f);                             // badge hệ ở góc trái-trên avatar
     }
 
