@@ -467,13 +467,13 @@ public class ScrReplayWorldWar : MonoBehaviour
     {
         var info = new LogInfo();
         if (string.IsNullOrEmpty(log)) return info;
-        Ev lastEv = null;
-        Ev seedEv = null;
+        Ev lastKEv = null;
+        Ev lastAddedEv = null;
         string lastLineup = null;
-        int[] atkPool = new int[0], defPool = new int[0];
+        int[] atkCastBeasts = new int[0], defCastBeasts = new int[0];
         int atkAlive = 0, defAlive = 0;
         // slot states in roster order
-        int[] atkInQueue = null, defInQueue = null;
+        int[] atkSlots = null, defSlots = null;
         // -1 means that side has no fighting slot yet, or its fighter was just knocked out.
         // Crediting needs both anchors at 0 or above.
         int atkAnchor = -1, defAnchor = -1;          // slots fighting right now
@@ -498,8 +498,8 @@ public class ScrReplayWorldWar : MonoBehaviour
                     foreach (var f in info.def) info.defSum += f.orig;
                     atkAlive = info.atk.Count;
                     defAlive = info.def.Count;
-                    atkInQueue = new int[info.atk.Count];
-                    defInQueue = new int[info.def.Count];
+                    atkSlots = new int[info.atk.Count];
+                    defSlots = new int[info.def.Count];
                     atkDmg = new long[info.atk.Count]; defDmg = new long[info.def.Count];
                     atkKo = new int[info.atk.Count]; defKo = new int[info.def.Count];
                     break;
@@ -518,18 +518,18 @@ public class ScrReplayWorldWar : MonoBehaviour
                         // A side counts as new when there was no previous K, or when the last K
                         // left that side at 0. A K with atkVal 0 means the attacker's ninja was
                         // knocked out.
-                        ev.atkNew = lastEv == null || lastEv.atkVal == 0;
-                        ev.defNew = lastEv == null || lastEv.defVal == 0;
-                        if (ev.atkNew && atkInQueue != null)
+                        ev.atkNew = lastKEv == null || lastKEv.atkVal == 0;
+                        ev.defNew = lastKEv == null || lastKEv.defVal == 0;
+                        if (ev.atkNew && atkSlots != null)
                         {
                             // Takes the first idle slot in roster order and marks it fighting.
                             // This assumes fighters enter in roster order. With no idle slot left
                             // the anchor stays -1.
-                            atkAnchor = nextQueuedSlot(atkInQueue); if (atkAnchor >= 0) atkInQueue[atkAnchor] = 1;
+                            atkAnchor = nextQueuedSlot(atkSlots); if (atkAnchor >= 0) atkSlots[atkAnchor] = 1;
                         }
-                        if (ev.defNew && defInQueue != null)
+                        if (ev.defNew && defSlots != null)
                         {
-                            defAnchor = nextQueuedSlot(defInQueue); if (defAnchor >= 0) defInQueue[defAnchor] = 1;
+                            defAnchor = nextQueuedSlot(defSlots); if (defAnchor >= 0) defSlots[defAnchor] = 1;
                         }
                         // F only sets the baseline that the next K or S measures losses from. It
                         // never credits damage itself.
@@ -537,7 +537,7 @@ public class ScrReplayWorldWar : MonoBehaviour
                     }
                     else
                     {
-                        if (atkInQueue != null && atkAnchor >= 0 && defAnchor >= 0)
+                        if (atkSlots != null && atkAnchor >= 0 && defAnchor >= 0)
                         {
                             // Credits damage before the knockout bookkeeping, which clears the
                             // anchors. Swapping the order would credit nothing on a knockout.
@@ -545,22 +545,22 @@ public class ScrReplayWorldWar : MonoBehaviour
                             // A K that zeroes a side gives the opposing fighter a knockout and
                             // marks the zeroed slot fallen (2). Both sides can fall in the same
                             // event.
-                            if (ev.defVal == 0) { atkKo[atkAnchor]++; defInQueue[defAnchor] = 2; }
-                            if (ev.atkVal == 0) { defKo[defAnchor]++; atkInQueue[atkAnchor] = 2; }
+                            if (ev.defVal == 0) { atkKo[atkAnchor]++; defSlots[defAnchor] = 2; }
+                            if (ev.atkVal == 0) { defKo[defAnchor]++; atkSlots[atkAnchor] = 2; }
                         }
                         prevAtk = ev.atkVal; prevDef = ev.defVal;
                         if (ev.atkVal == 0) { atkAlive--; atkAnchor = -1; }
                         if (ev.defVal == 0) { defAlive--; defAnchor = -1; }
-                        // Only K updates lastEv, so skill, clash and beast events between fights
+                        // Only K updates lastKEv, so skill, clash and beast events between fights
                         // don't decide whether the next F shows a new ninja.
-                        lastEv = ev;
+                        lastKEv = ev;
                     }
-                    if (atkInQueue != null)
+                    if (atkSlots != null)
                     {
                         // Snapshots the slot states after this event, so playback and the final
                         // state can redraw the slots without re-running the parser.
-                        ev.atkSlotState = (int[])atkInQueue.Clone();
-                        ev.defSlotState = (int[])defInQueue.Clone();
+                        ev.atkSlotState = (int[])atkSlots.Clone();
+                        ev.defSlotState = (int[])defSlots.Clone();
                     }
                     break;
                 case "S1":
@@ -578,7 +578,7 @@ public class ScrReplayWorldWar : MonoBehaviour
                     // token "4". For example, "S1:4:..." with 10 fields revives, and with 12
                     // fields it revives only if p[10] is 17 or 18.
                     ev.revive = p.Length >= 12 ? (ev.bapic == 17 || ev.bapic == 18) : p[1] == "4";
-                    if (atkInQueue != null && atkAnchor >= 0 && defAnchor >= 0)
+                    if (atkSlots != null && atkAnchor >= 0 && defAnchor >= 0)
                         credit(atkDmg, defDmg, atkAnchor, defAnchor, prevAtk, prevDef, ev);
                     prevAtk = ev.atkVal; prevDef = ev.defVal;
                     if (ev.revive)
@@ -590,18 +590,18 @@ public class ScrReplayWorldWar : MonoBehaviour
                         if (p[0] == "S1")
                         {
                             atkAlive += n;
-                            if (atkInQueue != null) for (int c = 0; c < n; c++) reviveFirstDead(atkInQueue);
+                            if (atkSlots != null) for (int c = 0; c < n; c++) reviveFirstDead(atkSlots);
                         }
                         else
                         {
                             defAlive += n;
-                            if (defInQueue != null) for (int c = 0; c < n; c++) reviveFirstDead(defInQueue);
+                            if (defSlots != null) for (int c = 0; c < n; c++) reviveFirstDead(defSlots);
                         }
                     }
-                    if (atkInQueue != null)
+                    if (atkSlots != null)
                     {
-                        ev.atkSlotState = (int[])atkInQueue.Clone();
-                        ev.defSlotState = (int[])defInQueue.Clone();
+                        ev.atkSlotState = (int[])atkSlots.Clone();
+                        ev.defSlotState = (int[])defSlots.Clone();
                     }
                     break;
                 case "C2":
@@ -643,12 +643,12 @@ public class ScrReplayWorldWar : MonoBehaviour
                     else if (ev.beastId >= 1 && ev.beastId <= 10)
                         ev.aniCode = ev.beastId == 10 ? "BT" : "B" + ev.beastId;
                     if (ev.beastId >= 1 && ev.beastId <= 10)
-                        { if (p[0] == "B1") atkPool = withBeast(atkPool, ev.beastId); else defPool = withBeast(defPool, ev.beastId); }
+                        { if (p[0] == "B1") atkCastBeasts = withBeast(atkCastBeasts, ev.beastId); else defCastBeasts = withBeast(defCastBeasts, ev.beastId); }
                     prevAtk = ev.atkVal; prevDef = ev.defVal;
-                    if (atkInQueue != null)
+                    if (atkSlots != null)
                     {
-                        ev.atkSlotState = (int[])atkInQueue.Clone();
-                        ev.defSlotState = (int[])defInQueue.Clone();
+                        ev.atkSlotState = (int[])atkSlots.Clone();
+                        ev.defSlotState = (int[])defSlots.Clone();
                     }
                     break;
                 case "H1":
@@ -665,9 +665,9 @@ public class ScrReplayWorldWar : MonoBehaviour
                     lastLineup = p.Length >= 2 ? p[1] : "";
                     if (info.startLineup == null) info.startLineup = lastLineup;
                     // An L line that follows an event belongs to that event as well as to all
-                    // later ones. This also applies when the L comes after the seed event was
+                    // later ones. This also applies when the L comes after the last event was
                     // added.
-                    if (seedEv != null) seedEv.lineup = lastLineup;
+                    if (lastAddedEv != null) lastAddedEv.lineup = lastLineup;
                     break;
             }
 
@@ -678,9 +678,9 @@ public class ScrReplayWorldWar : MonoBehaviour
                 ev.atkLeft = atkAlive;
                 ev.defLeft = defAlive;
                 ev.lineup = lastLineup;
-                ev.beastsAtk = atkPool; ev.beastsDef = defPool;
+                ev.beastsAtk = atkCastBeasts; ev.beastsDef = defCastBeasts;
                 info.events.Add(ev);
-                seedEv = ev;
+                lastAddedEv = ev;
             }
         }
 
