@@ -289,12 +289,12 @@ public class ScrReplay_9vs9 : UnityEngine.MonoBehaviour
 		if (fontTitle != null) fontTitle.TryAddCharacters(chars.ToString(), out missing, false);
 		if (fontNum != null) fontNum.TryAddCharacters("0123456789+-x.,#%", out missing, false);
 
-		var dot = newText("Warm", stage, "-1234", fontNum, 36f, UnityEngine.Vector2.zero, new UnityEngine.Color(1f, 1f, 1f, 0.02f));
-		dot.outlineWidth = 0.35f; dot.outlineColor = new UnityEngine.Color32(60, 0, 0, 255);
-		var biz = newText("Warm", stage, "Aa", fontTitle, 38f, UnityEngine.Vector2.zero, new UnityEngine.Color(1f, 1f, 1f, 0.02f));
-		boldText(biz, new UnityEngine.Color32(0, 0, 0, 255));
-		Destroy(dot.gameObject, 0.3f);
-		Destroy(biz.gameObject, 0.3f);
+		var numLabel = newText("Warm", stage, "-1234", fontNum, 36f, UnityEngine.Vector2.zero, new UnityEngine.Color(1f, 1f, 1f, 0.02f));
+		numLabel.outlineWidth = 0.35f; numLabel.outlineColor = new UnityEngine.Color32(60, 0, 0, 255);
+		var titleLabel = newText("Warm", stage, "Aa", fontTitle, 38f, UnityEngine.Vector2.zero, new UnityEngine.Color(1f, 1f, 1f, 0.02f));
+		boldText(titleLabel, new UnityEngine.Color32(0, 0, 0, 255));
+		Destroy(numLabel.gameObject, 0.3f);
+		Destroy(titleLabel.gameObject, 0.3f);
 	}
 
 	/// <summary>
@@ -1209,14 +1209,14 @@ public class ScrReplay_9vs9 : UnityEngine.MonoBehaviour
 	private void showEnd(bool win) {
 		if (panelEnd == null) return;
 		int enemyTeam = 3 - MeTeam;
-		bool tower = !string.IsNullOrEmpty(endTitle);
-		bool pic = !tower && imgBannerWin != null && imgBannerLose != null;
+		bool titled = !string.IsNullOrEmpty(endTitle);
+		bool pic = !titled && imgBannerWin != null && imgBannerLose != null;
 		setActive(imgBannerWin, pic && win);
 		setActive(imgBannerLose, pic && !win);
 		setActive(textWinLose, !pic);
 		setActive(imgBannerGlow, !pic);
-		setText(textWinLose, tower ? endTitle : Lang.T(win ? "WIN" : "FAIL"));
-		if (tower && textWinLose != null) {
+		setText(textWinLose, titled ? endTitle : Lang.T(win ? "WIN" : "FAIL"));
+		if (titled && textWinLose != null) {
 			// Some titles overflow the banner: shrink to fit, always on one line.
 			textWinLose.enableAutoSizing = true;
 			textWinLose.fontSizeMin = 24f;
@@ -1389,8 +1389,8 @@ public class ScrReplay_9vs9 : UnityEngine.MonoBehaviour
 		if (head == null) return;
 		UiCardSparks.ApplyFrame(head, u.star, u.tier, false, null, true);
 		UiCardSparks.HideStars(head.transform);
-		var sp = head.GetComponent<UiCardSparks>();
-		if (sp != null) sp.Hide();
+		var sparks = head.GetComponent<UiCardSparks>();
+		if (sparks != null) sparks.Hide();
 		UiNinjaCard.LvBadge(head, u.lv > 0 ? u.lv : -1, null);
 		var badge = head.transform.Find("LvBadge");
 		if (badge != null) badge.GetComponent<UnityEngine.UI.Image>().color = new UnityEngine.Color(1, 1, 1, 0.35f);
@@ -1400,24 +1400,24 @@ public class ScrReplay_9vs9 : UnityEngine.MonoBehaviour
 	/// Attribute badge on the head's top-left corner: kanji disc behind, badge in front.
 	private static void placeElemCorner(UnityEngine.UI.Image elem, UnityEngine.UI.Image head, ScrReplay_9vs9.Unit u) {
 		if (elem == null) return;
-		var badge = u.attribute > 0 ? ScrCommon.LoadAttributeSprite(u.attribute, u.tier) : null;
-		elem.gameObject.SetActive(badge != null);
-		if (badge == null) return;
-		var kanji = u.attribute >= 1 && u.attribute <= 5 ? ScrCommon.LoadSprite("Images/attribute/bg_" + u.attribute) : null;
-		elem.sprite = kanji;
-		elem.color = kanji != null ? UnityEngine.Color.white : UnityEngine.Color.clear;
+		var attrSp = u.attribute > 0 ? ScrCommon.LoadAttributeSprite(u.attribute, u.tier) : null;
+		elem.gameObject.SetActive(attrSp != null);
+		if (attrSp == null) return;
+		var bgSp = u.attribute >= 1 && u.attribute <= 5 ? ScrCommon.LoadSprite("Images/attribute/bg_" + u.attribute) : null;
+		elem.sprite = bgSp;
+		elem.color = bgSp != null ? UnityEngine.Color.white : UnityEngine.Color.clear;
 		elem.preserveAspect = true;
 		if (elem.transform.Find("Disc") == null) {
-			var shad = new UnityEngine.GameObject("Disc", typeof(UnityEngine.RectTransform), typeof(UnityEngine.UI.Image)).GetComponent<UnityEngine.RectTransform>();
-			shad.SetParent(elem.transform, false);
-			shad.anchorMin = new UnityEngine.Vector2(0.16f, 0.16f);
-			shad.anchorMax = new UnityEngine.Vector2(0.84f, 0.84f);
-			shad.offsetMin = shad.offsetMax = UnityEngine.Vector2.zero;
-			var shadImg = shad.GetComponent<UnityEngine.UI.Image>();
-			shadImg.sprite = ScrCommon.LoadSprite("Images/attribute/shuxingbg");
-			shadImg.raycastTarget = false;
-			shadImg.preserveAspect = true;
-			shad.SetAsFirstSibling();
+			var disc = new UnityEngine.GameObject("Disc", typeof(UnityEngine.RectTransform), typeof(UnityEngine.UI.Image)).GetComponent<UnityEngine.RectTransform>();
+			disc.SetParent(elem.transform, false);
+			disc.anchorMin = new UnityEngine.Vector2(0.16f, 0.16f);
+			disc.anchorMax = new UnityEngine.Vector2(0.84f, 0.84f);
+			disc.offsetMin = disc.offsetMax = UnityEngine.Vector2.zero;
+			var discImg = disc.GetComponent<UnityEngine.UI.Image>();
+			discImg.sprite = ScrCommon.LoadSprite("Images/attribute/shuxingbg");
+			discImg.raycastTarget = false;
+			discImg.preserveAspect = true;
+			disc.SetAsFirstSibling();
 		}
 		var inner = elem.transform.Find("Kanji");
 		if (inner == null) {
@@ -1430,7 +1430,7 @@ public class ScrReplay_9vs9 : UnityEngine.MonoBehaviour
 			im.GetComponent<UnityEngine.UI.Image>().preserveAspect = true;
 			inner = im;
 		}
-		inner.GetComponent<UnityEngine.UI.Image>().sprite = badge;
+		inner.GetComponent<UnityEngine.UI.Image>().sprite = attrSp;
 		var hRt = head.rectTransform; var eRt = elem.rectTransform;
 		float size = hRt.rect.width;
 		float b = size * 0.44f;
