@@ -169,9 +169,9 @@ public class ScrVip : MonoBehaviour
     {
         int vip = ScrMain.vip;
         int curNeed = 0, nextNeed = 0; bool hasNext = false;
-        foreach (DataRow cg in dtVipExp.Rows)
+        foreach (DataRow row in dtVipExp.Rows)
         {
-            int v = int.Parse(cg["Vip"].ToString()), need = int.Parse(cg["VipExpNeed"].ToString());
+            int v = int.Parse(row["Vip"].ToString()), need = int.Parse(row["VipExpNeed"].ToString());
             if (v == vip) curNeed = need;
             else if (v == vip + 1) { nextNeed = need; hasNext = true; }
         }
@@ -194,8 +194,8 @@ public class ScrVip : MonoBehaviour
         listRT.anchoredPosition = new Vector2(0f, -192.5f);
         listRT.sizeDelta = new Vector2(listRT.sizeDelta.x, 775f);
 
-        const float panant = 270f;
-        Vector2 size = new Vector2(RowW + 8f, panant);
+        const float heroH = 270f;
+        Vector2 size = new Vector2(RowW + 8f, heroH);
         hero = ScrCommon.NewRect("HeroCard", host, new Vector2(0f, 345f), size);
         ScrCommon.NewImage("Border", hero, UiShapes.Round(), tier, Vector2.zero, size, true);
         ScrCommon.NewImage("Fill", hero, UiShapes.Round(), UiPalette.CardFill, Vector2.zero, size - new Vector2(20f, 20f), true);
@@ -392,7 +392,7 @@ public class ScrVip : MonoBehaviour
         foreach (DataRow r in dtVipExp.Rows) maxTier = Mathf.Max(maxTier, int.Parse(r["Vip"].ToString()));
         // Opens the player's next tier. At the top tier there is no next one, so the clamp opens
         // the highest tier instead.
-        int startExp = Mathf.Min(myVip + 1, maxTier);
+        int startVip = Mathf.Min(myVip + 1, maxTier);
 
         HashSet<string> prevKeys = new HashSet<string>();
         Dictionary<string, string> prevText = new Dictionary<string, string>();
@@ -416,9 +416,9 @@ public class ScrVip : MonoBehaviour
             }
 
             int idx = panels.Count;
-            // Only a row whose Vip equals startExp opens. If no row matches, expandedIndex stays
+            // Only a row whose Vip equals startVip opens. If no row matches, expandedIndex stays
             // −1 and every panel starts collapsed.
-            if (rowVip == startExp) expandedIndex = idx;
+            if (rowVip == startVip) expandedIndex = idx;
             panels.Add(buildRow(rowVip, info, idx));
         }
         for (int i = 0; i < panels.Count; i++)
@@ -517,10 +517,10 @@ public class ScrVip : MonoBehaviour
         chipTxt.textWrappingMode = TextWrappingModes.NoWrap;
         if (current) UiIdleFx.Add(chipRT.gameObject, UiIdleFx.Mode.Pulse, 1.1f, 0.05f, 0f);
 
-        RectTransform tabX = topRect("Chevron", rt, 298f, 65f, new Vector2(36f, 24f));
+        RectTransform chevronRT = topRect("Chevron", rt, 298f, 65f, new Vector2(36f, 24f));
         for (int i = 0; i < 2; i++)
         {
-            Image bar = ScrCommon.NewImage("Bar" + i, tabX, UiShapes.Round(), UiPalette.TextOnDark,
+            Image bar = ScrCommon.NewImage("Bar" + i, chevronRT, UiShapes.Round(), UiPalette.TextOnDark,
                                            new Vector2(i == 0 ? -8f : 8f, 0f), new Vector2(22f, 6f), true);
             bar.rectTransform.localEulerAngles = new Vector3(0f, 0f, i == 0 ? -40f : 40f);
         }
@@ -573,7 +573,7 @@ public class ScrVip : MonoBehaviour
         int captured = idx;
         b.onClick.AddListener(delegate { toggle(captured); });
 
-        return new PanelEntry { rt = rt, chevron = tabX, expandedH = expandedH, h = HeaderH, targetH = HeaderH };
+        return new PanelEntry { rt = rt, chevron = chevronRT, expandedH = expandedH, h = HeaderH, targetH = HeaderH };
     }
 
     void toggle(int idx)
