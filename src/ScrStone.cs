@@ -279,8 +279,8 @@ public partial class ScrStone : MonoBehaviour, ISwipeSlotTarget
     void buildEquipSlots()
     {
         RectTransform rtAtk = imgEquipAtk.rectTransform, rtDef = imgEquipDef.rectTransform;
-        Vector2 slots = new Vector2(120f, 120f);
-        rtDef.sizeDelta = slots; rtAtk.sizeDelta = slots;
+        Vector2 slotSize = new Vector2(120f, 120f);
+        rtDef.sizeDelta = slotSize; rtAtk.sizeDelta = slotSize;
         slotAtk = ScrCommon.AddSlot(imgEquipAtk.gameObject, 0, null, 168f, true); slotDef = ScrCommon.AddSlot(imgEquipDef.gameObject, 0, null, 168f, true);
         glowAtk = makeGlow(imgEquipAtk); glowDef = makeGlow(imgEquipDef);
     }
@@ -355,7 +355,7 @@ public partial class ScrStone : MonoBehaviour, ISwipeSlotTarget
         stripSparkColor = new Color[11];
         stripSparkPower = new float[11];
         // Slots past the unlocked count get a visible lock overlay
-        int mainNumber = Mathf.Min(MainSlotCount, ScrMain.unlockedSlots);
+        int unlockedCount = Mathf.Min(MainSlotCount, ScrMain.unlockedSlots);
         for (int i = 1; i <= MainSlotCount; i++)
         {
             DataRow r = findRow(i), nr = findNinjaRow(i);
@@ -369,7 +369,7 @@ public partial class ScrStone : MonoBehaviour, ISwipeSlotTarget
             // A slot counts as having a ninja only if its stone row exists and NinjaId is not
             // DBNull; a ninja row alone is not enough.
             bool hasNinja = r != null && r["NinjaId"] != System.DBNull.Value;
-            bool isLocked = i > mainNumber;
+            bool isLocked = i > unlockedCount;
             int star = 1, lv = -1; // overwritten from P3StoneNinja below when a ninja actually occupies this slot
             if (hasNinja && nr != null)
             {
@@ -568,8 +568,8 @@ public partial class ScrStone : MonoBehaviour, ISwipeSlotTarget
         // item height plus 30px padding.
         rtContent.sizeDelta = new Vector2(rtContent.sizeDelta.x, placedCount > 0 ? (rows - 1) * spacingY + s + 30f : 0);
         // A freshly-opened picker always starts scrolled all the way up.
-        ScrollRect open = contentGem.GetComponentInParent<ScrollRect>();
-        if (open != null) { open.verticalNormalizedPosition = 1f; }
+        ScrollRect scroll = contentGem.GetComponentInParent<ScrollRect>();
+        if (scroll != null) { scroll.verticalNormalizedPosition = 1f; }
         // With no gems the picker is never shown, only the notice.
         if (placedCount == 0) { StartCoroutine(notice(Lang.T("You have no gem of this color!"))); yield break; }
         panelGemPicker.SetActive(true);
