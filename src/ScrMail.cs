@@ -172,9 +172,9 @@ public class ScrMail : MonoBehaviour
         chipBattle.GetComponent<Button>().onClick.AddListener(() => Battle());
         chipWorldWar.GetComponent<Button>().onClick.AddListener(() => WorldWar());
         //red dot with the gift-mail count
-        var dh = ScrCommon.NewImage("Dot", chipGift, UiShapes.Disc(), UiPalette.Red, new Vector2(88, 22), new Vector2(36, 36), false);
-        giftDot = dh.gameObject;
-        dotTxt = NewLabel(dh.transform, "", 22, Color.white, Vector2.zero, new Vector2(36, 36));
+        var dot = ScrCommon.NewImage("Dot", chipGift, UiShapes.Disc(), UiPalette.Red, new Vector2(88, 22), new Vector2(36, 36), false);
+        giftDot = dot.gameObject;
+        dotTxt = NewLabel(dot.transform, "", 22, Color.white, Vector2.zero, new Vector2(36, 36));
         giftDot.SetActive(false);
     }
 
@@ -784,13 +784,13 @@ public class ScrMail : MonoBehaviour
         popTitle.text = Lang.T("System mail");
         string words = "<noparse>" + mailText + "</noparse>";
         popBody.text = words;
-        float txt = popBody.GetPreferredValues(words, PopBodyW, 0).y;
+        float textH = popBody.GetPreferredValues(words, PopBodyW, 0).y;
         bool hasCards = giftCount > 0;
-        popBody.alignment = txt <= 60 ? TextAlignmentOptions.Center : TextAlignmentOptions.TopLeft;
+        popBody.alignment = textH <= 60 ? TextAlignmentOptions.Center : TextAlignmentOptions.TopLeft;
         int nRows = hasCards ? (giftCount + GiftCols - 1) / GiftCols : 0;
         float gridH = hasCards ? nRows * GiftCardH + (nRows - 1) * GiftGap : 0;
         float workFixed = hasCards ? 116 + gridH + 108 : 208;
-        float wordsNeed = Mathf.Clamp(txt, 32f, PopMaxH - workFixed);
+        float wordsNeed = Mathf.Clamp(textH, 32f, PopMaxH - workFixed);
         float h = hasCards ? workFixed + wordsNeed
             : Mathf.Max(260f, workFixed + wordsNeed);
         body.sizeDelta = new Vector2(600, h);
@@ -800,8 +800,8 @@ public class ScrMail : MonoBehaviour
         var bsrt = (RectTransform)popBodyScroll.transform;
         bsrt.sizeDelta = new Vector2(PopBodyW, wordsNeed);
         bsrt.anchoredPosition = new Vector2(0, h * 0.5f - 100 - wordsNeed * 0.5f);
-        popBody.rectTransform.sizeDelta = new Vector2(0, Mathf.Max(txt, wordsNeed));
-        popBodyScroll.vertical = txt > wordsNeed;
+        popBody.rectTransform.sizeDelta = new Vector2(0, Mathf.Max(textH, wordsNeed));
+        popBodyScroll.vertical = textH > wordsNeed;
         popBodyScroll.StopMovement();
         popBody.rectTransform.anchoredPosition = Vector2.zero;
         if (hasCards)
