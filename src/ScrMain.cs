@@ -788,12 +788,12 @@ public class ScrMain : MonoBehaviour {
         yield return StartCoroutine(Connect.Exec1(
             "EXECUTE dbo.P1RelationshipPending",
             delegate (string r) { res = r; }));
-        int pt;
-        int.TryParse(res, out pt);
-        if (panelNoticeNoTool != null) panelNoticeNoTool.SetActive(pt > 0);
-        if (txtNoTool != null) txtNoTool.text = pt.ToString();
-        if (panelNoticeNoFriend != null) panelNoticeNoFriend.SetActive(pt > 0);
-        if (txtNoFriend != null) txtNoFriend.text = pt.ToString();
+        int pending;
+        int.TryParse(res, out pending);
+        if (panelNoticeNoTool != null) panelNoticeNoTool.SetActive(pending > 0);
+        if (txtNoTool != null) txtNoTool.text = pending.ToString();
+        if (panelNoticeNoFriend != null) panelNoticeNoFriend.SetActive(pending > 0);
+        if (txtNoFriend != null) txtNoFriend.text = pending.ToString();
     }
 
     void startNewbieChapter() {
