@@ -210,7 +210,7 @@ public class ScrKey : MonoBehaviour
             name.text=Lang.T(tiers[i]+" Chest");name.fontSize=center?40:30;name.color=tint;name.alignment=TextAlignmentOptions.Center;name.textWrappingMode=TextWrappingModes.NoWrap;name.raycastTarget=false;
 
             Vector2 pillSize=center?new Vector2(260,72):new Vector2(220,ListHeaderH);
-            RectTransform pill=((Image)ScrCommon.NewImage("Pill",card,UiShapes.Round(),UiPalette.Shade,new Vector2(leftText,center?-8f:-78f),pillSize,true)).rectTransform;
+            RectTransform pill=ScrCommon.NewImage("Pill",card,UiShapes.Round(),UiPalette.Shade,new Vector2(leftText,center?-8f:-78f),pillSize,true).rectTransform;
             float iconSize=center?ListHeaderH:44;
             // The icon's left edge sits 16 in from the pill's left edge; e.g. a 220 pill with a 44
             // icon puts its centre at -110+16+22=-72.
@@ -520,7 +520,7 @@ public class ScrKey : MonoBehaviour
                     fill.pixelsPerUnitMultiplier=2;
                     fill.color=UiPalette.CardFill;
                     fill.raycastTarget=false;
-                    RectTransform bar=((Image)ScrCommon.NewImage("Bar",header,UiShapes.Round(),headerColor,Vector2.zero,new Vector2(8f,40f),true)).rectTransform;
+                    RectTransform bar=ScrCommon.NewImage("Bar",header,UiShapes.Round(),headerColor,Vector2.zero,new Vector2(8f,40f),true).rectTransform;
                     bar.anchorMin=bar.anchorMax=bar.pivot=new Vector2(0,0.5f);bar.anchoredPosition=new Vector2(8,0);
                     Image keyIcon=ScrCommon.NewImage("Key",header,cards[pool]!=null?cards[pool].KeyIcon.sprite:null,Color.white,new Vector2(-150,0),new Vector2(40,40),false);
                     keyIcon.preserveAspect=true;keyIcon.enabled=keyIcon.sprite!=null;
