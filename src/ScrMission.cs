@@ -386,7 +386,7 @@ public class ScrMission : MonoBehaviour
         DateTime vn = now.AddHours(7);
         DateTime next;
         if (tab == 0) next = vn.Date.AddDays(1);
-        else if (tab == 1) { int dsu = (1 - (int)vn.DayOfWeek + 7) % 7; next = vn.Date.AddDays(dsu == 0 ? 7 : dsu); }
+        else if (tab == 1) { int daysToMonday = (1 - (int)vn.DayOfWeek + 7) % 7; next = vn.Date.AddDays(daysToMonday == 0 ? 7 : daysToMonday); }
         else next = new DateTime(vn.Year, vn.Month, 1).AddMonths(1);
         TimeSpan ts = next - vn;
         // From 24 hours up, the text shows days and hours. For example, 30h 20m shows as "1d 6h"
