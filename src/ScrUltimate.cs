@@ -188,7 +188,7 @@ public class ScrUltimate : MonoBehaviour
         };
         // All heads are hidden first so that a difficulty missing from table 1, or a null image,
         // leaves no heads from an earlier load.
-        foreach (Image[] r in rows) foreach (Image ii in r) ii.gameObject.SetActive(false);
+        foreach (Image[] r in rows) foreach (Image head in r) head.gameObject.SetActive(false);
 
         foreach (DataRow row in ds.Tables[1].Rows)
         {
