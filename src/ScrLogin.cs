@@ -136,12 +136,12 @@ public class ScrLogin : MonoBehaviour
         ddLanguage.SetValueWithoutNotify(Lang.IsVietnamese ? 1 : 0);
         ddLanguage.onValueChanged.AddListener(index =>
         {
-            bool canVietnamese = index == 1;
+            bool wantVietnamese = index == 1;
             // The scene is reloaded only on a real change, so setting the same language does
             // nothing.
-            if (canVietnamese == Lang.IsVietnamese)
+            if (wantVietnamese == Lang.IsVietnamese)
                 return;
-            Lang.SetVietnamese(canVietnamese);
+            Lang.SetVietnamese(wantVietnamese);
             // Reloading the current scene rebuilds every text in the new language.
             SceneManager.LoadScene(SceneManager.GetActiveScene().name);
         });
