@@ -368,11 +368,11 @@ public class ScrLogin : MonoBehaviour
         var rSkip = (RectTransform)skip.transform;
         // Example: with a 300 wide button each becomes 288 wide and moves 156 sideways, leaving a
         // 24 gap between them.
-        float h = rConfirm.sizeDelta.x;   // the panel's original single-button width
-        var btnSize = new Vector2(h * 0.96f, rConfirm.sizeDelta.y);
+        float w = rConfirm.sizeDelta.x;   // the panel's original single-button width
+        var btnSize = new Vector2(w * 0.96f, rConfirm.sizeDelta.y);
         rSkip.sizeDelta = rConfirm.sizeDelta = btnSize;
-        rSkip.anchoredPosition = rConfirm.anchoredPosition - new Vector2(h * 0.52f, 0f);
-        rConfirm.anchoredPosition += new Vector2(h * 0.52f, 0f);
+        rSkip.anchoredPosition = rConfirm.anchoredPosition - new Vector2(w * 0.52f, 0f);
+        rConfirm.anchoredPosition += new Vector2(w * 0.52f, 0f);
         oldConfirm.GetComponentInChildren<TextMeshProUGUI>().text = Lang.T("Confirm");
         skip.GetComponentInChildren<TextMeshProUGUI>().text = Lang.T("Skip");
         // Skip takes the login button's image sprite and type.
