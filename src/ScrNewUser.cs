@@ -359,7 +359,7 @@ public class ScrNewUser : MonoBehaviour
             {
                 sparks[i].rectTransform.anchoredPosition = vel[i] * (1f - inv * inv * inv);
                 sparks[i].rectTransform.localEulerAngles = new Vector3(0, 0, k * 360f * (i % 2 == 0 ? 1f : -1f));
-                Color scc = sparks[i].color; scc.a = inv; sparks[i].color = scc;
+                Color sparkCol = sparks[i].color; sparkCol.a = inv; sparks[i].color = sparkCol;
             }
             yield return null;
         }
