@@ -155,9 +155,9 @@ public class ScrNewUser : MonoBehaviour
         txtAttr.alignment = TextAlignmentOptions.Left;
         lightText(txtAttr, Color.white);
         txtAttr.text = "";
-        RectTransform art = (RectTransform)txtAttr.transform;
-        art.anchoredPosition = new Vector2(-38f, 0f);
-        art.sizeDelta = new Vector2(180f, 44f);
+        RectTransform attrRt = (RectTransform)txtAttr.transform;
+        attrRt.anchoredPosition = new Vector2(-38f, 0f);
+        attrRt.sizeDelta = new Vector2(180f, 44f);
         Sprite starSp = ScrCommon.LoadSprite("Images/star/icon");
         if (starSp == null) starSp = UiShapes.Star();
         for (int i = 0; i < StarterStar; i++)
