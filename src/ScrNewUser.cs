@@ -169,9 +169,8 @@ public class ScrNewUser : MonoBehaviour
         }
 
         // dải card thu nhỏ phía dưới + quang viền, hiện dần lúc vào
-        RectTransform rowRt = ScrCommon.NewRect("Cards", root,
+        cardsRow = ScrCommon.NewRect("Cards", root,
             new Vector2(0f, CardY), new Vector2(600f, 160f));
-        cardsRow = rowRt;
         for (int i = 0; i < starterIds.Length; i++)
         {
             int idx = i;
