@@ -48,7 +48,7 @@ public class ChatClient : MonoBehaviour
     static int lastDm = -1;
     static long lastDel = 0;
 
-    public static int LastChannel = 1;
+    public static int LastChannel = World;
 
     public static event Action OnChanged;
     public static event Action<ChatLine, int> OnNewMessage;   // line, channel
@@ -172,7 +172,7 @@ public class ChatClient : MonoBehaviour
         Me = 0;
         GuildId = 0;
         HasHistory = false;
-        LastChannel = 1;
+        LastChannel = World;
     }
 
     public static void StartIfNeeded()
