@@ -64,11 +64,11 @@ public class ScrWorldWar : MonoBehaviour
     // Rounded card with a gold rim and a single dark body inset from the rim.
     static void cardify(GameObject root, Color rim)
     {
-        Image rim0 = root.GetComponent<Image>();
-        rim0.sprite = UiShapes.Round();
-        rim0.type = Image.Type.Sliced;
-        rim0.pixelsPerUnitMultiplier = 2f;
-        rim0.color = rim;
+        Image rimImg = root.GetComponent<Image>();
+        rimImg.sprite = UiShapes.Round();
+        rimImg.type = Image.Type.Sliced;
+        rimImg.pixelsPerUnitMultiplier = 2f;
+        rimImg.color = rim;
         if (root.transform.Find("Body") != null) return;
         Image body = ScrCommon.NewImage("Body", root.transform, UiShapes.Round(), CardBody);
         RectTransform brt = body.rectTransform;
