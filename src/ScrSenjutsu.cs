@@ -140,13 +140,13 @@ public class ScrSenjutsu : MonoBehaviour
 
                 UiPickerGroup.Badge(obj.transform, g.count);
 
-                Image img1 = obj.transform.Find("ImageIcon").GetComponent<Image>();
-                img1.sprite = ScrCommon.LoadSprite("Images/" + img.Replace("ninja/", "ninja/head/"));
-                UiNinjaCard.Fit(img1, 120f, scale);  // mặt giữ 120px (item đã phóng theo scale)
-                UiCardSparks.ApplyFrame(img1, star, tier, false);
-                UiNinjaCard.LvBadge(img1, lv);
+                Image icon = obj.transform.Find("ImageIcon").GetComponent<Image>();
+                icon.sprite = ScrCommon.LoadSprite("Images/" + img.Replace("ninja/", "ninja/head/"));
+                UiNinjaCard.Fit(icon, 120f, scale);  // mặt giữ 120px (item đã phóng theo scale)
+                UiCardSparks.ApplyFrame(icon, star, tier, false);
+                UiNinjaCard.LvBadge(icon, lv);
                 Transform tn = obj.transform.Find("TextName");
-                if (tn != null) UiNinjaCard.PlaceNameBelow((RectTransform)tn, img1);
+                if (tn != null) UiNinjaCard.PlaceNameBelow((RectTransform)tn, icon);
                 if (tn != null) { TextMeshProUGUI t = tn.GetComponent<TextMeshProUGUI>(); t.text = name + UiPickerFx.TierTag(tier, false) + (senjutsuLv > 0 ? "  [" + senjutsuLv + "]" : ""); UiPickerSkin.StyleName(t); }
                 Transform ta = obj.transform.Find("TextAscend");
                 if (ta != null) ScrCommon.ShowAscendBadge(ta, ascend);
