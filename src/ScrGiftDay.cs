@@ -101,7 +101,7 @@ public class ScrGiftDay : MonoBehaviour
         if (dt == null) yield break;
         if (dt.Rows.Count == 0) yield break;
 
-        bool anyMissable = false;
+        bool allUnlocked = false;
         foreach (DataRow dr in dt.Rows)
         {
             // Day is 1-based from the server and indexes the 0-based arrays, so a value outside
@@ -137,13 +137,13 @@ public class ScrGiftDay : MonoBehaviour
 
         // Catch Up is shown only while at least one of the seven days is still locked; once every
         // day is unlocked there is nothing to make up.
-        anyMissable = true;
+        allUnlocked = true;
         for (int i = 0; i < 7; i++)
         {
-            if (!unlocked[i]) { anyMissable = false; break; }
+            if (!unlocked[i]) { allUnlocked = false; break; }
         }
-        txtMakeup.gameObject.SetActive(!anyMissable);
-        btnMakeup.gameObject.SetActive(!anyMissable);
+        txtMakeup.gameObject.SetActive(!allUnlocked);
+        btnMakeup.gameObject.SetActive(!allUnlocked);
     }
 
     // 안 받은 선물 광채 — 알파/크기 펄스
