@@ -98,8 +98,8 @@ public class ScrEquipRecasting : MonoBehaviour {
         RectTransform gridRt = contentPicker.GetComponent<RectTransform> ();
 
         float cellScale = UiPickerSkin.Fit (gridRt, rootRt, PerRow);
-        float colW, top, colStep, rowStep;
-        ScrCommon.CenteredGrid (gridRt, rootRt, PerRow, 16f, out colW, out top, out colStep, out rowStep, cellScale);
+        float firstColX, top, colStep, rowStep;
+        ScrCommon.CenteredGrid (gridRt, rootRt, PerRow, 16f, out firstColX, out top, out colStep, out rowStep, cellScale);
 
         int col = 0, row = 0, shown = 0;
         if (dt != null) {
@@ -116,7 +116,7 @@ public class ScrEquipRecasting : MonoBehaviour {
                 int gc4 = int.Parse (dr["GemColor4"].ToString ());
                 int plusLv = int.Parse (dr["Lv"].ToString ());
 
-                float colX = colW + col * colStep;
+                float colX = firstColX + col * colStep;
                 float rowY = top - row * rowStep;
 
                 GameObject go = Instantiate (rootPickerItem);
