@@ -155,9 +155,9 @@ public class ScrNewUser : MonoBehaviour
         txtAttr.alignment = TextAlignmentOptions.Left;
         lightText(txtAttr, Color.white);
         txtAttr.text = "";
-        RectTransform art = (RectTransform)txtAttr.transform;
-        art.anchoredPosition = new Vector2(-38f, 0f);
-        art.sizeDelta = new Vector2(180f, 44f);
+        RectTransform attrRt = (RectTransform)txtAttr.transform;
+        attrRt.anchoredPosition = new Vector2(-38f, 0f);
+        attrRt.sizeDelta = new Vector2(180f, 44f);
         Sprite starSp = ScrCommon.LoadSprite("Images/star/icon");
         if (starSp == null) starSp = UiShapes.Star();
         for (int i = 0; i < StarterStar; i++)
@@ -169,9 +169,8 @@ public class ScrNewUser : MonoBehaviour
         }
 
         // dải card thu nhỏ phía dưới + quang viền, hiện dần lúc vào
-        RectTransform rowRt = ScrCommon.NewRect("Cards", root,
+        cardsRow = ScrCommon.NewRect("Cards", root,
             new Vector2(0f, CardY), new Vector2(600f, 160f));
-        cardsRow = rowRt;
         for (int i = 0; i < starterIds.Length; i++)
         {
             int idx = i;
@@ -359,7 +358,7 @@ public class ScrNewUser : MonoBehaviour
             {
                 sparks[i].rectTransform.anchoredPosition = vel[i] * (1f - inv * inv * inv);
                 sparks[i].rectTransform.localEulerAngles = new Vector3(0, 0, k * 360f * (i % 2 == 0 ? 1f : -1f));
-                Color scc = sparks[i].color; scc.a = inv; sparks[i].color = scc;
+                Color sparkCol = sparks[i].color; sparkCol.a = inv; sparks[i].color = sparkCol;
             }
             yield return null;
         }
