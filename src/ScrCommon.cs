@@ -82,13 +82,13 @@ public static class ScrCommon
         img.color = StarColor(star);
         img.raycastTarget = false;
         // lớp Fill tối phía trong, chừa viền 4px màu sao
-        GameObject jw = new GameObject("Fill", typeof(RectTransform), typeof(Image));
-        jw.transform.SetParent(go.transform, false);
-        RectTransform fill = (RectTransform)jw.transform;
+        GameObject fillGo = new GameObject("Fill", typeof(RectTransform), typeof(Image));
+        fillGo.transform.SetParent(go.transform, false);
+        RectTransform fill = (RectTransform)fillGo.transform;
         fill.anchorMin = Vector2.zero; fill.anchorMax = Vector2.one;
         // The 4 px inset lets the star-colored parent show as a border.
         fill.offsetMin = new Vector2(4f, 4f); fill.offsetMax = new Vector2(-4f, -4f);
-        Image fi = jw.GetComponent<Image>();
+        Image fi = fillGo.GetComponent<Image>();
         fi.sprite = sp;
         fi.type = circle ? Image.Type.Simple : Image.Type.Sliced; fi.pixelsPerUnitMultiplier = 2f;
         fi.color = new Color(0.30f, 0.12f, 0.06f, 0.88f);
