@@ -24,7 +24,7 @@ public static class GameAudio
     {
         v = Mathf.Clamp01(v);
         // Checked before the new value is saved, since afterwards MusicVolume already reports v.
-        bool rose = MusicVolume <= 0f;
+        bool wasMuted = MusicVolume <= 0f;
         PlayerPrefs.SetFloat(MusicKey, v);
         // Writes 1 at zero volume so AudioPlayerManager.Start, which reads only this key, still
         // boots muted.
@@ -33,7 +33,7 @@ public static class GameAudio
         ApplyMusic();
         // bgAudio2 is Stop()ed when music is off; .volume = x alone never
         // restarts it, so raising from zero must actually play again.
-        if (rose && v > 0f && AudioPlayerManager.bgAudio2 != null)
+        if (wasMuted && v > 0f && AudioPlayerManager.bgAudio2 != null)
             AudioPlayerManager.bgAudio2.Play();
     }
 
