@@ -25,14 +25,14 @@ public static class ClientVersion
     // someone out of the game.
     public static bool IsOlderThan(string serverVersion)
     {
-        int m1, n1, d1, m2, n2, d2;
-        if (!tryParse(Current, out m1, out n1, out d1) ||
-            !tryParse(serverVersion, out m2, out n2, out d2))
+        int appMajor, appMinor, appDay, serverMajor, serverMinor, serverDay;
+        if (!tryParse(Current, out appMajor, out appMinor, out appDay) ||
+            !tryParse(serverVersion, out serverMajor, out serverMinor, out serverDay))
             return false;
         // Parts compare numerically from major down, so "26.9.1" is older than "26.11.0" even
         // though it sorts later as text.
-        if (m1 != m2) return m1 < m2;
-        if (n1 != n2) return n1 < n2;
-        return d1 < d2;
+        if (appMajor != serverMajor) return appMajor < serverMajor;
+        if (appMinor != serverMinor) return appMinor < serverMinor;
+        return appDay < serverDay;
     }
 }
