@@ -1259,11 +1259,11 @@ public class ScrTeam : MonoBehaviour, ISwipeSlotTarget
             int ascend; int.TryParse(row["Ascend"].ToString(), out ascend);
             txtAscend.text = ascendOrbit != null ? "" : (ascend > 0 ? "+" + ascend : "");
             setAscendIcons(ascend);
-            int urgent; int.TryParse(row["Tier"].ToString(), out urgent);
+            int ringTier; int.TryParse(row["Tier"].ToString(), out ringTier);
             showLv(lv);
             txtSub.text = "";  // power hiện ở txtPower với icon
             imgHalo.color = haloColor(int.Parse(row["Star"].ToString()));
-            if (rarityRing != null) rarityRing.SetRarity(int.Parse(row["Star"].ToString()), urgent);
+            if (rarityRing != null) rarityRing.SetRarity(int.Parse(row["Star"].ToString()), ringTier);
             imgHalo.enabled = rarityRing == null || !rarityRing.Active;
         }
         else
@@ -1566,9 +1566,9 @@ public class ScrTeam : MonoBehaviour, ISwipeSlotTarget
                 // khung theo sao
                 UiCardSparks.ApplyFrame(img, Mathf.Max(star, 1), 0, false, null, false);
 
-                TextMeshProUGUI txtLvOnly = go.transform.Find("TextName").GetComponent<TextMeshProUGUI>();
-                txtLvOnly.text = "<b><color=#f3c14a>Lv." + r["Lv"].ToString() + "</color></b>\n" + ScrCommon.NameOf(r);
-                txtLvOnly.color = Color.white;
+                TextMeshProUGUI txtLvName = go.transform.Find("TextName").GetComponent<TextMeshProUGUI>();
+                txtLvName.text = "<b><color=#f3c14a>Lv." + r["Lv"].ToString() + "</color></b>\n" + ScrCommon.NameOf(r);
+                txtLvName.color = Color.white;
 
                 int equipIdCaptured = int.Parse(r["Id"].ToString());
                 go.GetComponent<UnityEngine.UI.Button>().onClick.AddListener(delegate ()
@@ -1761,8 +1761,8 @@ public class ScrTeam : MonoBehaviour, ISwipeSlotTarget
         int rowsUsed = Mathf.CeilToInt(placedCount / (float)perRow);
         crt.sizeDelta = new Vector2(crt.sizeDelta.x, placedCount > 0 ? (rowsUsed - 1) * dy + itemH + 30f + offsetY + topPad : 0);
 
-        UnityEngine.UI.ScrollRect sp = contentT.GetComponentInParent<UnityEngine.UI.ScrollRect>();
-        if (sp != null) sp.verticalNormalizedPosition = 1f;
+        UnityEngine.UI.ScrollRect scroll = contentT.GetComponentInParent<UnityEngine.UI.ScrollRect>();
+        if (scroll != null) scroll.verticalNormalizedPosition = 1f;
         onCount(placedCount);
     }
 
