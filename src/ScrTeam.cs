@@ -1488,7 +1488,7 @@ public class ScrTeam : MonoBehaviour, ISwipeSlotTarget
         if (has && starCol != null && row.Table.Columns.Contains(starCol) && row[starCol] != System.DBNull.Value)
             int.TryParse(row[starCol].ToString(), out star);
         slot.color = has ? ScrCommon.StarColor(star) : EmptySlotBorder;
-        ((UnityEngine.UI.Image)slot.transform.Find("Fill").GetComponent<UnityEngine.UI.Image>()).color = has ? FilledSlotFill : EmptySlotFill;
+        slot.transform.Find("Fill").GetComponent<UnityEngine.UI.Image>().color = has ? FilledSlotFill : EmptySlotFill;
         // glow theo sao + band Lv; slot trống → tắt
         if (glow != null)
         {
