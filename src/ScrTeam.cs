@@ -547,8 +547,7 @@ public class ScrTeam : MonoBehaviour, ISwipeSlotTarget
             if (int.Parse(r["Slot"].ToString()) == slot)
             {
                 if (r[col] == System.DBNull.Value) return "";
-                string s = System.Text.RegularExpressions.Regex.Replace(langSection != null ? Lang.D(langSection, r[col].ToString()) : r[col].ToString(), @"^<[^>]+>", "");   // bỏ tag header tên vai ở đầu
-                return s;
+                return System.Text.RegularExpressions.Regex.Replace(langSection != null ? Lang.D(langSection, r[col].ToString()) : r[col].ToString(), @"^<[^>]+>", "");   // bỏ tag header tên vai ở đầu
             }
         return "";
     }
