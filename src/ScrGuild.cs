@@ -683,7 +683,7 @@ public class ScrGuild : MonoBehaviour
     {
         if (objHeaderEmblemEdit != null) objHeaderEmblemEdit.SetActive(dtHasGuild && isLeader);
         GameObject[] tabs = new GameObject[] { tabMember, tabRequest, tabSetting, tabBoss, tabGuild };
-        GameObject[] tabOn = new GameObject[] { btnMember, btnRequest, btnSetting, btnBoss, btnGuild };
+        GameObject[] tabNormal = new GameObject[] { btnMember, btnRequest, btnSetting, btnBoss, btnGuild };
         GameObject[] tabActive = new GameObject[] { btnMember0, btnRequest0, btnSetting0, btnBoss0, btnGuild0 };
         int visible = 0;
         for (int i = 0; i < tabs.Length; i++)
@@ -696,11 +696,11 @@ public class ScrGuild : MonoBehaviour
             bool allowed = tabs[i] != null && tabAllowed(tabs[i]);
             // For each allowed tab, either its normal button or its active button is shown, never
             // both.
-            if (tabOn[i] != null) tabOn[i].SetActive(allowed && currentTab != tabs[i]);
+            if (tabNormal[i] != null) tabNormal[i].SetActive(allowed && currentTab != tabs[i]);
             if (tabActive[i] != null) tabActive[i].SetActive(allowed && currentTab == tabs[i]);
             if (!allowed) continue;
             float x = -total / 2f + width / 2f + slot * (width + 8f);
-            foreach (GameObject b in new GameObject[] { tabOn[i], tabActive[i] })
+            foreach (GameObject b in new GameObject[] { tabNormal[i], tabActive[i] })
             {
                 if (b == null) continue;
                 RectTransform rt = (RectTransform)b.transform;
