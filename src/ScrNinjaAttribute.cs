@@ -916,10 +916,10 @@ public class ScrNinjaAttribute : MonoBehaviour
 
 		rootItem.SetActive(true);
 			RectTransform rrItem = rootItem.GetComponent<RectTransform>();
-			float cpPerRow = UiPickerSkin.Fit((RectTransform)content.GetComponent<RectTransform>(), rrItem, PerRowMain);
-			float cpSpacingX = rrItem.sizeDelta.x * cpPerRow + 0f;
-			float cpSpacingY = rrItem.sizeDelta.y * cpPerRow + 0f;
-			float cpX0 = UiPickerSkin.X0((RectTransform)content.GetComponent<RectTransform>(), rrItem, PerRowMain, cpPerRow);
+			float itemScale = UiPickerSkin.Fit((RectTransform)content.GetComponent<RectTransform>(), rrItem, PerRowMain);
+			float cpSpacingX = rrItem.sizeDelta.x * itemScale + 0f;
+			float cpSpacingY = rrItem.sizeDelta.y * itemScale + 0f;
+			float cpX0 = UiPickerSkin.X0((RectTransform)content.GetComponent<RectTransform>(), rrItem, PerRowMain, itemScale);
 			float cpY0 = rrItem.anchoredPosition.y - 16f;
 
 		int col = 0, row = 0, placed = 0;
@@ -946,10 +946,10 @@ public class ScrNinjaAttribute : MonoBehaviour
 			item.SetActive(true);
 			UiPickerFx.StaggerIn(this, item.transform, placed);
 			UiPickerGroup.Badge(item.transform, g.count, 0, 1f);
-			string imgIns = img.Replace("ninja/", "ninja/head/");
+			string headImg = img.Replace("ninja/", "ninja/head/");
 			Image iconImg = item.transform.Find("ImageIcon").GetComponent<Image>();
-			iconImg.sprite = ScrCommon.LoadSprite("Images/" + imgIns); //head portrait
-			UiNinjaCard.Fit(iconImg, 120f, cpPerRow);
+			iconImg.sprite = ScrCommon.LoadSprite("Images/" + headImg); //head portrait
+			UiNinjaCard.Fit(iconImg, 120f, itemScale);
 			applyFrame(iconImg, star, tier);
 
 			//Lv on the portrait's corner, element opposite, name under it
@@ -1258,11 +1258,11 @@ public class ScrNinjaAttribute : MonoBehaviour
 
 		rootFuelItem.SetActive(true);
 			RectTransform rrItem = rootFuelItem.GetComponent<RectTransform>();
-			float cf4 = ((RectTransform)contentFuel.GetComponent<RectTransform>()).rect.width;
-			float cf4SpacingX = Mathf.Min(125f, (cf4 - rrItem.sizeDelta.x - 20f) / 4f); //5 cells span the width minus 20
-			float cf4SpacingY = rrItem.sizeDelta.y + 0f;
-			float cf4X0 = computeX0((RectTransform)contentFuel.GetComponent<RectTransform>(), rrItem, cf4SpacingX, PerRowFuel);
-			float cf4Y0 = rrItem.anchoredPosition.y;
+			float contentWidth = ((RectTransform)contentFuel.GetComponent<RectTransform>()).rect.width;
+			float spacingX = Mathf.Min(125f, (contentWidth - rrItem.sizeDelta.x - 20f) / 4f); //5 cells span the width minus 20
+			float spacingY = rrItem.sizeDelta.y + 0f;
+			float x0 = computeX0((RectTransform)contentFuel.GetComponent<RectTransform>(), rrItem, spacingX, PerRowFuel);
+			float y0 = rrItem.anchoredPosition.y;
 
 		int col = 0, row = 0, placed = 0;
 		if (dtFuel != null)
@@ -1276,15 +1276,15 @@ public class ScrNinjaAttribute : MonoBehaviour
 			byte ascend = r.Table.Columns.Contains("Ascend") ? byte.Parse(r["Ascend"].ToString()) : (byte)0;
 			byte star = r.Table.Columns.Contains("Star") ? byte.Parse(r["Star"].ToString()) : (byte)0;
 			byte tier = r.Table.Columns.Contains("Tier") ? byte.Parse(r["Tier"].ToString()) : (byte)0;
-			float cf4Px = cf4X0 + col * cf4SpacingX, cf4Py = cf4Y0 - (row * cf4SpacingY);
+			float px = x0 + col * spacingX, py = y0 - (row * spacingY);
 			GameObject item = Instantiate(rootFuelItem);
 			item.transform.SetParent(contentFuel, false);
-			item.GetComponent<RectTransform>().anchoredPosition = new Vector2(cf4Px, cf4Py);
+			item.GetComponent<RectTransform>().anchoredPosition = new Vector2(px, py);
 			item.SetActive(true);
 
-			string imgIns = img.Replace("ninja/", "ninja/head/");
+			string headImg = img.Replace("ninja/", "ninja/head/");
 			Image iconImg = item.transform.Find("ImageIcon").GetComponent<Image>();
-			iconImg.sprite = ScrCommon.LoadSprite("Images/" + imgIns); //head portrait
+			iconImg.sprite = ScrCommon.LoadSprite("Images/" + headImg); //head portrait
 			UiNinjaCard.Fit(iconImg, 88f, 1f);
 			applyFrame(iconImg, star, tier);
 
@@ -1312,7 +1312,7 @@ public class ScrNinjaAttribute : MonoBehaviour
 			}
 		}
 		rootFuelItem.SetActive(false);
-		layoutContent(contentFuel, rrItem, cf4SpacingY, placed, PerRowFuel, 0f);
+		layoutContent(contentFuel, rrItem, spacingY, placed, PerRowFuel, 0f);
 	}
 
 	//Super: 2 fuel ninjas; Kage: 1 from Super or 4 from normal, one per attribute; Attribute: none at all
