@@ -916,10 +916,10 @@ public class ScrNinjaAttribute : MonoBehaviour
 
 		rootItem.SetActive(true);
 			RectTransform rrItem = rootItem.GetComponent<RectTransform>();
-			float itemScale = UiPickerSkin.Fit((RectTransform)content.GetComponent<RectTransform>(), rrItem, PerRowMain);
+			float itemScale = UiPickerSkin.Fit(content.GetComponent<RectTransform>(), rrItem, PerRowMain);
 			float cpSpacingX = rrItem.sizeDelta.x * itemScale + 0f;
 			float cpSpacingY = rrItem.sizeDelta.y * itemScale + 0f;
-			float cpX0 = UiPickerSkin.X0((RectTransform)content.GetComponent<RectTransform>(), rrItem, PerRowMain, itemScale);
+			float cpX0 = UiPickerSkin.X0(content.GetComponent<RectTransform>(), rrItem, PerRowMain, itemScale);
 			float cpY0 = rrItem.anchoredPosition.y - 16f;
 
 		int col = 0, row = 0, placed = 0;
@@ -997,7 +997,7 @@ public class ScrNinjaAttribute : MonoBehaviour
 
 	void layoutContent(Transform content, RectTransform rtRoot, float spacingY, int placedCount, int perRow, float topPad = 0f)
 	{
-			RectTransform rrContent = (RectTransform)content.GetComponent<RectTransform>();
+			RectTransform rrContent = content.GetComponent<RectTransform>();
 			int cpRows = placedCount > 0 ? Mathf.CeilToInt((float)placedCount / perRow) : 0;
 			float scaledH = rtRoot.sizeDelta.y * rtRoot.localScale.y;
 			rrContent.sizeDelta = new Vector2(rrContent.sizeDelta.x, placedCount > 0 ? (cpRows - 1) * spacingY + scaledH + 40f + topPad : 0f); //+40 = padding above and below
@@ -1258,10 +1258,10 @@ public class ScrNinjaAttribute : MonoBehaviour
 
 		rootFuelItem.SetActive(true);
 			RectTransform rrItem = rootFuelItem.GetComponent<RectTransform>();
-			float contentWidth = ((RectTransform)contentFuel.GetComponent<RectTransform>()).rect.width;
+			float contentWidth = contentFuel.GetComponent<RectTransform>().rect.width;
 			float spacingX = Mathf.Min(125f, (contentWidth - rrItem.sizeDelta.x - 20f) / 4f); //5 cells span the width minus 20
 			float spacingY = rrItem.sizeDelta.y + 0f;
-			float x0 = computeX0((RectTransform)contentFuel.GetComponent<RectTransform>(), rrItem, spacingX, PerRowFuel);
+			float x0 = computeX0(contentFuel.GetComponent<RectTransform>(), rrItem, spacingX, PerRowFuel);
 			float y0 = rrItem.anchoredPosition.y;
 
 		int col = 0, row = 0, placed = 0;
