@@ -516,11 +516,11 @@ public class ScrDemo : MonoBehaviour
             if (att == null || def == null || att.dead)
                 continue;
             int dDelta = int.Parse(edge[1]), aDelta = int.Parse(edge[2]);
-            string cursed = edge.Length > 3 ? edge[3] : "-";
+            string clash = edge.Length > 3 ? edge[3] : "-";
             running++;
             // Attacks overlap, each 0.06 s after the last; track counts them down so the round
             // ends only when the last has landed.
-            StartCoroutine(track(normalAttack(att, def, dDelta, aDelta, cursed), delegate { running--; }));
+            StartCoroutine(track(normalAttack(att, def, dDelta, aDelta, clash), delegate { running--; }));
             yield return new WaitForSeconds(0.06f);
         }
         while (running > 0)
@@ -562,7 +562,7 @@ public class ScrDemo : MonoBehaviour
         }
     }
 
-    IEnumerator normalAttack(Unit a, Unit d, int dDelta, int aDelta, string cursed)
+    IEnumerator normalAttack(Unit a, Unit d, int dDelta, int aDelta, string clash)
     {
         a.busy = true;
         yield return highlight(a, true);
@@ -580,9 +580,9 @@ public class ScrDemo : MonoBehaviour
         playHit(1f);
         shakeAmp = 9f;
         // A marked clash ("a" or "d") shows the clash cut-in, winner first.
-        if (cursed == "a")
+        if (clash == "a")
             StartCoroutine(clashCutIn(a, d, a.col));
-        else if (cursed == "d")
+        else if (clash == "d")
             StartCoroutine(clashCutIn(d, a, a.col));
         // The attacker's own HP change lands at the hit without recoil; a drop to 0 starts its
         // death.
@@ -806,14 +806,14 @@ public class ScrDemo : MonoBehaviour
             yield return null;
         }
         Vector2 dir = (lPos - wPos).normalized;
-        Image ik = null;
+        Image arrow = null;
         if (spArrow != null)
         {
-            ik = newImage("ClashArrow", stage, spArrow, Vector2.one * 64f, (wPos + lPos) / 2);
-            ik.preserveAspect = true;
+            arrow = newImage("ClashArrow", stage, spArrow, Vector2.one * 64f, (wPos + lPos) / 2);
+            arrow.preserveAspect = true;
             // Turns the arrow to point from winner toward loser.
-            ik.rectTransform.localEulerAngles = new Vector3(0f, 0f, Mathf.Atan2(dir.y, dir.x) * Mathf.Rad2Deg);
-            yield return popScale(ik.rectTransform, 0.18f, 1.3f);
+            arrow.rectTransform.localEulerAngles = new Vector3(0f, 0f, Mathf.Atan2(dir.y, dir.x) * Mathf.Rad2Deg);
+            yield return popScale(arrow.rectTransform, 0.18f, 1.3f);
         }
         shakeAmp = Mathf.Max(shakeAmp, 8f);
         t = 0;
@@ -826,14 +826,14 @@ public class ScrDemo : MonoBehaviour
             float fade = t > 0.6f ? 1f - (t - 0.6f) / 0.2f : 1f;
             iw.color = new Color(1, 1, 1, fade);
             il.color = new Color(0.55f, 0.55f, 0.55f, fade);
-            if (ik != null)
-                ik.color = new Color(1, 1, 1, fade);
+            if (arrow != null)
+                arrow.color = new Color(1, 1, 1, fade);
             yield return null;
         }
         Destroy(iw.gameObject);
         Destroy(il.gameObject);
-        if (ik != null)
-            Destroy(ik.gameObject);
+        if (arrow != null)
+            Destroy(arrow.gameObject);
     }
 
     /* Damage in numbers: popups, shake and red tint so every hit reads at a glance. */
