@@ -316,12 +316,12 @@ public class ScrTails : MonoBehaviour
         // Scrolls so the selected card is centred, clamped between 0 and the most negative offset
         // that still fills the viewport. Example: viewport 700, content 1500, card at 1200 gives
         // -850, clamped to -800.
-        float maxX = Mathf.Clamp(viewport.rect.width * 0.5f - targetX,
+        float scrollX = Mathf.Clamp(viewport.rect.width * 0.5f - targetX,
             Mathf.Min(0f, viewport.rect.width - rcContent.rect.width), 0f);
         // Stops the tween already running so a quick second selection starts from where the strip
         // is now instead of two tweens fighting over it.
         if (miniScroll != null) StopCoroutine(miniScroll);     // retarget: restart from current pos
-        miniScroll = StartCoroutine(slideMini(rcContent, maxX));
+        miniScroll = StartCoroutine(slideMini(rcContent, scrollX));
     }
 
     IEnumerator slideMini(RectTransform rc, float target)
@@ -885,12 +885,12 @@ public class ScrTails : MonoBehaviour
                     foreach (DataRow slotRow in dtSlot.Rows)
                     {
                         if (slotRow["BeastId"] == System.DBNull.Value) continue;
-                        int sb = 0, ss = 0;
-                        int.TryParse(slotRow["BeastId"].ToString(), out sb);
-                        int.TryParse(slotRow["Slot"].ToString(), out ss);
+                        int slotBeastId = 0, slotNo = 0;
+                        int.TryParse(slotRow["BeastId"].ToString(), out slotBeastId);
+                        int.TryParse(slotRow["Slot"].ToString(), out slotNo);
                         // A beast already in the current slot is still listed, so it can be picked
                         // again; only beasts in other slots are hidden.
-                        if (sb == beastId && ss != currentSlot) inuse = true;
+                        if (slotBeastId == beastId && slotNo != currentSlot) inuse = true;
                     }
                 }
                 if (inuse) continue;              // hide beasts equipped in other slots
