@@ -394,11 +394,11 @@ public class ScrBag : MonoBehaviour
                 if (dr.Table.Columns.Contains("UseType") && dr.Table.Columns.Contains("UseValue")
                     && dr["UseType"] != DBNull.Value && dr["UseValue"] != DBNull.Value)
                 {
-                    int ut = Convert.ToInt32(dr["UseType"]);
-                    int uv = Convert.ToInt32(dr["UseValue"]);
-                    string effect = ut == 1 ? "Gold" : ut == 3 ? "Energy" : ut == 4 ? "BP" : null;
-                    if (effect != null && uv > 0)
-                        itemName = itemName + " (" + uv.ToString("N0", CultureInfo.InvariantCulture) + " " + Lang.T(effect) + ")";
+                    int useType = Convert.ToInt32(dr["UseType"]);
+                    int useValue = Convert.ToInt32(dr["UseValue"]);
+                    string effect = useType == 1 ? "Gold" : useType == 3 ? "Energy" : useType == 4 ? "BP" : null;
+                    if (effect != null && useValue > 0)
+                        itemName = itemName + " (" + useValue.ToString("N0", CultureInfo.InvariantCulture) + " " + Lang.T(effect) + ")";
                 }
                 // A missing column or a null UseType counts as usable; only an explicit 0 marks a
                 // material.
@@ -504,12 +504,12 @@ public class ScrBag : MonoBehaviour
             // i is the column of the next cell, 1 to 4; after the fourth cell the next wraps to a
             // new row 210 units lower.
             int i = 1;
-            // starDetail 0 means no row seen yet; stars are taken to start at 1, so a star of 0
+            // prevStar 0 means no row seen yet; stars are taken to start at 1, so a star of 0
             // would be treated as the first row again.
             byte star = 0;
-            byte starDetail = 0;
-            byte ascendK = 0;      // current group's ascend level
-            byte ascendDetail = 0; // previous row's ascend level
+            byte prevStar = 0;
+            byte ascend = 0;     // current group's ascend level
+            byte prevAscend = 0; // previous row's ascend level
             Image image = imgStar2.GetComponent<Image>();
             Color color = image.color;
             color.a = 1f;
@@ -517,33 +517,33 @@ public class ScrBag : MonoBehaviour
             foreach (DataRow dr in dtNinja.Rows)
             {
                 star = byte.Parse(dr["Star"].ToString());
-                ascendK = byte.Parse(dr["Ascend"].ToString());
+                ascend = byte.Parse(dr["Ascend"].ToString());
                 // The first group reuses the template banner imgStar2 already in the panel instead
                 // of cloning one.
-                if (starDetail == 0) // first row: fill the template header
+                if (prevStar == 0) // first row: fill the template header
                 {
                     Sprite sprite = ScrCommon.LoadSprite("Images/star/" + star.ToString());
                     imgStar2Detail.sprite = sprite;
-                    showGroupAscend(imgStar2.transform.Find("TextAscend"), ascendK);
+                    showGroupAscend(imgStar2.transform.Find("TextAscend"), ascend);
                 }
                 // new header when star OR ascend changes, so every ascend level
                 // gets its own banner with its own img and badge
-                if (star != starDetail || ascendK != ascendDetail)
+                if (star != prevStar || ascend != prevAscend)
                 {
                     // Later groups: the new banner sits 175 below the last row, then the cells
                     // start 105 below the banner, and the column count restarts.
-                    if (starDetail != 0)
+                    if (prevStar != 0)
                     {
                         x = x0;
                         y = y - 175f;
                         i = 1;
-                        GameObject txtStar = Instantiate(imgStar2);
+                        GameObject starBanner = Instantiate(imgStar2);
                         Sprite sprite = ScrCommon.LoadSprite("Images/star/" + star.ToString());
-                        txtStar.transform.GetChild(0).gameObject.GetComponent<Image>().sprite = sprite;
-                        showGroupAscend(txtStar.transform.Find("TextAscend"), ascendK);
-                        txtStar.transform.SetParent(panel2.transform, false);
-                        txtStar.transform.position = new Vector2(x, y);
-                        Image image2 = txtStar.GetComponent<Image>();
+                        starBanner.transform.GetChild(0).gameObject.GetComponent<Image>().sprite = sprite;
+                        showGroupAscend(starBanner.transform.Find("TextAscend"), ascend);
+                        starBanner.transform.SetParent(panel2.transform, false);
+                        starBanner.transform.position = new Vector2(x, y);
+                        Image image2 = starBanner.GetComponent<Image>();
                         Color color2 = image2.color;
                         color2.a = 1f;
                         image2.color = color2;
@@ -551,7 +551,7 @@ public class ScrBag : MonoBehaviour
                     }
                     else
                     {
-                        // With starDetail 0 this branch only runs for the first row, where i is 1,
+                        // With prevStar 0 this branch only runs for the first row, where i is 1,
                         // so neither step applies and the first cell stays at the template
                         // position.
                         if (i == 2 || i == 3 || i == 4)
@@ -580,8 +580,8 @@ public class ScrBag : MonoBehaviour
                     }
                     i++;
                 }
-                starDetail = star;
-                ascendDetail = ascendK;
+                prevStar = star;
+                prevAscend = ascend;
                 txtId2.text = dr["Id"].ToString();
                 txtName2.text = Lang.Any(dr["Name"].ToString());
                 txtQuantity2.text = dr["IsEquip"].ToString().ToLower() == "true" ? "0" : "1";
@@ -673,7 +673,7 @@ public class ScrBag : MonoBehaviour
         {
             int i = 1;
             byte star = 0;
-            byte starDetail = 0;
+            byte prevStar = 0;
             Image image = imgStar3.GetComponent<Image>();
             Color color = image.color;
             color.a = 1f;
@@ -681,24 +681,24 @@ public class ScrBag : MonoBehaviour
             foreach (DataRow dr in dtEquip.Rows)
             {
                 star = byte.Parse(dr["Star"].ToString());
-                if (starDetail == 0)
+                if (prevStar == 0)
                 {
                     Sprite sprite = ScrCommon.LoadSprite("Images/star/" + star.ToString());
                     imgStar3Detail.sprite = sprite;
                 }
                 // Equip groups only by star, so ascend changes do not start a new banner. The gap
                 // before a banner is 155, unlike the 175 used for ninja.
-                if (star != starDetail && starDetail != 0)
+                if (star != prevStar && prevStar != 0)
                 {
                     x = x0;
                     y = y - 155f;
                     i = 1;
-                    GameObject txtStar = Instantiate(imgStar3);
+                    GameObject starBanner = Instantiate(imgStar3);
                     Sprite sprite = ScrCommon.LoadSprite("Images/star/" + star.ToString());
-                    txtStar.transform.GetChild(0).gameObject.GetComponent<Image>().sprite = sprite;
-                    txtStar.transform.SetParent(panel3.transform, false);
-                    txtStar.transform.position = new Vector2(x, y);
-                    Image image2 = txtStar.GetComponent<Image>();
+                    starBanner.transform.GetChild(0).gameObject.GetComponent<Image>().sprite = sprite;
+                    starBanner.transform.SetParent(panel3.transform, false);
+                    starBanner.transform.position = new Vector2(x, y);
+                    Image image2 = starBanner.GetComponent<Image>();
                     Color color2 = image2.color;
                     color2.a = 1f;
                     image2.color = color2;
@@ -718,7 +718,7 @@ public class ScrBag : MonoBehaviour
                 // i is incremented once per row here, after both branches; after a banner it
                 // becomes 2 so the next cell steps right.
                 i++;
-                starDetail = star;
+                prevStar = star;
                 txtId3.text = dr["Id"].ToString();
                 txtName3.text = ScrCommon.NameOf(dr);
                 txtQuantity3.text = dr["IsEquip"].ToString().ToLower() == "true" ? "0" : "1";
