@@ -898,7 +898,7 @@ public class ScrEquipUpgrade : MonoBehaviour
         float f1 = est >= MaxLv ? 1f : (float)(totalExp - expForLv(c, est)) / costOfLevel(c, est + 1); // Gain ending at the projected level
         // True when the fuel gains no level, so both fills describe the same level and the current
         // progress can be drawn on top.
-        bool lvUp = est == selectedLv;
+        bool sameLv = est == selectedLv;
         if (selectedFuelIds.Count == 0)
         { // No preview: show the plain percentage
             txtSelectedLv.text = "Lv." + selectedLv;
@@ -910,12 +910,12 @@ public class ScrEquipUpgrade : MonoBehaviour
         // ignores the cap. With c=100 and 250 fuel exp it shows +250%.
         string gain = "+" + Mathf.RoundToInt(sum * 100f / costOfLevel(c, selectedLv + 1)) + "%"; // Raw fuel gain as a percentage of the next level
         // This is the total before the clamp. Only the excess over the cap exp counts as waste.
-        long waste = (long)cur + sum; // Pre-cap total for the waste message
-        string wasteMsg = waste > cap ? string.Format(Lang.T("Wasted {0} EXP"), waste - cap) : "";
+        long rawTotal = (long)cur + sum; // Pre-cap total for the waste message
+        string wasteMsg = rawTotal > cap ? string.Format(Lang.T("Wasted {0} EXP"), rawTotal - cap) : "";
         // When a level is gained, the yellow layer drops to 0 because the old progress belongs to
         // an earlier level. Without a gain, the yellow layer sits under the blue one, capped at
         // f1.
-        setBar(lvUp ? Mathf.Min(f0, f1) : 0f, f1, gain, wasteMsg); // Current progress only shown while no level is gained
+        setBar(sameLv ? Mathf.Min(f0, f1) : 0f, f1, gain, wasteMsg); // Current progress only shown while no level is gained
     }
 
     // Two-layer progress bar (under the Lv text): bottom blue = gain at the projected level,
