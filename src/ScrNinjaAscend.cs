@@ -162,10 +162,10 @@ public class ScrNinjaAscend : MonoBehaviour
         // It is switched off again after the loop.
         rootPickerItem.SetActive(true);
         RectTransform rootRt = rootPickerItem.GetComponent<RectTransform>();
-        float sp = UiPickerSkin.Fit((RectTransform)contentPicker, rootRt, PerRow);
-        float stepX = rootRt.sizeDelta.x * sp;
-        float stepY = rootRt.sizeDelta.y * sp;
-        float originX = UiPickerSkin.X0((RectTransform)contentPicker, rootRt, PerRow, sp);
+        float zoom = UiPickerSkin.Fit((RectTransform)contentPicker, rootRt, PerRow);
+        float stepX = rootRt.sizeDelta.x * zoom;
+        float stepY = rootRt.sizeDelta.y * zoom;
+        float originX = UiPickerSkin.X0((RectTransform)contentPicker, rootRt, PerRow, zoom);
         float originYTop = rootRt.anchoredPosition.y - 16f;
         int col = 0, row = 0, spawned = 0;
         if (dt != null)
@@ -197,19 +197,19 @@ public class ScrNinjaAscend : MonoBehaviour
                 string iconImg = img.Replace("ninja/", "ninja/head/");
                 Image icon = go.transform.Find("ImageIcon").GetComponent<Image>();
                 icon.sprite = ScrCommon.LoadSprite("Images/" + iconImg);
-                UiNinjaCard.Fit(icon, 120f, sp);
+                UiNinjaCard.Fit(icon, 120f, zoom);
                 applyFrame(icon, 5, tier);
                 UiNinjaCard.LvBadge(icon, lv);
 
-                Transform trGrade = go.transform.Find("TextName");
-                if (trGrade != null)
+                Transform trName = go.transform.Find("TextName");
+                if (trName != null)
                 {
-                    UiNinjaCard.PlaceNameBelow((RectTransform)trGrade, icon);
+                    UiNinjaCard.PlaceNameBelow((RectTransform)trName, icon);
                 }
-                if (trGrade != null)
+                if (trName != null)
                 {
-                    trGrade.GetComponent<TextMeshProUGUI>().text = name + UiPickerFx.TierTag(tier, false);
-                    UiPickerSkin.StyleName(trGrade.GetComponent<TextMeshProUGUI>());
+                    trName.GetComponent<TextMeshProUGUI>().text = name + UiPickerFx.TierTag(tier, false);
+                    UiPickerSkin.StyleName(trName.GetComponent<TextMeshProUGUI>());
                 }
                 Transform trAsc = go.transform.Find("TextAscend");
                 if (trAsc != null) trAsc.gameObject.SetActive(false);   // shown on the picked slot instead
@@ -701,12 +701,12 @@ public class ScrNinjaAscend : MonoBehaviour
 
     void refreshGain()
     {
-        string money = "<size=18><color=#d8b878>" + Lang.T("Stats rise right after ascending") + "</color></size>";
+        string statsNote = "<size=18><color=#d8b878>" + Lang.T("Stats rise right after ascending") + "</color></size>";
         gainNewest = null;
         if (spAscendIcon == null)
         {
             gainRow.gameObject.SetActive(false);
-            txtGain.text = "<size=44>+" + curAscend + "  >  +" + (curAscend + 1) + "</size>\n" + money;
+            txtGain.text = "<size=44>+" + curAscend + "  >  +" + (curAscend + 1) + "</size>\n" + statsNote;
             return;
         }
 
@@ -743,7 +743,7 @@ public class ScrNinjaAscend : MonoBehaviour
         gainNewest = gainIcons[total - 1];
         txtGain.rectTransform.anchoredPosition = new Vector2(-70f, 48f);
         txtGain.rectTransform.sizeDelta = new Vector2(470f, 30f);
-        txtGain.text = money;
+        txtGain.text = statsNote;
     }
 
     void showInfo(bool on)
