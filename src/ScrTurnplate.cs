@@ -94,45 +94,45 @@ public class ScrTurnplate : MonoBehaviour
     this.buildLayout();
     foreach (Component component in this.imageBorder)
     {
-      if ((UnityEngine.Object) component != (UnityEngine.Object) null)
+      if (component != null)
         component.gameObject.SetActive(false);
     }
     this.txtDiamond.text = SpinCost.ToString();
-    this.btn1Time.GetComponent<Button>().onClick.AddListener((UnityAction) (() => this.askSpin((byte) 1)));
-    this.btn10Time.GetComponent<Button>().onClick.AddListener((UnityAction) (() => this.askSpin((byte) 10)));
-    this.btnInfo.GetComponent<Button>().onClick.AddListener((UnityAction) (() => this.panelInfo.SetActive(true)));
-    this.btnCloseInfo.GetComponent<Button>().onClick.AddListener((UnityAction) (() => this.panelInfo.SetActive(false)));
-    this.btnViewRank.GetComponent<Button>().onClick.AddListener((UnityAction) (() => this.StartCoroutine(this.openRank())));
-    this.btnCloseRank.GetComponent<Button>().onClick.AddListener((UnityAction) (() => this.panelRank.SetActive(false)));
-    this.btnRevealKeep.onClick.AddListener((UnityAction) (() => this.revealKeepClicked = true));
+    this.btn1Time.GetComponent<Button>().onClick.AddListener(() => this.askSpin((byte) 1));
+    this.btn10Time.GetComponent<Button>().onClick.AddListener(() => this.askSpin((byte) 10));
+    this.btnInfo.GetComponent<Button>().onClick.AddListener(() => this.panelInfo.SetActive(true));
+    this.btnCloseInfo.GetComponent<Button>().onClick.AddListener(() => this.panelInfo.SetActive(false));
+    this.btnViewRank.GetComponent<Button>().onClick.AddListener(() => this.StartCoroutine(this.openRank()));
+    this.btnCloseRank.GetComponent<Button>().onClick.AddListener(() => this.panelRank.SetActive(false));
+    this.btnRevealKeep.onClick.AddListener(() => this.revealKeepClicked = true);
     string localized = Lang.T("[h]Spin for [y]{0}[/] Diamond (or 10 at once) to win a random prize[/h]\n[*] Every spin fuels the [g]Grand Prize[/] - land on it to win big\n[*] Spin the most to top the rankings and claim a [g]Legend Equip[/]\n[*] [r]Runs 2 days on, 2 off[/], alternating with Legendary Ninja").Replace("{0}", SpinCost.ToString());
     UiInfoPopup.Setup(this.btnInfo, this.txtInfo, localized);
     // Icons load before status and log so the wheel shows its real sprites first.
-    yield return (object) this.loadWheelIcons();
-    yield return (object) this.loadStatus();
-    yield return (object) this.loadLog();
+    yield return this.loadWheelIcons();
+    yield return this.loadStatus();
+    yield return this.loadLog();
   }
 
   private void style(TextMeshProUGUI t, Color c, float size, float outline = 0.22f, bool title = true)
   {
-    if ((UnityEngine.Object) t == (UnityEngine.Object) null)
+    if (t == null)
       return;
     TMP_FontAsset tmpFontAsset = title ? this.fontTitle : this.fontUI;
     Material material = title ? this.matTitle : this.matUI;
-    if ((UnityEngine.Object) tmpFontAsset != (UnityEngine.Object) null)
+    if (tmpFontAsset != null)
     {
       t.font = tmpFontAsset;
-      t.fontSharedMaterial = (UnityEngine.Object) material != (UnityEngine.Object) null ? material : tmpFontAsset.material;
+      t.fontSharedMaterial = material != null ? material : tmpFontAsset.material;
     }
     t.color = c;
     t.fontSize = size;
     t.fontStyle = FontStyles.Normal;
     // The outline is applied only when no material is assigned. An assigned material is expected
     // to carry its own styling.
-    if (!((UnityEngine.Object) material == (UnityEngine.Object) null))
+    if (!(material == null))
       return;
     t.outlineWidth = outline;
-    t.outlineColor = (Color32) new Color32((byte) 58, (byte) 30, (byte) 10, byte.MaxValue);
+    t.outlineColor = new Color32((byte) 58, (byte) 30, (byte) 10, byte.MaxValue);
   }
 
   private static void place(RectTransform rt, Vector2 pos, Vector2 size)
@@ -146,7 +146,7 @@ public class ScrTurnplate : MonoBehaviour
 
   private static RectTransform rect(Transform t)
   {
-    return !((UnityEngine.Object) t == (UnityEngine.Object) null) ? (RectTransform) t : (RectTransform) null;
+    return !(t == null) ? (RectTransform) t : null;
   }
 
   private void buildLayout()
@@ -154,53 +154,53 @@ public class ScrTurnplate : MonoBehaviour
     Transform panel = this.imageItem[0].transform.parent;
     this.board = (RectTransform) panel;
     Transform bg = panel.Find("ImageBg1");
-    Image rays = ScrCommon.NewImage("Rays", panel, UiShapes.Rays(), new Color(UiPalette.Gold.r, UiPalette.Gold.g, UiPalette.Gold.b, 0.16f), (UnityEngine.Object) bg != (UnityEngine.Object) null ? ScrTurnplate.rect(bg).anchoredPosition : Vector2.zero, Vector2.one * 640f);
-    if ((UnityEngine.Object) bg != (UnityEngine.Object) null)
+    Image rays = ScrCommon.NewImage("Rays", panel, UiShapes.Rays(), new Color(UiPalette.Gold.r, UiPalette.Gold.g, UiPalette.Gold.b, 0.16f), bg != null ? ScrTurnplate.rect(bg).anchoredPosition : Vector2.zero, Vector2.one * 640f);
+    if (bg != null)
       rays.transform.SetSiblingIndex(bg.GetSiblingIndex() + 1);
-    this.raysFx = UiIdleFx.Add(((Component) rays).gameObject, UiIdleFx.Mode.Spin, 10f, 0.0f, 0.0f);
+    this.raysFx = UiIdleFx.Add(rays.gameObject, UiIdleFx.Mode.Spin, 10f, 0.0f, 0.0f);
     Transform diamond = panel.Find("ImageDiamond");
-    if ((UnityEngine.Object) diamond != (UnityEngine.Object) null)
-      this.gemSprite = ((Component) diamond).GetComponent<Image>().sprite;
+    if (diamond != null)
+      this.gemSprite = diamond.GetComponent<Image>().sprite;
     this.buildMarquee(panel, bg);
     Transform house = panel.Find("ImageHouse");
-    if ((UnityEngine.Object) house != (UnityEngine.Object) null)
-      UiIdleFx.Add(((Component) house).gameObject, UiIdleFx.Mode.Pulse, 0.5f, 0.025f, 0.0f);
+    if (house != null)
+      UiIdleFx.Add(house.gameObject, UiIdleFx.Mode.Pulse, 0.5f, 0.025f, 0.0f);
     for (int index = 0; index < 12; ++index)
     {
       Image itemCell = this.imageItem[index];
-      if (!((UnityEngine.Object) itemCell == (UnityEngine.Object) null))
+      if (!(itemCell == null))
       {
-        RectTransform rectTransform = ((Graphic) itemCell).rectTransform;
+        RectTransform rectTransform = itemCell.rectTransform;
         // Non-jackpot cells whose placeholder sprite is named "0" are hidden until loadWheelIcons
         // assigns a real sprite and re-enables them.
-        if (index != JackpotCell && (UnityEngine.Object) itemCell.sprite != (UnityEngine.Object) null && ((UnityEngine.Object) itemCell.sprite).name == "0")
-          ((Behaviour) itemCell).enabled = false;
-        Image plate = ScrCommon.NewImage("Plate" + index.ToString(), ((Transform) rectTransform).parent, UiShapes.Round(), new Color(UiPalette.CardFill.r, UiPalette.CardFill.g, UiPalette.CardFill.b, 0.3f), rectTransform.anchoredPosition, new Vector2(112f, 112f), true);
-        Image glow = ScrCommon.NewImage("Glow" + index.ToString(), ((Transform) rectTransform).parent, UiShapes.Glow(), new Color(UiPalette.Gold.r, UiPalette.Gold.g, UiPalette.Gold.b, 0.0f), rectTransform.anchoredPosition, new Vector2(190f, 190f));
+        if (index != JackpotCell && itemCell.sprite != null && itemCell.sprite.name == "0")
+          itemCell.enabled = false;
+        Image plate = ScrCommon.NewImage("Plate" + index.ToString(), rectTransform.parent, UiShapes.Round(), new Color(UiPalette.CardFill.r, UiPalette.CardFill.g, UiPalette.CardFill.b, 0.3f), rectTransform.anchoredPosition, new Vector2(112f, 112f), true);
+        Image glow = ScrCommon.NewImage("Glow" + index.ToString(), rectTransform.parent, UiShapes.Glow(), new Color(UiPalette.Gold.r, UiPalette.Gold.g, UiPalette.Gold.b, 0.0f), rectTransform.anchoredPosition, new Vector2(190f, 190f));
         // Glow and then plate are inserted at the cell's index, so the order ends up plate, glow,
         // cell, with both drawn behind the icon.
-        int siblingIndex = ((Transform) rectTransform).GetSiblingIndex();
-        ((Component) glow).transform.SetSiblingIndex(siblingIndex);
-        ((Component) plate).transform.SetSiblingIndex(siblingIndex);
+        int siblingIndex = rectTransform.GetSiblingIndex();
+        glow.transform.SetSiblingIndex(siblingIndex);
+        plate.transform.SetSiblingIndex(siblingIndex);
         this.cellGlow[index] = glow;
         if (index == JackpotCell)
         {
-          Image jackpotRays = ScrCommon.NewImage("JackpotRays", ((Transform) rectTransform).parent, UiShapes.Rays(), new Color(UiPalette.Gold.r, UiPalette.Gold.g, UiPalette.Gold.b, 0.5f), rectTransform.anchoredPosition, Vector2.one * 150f);
-          ((Component) jackpotRays).transform.SetSiblingIndex(siblingIndex + 1);
-          UiIdleFx.Add(((Component) jackpotRays).gameObject, UiIdleFx.Mode.Spin, 35f, 0.0f, 0.0f);
+          Image jackpotRays = ScrCommon.NewImage("JackpotRays", rectTransform.parent, UiShapes.Rays(), new Color(UiPalette.Gold.r, UiPalette.Gold.g, UiPalette.Gold.b, 0.5f), rectTransform.anchoredPosition, Vector2.one * 150f);
+          jackpotRays.transform.SetSiblingIndex(siblingIndex + 1);
+          UiIdleFx.Add(jackpotRays.gameObject, UiIdleFx.Mode.Spin, 35f, 0.0f, 0.0f);
         }
         Image border = this.imageBorder[index];
-        if ((UnityEngine.Object) border != (UnityEngine.Object) null)
+        if (border != null)
         {
           border.sprite = UiShapes.Round();
           border.type = Image.Type.Sliced;
           border.pixelsPerUnitMultiplier = 2f;
-          ((Graphic) border).color = new Color(1f, 0.93f, 0.55f, 0.18f);
-          Outline outline = ((Component) border).GetComponent<Outline>() ?? ((Component) border).gameObject.AddComponent<Outline>();
+          border.color = new Color(1f, 0.93f, 0.55f, 0.18f);
+          Outline outline = border.GetComponent<Outline>() ?? border.gameObject.AddComponent<Outline>();
           outline.effectColor = new Color(1f, 0.85f, 0.3f, 1f);
           outline.effectDistance = new Vector2(3f, 3f);
-          ((Graphic) border).raycastTarget = false;
-          RectTransform borderRect = ((Graphic) border).rectTransform;
+          border.raycastTarget = false;
+          RectTransform borderRect = border.rectTransform;
           Vector2 center = new Vector2(0.5f, 0.5f);
           borderRect.pivot = center;
           borderRect.anchorMax = center;
@@ -211,77 +211,77 @@ public class ScrTurnplate : MonoBehaviour
       }
     }
     Transform grandPrize = panel.Find("TextGrandPrize");
-    if ((UnityEngine.Object) grandPrize != (UnityEngine.Object) null)
+    if (grandPrize != null)
     {
-      TextMeshProUGUI component = ((Component) grandPrize).GetComponent<TextMeshProUGUI>();
+      TextMeshProUGUI component = grandPrize.GetComponent<TextMeshProUGUI>();
       ScrTurnplate.place((RectTransform) grandPrize, new Vector2(0.0f, 22f), new Vector2(260f, 44f));
-      ((TMP_Text) component).alignment = TextAlignmentOptions.Center;
-      ((TMP_Text) component).textWrappingMode = TextWrappingModes.NoWrap;
+      component.alignment = TextAlignmentOptions.Center;
+      component.textWrappingMode = TextWrappingModes.NoWrap;
       this.style(component, Color.white, BtnFont, title: false);
     }
-    ScrTurnplate.place((RectTransform) ((TMP_Text) this.txtGrandPrizeValue).rectTransform, new Vector2(0.0f, -42f), new Vector2(280f, 60f));
-    ((TMP_Text) this.txtGrandPrizeValue).alignment = TextAlignmentOptions.Center;
-    ((TMP_Text) this.txtGrandPrizeValue).textWrappingMode = TextWrappingModes.NoWrap;
+    ScrTurnplate.place(this.txtGrandPrizeValue.rectTransform, new Vector2(0.0f, -42f), new Vector2(280f, 60f));
+    this.txtGrandPrizeValue.alignment = TextAlignmentOptions.Center;
+    this.txtGrandPrizeValue.textWrappingMode = TextWrappingModes.NoWrap;
     this.style(this.txtGrandPrizeValue, UiPalette.Gold, 40f, 0.28f, true);
-    UiIdleFx.Add(((Component) this.txtGrandPrizeValue).gameObject, UiIdleFx.Mode.Pulse, 0.8f, 0.06f, 0.0f);
+    UiIdleFx.Add(this.txtGrandPrizeValue.gameObject, UiIdleFx.Mode.Pulse, 0.8f, 0.06f, 0.0f);
     Transform yourDiamond = panel.Find("ImageYourDiamond");
     Image pill = ScrCommon.NewImage("Pill", panel, UiShapes.Round(), UiPalette.Shade, new Vector2(-125f, 395f), new Vector2(230f, 54f), true);
     ScrTurnplate.framePill(pill);
-    ((Component) pill).transform.SetSiblingIndex(UnityEngine.Mathf.Min((UnityEngine.Object) yourDiamond != (UnityEngine.Object) null ? yourDiamond.GetSiblingIndex() : 999, ((Component) this.txtYourDiamond).transform.GetSiblingIndex()));
-    if ((UnityEngine.Object) yourDiamond != (UnityEngine.Object) null)
+    pill.transform.SetSiblingIndex(UnityEngine.Mathf.Min(yourDiamond != null ? yourDiamond.GetSiblingIndex() : 999, this.txtYourDiamond.transform.GetSiblingIndex()));
+    if (yourDiamond != null)
       ScrTurnplate.place((RectTransform) yourDiamond, new Vector2(-215f, 395f), new Vector2(44f, 44f));
-    ScrTurnplate.place((RectTransform) ((TMP_Text) this.txtYourDiamond).rectTransform, new Vector2(-110f, 395f), new Vector2(130f, 48f));
-    ((TMP_Text) this.txtYourDiamond).alignment = TextAlignmentOptions.Left;
+    ScrTurnplate.place(this.txtYourDiamond.rectTransform, new Vector2(-110f, 395f), new Vector2(130f, 48f));
+    this.txtYourDiamond.alignment = TextAlignmentOptions.Left;
     this.style(this.txtYourDiamond, UiPalette.TextOnDark, 30f);
     Image chip = ScrCommon.NewImage("Chip", panel, UiShapes.Round(), UiPalette.Shade, new Vector2(0.0f, 335f), new Vector2(300f, 56f), true);
     ScrTurnplate.framePill(chip);
     // The chip takes txtFrom's slot, with the clock text and icon placed just after it. txtFrom
     // and txtTo are hidden because the single clock replaces them.
-    int siblingIndex1 = ((Component) this.txtFrom).transform.GetSiblingIndex();
-    ((Component) chip).transform.SetSiblingIndex(siblingIndex1);
-    ((Component) this.txtFrom).gameObject.SetActive(false);
+    int siblingIndex1 = this.txtFrom.transform.GetSiblingIndex();
+    chip.transform.SetSiblingIndex(siblingIndex1);
+    this.txtFrom.gameObject.SetActive(false);
     RectTransform clockRect = ScrCommon.NewRect("ClockText", panel, new Vector2(26f, 335f), new Vector2(210f, 56f));
-    this.txtClock = ((Component) clockRect).gameObject.AddComponent<TextMeshProUGUI>();
-    ((Graphic) this.txtClock).raycastTarget = false;
-    ((TMP_Text) this.txtClock).alignment = TextAlignmentOptions.Center;
-    ((TMP_Text) this.txtClock).textWrappingMode = TextWrappingModes.NoWrap;
+    this.txtClock = clockRect.gameObject.AddComponent<TextMeshProUGUI>();
+    this.txtClock.raycastTarget = false;
+    this.txtClock.alignment = TextAlignmentOptions.Center;
+    this.txtClock.textWrappingMode = TextWrappingModes.NoWrap;
     this.style(this.txtClock, UiPalette.TextOnDark, 38f, title: false);
-    ((Transform) clockRect).SetSiblingIndex(siblingIndex1 + 1);
+    clockRect.SetSiblingIndex(siblingIndex1 + 1);
     this.buildClockIcon(panel, new Vector2(-96f, 335f), siblingIndex1 + 2);
-    ((Component) this.txtTo).gameObject.SetActive(false);
+    this.txtTo.gameObject.SetActive(false);
     ScrTurnplate.place(ScrTurnplate.rect(this.btnViewRank.transform), new Vector2(140f, 395f), new Vector2(170f, 64f));
     ScrTurnplate.place(ScrTurnplate.rect(this.btnInfo.transform), new Vector2(290f, 395f), new Vector2(110f, 64f));
     Transform gem = panel.Find("ImageDiamond");
     this.buildSpinButton(this.btn1Time, "x1", SpinCost, this.txtDiamond, gem, new Vector2(-135f, -262f));
     // The x10 button gets a copy of the cost label, because buildSpinButton reparents the label it
     // receives into the button.
-    TextMeshProUGUI costText = UnityEngine.Object.Instantiate<GameObject>(((Component) this.txtDiamond).gameObject, panel).GetComponent<TextMeshProUGUI>();
+    TextMeshProUGUI costText = UnityEngine.Object.Instantiate<GameObject>(this.txtDiamond.gameObject, panel).GetComponent<TextMeshProUGUI>();
     this.buildSpinButton(this.btn10Time, "x10", 3500, costText, gem, new Vector2(135f, -262f));
     // The source diamond is hidden only after both buttons have cloned it.
-    if ((UnityEngine.Object) gem != (UnityEngine.Object) null)
-      ((Component) gem).gameObject.SetActive(false);
+    if (gem != null)
+      gem.gameObject.SetActive(false);
     Image btnGlow = ScrCommon.NewImage("BtnGlow", panel, UiShapes.Glow(), new Color(UiPalette.Gold.r, UiPalette.Gold.g, UiPalette.Gold.b, 0.4f), new Vector2(-135f, -262f), new Vector2(340f, 150f));
     btnGlow.transform.SetSiblingIndex(this.btn1Time.transform.GetSiblingIndex());
-    UiIdleFx.Add(((Component) btnGlow).gameObject, UiIdleFx.Mode.Breathe, 0.9f, 0.15f, 0.0f);
-    ((Graphic) this.btn1Time.GetComponent<Image>()).color = new Color(0.55f, 0.78f, 0.6f);
+    UiIdleFx.Add(btnGlow.gameObject, UiIdleFx.Mode.Breathe, 0.9f, 0.15f, 0.0f);
+    this.btn1Time.GetComponent<Image>().color = new Color(0.55f, 0.78f, 0.6f);
     this.addShine(this.btn1Time.transform);
   }
 
   private void addShine(Transform btn)
   {
     RectTransform child = ScrCommon.NewRect("ShineBox", btn, Vector2.zero, ((RectTransform) btn).sizeDelta);
-    ((Component) child).gameObject.AddComponent<RectMask2D>();
+    child.gameObject.AddComponent<RectMask2D>();
     child.SetSiblingIndex(0);
     Image shine = ScrCommon.NewImage("Shine", child, UiShapes.Round(), new Color(1f, 1f, 1f, 0.18f), Vector2.zero, new Vector2(34f, 120f));
-    ((Transform) ((Graphic) shine).rectTransform).localRotation = Quaternion.Euler(0.0f, 0.0f, 18f);
-    UiIdleFx.Add(((Component) shine).gameObject, UiIdleFx.Mode.Sweep, 0.3f, 170f, 0.0f);
+    shine.rectTransform.localRotation = Quaternion.Euler(0.0f, 0.0f, 18f);
+    UiIdleFx.Add(shine.gameObject, UiIdleFx.Mode.Sweep, 0.3f, 170f, 0.0f);
   }
 
   private IEnumerator flyIcon(RectTransform cell)
   {
     // The flying copy uses the held cell's sprite. Nothing flies when the sprite is null.
-    Image ic = (UnityEngine.Object) this.imageItem[this.holdCell].sprite == (UnityEngine.Object) null ? (Image) null : ScrCommon.NewImage("Fly", ((Transform) cell).parent, this.imageItem[this.holdCell].sprite, Color.white, cell.anchoredPosition, cell.sizeDelta);
-    if (!((UnityEngine.Object) ic == (UnityEngine.Object) null))
+    Image ic = this.imageItem[this.holdCell].sprite == null ? null : ScrCommon.NewImage("Fly", cell.parent, this.imageItem[this.holdCell].sprite, Color.white, cell.anchoredPosition, cell.sizeDelta);
+    if (!(ic == null))
     {
       Vector2 from = cell.anchoredPosition;
       for (float t = 0.0f; (double) t < 0.40000000596046448; t += Time.deltaTime)
@@ -289,11 +289,11 @@ public class ScrTurnplate : MonoBehaviour
         float progress = t / 0.4f;
         // Smoothstep easing: 3p² - 2p³.
         float m = (float) ((double) progress * (double) progress * (3.0 - 2.0 * (double) progress));
-        ((Graphic) ic).rectTransform.anchoredPosition = Vector2.Lerp(from, new Vector2(0.0f, 20f), m);
-        ((Transform) ((Graphic) ic).rectTransform).localScale = Vector3.one * UnityEngine.Mathf.Lerp(1f, 2.2f, m);
-        yield return (object) null;
+        ic.rectTransform.anchoredPosition = Vector2.Lerp(from, new Vector2(0.0f, 20f), m);
+        ic.rectTransform.localScale = Vector3.one * UnityEngine.Mathf.Lerp(1f, 2.2f, m);
+        yield return null;
       }
-      UnityEngine.Object.Destroy((UnityEngine.Object) ((Component) ic).gameObject);
+      UnityEngine.Object.Destroy(ic.gameObject);
     }
   }
 
@@ -303,14 +303,14 @@ public class ScrTurnplate : MonoBehaviour
     rt.SetSiblingIndex(sibling);
     ScrCommon.NewImage("Face", rt, UiShapes.Disc(), new Color(0.16f, 0.1f, 0.05f, 1f), Vector2.zero, new Vector2(40f, 40f));
     ScrCommon.NewImage("Rim", rt, UiShapes.Ring(), UiPalette.Gold, Vector2.zero, new Vector2(44f, 44f));
-    RectTransform hourHand = ((Graphic) ScrCommon.NewImage("Hour", rt, (Sprite) null, UiPalette.TextOnDark, new Vector2(0.0f, 5f), new Vector2(4f, 12f))).rectTransform;
+    RectTransform hourHand = ScrCommon.NewImage("Hour", rt, null, UiPalette.TextOnDark, new Vector2(0.0f, 5f), new Vector2(4f, 12f)).rectTransform;
     hourHand.pivot = new Vector2(0.5f, 0.0f);
     hourHand.anchoredPosition = Vector2.zero;
-    RectTransform minuteHand = ((Graphic) ScrCommon.NewImage("Min", rt, (Sprite) null, UiPalette.Gold, Vector2.zero, new Vector2(3f, 15f))).rectTransform;
+    RectTransform minuteHand = ScrCommon.NewImage("Min", rt, null, UiPalette.Gold, Vector2.zero, new Vector2(3f, 15f)).rectTransform;
     minuteHand.pivot = new Vector2(0.5f, 0.0f);
     this.clockHand = minuteHand;
     ScrCommon.NewImage("Pin", rt, UiShapes.Disc(), UiPalette.TextOnDark, Vector2.zero, new Vector2(7f, 7f));
-    UiIdleFx.Add(((Component) rt).gameObject, UiIdleFx.Mode.Pulse, 0.5f, 0.06f, 0.0f);
+    UiIdleFx.Add(rt.gameObject, UiIdleFx.Mode.Pulse, 0.5f, 0.06f, 0.0f);
   }
 
   private static string clockText(double seconds)
@@ -318,7 +318,7 @@ public class ScrTurnplate : MonoBehaviour
     // Seconds are rounded up so a fraction of a second left still shows 00:00:01. Negative values
     // clamp to zero.
     int total = Math.Max(0, (int) Math.Ceiling(seconds));
-    string str = string.Format("{0:00}:{1:00}:{2:00}", (object) (total / 3600 % 24), (object) (total / 60 % 60), (object) (total % 60));
+    string str = string.Format("{0:00}:{1:00}:{2:00}", total / 3600 % 24, total / 60 % 60, total % 60);
     // Whole days are pulled out of the hour field. Example: 90061s becomes "1d 01:01:01".
     return total >= 86400 ? (total / 86400).ToString() + "d " + str : str;
   }
@@ -336,7 +336,7 @@ public class ScrTurnplate : MonoBehaviour
     }
     // Strings are parsed with the invariant culture, so the result does not depend on the device
     // locale.
-    return DateTime.TryParse(v.ToString(), (IFormatProvider) CultureInfo.InvariantCulture, DateTimeStyles.None, out t);
+    return DateTime.TryParse(v.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.None, out t);
   }
 
   private void refreshCountdown()
@@ -352,7 +352,7 @@ public class ScrTurnplate : MonoBehaviour
       double totalSeconds = ((this.eventIsOpen ? this.closeAt : this.openAt) - DateTime.UtcNow.AddHours(7.0)).TotalSeconds;
       // The clock turns red only while the event is open and 600 seconds or less remain.
       this.txtClock.color = !this.eventIsOpen || totalSeconds > 600.0 ? UiPalette.TextOnDark : UiPalette.RedOnDark;
-      ((TMP_Text) this.txtClock).text = ScrTurnplate.clockText(totalSeconds);
+      this.txtClock.text = ScrTurnplate.clockText(totalSeconds);
       // When the countdown reaches zero, the status is refetched at most once every 10 seconds and
       // never during a spin. This keeps the repeating refresh from flooding the server while the
       // server-side flag is still changing.
@@ -365,15 +365,15 @@ public class ScrTurnplate : MonoBehaviour
 
   private static void framePill(Image img)
   {
-    ((Graphic) img).color = new Color(UiPalette.CardFill.r, UiPalette.CardFill.g, UiPalette.CardFill.b, 0.85f);
-    Outline outline = ((Component) img).gameObject.AddComponent<Outline>();
+    img.color = new Color(UiPalette.CardFill.r, UiPalette.CardFill.g, UiPalette.CardFill.b, 0.85f);
+    Outline outline = img.gameObject.AddComponent<Outline>();
     outline.effectColor = new Color(UiPalette.Gold.r, UiPalette.Gold.g, UiPalette.Gold.b, 0.9f);
     outline.effectDistance = new Vector2(2f, 2f);
   }
 
   private void buildMarquee(Transform panel, Transform bg)
   {
-    if ((UnityEngine.Object) bg == (UnityEngine.Object) null)
+    if (bg == null)
       return;
     RectTransform rt = ScrTurnplate.rect(bg);
     Vector2 size = rt.rect.size;
@@ -390,7 +390,7 @@ public class ScrTurnplate : MonoBehaviour
     Vector2 c = anchoredPosition + new Vector2(0.0f, size.y * 0.0f);
     // Lamps are sorted by angle around the board centre in descending order, so the lamp index
     // runs clockwise. The chase in updateMarquee depends on that order.
-    list.Sort((Comparison<Vector2>) ((a, b) => UnityEngine.Mathf.Atan2(b.y - c.y, b.x - c.x).CompareTo(UnityEngine.Mathf.Atan2(a.y - c.y, a.x - c.x))));
+    list.Sort((a, b) => UnityEngine.Mathf.Atan2(b.y - c.y, b.x - c.x).CompareTo(UnityEngine.Mathf.Atan2(a.y - c.y, a.x - c.x)));
     this.lamps = new Image[list.Count];
     this.dim = ScrCommon.NewImage("Dim", panel, UiShapes.Round(), new Color(0.0f, 0.0f, 0.0f, 0.0f), anchoredPosition, size * 0.96f, true);
     // Dim sits just above bg and the rays, and the lamps start at the slot after it. Changing this
@@ -400,7 +400,7 @@ public class ScrTurnplate : MonoBehaviour
     for (int index = 0; index < list.Count; ++index)
     {
       this.lamps[index] = ScrCommon.NewImage("Lamp" + index.ToString(), panel, UiShapes.Glow(), new Color(1f, 0.9f, 0.45f, 0.0f), list[index], Vector2.one * 34f);
-      ((Component) this.lamps[index]).transform.SetSiblingIndex(firstLamp + index);
+      this.lamps[index].transform.SetSiblingIndex(firstLamp + index);
     }
   }
 
@@ -427,7 +427,7 @@ public class ScrTurnplate : MonoBehaviour
       else
         alpha = (double) Mathf.Repeat((float) index / 3f - this.lampClock / 3f, 1f) < 0.34000000357627869 ? 1f : 0.08f;
       color.a = alpha;
-      ((Graphic) this.lamps[index]).color = color;
+      this.lamps[index].color = color;
     }
   }
 
@@ -438,30 +438,30 @@ public class ScrTurnplate : MonoBehaviour
       // Cubic ease-out: fast at first, then settling. The final line sets the exact value, since
       // the loop may end short of dur.
       float eased = 1f - UnityEngine.Mathf.Pow(1f - e / dur, 3f);
-      ((TMP_Text) t).text = ((long) UnityEngine.Mathf.Lerp((float) from, (float) to, eased)).ToString("N0");
-      yield return (object) null;
+      t.text = ((long) UnityEngine.Mathf.Lerp((float) from, (float) to, eased)).ToString("N0");
+      yield return null;
     }
-    ((TMP_Text) t).text = to.ToString("N0");
+    t.text = to.ToString("N0");
   }
 
   private IEnumerator shockwave(RectTransform cell)
   {
-    Image ring = ScrCommon.NewImage("Shock", ((Transform) cell).parent, UiShapes.Ring(), new Color(1f, 0.9f, 0.5f, 0.9f), cell.anchoredPosition, Vector2.one * 90f);
+    Image ring = ScrCommon.NewImage("Shock", cell.parent, UiShapes.Ring(), new Color(1f, 0.9f, 0.5f, 0.9f), cell.anchoredPosition, Vector2.one * 90f);
     for (float t = 0.0f; (double) t < 0.5; t += Time.deltaTime)
     {
       float progress = t / 0.5f;
-      ((Graphic) ring).rectTransform.sizeDelta = Vector2.one * UnityEngine.Mathf.Lerp(90f, 300f, progress);
-      Color color = ((Graphic) ring).color;
+      ring.rectTransform.sizeDelta = Vector2.one * UnityEngine.Mathf.Lerp(90f, 300f, progress);
+      Color color = ring.color;
       color.a = 0.9f * (1f - progress);
-      ((Graphic) ring).color = color;
-      yield return (object) null;
+      ring.color = color;
+      yield return null;
     }
-    UnityEngine.Object.Destroy((UnityEngine.Object) ((Component) ring).gameObject);
+    UnityEngine.Object.Destroy(ring.gameObject);
   }
 
   private IEnumerator coinRain()
   {
-    if (!((UnityEngine.Object) this.gemSprite == (UnityEngine.Object) null))
+    if (!(this.gemSprite == null))
     {
       Image[] coins = new Image[26];
       float[] x = new float[26];
@@ -485,13 +485,13 @@ public class ScrTurnplate : MonoBehaviour
         {
           // Elapsed time is clamped so a gem stays at the top until its delay passes.
           float elapsed = Mathf.Max(0.0f, t - delay[i]);
-          ((Graphic) coins[i]).rectTransform.anchoredPosition = new Vector2(x[i], 520f - v[i] * elapsed);
-          ((Transform) ((Graphic) coins[i]).rectTransform).localRotation = Quaternion.Euler(0.0f, 0.0f, rot[i] * elapsed);
+          coins[i].rectTransform.anchoredPosition = new Vector2(x[i], 520f - v[i] * elapsed);
+          coins[i].rectTransform.localRotation = Quaternion.Euler(0.0f, 0.0f, rot[i] * elapsed);
         }
-        yield return (object) null;
+        yield return null;
       }
       for (int i = 0; i < 26; ++i)
-        UnityEngine.Object.Destroy((UnityEngine.Object) ((Component) coins[i]).gameObject);
+        UnityEngine.Object.Destroy(coins[i].gameObject);
     }
   }
 
@@ -504,42 +504,42 @@ public class ScrTurnplate : MonoBehaviour
     Vector2 pos)
   {
     ScrTurnplate.place((RectTransform) btn.transform, pos, new Vector2(250f, 84f));
-    if ((UnityEngine.Object) btn.GetComponent<UiPressScale>() == (UnityEngine.Object) null)
+    if (btn.GetComponent<UiPressScale>() == null)
       btn.AddComponent<UiPressScale>();
     TextMeshProUGUI componentInChildren = btn.GetComponentInChildren<TextMeshProUGUI>(true);
-    if ((UnityEngine.Object) componentInChildren != (UnityEngine.Object) null)
+    if (componentInChildren != null)
     {
-      ((TMP_Text) componentInChildren).text = label;
-      ((TMP_Text) componentInChildren).alignment = TextAlignmentOptions.Center;
-      ((TMP_Text) componentInChildren).textWrappingMode = TextWrappingModes.NoWrap;
-      RectTransform labelRect = ((TMP_Text) componentInChildren).rectTransform;
+      componentInChildren.text = label;
+      componentInChildren.alignment = TextAlignmentOptions.Center;
+      componentInChildren.textWrappingMode = TextWrappingModes.NoWrap;
+      RectTransform labelRect = componentInChildren.rectTransform;
       Vector2 center = new Vector2(0.5f, 0.5f);
       labelRect.pivot = center;
       labelRect.anchorMax = center;
       labelRect.anchorMin = center;
       ScrTurnplate.place(labelRect, new Vector2(-66f, 0.0f), new Vector2(64f, 60f));
       this.style(componentInChildren, Color.white, BtnFont);
-      ((TMP_Text) componentInChildren).enableAutoSizing = false;
+      componentInChildren.enableAutoSizing = false;
     }
-    ((TMP_Text) costText).transform.SetParent(btn.transform, false);
-    ((TMP_Text) costText).text = cost.ToString("N0");
-    ((TMP_Text) costText).alignment = TextAlignmentOptions.Left;
-    ((TMP_Text) costText).textWrappingMode = TextWrappingModes.NoWrap;
-    ScrTurnplate.place(((TMP_Text) costText).rectTransform, new Vector2(51f, 0.0f), new Vector2(90f, 40f));
+    costText.transform.SetParent(btn.transform, false);
+    costText.text = cost.ToString("N0");
+    costText.alignment = TextAlignmentOptions.Left;
+    costText.textWrappingMode = TextWrappingModes.NoWrap;
+    ScrTurnplate.place(costText.rectTransform, new Vector2(51f, 0.0f), new Vector2(90f, 40f));
     this.style(costText, UiPalette.TextOnDark, BtnFont);
-    ((Graphic) costText).raycastTarget = false;
-    if ((UnityEngine.Object) gemSrc == (UnityEngine.Object) null)
+    costText.raycastTarget = false;
+    if (gemSrc == null)
       return;
-    RectTransform rectTransform = (RectTransform) UnityEngine.Object.Instantiate<GameObject>(((Component) gemSrc).gameObject, btn.transform).transform;
+    RectTransform rectTransform = (RectTransform) UnityEngine.Object.Instantiate<GameObject>(gemSrc.gameObject, btn.transform).transform;
     ScrTurnplate.place(rectTransform, new Vector2(-14f, 0.0f), new Vector2(30f, 30f));
-    ((Graphic) ((Component) rectTransform).GetComponent<Image>()).raycastTarget = false;
+    rectTransform.GetComponent<Image>().raycastTarget = false;
   }
 
   private void Update()
   {
     float deltaTime = Time.deltaTime;
     this.updateMarquee(deltaTime);
-    if ((UnityEngine.Object) this.clockHand != (UnityEngine.Object) null)
+    if (this.clockHand != null)
       this.clockHand.Rotate(0.0f, 0.0f, -18f * deltaTime);
     this.tickTimer += deltaTime;
     // The countdown text updates four times a second, not every frame.
@@ -548,17 +548,17 @@ public class ScrTurnplate : MonoBehaviour
       this.tickTimer = 0.0f;
       this.refreshCountdown();
     }
-    if ((UnityEngine.Object) this.dim != (UnityEngine.Object) null)
+    if (this.dim != null)
     {
-      Color color = ((Graphic) this.dim).color;
+      Color color = this.dim.color;
       // The board dims toward 0.38 alpha during a spin and back to 0 otherwise, at 1.5 alpha per
       // second.
       color.a = UnityEngine.Mathf.MoveTowards(color.a, this.lampMode == ScrTurnplate.LampMode.Spin ? 0.38f : 0.0f, deltaTime * 1.5f);
-      ((Graphic) this.dim).color = color;
+      this.dim.color = color;
     }
     for (int index = 0; index < 12; ++index)
     {
-      if (!((UnityEngine.Object) this.cellGlow[index] == (UnityEngine.Object) null))
+      if (!(this.cellGlow[index] == null))
       {
         // The held cell stays at full heat. Other cells decay at heatDecay per second, which is
         // 2.2 during a spin for longer trails and 4 otherwise.
@@ -569,33 +569,33 @@ public class ScrTurnplate : MonoBehaviour
         float heat = this.heat[index];
         // The jackpot cell always has a pulsing minimum glow of 0.15 to 0.45, whatever its heat.
         float jackpotGlow = index != JackpotCell ? 0.0f : 0.3f + 0.15f * UnityEngine.Mathf.Sin(Time.time * 3f);
-        Color color = ((Graphic) this.cellGlow[index]).color;
+        Color color = this.cellGlow[index].color;
         color.a = Mathf.Max(0.9f * heat, jackpotGlow);
-        ((Graphic) this.cellGlow[index]).color = color;
-        if ((UnityEngine.Object) this.imageBorder[index] != (UnityEngine.Object) null)
-          ((Component) this.imageBorder[index]).gameObject.SetActive((double) heat > 0.5);
+        this.cellGlow[index].color = color;
+        if (this.imageBorder[index] != null)
+          this.imageBorder[index].gameObject.SetActive((double) heat > 0.5);
         // Heat also scales the item up to 1.12 at full heat.
         float x = 1f + 0.12f * heat;
-        if ((UnityEngine.Object) this.imageItem[index] != (UnityEngine.Object) null)
-          ((Transform) ((Graphic) this.imageItem[index]).rectTransform).localScale = new Vector3(x, x, 1f);
+        if (this.imageItem[index] != null)
+          this.imageItem[index].rectTransform.localScale = new Vector3(x, x, 1f);
       }
     }
   }
 
   private IEnumerator loadWheelIcons()
   {
-    DataTable dt = (DataTable) null;
-    yield return (object) Connect.Exec3("EXECUTE dbo.P3TurnplateWheel", (Action<DataTable>) (d => dt = d));
+    DataTable dt = null;
+    yield return Connect.Exec3("EXECUTE dbo.P3TurnplateWheel", d => dt = d);
     if (dt != null)
     {
-      foreach (DataRow row in (InternalDataCollectionBase) dt.Rows)
+      foreach (DataRow row in dt.Rows)
       {
         int result = 0;
         int.TryParse(row["Position"].ToString(), out result);
-        if (result >= 1 && result <= 12 && !((UnityEngine.Object) this.imageItem[result - 1] == (UnityEngine.Object) null))
+        if (result >= 1 && result <= 12 && !(this.imageItem[result - 1] == null))
         {
           this.imageItem[result - 1].sprite = ScrCommon.LoadSprite("Images/" + row["Img"].ToString());
-          ((Behaviour) this.imageItem[result - 1]).enabled = true;
+          this.imageItem[result - 1].enabled = true;
         }
       }
     }
@@ -603,8 +603,8 @@ public class ScrTurnplate : MonoBehaviour
 
   private IEnumerator loadStatus()
   {
-    DataRow dr = (DataRow) null;
-    yield return (object) Connect.Exec2("EXECUTE dbo.P2TurnplateStatus", (Action<DataRow>) (d => dr = d));
+    DataRow dr = null;
+    yield return Connect.Exec2("EXECUTE dbo.P2TurnplateStatus", d => dr = d);
     if (dr != null)
     {
       // The buttons are enabled only when EventOpen is "1".
@@ -614,9 +614,9 @@ public class ScrTurnplate : MonoBehaviour
       this.timesKnown = ScrTurnplate.parseTime(dr["EventFrom"], out this.openAt) && ScrTurnplate.parseTime(dr["EventTo"], out this.closeAt);
       this.eventIsOpen = open;
       this.refreshCountdown();
-      ((Component) this.txtTo).gameObject.SetActive(false);
+      this.txtTo.gameObject.SetActive(false);
       ScrMain.strDiamond = dr["Diamond"].ToString();
-      ((TMP_Text) this.txtYourDiamond).text = ScrCommon.ShortNumber(ScrMain.strDiamond);
+      this.txtYourDiamond.text = ScrCommon.ShortNumber(ScrMain.strDiamond);
       long result;
       if (long.TryParse(dr["Jackpot"].ToString(), out result))
       {
@@ -627,21 +627,21 @@ public class ScrTurnplate : MonoBehaviour
         this.shownJackpot = result;
       }
       else
-        ((TMP_Text) this.txtGrandPrizeValue).text = dr["Jackpot"].ToString();
+        this.txtGrandPrizeValue.text = dr["Jackpot"].ToString();
       bool flag = dr["EquipName"] != DBNull.Value && !string.IsNullOrEmpty(dr["EquipName"].ToString());
       this.txtPrize.text = Lang.T("Top Prize: ") + (flag ? ScrCommon.ItemName(dr["EquipName"].ToString()) : "-");
-      this.imgPrize.sprite = flag ? ScrCommon.LoadSprite("Images/" + dr["EquipImg"].ToString()) : (Sprite) null;
+      this.imgPrize.sprite = flag ? ScrCommon.LoadSprite("Images/" + dr["EquipImg"].ToString()) : null;
     }
   }
 
   private IEnumerator loadLog()
   {
-    DataTable dt = (DataTable) null;
-    yield return (object) Connect.Exec3("EXECUTE dbo.P3TurnplateLog", (Action<DataTable>) (d => dt = d));
+    DataTable dt = null;
+    yield return Connect.Exec3("EXECUTE dbo.P3TurnplateLog", d => dt = d);
     // Old rows are destroyed in reverse so the indexes stay valid. Index 0 is the template and is
     // kept.
     for (int i = this.contentLog.childCount - 1; i >= 1; --i)
-      UnityEngine.Object.Destroy((UnityEngine.Object) this.contentLog.GetChild(i).gameObject);
+      UnityEngine.Object.Destroy(this.contentLog.GetChild(i).gameObject);
     RectTransform component = this.rootLogRow.GetComponent<RectTransform>();
     float rootY = component.anchoredPosition.y;
     float rowHeight = 40f;
@@ -649,25 +649,25 @@ public class ScrTurnplate : MonoBehaviour
     if (dt != null)
     {
       int count = 0;
-      foreach (DataRow row in (InternalDataCollectionBase) dt.Rows)
+      foreach (DataRow row in dt.Rows)
       {
-        GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.rootLogRow, (Transform) this.contentLog);
+        GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.rootLogRow, this.contentLog);
         gameObject.SetActive(true);
         gameObject.GetComponent<RectTransform>().anchoredPosition = new Vector2(component.anchoredPosition.x, nextY);
         TextMeshProUGUI component1 = gameObject.transform.Find("TextName").GetComponent<TextMeshProUGUI>();
         TextMeshProUGUI component2 = gameObject.transform.Find("TextGift").GetComponent<TextMeshProUGUI>();
-        ((TMP_Text) component1).text = row["Name"].ToString();
-        ((TMP_Text) component2).text = ScrCommon.ItemName(row["ItemName"].ToString());
-        ((Graphic) component1).color = UiPalette.Ink;
-        ((Graphic) component2).color = UiPalette.Red;
-        if ((UnityEngine.Object) this.fontUI != (UnityEngine.Object) null)
+        component1.text = row["Name"].ToString();
+        component2.text = ScrCommon.ItemName(row["ItemName"].ToString());
+        component1.color = UiPalette.Ink;
+        component2.color = UiPalette.Red;
+        if (this.fontUI != null)
         {
           component1.font = this.fontUI;
           component2.font = this.fontUI;
-          component2.fontSharedMaterial = component1.fontSharedMaterial = (UnityEngine.Object) this.matUI != (UnityEngine.Object) null ? this.matUI : this.fontUI.material;
+          component2.fontSharedMaterial = component1.fontSharedMaterial = this.matUI != null ? this.matUI : this.fontUI.material;
         }
-        ((TMP_Text) component1).fontStyle = FontStyles.Bold;
-        ((TMP_Text) component2).fontStyle = FontStyles.Bold;
+        component1.fontStyle = FontStyles.Bold;
+        component2.fontStyle = FontStyles.Bold;
         // Only the first six rows pop in, with a 0.05s stagger each. The rest appear at full scale
         // straight away.
         if (count < 6)
@@ -685,10 +685,10 @@ public class ScrTurnplate : MonoBehaviour
 
   private IEnumerator openRank()
   {
-    DataTable dt = (DataTable) null;
-    yield return (object) Connect.Exec3("EXECUTE dbo.P3TurnplateRank", (Action<DataTable>) (d => dt = d));
+    DataTable dt = null;
+    yield return Connect.Exec3("EXECUTE dbo.P3TurnplateRank", d => dt = d);
     for (int i = this.contentRank.childCount - 1; i >= 1; --i)
-      UnityEngine.Object.Destroy((UnityEngine.Object) this.contentRank.GetChild(i).gameObject);
+      UnityEngine.Object.Destroy(this.contentRank.GetChild(i).gameObject);
     RectTransform component = this.rootRankRow.GetComponent<RectTransform>();
     float rootY = component.anchoredPosition.y;
     float rowHeight = 50f;
@@ -696,14 +696,14 @@ public class ScrTurnplate : MonoBehaviour
     int rank = 1;
     if (dt != null)
     {
-      foreach (DataRow row in (InternalDataCollectionBase) dt.Rows)
+      foreach (DataRow row in dt.Rows)
       {
-        GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.rootRankRow, (Transform) this.contentRank);
+        GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.rootRankRow, this.contentRank);
         gameObject.SetActive(true);
         gameObject.GetComponent<RectTransform>().anchoredPosition = new Vector2(component.anchoredPosition.x, nextY);
-        ((TMP_Text) gameObject.transform.Find("TextRank").GetComponent<TextMeshProUGUI>()).text = rank.ToString();
-        ((TMP_Text) gameObject.transform.Find("TextName").GetComponent<TextMeshProUGUI>()).text = row["Name"].ToString();
-        ((TMP_Text) gameObject.transform.Find("TextScore").GetComponent<TextMeshProUGUI>()).text = row["SpinCount"].ToString();
+        gameObject.transform.Find("TextRank").GetComponent<TextMeshProUGUI>().text = rank.ToString();
+        gameObject.transform.Find("TextName").GetComponent<TextMeshProUGUI>().text = row["Name"].ToString();
+        gameObject.transform.Find("TextScore").GetComponent<TextMeshProUGUI>().text = row["SpinCount"].ToString();
         ++rank;
         nextY -= rowHeight;
       }
@@ -720,13 +720,13 @@ public class ScrTurnplate : MonoBehaviour
       return;
     // isSpinning is checked here and again in the confirm callback, because a spin can start while
     // the dialog is open.
-    ScrCommon.AskYesNo(this.panelYesNo, Lang.T("This will cost {0} Diamond. Continue?").Replace("{0}", (SpinCost * (int) times).ToString("N0")), (Action) (() =>
+    ScrCommon.AskYesNo(this.panelYesNo, Lang.T("This will cost {0} Diamond. Continue?").Replace("{0}", (SpinCost * (int) times).ToString("N0")), () =>
     {
       if (this.isSpinning)
         return;
       // The spin runs through ScrCommon.Guarded.
-      this.StartCoroutine(ScrCommon.Guarded((MonoBehaviour) this, this.spin(times)));
-    }));
+      this.StartCoroutine(ScrCommon.Guarded(this, this.spin(times)));
+    });
   }
 
   private IEnumerator spin(byte times)
@@ -734,14 +734,14 @@ public class ScrTurnplate : MonoBehaviour
     this.isSpinning = true;
     this.btn1Time.GetComponent<Button>().interactable = false;
     this.btn10Time.GetComponent<Button>().interactable = false;
-    DataRow dr = (DataRow) null;
+    DataRow dr = null;
     // @Times is a byte built from only 1 or 10, so the string holds only digits.
-    yield return (object) Connect.Exec2("EXECUTE dbo.P1TurnplateSpin @Times = " + times.ToString(), (Action<DataRow>) (d => dr = d));
+    yield return Connect.Exec2("EXECUTE dbo.P1TurnplateSpin @Times = " + times.ToString(), d => dr = d);
     // With no result row, only the status is reloaded. The buttons' interactable state comes back
     // from loadStatus.
     if (dr == null)
     {
-      yield return (object) this.loadStatus();
+      yield return this.loadStatus();
       this.isSpinning = false;
     }
     else
@@ -762,30 +762,30 @@ public class ScrTurnplate : MonoBehaviour
         int result = 0;
         int.TryParse(dr["Position"].ToString(), out result);
         bool isJackpot = dr["IsJackpot"].ToString() == "1";
-        yield return (object) this.playWheelAnimation(result, isJackpot);
+        yield return this.playWheelAnimation(result, isJackpot);
         if (isJackpot)
         {
           this.imgRevealKeepIcon.sprite = ScrCommon.LoadSprite("Images/" + dr["RewardImg"].ToString());
-          ((TMP_Text) this.txtRevealKeepLabel).text = Lang.T("Jackpot!\n+") + dr["RewardQty"].ToString() + Lang.T(" Diamond");
+          this.txtRevealKeepLabel.text = Lang.T("Jackpot!\n+") + dr["RewardQty"].ToString() + Lang.T(" Diamond");
           this.panelRevealKeep.SetActive(true);
           this.revealKeepClicked = false;
           // The jackpot popup waits for the keep button. The flag is cleared right after the panel
           // is shown, so an old click doesn't skip it.
-          yield return (object) new WaitUntil((Func<bool>) (() => this.revealKeepClicked));
+          yield return new WaitUntil(() => this.revealKeepClicked);
           this.panelRevealKeep.SetActive(false);
         }
         else
         {
           Sprite sprite = ScrCommon.LoadSprite("Images/" + dr["RewardImg"].ToString());
-          yield return (object) ScrCommon.PlayReveal(this.panelReveal, this.imgRevealBg, this.imgRevealIcon, this.txtRevealLabel, sprite, ScrCommon.ItemName(dr["RewardName"].ToString()), 1.2f, UiHalo.Style.Burst);
+          yield return ScrCommon.PlayReveal(this.panelReveal, this.imgRevealBg, this.imgRevealIcon, this.txtRevealLabel, sprite, ScrCommon.ItemName(dr["RewardName"].ToString()), 1.2f, UiHalo.Style.Burst);
         }
         this.holdCell = -1;
-        yield return (object) this.loadLog();
+        yield return this.loadLog();
       }
       this.holdCell = -1;
       // Status is always reloaded after a reply. This refreshes the balance, the jackpot and the
       // button interactable state that spin disabled.
-      yield return (object) this.loadStatus();
+      yield return this.loadStatus();
       this.isSpinning = false;
     }
   }
@@ -795,7 +795,7 @@ public class ScrTurnplate : MonoBehaviour
     this.holdCell = -1;
     this.heatDecay = 2.2f;
     this.lampMode = ScrTurnplate.LampMode.Spin;
-    if ((UnityEngine.Object) this.raysFx != (UnityEngine.Object) null)
+    if (this.raysFx != null)
       this.raysFx.speed = 90f;
     // The server position is clamped to 1..12 so that land - 1 is always a valid index into
     // imageItem.
@@ -835,10 +835,10 @@ public class ScrTurnplate : MonoBehaviour
         float slowdown = (progress - 0.7f) / 0.3f;
         stepDuration = UnityEngine.Mathf.Lerp(0.045f, 0.32f, slowdown * slowdown);
       }
-      yield return (object) new WaitForSeconds(stepDuration);
+      yield return new WaitForSeconds(stepDuration);
     }
     if (jackpot)
-      yield return (object) new WaitForSeconds(0.5f);
+      yield return new WaitForSeconds(0.5f);
     // lastPos must be set before blink runs, because blink reads lastPos - 1 to choose the held
     // cell.
     this.lastPos = land;
@@ -847,18 +847,18 @@ public class ScrTurnplate : MonoBehaviour
     this.holdCell = land - 1;
     this.heatDecay = 4f;
     this.lampMode = ScrTurnplate.LampMode.Win;
-    if ((UnityEngine.Object) this.raysFx != (UnityEngine.Object) null)
+    if (this.raysFx != null)
       this.raysFx.speed = 10f;
-    RectTransform cell = ((Graphic) this.imageItem[this.holdCell]).rectTransform;
+    RectTransform cell = this.imageItem[this.holdCell].rectTransform;
     this.StartCoroutine(this.flash(cell));
     this.StartCoroutine(this.shockwave(cell));
     this.StartCoroutine(this.burst(cell, jackpot ? 12 : 6));
     if (jackpot)
       this.StartCoroutine(this.coinRain());
-    yield return (object) this.blink(jackpot ? 5 : 3, jackpot);
-    yield return (object) ScrCommon.Shake(this.board, jackpot ? 16f : 6f, jackpot ? 0.5f : 0.25f);
-    yield return (object) this.flyIcon(cell);
-    yield return (object) new WaitForSeconds(0.1f);
+    yield return this.blink(jackpot ? 5 : 3, jackpot);
+    yield return ScrCommon.Shake(this.board, jackpot ? 16f : 6f, jackpot ? 0.5f : 0.25f);
+    yield return this.flyIcon(cell);
+    yield return new WaitForSeconds(0.1f);
     this.lampMode = ScrTurnplate.LampMode.Idle;
   }
 
@@ -872,36 +872,36 @@ public class ScrTurnplate : MonoBehaviour
         for (int index = 0; index < 12; ++index)
           this.heat[index] = 0.0f;
       }
-      yield return (object) new WaitForSeconds(0.1f);
+      yield return new WaitForSeconds(0.1f);
       this.holdCell = this.lastPos - 1;
       if (all)
       {
         for (int index = 0; index < 12; ++index)
           this.heat[index] = 1f;
       }
-      yield return (object) new WaitForSeconds(0.1f);
+      yield return new WaitForSeconds(0.1f);
     }
     this.holdCell = this.lastPos - 1;
   }
 
   private IEnumerator flash(RectTransform cell)
   {
-    Image f = ScrCommon.NewImage("Flash", ((Transform) cell).parent, UiShapes.Round(), new Color(1f, 1f, 1f, 0.85f), cell.anchoredPosition, cell.sizeDelta, true);
+    Image f = ScrCommon.NewImage("Flash", cell.parent, UiShapes.Round(), new Color(1f, 1f, 1f, 0.85f), cell.anchoredPosition, cell.sizeDelta, true);
     for (float t = 0.0f; (double) t < 0.30000001192092896; t += Time.deltaTime)
     {
-      ((Graphic) f).color = new Color(1f, 1f, 1f, 0.85f * (1f - t / 0.3f));
-      yield return (object) null;
+      f.color = new Color(1f, 1f, 1f, 0.85f * (1f - t / 0.3f));
+      yield return null;
     }
-    UnityEngine.Object.Destroy((UnityEngine.Object) ((Component) f).gameObject);
+    UnityEngine.Object.Destroy(f.gameObject);
   }
 
   private IEnumerator burst(RectTransform cell, int n)
   {
     Image[] stars = new Image[n];
     for (int i = 0; i < n; ++i)
-      stars[i] = ScrCommon.NewImage("Burst", ((Transform) cell).parent, UiShapes.Star(), i % 2 == 0 ? UiPalette.Gold : Color.white, Vector2.zero, Vector2.one * (i % 3 == 0 ? 36f : 24f));
-    Vector3 origin = ((Transform) cell).position;
-    float scale = ((Transform) cell).lossyScale.x;
+      stars[i] = ScrCommon.NewImage("Burst", cell.parent, UiShapes.Star(), i % 2 == 0 ? UiPalette.Gold : Color.white, Vector2.zero, Vector2.one * (i % 3 == 0 ? 36f : 24f));
+    Vector3 origin = cell.position;
+    float scale = cell.lossyScale.x;
     for (float t = 0.0f; (double) t < 0.60000002384185791; t += Time.deltaTime)
     {
       float progress = t / 0.6f;
@@ -912,21 +912,21 @@ public class ScrTurnplate : MonoBehaviour
         // The radius is scaled by the cell's lossyScale so the world-space burst matches the
         // canvas scale.
         float radius = UnityEngine.Mathf.Sin(progress * 3.14159274f * 0.5f) * 110f * scale;
-        ((Component) stars[i]).transform.position = origin + new Vector3(UnityEngine.Mathf.Cos(angle), UnityEngine.Mathf.Sin(angle), 0.0f) * radius;
-        ((Component) stars[i]).transform.localRotation = Quaternion.Euler(0.0f, 0.0f, progress * 200f);
-        Color color = ((Graphic) stars[i]).color;
+        stars[i].transform.position = origin + new Vector3(UnityEngine.Mathf.Cos(angle), UnityEngine.Mathf.Sin(angle), 0.0f) * radius;
+        stars[i].transform.localRotation = Quaternion.Euler(0.0f, 0.0f, progress * 200f);
+        Color color = stars[i].color;
         color.a = 1f - progress;
-        ((Graphic) stars[i]).color = color;
+        stars[i].color = color;
       }
-      yield return (object) null;
+      yield return null;
     }
     for (int i = 0; i < n; ++i)
-      UnityEngine.Object.Destroy((UnityEngine.Object) ((Component) stars[i]).gameObject);
+      UnityEngine.Object.Destroy(stars[i].gameObject);
   }
 
   private IEnumerator notice(string text)
   {
-    yield return (object) ScrCommon.Notice(this.panelNotice, this.txtNotice, text, 2f);
+    yield return ScrCommon.Notice(this.panelNotice, this.txtNotice, text, 2f);
   }
 
   private enum LampMode
