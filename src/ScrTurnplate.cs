@@ -213,11 +213,11 @@ public class ScrTurnplate : MonoBehaviour
     Transform grandPrize = panel.Find("TextGrandPrize");
     if (grandPrize != null)
     {
-      TextMeshProUGUI component = grandPrize.GetComponent<TextMeshProUGUI>();
+      TextMeshProUGUI grandPrizeText = grandPrize.GetComponent<TextMeshProUGUI>();
       ScrTurnplate.place((RectTransform) grandPrize, new Vector2(0.0f, 22f), new Vector2(260f, 44f));
-      component.alignment = TextAlignmentOptions.Center;
-      component.textWrappingMode = TextWrappingModes.NoWrap;
-      this.style(component, Color.white, BtnFont, title: false);
+      grandPrizeText.alignment = TextAlignmentOptions.Center;
+      grandPrizeText.textWrappingMode = TextWrappingModes.NoWrap;
+      this.style(grandPrizeText, Color.white, BtnFont, title: false);
     }
     ScrTurnplate.place(this.txtGrandPrizeValue.rectTransform, new Vector2(0.0f, -42f), new Vector2(280f, 60f));
     this.txtGrandPrizeValue.alignment = TextAlignmentOptions.Center;
@@ -237,8 +237,8 @@ public class ScrTurnplate : MonoBehaviour
     ScrTurnplate.framePill(chip);
     // The chip takes txtFrom's slot, with the clock text and icon placed just after it. txtFrom
     // and txtTo are hidden because the single clock replaces them.
-    int siblingIndex1 = this.txtFrom.transform.GetSiblingIndex();
-    chip.transform.SetSiblingIndex(siblingIndex1);
+    int fromIndex = this.txtFrom.transform.GetSiblingIndex();
+    chip.transform.SetSiblingIndex(fromIndex);
     this.txtFrom.gameObject.SetActive(false);
     RectTransform clockRect = ScrCommon.NewRect("ClockText", panel, new Vector2(26f, 335f), new Vector2(210f, 56f));
     this.txtClock = clockRect.gameObject.AddComponent<TextMeshProUGUI>();
@@ -246,8 +246,8 @@ public class ScrTurnplate : MonoBehaviour
     this.txtClock.alignment = TextAlignmentOptions.Center;
     this.txtClock.textWrappingMode = TextWrappingModes.NoWrap;
     this.style(this.txtClock, UiPalette.TextOnDark, 38f, title: false);
-    clockRect.SetSiblingIndex(siblingIndex1 + 1);
-    this.buildClockIcon(panel, new Vector2(-96f, 335f), siblingIndex1 + 2);
+    clockRect.SetSiblingIndex(fromIndex + 1);
+    this.buildClockIcon(panel, new Vector2(-96f, 335f), fromIndex + 2);
     this.txtTo.gameObject.SetActive(false);
     ScrTurnplate.place(ScrTurnplate.rect(this.btnViewRank.transform), new Vector2(140f, 395f), new Vector2(170f, 64f));
     ScrTurnplate.place(ScrTurnplate.rect(this.btnInfo.transform), new Vector2(290f, 395f), new Vector2(110f, 64f));
@@ -506,20 +506,20 @@ public class ScrTurnplate : MonoBehaviour
     ScrTurnplate.place((RectTransform) btn.transform, pos, new Vector2(250f, 84f));
     if (btn.GetComponent<UiPressScale>() == null)
       btn.AddComponent<UiPressScale>();
-    TextMeshProUGUI componentInChildren = btn.GetComponentInChildren<TextMeshProUGUI>(true);
-    if (componentInChildren != null)
+    TextMeshProUGUI labelText = btn.GetComponentInChildren<TextMeshProUGUI>(true);
+    if (labelText != null)
     {
-      componentInChildren.text = label;
-      componentInChildren.alignment = TextAlignmentOptions.Center;
-      componentInChildren.textWrappingMode = TextWrappingModes.NoWrap;
-      RectTransform labelRect = componentInChildren.rectTransform;
+      labelText.text = label;
+      labelText.alignment = TextAlignmentOptions.Center;
+      labelText.textWrappingMode = TextWrappingModes.NoWrap;
+      RectTransform labelRect = labelText.rectTransform;
       Vector2 center = new Vector2(0.5f, 0.5f);
       labelRect.pivot = center;
       labelRect.anchorMax = center;
       labelRect.anchorMin = center;
       ScrTurnplate.place(labelRect, new Vector2(-66f, 0.0f), new Vector2(64f, 60f));
-      this.style(componentInChildren, Color.white, BtnFont);
-      componentInChildren.enableAutoSizing = false;
+      this.style(labelText, Color.white, BtnFont);
+      labelText.enableAutoSizing = false;
     }
     costText.transform.SetParent(btn.transform, false);
     costText.text = cost.ToString("N0");
@@ -590,12 +590,12 @@ public class ScrTurnplate : MonoBehaviour
     {
       foreach (DataRow row in dt.Rows)
       {
-        int result = 0;
-        int.TryParse(row["Position"].ToString(), out result);
-        if (result >= 1 && result <= 12 && !(this.imageItem[result - 1] == null))
+        int position = 0;
+        int.TryParse(row["Position"].ToString(), out position);
+        if (position >= 1 && position <= 12 && !(this.imageItem[position - 1] == null))
         {
-          this.imageItem[result - 1].sprite = ScrCommon.LoadSprite("Images/" + row["Img"].ToString());
-          this.imageItem[result - 1].enabled = true;
+          this.imageItem[position - 1].sprite = ScrCommon.LoadSprite("Images/" + row["Img"].ToString());
+          this.imageItem[position - 1].enabled = true;
         }
       }
     }
@@ -617,20 +617,20 @@ public class ScrTurnplate : MonoBehaviour
       this.txtTo.gameObject.SetActive(false);
       ScrMain.strDiamond = dr["Diamond"].ToString();
       this.txtYourDiamond.text = ScrCommon.ShortNumber(ScrMain.strDiamond);
-      long result;
-      if (long.TryParse(dr["Jackpot"].ToString(), out result))
+      long jackpot;
+      if (long.TryParse(dr["Jackpot"].ToString(), out jackpot))
       {
         // The grand prize counts up only when the value changed. The first load counts from 0,
         // because shownJackpot starts at -1 and is clamped.
-        if (result != this.shownJackpot)
-          this.StartCoroutine(this.countUp(this.txtGrandPrizeValue, Math.Max(0L, this.shownJackpot), result, 0.8f));
-        this.shownJackpot = result;
+        if (jackpot != this.shownJackpot)
+          this.StartCoroutine(this.countUp(this.txtGrandPrizeValue, Math.Max(0L, this.shownJackpot), jackpot, 0.8f));
+        this.shownJackpot = jackpot;
       }
       else
         this.txtGrandPrizeValue.text = dr["Jackpot"].ToString();
-      bool flag = dr["EquipName"] != DBNull.Value && !string.IsNullOrEmpty(dr["EquipName"].ToString());
-      this.txtPrize.text = Lang.T("Top Prize: ") + (flag ? ScrCommon.ItemName(dr["EquipName"].ToString()) : "-");
-      this.imgPrize.sprite = flag ? ScrCommon.LoadSprite("Images/" + dr["EquipImg"].ToString()) : null;
+      bool hasPrize = dr["EquipName"] != DBNull.Value && !string.IsNullOrEmpty(dr["EquipName"].ToString());
+      this.txtPrize.text = Lang.T("Top Prize: ") + (hasPrize ? ScrCommon.ItemName(dr["EquipName"].ToString()) : "-");
+      this.imgPrize.sprite = hasPrize ? ScrCommon.LoadSprite("Images/" + dr["EquipImg"].ToString()) : null;
     }
   }
 
@@ -642,8 +642,8 @@ public class ScrTurnplate : MonoBehaviour
     // kept.
     for (int i = this.contentLog.childCount - 1; i >= 1; --i)
       UnityEngine.Object.Destroy(this.contentLog.GetChild(i).gameObject);
-    RectTransform component = this.rootLogRow.GetComponent<RectTransform>();
-    float rootY = component.anchoredPosition.y;
+    RectTransform rootRect = this.rootLogRow.GetComponent<RectTransform>();
+    float rootY = rootRect.anchoredPosition.y;
     float rowHeight = 40f;
     float nextY = rootY;
     if (dt != null)
@@ -651,29 +651,29 @@ public class ScrTurnplate : MonoBehaviour
       int count = 0;
       foreach (DataRow row in dt.Rows)
       {
-        GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.rootLogRow, this.contentLog);
-        gameObject.SetActive(true);
-        gameObject.GetComponent<RectTransform>().anchoredPosition = new Vector2(component.anchoredPosition.x, nextY);
-        TextMeshProUGUI component1 = gameObject.transform.Find("TextName").GetComponent<TextMeshProUGUI>();
-        TextMeshProUGUI component2 = gameObject.transform.Find("TextGift").GetComponent<TextMeshProUGUI>();
-        component1.text = row["Name"].ToString();
-        component2.text = ScrCommon.ItemName(row["ItemName"].ToString());
-        component1.color = UiPalette.Ink;
-        component2.color = UiPalette.Red;
+        GameObject item = UnityEngine.Object.Instantiate<GameObject>(this.rootLogRow, this.contentLog);
+        item.SetActive(true);
+        item.GetComponent<RectTransform>().anchoredPosition = new Vector2(rootRect.anchoredPosition.x, nextY);
+        TextMeshProUGUI nameText = item.transform.Find("TextName").GetComponent<TextMeshProUGUI>();
+        TextMeshProUGUI giftText = item.transform.Find("TextGift").GetComponent<TextMeshProUGUI>();
+        nameText.text = row["Name"].ToString();
+        giftText.text = ScrCommon.ItemName(row["ItemName"].ToString());
+        nameText.color = UiPalette.Ink;
+        giftText.color = UiPalette.Red;
         if (this.fontUI != null)
         {
-          component1.font = this.fontUI;
-          component2.font = this.fontUI;
-          component2.fontSharedMaterial = component1.fontSharedMaterial = this.matUI != null ? this.matUI : this.fontUI.material;
+          nameText.font = this.fontUI;
+          giftText.font = this.fontUI;
+          giftText.fontSharedMaterial = nameText.fontSharedMaterial = this.matUI != null ? this.matUI : this.fontUI.material;
         }
-        component1.fontStyle = FontStyles.Bold;
-        component2.fontStyle = FontStyles.Bold;
+        nameText.fontStyle = FontStyles.Bold;
+        giftText.fontStyle = FontStyles.Bold;
         // Only the first six rows pop in, with a 0.05s stagger each. The rest appear at full scale
         // straight away.
         if (count < 6)
         {
-          gameObject.transform.localScale = Vector3.zero;
-          this.StartCoroutine(ScrCommon.PopRow(gameObject.transform, (float) count * 0.05f));
+          item.transform.localScale = Vector3.zero;
+          this.StartCoroutine(ScrCommon.PopRow(item.transform, (float) count * 0.05f));
         }
         ++count;
         nextY -= rowHeight;
@@ -689,8 +689,8 @@ public class ScrTurnplate : MonoBehaviour
     yield return Connect.Exec3("EXECUTE dbo.P3TurnplateRank", d => dt = d);
     for (int i = this.contentRank.childCount - 1; i >= 1; --i)
       UnityEngine.Object.Destroy(this.contentRank.GetChild(i).gameObject);
-    RectTransform component = this.rootRankRow.GetComponent<RectTransform>();
-    float rootY = component.anchoredPosition.y;
+    RectTransform rootRect = this.rootRankRow.GetComponent<RectTransform>();
+    float rootY = rootRect.anchoredPosition.y;
     float rowHeight = 50f;
     float nextY = rootY;
     int rank = 1;
@@ -698,12 +698,12 @@ public class ScrTurnplate : MonoBehaviour
     {
       foreach (DataRow row in dt.Rows)
       {
-        GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.rootRankRow, this.contentRank);
-        gameObject.SetActive(true);
-        gameObject.GetComponent<RectTransform>().anchoredPosition = new Vector2(component.anchoredPosition.x, nextY);
-        gameObject.transform.Find("TextRank").GetComponent<TextMeshProUGUI>().text = rank.ToString();
-        gameObject.transform.Find("TextName").GetComponent<TextMeshProUGUI>().text = row["Name"].ToString();
-        gameObject.transform.Find("TextScore").GetComponent<TextMeshProUGUI>().text = row["SpinCount"].ToString();
+        GameObject item = UnityEngine.Object.Instantiate<GameObject>(this.rootRankRow, this.contentRank);
+        item.SetActive(true);
+        item.GetComponent<RectTransform>().anchoredPosition = new Vector2(rootRect.anchoredPosition.x, nextY);
+        item.transform.Find("TextRank").GetComponent<TextMeshProUGUI>().text = rank.ToString();
+        item.transform.Find("TextName").GetComponent<TextMeshProUGUI>().text = row["Name"].ToString();
+        item.transform.Find("TextScore").GetComponent<TextMeshProUGUI>().text = row["SpinCount"].ToString();
         ++rank;
         nextY -= rowHeight;
       }
@@ -746,23 +746,23 @@ public class ScrTurnplate : MonoBehaviour
     }
     else
     {
-      string str = dr["Result"].ToString();
+      string resultCode = dr["Result"].ToString();
       // Result "1" means success, "2" means not enough diamonds, and "4" means the event is
       // closed. Any other value is a failure.
-      if (str == "2")
+      if (resultCode == "2")
         this.StartCoroutine(this.notice(Lang.T("Not enough Diamond!")));
-      else if (str == "4")
+      else if (resultCode == "4")
         this.StartCoroutine(this.notice(Lang.T("Event Closed!")));
-      else if (str != "1")
+      else if (resultCode != "1")
       {
         this.StartCoroutine(this.notice(Lang.T("Spin Failed!")));
       }
       else
       {
-        int result = 0;
-        int.TryParse(dr["Position"].ToString(), out result);
+        int position = 0;
+        int.TryParse(dr["Position"].ToString(), out position);
         bool isJackpot = dr["IsJackpot"].ToString() == "1";
-        yield return this.playWheelAnimation(result, isJackpot);
+        yield return this.playWheelAnimation(position, isJackpot);
         if (isJackpot)
         {
           this.imgRevealKeepIcon.sprite = ScrCommon.LoadSprite("Images/" + dr["RewardImg"].ToString());
