@@ -949,7 +949,7 @@ public class ScrEquipUpgrade : MonoBehaviour
         t.alignment = TextAlignmentOptions.Center;
         t.color = color;
         t.outlineWidth = 0.3f;
-        t.outlineColor = (Color32)Color.black;
+        t.outlineColor = Color.black;
         t.raycastTarget = false;
         t.textWrappingMode = TextWrappingModes.NoWrap;
         t.text = "";
