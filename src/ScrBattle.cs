@@ -295,14 +295,14 @@ public class ScrBattle : MonoBehaviour
         for (int i = content.childCount - 1; i >= 1; i--) Destroy(content.GetChild(i).gameObject); // 0 = template
         RectTransform tr = template.GetComponent<RectTransform>();
         // Rows start at the template's y and each one goes RowSpacing lower.
-        float x = tr.anchoredPosition.y;
-        float myY = x;
+        float startY = tr.anchoredPosition.y;
+        float rowY = startY;
         int row0 = 0;                               // staggers each row's idle and pop-in animations
         foreach (DataRow row in dt.Rows)
         {
             GameObject item = Instantiate(template, content);
             item.SetActive(true);
-            item.GetComponent<RectTransform>().anchoredPosition = new Vector2(tr.anchoredPosition.x, myY);
+            item.GetComponent<RectTransform>().anchoredPosition = new Vector2(tr.anchoredPosition.x, rowY);
             txt(item, "TextName").text = rowName(row);
             txt(item, "TextLv").text = rowLv(row);
             setNinjaImages(item, row);
@@ -329,10 +329,10 @@ public class ScrBattle : MonoBehaviour
             item.transform.localScale = Vector3.zero;
             StartCoroutine(ScrCommon.PopRow(item.transform, row0 * 0.05f));
             row0++;
-            myY -= RowSpacing;
+            rowY -= RowSpacing;
         }
         // Content height spans every row, e.g. 4 rows give 4 × 180 = 720; an empty list gives 0.
-        content.sizeDelta = new Vector2(content.sizeDelta.x, x - myY + 0);
+        content.sizeDelta = new Vector2(content.sizeDelta.x, startY - rowY + 0);
     }
 
     void applyRankBadge(Image hat, TextMeshProUGUI number, Image glow, int rankNo)
@@ -509,8 +509,8 @@ public class ScrBattle : MonoBehaviour
         // table 1 = the guild members to fight
         const float rowSpacing = 210f;
         RectTransform template = rootRowGuild.GetComponent<RectTransform>();
-        float x = template.anchoredPosition.y;
-        float myY = x;
+        float startY = template.anchoredPosition.y;
+        float rowY = startY;
         // Old rows are cleared even when table 1 is missing, so the list ends up empty rather than
         // stale.
         for (int i = contentGuildBattle.childCount - 1; i >= 1; i--) Destroy(contentGuildBattle.GetChild(i).gameObject);
@@ -522,7 +522,7 @@ public class ScrBattle : MonoBehaviour
                 string name = rowName(row);
                 GameObject item = Instantiate(rootRowGuild, contentGuildBattle);
                 item.SetActive(true);
-                item.GetComponent<RectTransform>().anchoredPosition = new Vector2(template.anchoredPosition.x, myY);
+                item.GetComponent<RectTransform>().anchoredPosition = new Vector2(template.anchoredPosition.x, rowY);
                 item.transform.Find("TextName").GetComponent<TextMeshProUGUI>().text = Lang.T("Name: ") + name;
                 item.transform.Find("TextLv").GetComponent<TextMeshProUGUI>().text = Lang.T("Lv: ") + row["Lv"];
                 item.transform.Find("TextVip").GetComponent<TextMeshProUGUI>().text = Lang.T("Guild: ") + row["GuildName"];
@@ -541,10 +541,10 @@ public class ScrBattle : MonoBehaviour
                 // Guild rows set the target and open the detail card directly; they have no
                 // challenge button, halo or pop-in.
                 itemButton.onClick.AddListener(() => { targetUserId = userId; openDetail(captured); });
-                myY -= rowSpacing;
+                rowY -= rowSpacing;
             }
         }
-        contentGuildBattle.sizeDelta = new Vector2(contentGuildBattle.sizeDelta.x, x - myY + 0);
+        contentGuildBattle.sizeDelta = new Vector2(contentGuildBattle.sizeDelta.x, startY - rowY + 0);
     }
 
     void onBattle3Click()
