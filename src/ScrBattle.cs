@@ -297,7 +297,7 @@ public class ScrBattle : MonoBehaviour
         // Rows start at the template's y and each one goes RowSpacing lower.
         float startY = tr.anchoredPosition.y;
         float rowY = startY;
-        int row0 = 0;                               // staggers each row's idle and pop-in animations
+        int rowIndex = 0;                           // staggers each row's idle and pop-in animations
         foreach (DataRow row in dt.Rows)
         {
             GameObject item = Instantiate(template, content);
@@ -319,7 +319,7 @@ public class ScrBattle : MonoBehaviour
 
             Image halo = item.transform.Find("Halo").GetComponent<Image>(); // breathing halo, phase-staggered per row
             halo.sprite = UiShapes.Glow();
-            UiIdleFx.Add(halo.gameObject, UiIdleFx.Mode.Breathe, 0.7f, 0.3f, row0 * 0.17f);
+            UiIdleFx.Add(halo.gameObject, UiIdleFx.Mode.Breathe, 0.7f, 0.3f, rowIndex * 0.17f);
 
             Button btn = item.transform.Find("ButtonChallenge").GetComponent<Button>();
             btn.onClick.RemoveAllListeners();
@@ -327,8 +327,8 @@ public class ScrBattle : MonoBehaviour
 
             // Starts at zero scale; PopRow grows it with a 0.05 s delay per row.
             item.transform.localScale = Vector3.zero;
-            StartCoroutine(ScrCommon.PopRow(item.transform, row0 * 0.05f));
-            row0++;
+            StartCoroutine(ScrCommon.PopRow(item.transform, rowIndex * 0.05f));
+            rowIndex++;
             rowY -= RowSpacing;
         }
         // Content height spans every row, e.g. 4 rows give 4 × 180 = 720; an empty list gives 0.
