@@ -426,18 +426,18 @@ public class ScrBattle : MonoBehaviour
         }
         // The visit button shows only for real players with a non-null UserId, and never in guild
         // mode.
-        bool selfGrid = !isGuildMode && !isBot(row) && row.Table.Columns.Contains("UserId") && row["UserId"] != System.DBNull.Value;
-        btnDetailVisit.gameObject.SetActive(selfGrid);
+        bool canVisit = !isGuildMode && !isBot(row) && row.Table.Columns.Contains("UserId") && row["UserId"] != System.DBNull.Value;
+        btnDetailVisit.gameObject.SetActive(canVisit);
         // Listeners are cleared on every open so a visit always goes to the user most recently
         // shown.
         btnDetailVisit.onClick.RemoveAllListeners();
-        if (selfGrid)
+        if (canVisit)
         {
             int visitId = int.Parse(row["UserId"].ToString());
             string visitName = rowName(row);
             btnDetailVisit.onClick.AddListener(() => ScrTeam.OpenVisit(visitId, visitName));
         }
-        detail.Layout(selfGrid, isPlunderMode || isGuildMode);
+        detail.Layout(canVisit, isPlunderMode || isGuildMode);
         detail.Open();
     }
 
