@@ -396,9 +396,9 @@ public class ScrDiamond : MonoBehaviour
         newImage("Badge", card, UiShapes.Round(), badgeColor, Left, Left, new Vector2(70f, 0f), new Vector2(116f, r.Height - 28f), true);
         newText("TextMilestone", card, styleTitle, r.Milestone.ToString("N0"), r.Big ? 28f : 32f, r.Reached ? UiPalette.CardFill : Color.white,
             TextAlignmentOptions.Center, Left, new Vector2(70f, RowGap), new Vector2(112f, 44f));
-        Image bwImg = newImage("Diamond", card, diamond, Color.white, Left, Left, new Vector2(70f, -22f), new Vector2(34f, 34f));
-        bwImg.preserveAspect = true;
-        bwImg.enabled = diamond != null;
+        Image diamondImg = newImage("Diamond", card, diamond, Color.white, Left, Left, new Vector2(70f, -22f), new Vector2(34f, 34f));
+        diamondImg.preserveAspect = true;
+        diamondImg.enabled = diamond != null;
 
         float slot = r.Big ? SlotBig : SlotNormal;
         float sx = 140f;
