@@ -465,10 +465,9 @@ public class ScrGift : MonoBehaviour
     {
         // Focus goes to the first ready gift, then the first locked one, and finally to the last
         // row when everything is claimed.
-        var rr = rows.Find(x => x.Unlocked && !x.Claimed)
+        return rows.Find(x => x.Unlocked && !x.Claimed)
             ?? rows.Find(x => !x.Unlocked)
             ?? (rows.Count > 0 ? rows[rows.Count - 1] : null);
-        return rr;
     }
 
     void scrollToFocus(float duration)
