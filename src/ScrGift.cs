@@ -89,7 +89,7 @@ public class ScrGift : MonoBehaviour
         if (playerLv <= 0)
         {
             foreach (var r in rows)
-                if (r.Unlocked) playerLv = Mathf.Max(playerLv, r.Tier * 5);
+                if (r.Unlocked) playerLv = Mathf.Max(playerLv, r.Tier * LvPerTier);
         }
         buildUi();
         refreshHeader();
@@ -295,7 +295,7 @@ public class ScrGift : MonoBehaviour
             new Vector2(RailX, 0f), new Vector2(dotSize, dotSize));
         // Tier n is shown as level n*5, the same mapping used for the header, the lock text and
         // the level estimate.
-        r.DotText = newText("TextLv", r.Dot.transform, styleTitle, (r.Tier * 5).ToString(),
+        r.DotText = newText("TextLv", r.Dot.transform, styleTitle, (r.Tier * LvPerTier).ToString(),
             r.Big ? 30f : 26f, Color.white, TextAlignmentOptions.Center,
             Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
 
@@ -339,7 +339,7 @@ public class ScrGift : MonoBehaviour
         r.TxtClaimed = newText("TextClaimed", body, styleBody, Lang.T("Claimed"), 28f,
             UiRarityGlow.StarColor(2), TextAlignmentOptions.Center,
             Left, Left, claimPos, new Vector2(180f, 40f), true).gameObject;
-        r.TxtLock = newText("TextLock", body, styleBody, Lang.T("Reach Lv ") + (r.Tier * 5), 26f,
+        r.TxtLock = newText("TextLock", body, styleBody, Lang.T("Reach Lv ") + (r.Tier * LvPerTier), 26f,
             UiPalette.TextOnDark, TextAlignmentOptions.Center,
             Left, Left, claimPos, new Vector2(190f, 38f), true).gameObject;
 
@@ -438,17 +438,17 @@ public class ScrGift : MonoBehaviour
         int ready = readyCount();
         txtLv.text = Lang.T("Lv ") + playerLv;
 
-        int maxLv = rows.Count > 0 ? rows[rows.Count - 1].Tier * 5 : 0;
+        int maxLv = rows.Count > 0 ? rows[rows.Count - 1].Tier * LvPerTier : 0;
         // At or past the last tier's level, the bar stays full and "Max level" is shown. With no
         // rows, maxLv is 0 and this is always true.
         bool done = playerLv >= maxLv;
         // Progress runs within the current five-level band. For example, at Lv 23 the band starts
         // at 20, the bar is 3/5 = 0.6 full and the next gift is Lv 25.
-        int tierLv = playerLv / 5 * 5;
+        int tierLv = playerLv / LvPerTier * LvPerTier;
         float f = done ? 1f : (playerLv - tierLv) / 5f;
         barFill.anchorMax = new Vector2(Mathf.Clamp01(f), 1f);
         barFill.sizeDelta = Vector2.zero;
-        txtNext.text = done ? Lang.T("Max level") : Lang.T("Next: Lv ") + (tierLv + 5);
+        txtNext.text = done ? Lang.T("Max level") : Lang.T("Next: Lv ") + (tierLv + LvPerTier);
 
         txtReady.text = ready > 0 ? ready + " " + Lang.T("gifts ready") : "";
 
@@ -458,7 +458,7 @@ public class ScrGift : MonoBehaviour
 
         var nextLocked = rows.Find(x => !x.Unlocked);
         txtClaimAll.text = can ? Lang.T("Claim all") + " (" + ready + ")" : nextLocked != null
-            ? Lang.T("Reach Lv ") + (nextLocked.Tier * 5) : Lang.T("Claimed");
+            ? Lang.T("Reach Lv ") + (nextLocked.Tier * LvPerTier) : Lang.T("Claimed");
     }
 
     Row focusRow()
