@@ -200,7 +200,7 @@ public class ScrLegendary : MonoBehaviour
         ((RectTransform)root.Find("ImageHouse")).anchoredPosition = new Vector2(-142f, 510f);
         Image pill = ScrCommon.NewImage("Pill", root, UiShapes.Round(), UiPalette.Shade, new Vector2(165f, 500f), new Vector2(190f, 56f));
         adopt(root.Find("ImageYourDiamond"), root, new Vector2(100f, 500f), new Vector2(40f, 40f)).SetAsLastSibling();
-        adopt(((TextMeshProUGUI)txtYourDiamond).transform, root, new Vector2(190f, 500f), new Vector2(110f, 44f));
+        adopt(txtYourDiamond.transform, root, new Vector2(190f, 500f), new Vector2(110f, 44f));
         setFont(txtYourDiamond, yd, 30f, UiPalette.Gold, TextAlignmentOptions.Left);
         RectTransform infoBtn = adopt(btnInfo.transform, root, new Vector2(300f, 500f), new Vector2(72f, 64f));
         if (btnInfo.GetComponent<UiPressScale>() == null) btnInfo.AddComponent<UiPressScale>();
@@ -445,7 +445,7 @@ public class ScrLegendary : MonoBehaviour
         int rank = 1;
         foreach (DataRow row in dt.Rows)
         {
-            GameObject rowObj = (GameObject)Instantiate(rootRow, content);
+            GameObject rowObj = Instantiate(rootRow, content);
             rowObj.SetActive(true);
             // Rows stack downward from the template's position, 56 units apart; rank follows the
             // row order of the table.
