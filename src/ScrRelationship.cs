@@ -430,13 +430,13 @@ public class ScrRelationship : MonoBehaviour
     {
         if (go == null) yield break;
         Transform t = go.transform;
-        float start = 0.18f, elapsed = 0f;
-        // elapsed / start is clamped, so a long frame cannot push the scale below zero.
-        while (elapsed < start)
+        float duration = 0.18f, elapsed = 0f;
+        // elapsed / duration is clamped, so a long frame cannot push the scale below zero.
+        while (elapsed < duration)
         {
             if (t == null) yield break;
             elapsed += Time.deltaTime;
-            float k = 1f - Mathf.Clamp01(elapsed / start);
+            float k = 1f - Mathf.Clamp01(elapsed / duration);
             t.localScale = new Vector3(k, k, 1f);
             yield return null;
         }
