@@ -303,13 +303,13 @@ public class ScrCulture : MonoBehaviour
             // Cost line: per resource an icon followed by the needed amount.
             float[] cx2 = { -160, -10, 105 };
             float[] cw = { 90, 60, 50 };
-            string[] pad = { "ImageCostPill", "ImageCostDiamond", "ImageCostChest" };
-            string[] nd = { "TextCostPill", "TextCostDiamond", "TextCostChest" };
+            string[] costImg = { "ImageCostPill", "ImageCostDiamond", "ImageCostChest" };
+            string[] costTxt = { "TextCostPill", "TextCostDiamond", "TextCostChest" };
             for (int c = 0; c < 3; c++)
             {
                 float x = cx2[c], w = cw[c];
-                place(row.Find(pad[c]), new Vector2(x, -30), new Vector2(52, 52));
-                TextMeshProUGUI cn = row.Find(nd[c]).GetComponent<TextMeshProUGUI>();
+                place(row.Find(costImg[c]), new Vector2(x, -30), new Vector2(52, 52));
+                TextMeshProUGUI cn = row.Find(costTxt[c]).GetComponent<TextMeshProUGUI>();
                 // Each cost text starts 32 units right of its icon center and is centered in its
                 // own width, w.
                 place(cn.transform, new Vector2(x + 32 + w * 0.5f, -30), new Vector2(w, 40));
