@@ -422,7 +422,7 @@ public class ScrCulture : MonoBehaviour
         string[] names = { Lang.T("Rainbow Pill"), Lang.T("Diamond material"), Lang.T("Gold Chest") };
         string[] costTxt = { "TextCostPill", "TextCostDiamond", "TextCostChest" };
         string missing = "";
-        TextMeshProUGUI[] caught = new TextMeshProUGUI[3];
+        TextMeshProUGUI[] highlighted = new TextMeshProUGUI[3];
         for (int i = 0; i < 3; i++)
         {
             // Uses the resources and costs from the last status load, so the missing list can be
@@ -430,14 +430,14 @@ public class ScrCulture : MonoBehaviour
             long need = cost[idx, i] - owned[i];
             if (need > 0)
             {
-                caught[i] = row.Find(costTxt[i]).GetComponent<TextMeshProUGUI>();
-                caught[i].color = UiPalette.RedOnDark;
+                highlighted[i] = row.Find(costTxt[i]).GetComponent<TextMeshProUGUI>();
+                highlighted[i].color = UiPalette.RedOnDark;
                 missing += (missing == "" ? "" : ", ") + ScrCommon.FormatK(need) + " " + names[i];
             }
         }
         StartCoroutine(ScrCommon.Shake((RectTransform)row, 10f, 0.35f));
         // Red highlights clear after 1.8 s; slots left null were never colored and are skipped.
-        StartCoroutine(resetCostColors(caught));
+        StartCoroutine(resetCostColors(highlighted));
         yield return notice(Lang.T("Not enough materials!") + (missing == "" ? "" : "\n" + Lang.T("Missing: ") + missing));
     }
 
