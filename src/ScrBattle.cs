@@ -295,14 +295,14 @@ public class ScrBattle : MonoBehaviour
         for (int i = content.childCount - 1; i >= 1; i--) Destroy(content.GetChild(i).gameObject); // 0 = template
         RectTransform tr = template.GetComponent<RectTransform>();
         // Rows start at the template's y and each one goes RowSpacing lower.
-        float x = tr.anchoredPosition.y;
-        float myY = x;
-        int row0 = 0;                               // staggers each row's idle and pop-in animations
+        float startY = tr.anchoredPosition.y;
+        float rowY = startY;
+        int rowIndex = 0;                           // staggers each row's idle and pop-in animations
         foreach (DataRow row in dt.Rows)
         {
             GameObject item = Instantiate(template, content);
             item.SetActive(true);
-            item.GetComponent<RectTransform>().anchoredPosition = new Vector2(tr.anchoredPosition.x, myY);
+            item.GetComponent<RectTransform>().anchoredPosition = new Vector2(tr.anchoredPosition.x, rowY);
             txt(item, "TextName").text = rowName(row);
             txt(item, "TextLv").text = rowLv(row);
             setNinjaImages(item, row);
@@ -319,7 +319,7 @@ public class ScrBattle : MonoBehaviour
 
             Image halo = item.transform.Find("Halo").GetComponent<Image>(); // breathing halo, phase-staggered per row
             halo.sprite = UiShapes.Glow();
-            UiIdleFx.Add(halo.gameObject, UiIdleFx.Mode.Breathe, 0.7f, 0.3f, row0 * 0.17f);
+            UiIdleFx.Add(halo.gameObject, UiIdleFx.Mode.Breathe, 0.7f, 0.3f, rowIndex * 0.17f);
 
             Button btn = item.transform.Find("ButtonChallenge").GetComponent<Button>();
             btn.onClick.RemoveAllListeners();
@@ -327,12 +327,12 @@ public class ScrBattle : MonoBehaviour
 
             // Starts at zero scale; PopRow grows it with a 0.05 s delay per row.
             item.transform.localScale = Vector3.zero;
-            StartCoroutine(ScrCommon.PopRow(item.transform, row0 * 0.05f));
-            row0++;
-            myY -= RowSpacing;
+            StartCoroutine(ScrCommon.PopRow(item.transform, rowIndex * 0.05f));
+            rowIndex++;
+            rowY -= RowSpacing;
         }
         // Content height spans every row, e.g. 4 rows give 4 × 180 = 720; an empty list gives 0.
-        content.sizeDelta = new Vector2(content.sizeDelta.x, x - myY + 0);
+        content.sizeDelta = new Vector2(content.sizeDelta.x, startY - rowY + 0);
     }
 
     void applyRankBadge(Image hat, TextMeshProUGUI number, Image glow, int rankNo)
@@ -426,18 +426,18 @@ public class ScrBattle : MonoBehaviour
         }
         // The visit button shows only for real players with a non-null UserId, and never in guild
         // mode.
-        bool selfGrid = !isGuildMode && !isBot(row) && row.Table.Columns.Contains("UserId") && row["UserId"] != System.DBNull.Value;
-        btnDetailVisit.gameObject.SetActive(selfGrid);
+        bool canVisit = !isGuildMode && !isBot(row) && row.Table.Columns.Contains("UserId") && row["UserId"] != System.DBNull.Value;
+        btnDetailVisit.gameObject.SetActive(canVisit);
         // Listeners are cleared on every open so a visit always goes to the user most recently
         // shown.
         btnDetailVisit.onClick.RemoveAllListeners();
-        if (selfGrid)
+        if (canVisit)
         {
             int visitId = int.Parse(row["UserId"].ToString());
             string visitName = rowName(row);
             btnDetailVisit.onClick.AddListener(() => ScrTeam.OpenVisit(visitId, visitName));
         }
-        detail.Layout(selfGrid, isPlunderMode || isGuildMode);
+        detail.Layout(canVisit, isPlunderMode || isGuildMode);
         detail.Open();
     }
 
@@ -509,8 +509,8 @@ public class ScrBattle : MonoBehaviour
         // table 1 = the guild members to fight
         const float rowSpacing = 210f;
         RectTransform template = rootRowGuild.GetComponent<RectTransform>();
-        float x = template.anchoredPosition.y;
-        float myY = x;
+        float startY = template.anchoredPosition.y;
+        float rowY = startY;
         // Old rows are cleared even when table 1 is missing, so the list ends up empty rather than
         // stale.
         for (int i = contentGuildBattle.childCount - 1; i >= 1; i--) Destroy(contentGuildBattle.GetChild(i).gameObject);
@@ -522,7 +522,7 @@ public class ScrBattle : MonoBehaviour
                 string name = rowName(row);
                 GameObject item = Instantiate(rootRowGuild, contentGuildBattle);
                 item.SetActive(true);
-                item.GetComponent<RectTransform>().anchoredPosition = new Vector2(template.anchoredPosition.x, myY);
+                item.GetComponent<RectTransform>().anchoredPosition = new Vector2(template.anchoredPosition.x, rowY);
                 item.transform.Find("TextName").GetComponent<TextMeshProUGUI>().text = Lang.T("Name: ") + name;
                 item.transform.Find("TextLv").GetComponent<TextMeshProUGUI>().text = Lang.T("Lv: ") + row["Lv"];
                 item.transform.Find("TextVip").GetComponent<TextMeshProUGUI>().text = Lang.T("Guild: ") + row["GuildName"];
@@ -541,10 +541,10 @@ public class ScrBattle : MonoBehaviour
                 // Guild rows set the target and open the detail card directly; they have no
                 // challenge button, halo or pop-in.
                 itemButton.onClick.AddListener(() => { targetUserId = userId; openDetail(captured); });
-                myY -= rowSpacing;
+                rowY -= rowSpacing;
             }
         }
-        contentGuildBattle.sizeDelta = new Vector2(contentGuildBattle.sizeDelta.x, x - myY + 0);
+        contentGuildBattle.sizeDelta = new Vector2(contentGuildBattle.sizeDelta.x, startY - rowY + 0);
     }
 
     void onBattle3Click()
