@@ -71,9 +71,9 @@ public static class UiFriendRow
 
         // Empty 100-wide container at x 560 covering the full row height; callers put their own
         // controls in it.
-        GameObject additionObj = new GameObject("Actions", typeof(RectTransform));
-        additionObj.transform.SetParent(r.root, false);
-        r.actions = (RectTransform)additionObj.transform;
+        GameObject actionsObj = new GameObject("Actions", typeof(RectTransform));
+        actionsObj.transform.SetParent(r.root, false);
+        r.actions = (RectTransform)actionsObj.transform;
         TopLeft(r.actions, new Vector2(560f, 0f), new Vector2(100f, Height));
         return r;
     }
