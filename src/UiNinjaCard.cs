@@ -108,7 +108,7 @@ public static class UiNinjaCard
     public static void Frame(Image frame, Image head, int star, int tier)
     {
         bool known = star >= 1;
-        int z = Mathf.Clamp(tier, 0, 2);
+        int clampedTier = Mathf.Clamp(tier, 0, 2);
         bool plain = Plain(star, tier);
         if (plain)
         {
@@ -117,7 +117,7 @@ public static class UiNinjaCard
         else
         {
             // An unknown star (below 1) uses tier 0 and a greyed tint.
-            frame.sprite = FrameSprite(star, known ? z : 0);
+            frame.sprite = FrameSprite(star, known ? clampedTier : 0);
             frame.type = Image.Type.Simple;
             frame.color = known ? new Color(1, 1, 1, 0.88f) : new Color(0.7f, 0.7f, 0.7f, 0.8f);
         }
@@ -166,8 +166,8 @@ public static class UiNinjaCard
         // 旧星画像は非表示
         for (int i = 0; i < 5; i++)
         {
-            var od = root.Find("ImageCardStar" + (i + 1));
-            if (od != null) od.gameObject.SetActive(false);
+            var oldStar = root.Find("ImageCardStar" + (i + 1));
+            if (oldStar != null) oldStar.gameObject.SetActive(false);
         }
         var rc = (RectTransform)root;
         rc.sizeDelta = Vector2.zero;
