@@ -287,13 +287,13 @@ public class UiNoticeTabs : MonoBehaviour
 
             GameObject dot = new GameObject("Dot", typeof(RectTransform), typeof(Image));
             dot.transform.SetParent(detail, false);
-            RectTransform dr2 = (RectTransform)dot.transform;
-            dr2.anchorMin = dr2.anchorMax = new Vector2(0.5f, 1f);
-            dr2.pivot = new Vector2(0.5f, 0.5f);
-            dr2.sizeDelta = new Vector2(11f, 11f);
-            dr2.localRotation = Quaternion.Euler(0f, 0f, 45f);
+            RectTransform dotRt = (RectTransform)dot.transform;
+            dotRt.anchorMin = dotRt.anchorMax = new Vector2(0.5f, 1f);
+            dotRt.pivot = new Vector2(0.5f, 0.5f);
+            dotRt.sizeDelta = new Vector2(11f, 11f);
+            dotRt.localRotation = Quaternion.Euler(0f, 0f, 45f);
             // The bullet sits 18 px left of the text and 17 px down, level with the first line.
-            dr2.anchoredPosition = new Vector2(textLeft - 18f, y - 17f);
+            dotRt.anchoredPosition = new Vector2(textLeft - 18f, y - 17f);
             Image di = dot.GetComponent<Image>();
             di.color = BulletGold;
             di.raycastTarget = false;
