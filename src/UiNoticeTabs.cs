@@ -132,7 +132,7 @@ public class UiNoticeTabs : MonoBehaviour
             tr.anchoredPosition = new Vector2(left + i * (TabW + TabGap), 0f);
             tabImgs[i] = go.GetComponent<Image>();
             Button b = go.GetComponent<Button>();
-            ((Selectable)b).transition = Selectable.Transition.None; // no grey overlay
+            b.transition = Selectable.Transition.None; // no grey overlay
             // Copy of the loop index so each listener keeps its own tab number.
             int idx = i;
             b.onClick.AddListener(() => { select(idx, animate: true); });
