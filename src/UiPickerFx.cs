@@ -277,9 +277,7 @@ public static class UiPickerGroup
         badge.gameObject.SetActive(true);
         badge.SetAsLastSibling();
         // มีที่เลือกแล้ว → เลือก/ทั้งหมด, ไม่งั้น → x{ทั้งหมด}
-        var total = count;
-        string totalText = total.ToString();
         // With a selection it shows "2/5"; otherwise it shows "x5".
-        badge.Find("Text").GetComponent<TextMeshProUGUI>().text = selected > 0 ? selected + "/" + total : "x" + totalText;
+        badge.Find("Text").GetComponent<TextMeshProUGUI>().text = selected > 0 ? selected + "/" + count : "x" + count.ToString();
     }
 }
