@@ -99,9 +99,9 @@ public static class UiPickerSkin
         var first = rectIn(items[0], visual);
         float w = first.width * k, h = first.height * k;
         // Row step = image height + 6 gap + 40 name height + 16 row gap.
-        float step = w + 40f, rowStep = h + 6f + 40f + 16f;
+        float step = w + GridColGap, rowStep = h + GridNameGap + GridNameH + GridRowGap;
         // จัด grid กึ่งกลางความกว้าง content
-        float x0 = (content.rect.width - (perRow * w + (perRow - 1) * 40f)) / 2f;
+        float x0 = (content.rect.width - (perRow * w + (perRow - 1) * GridColGap)) / 2f;
         // ชื่ออยู่ใต้ภาพ ห่าง 6
         for (int i = 0; i < items.Count; i++)
         {
@@ -116,15 +116,15 @@ public static class UiPickerSkin
             name.anchorMin = name.anchorMax = new Vector2(0.5f, 0.5f);
             name.pivot = new Vector2(0.5f, 1f);
             // Offsets are divided by k because the name sits inside the scaled item.
-            name.anchoredPosition = new Vector2(first.center.x - p.center.x, first.yMin - 6f / k - p.center.y);
-            name.sizeDelta = new Vector2((step - 8f) / k, 40f / k);
+            name.anchoredPosition = new Vector2(first.center.x - p.center.x, first.yMin - GridNameGap / k - p.center.y);
+            name.sizeDelta = new Vector2((step - 8f) / k, GridNameH / k);
             var tmp = name.GetComponent<TMPro.TextMeshProUGUI>();
             if (tmp != null) tmp.alignment = TMPro.TextAlignmentOptions.Top;
         }
         int rows = Mathf.CeilToInt((float)items.Count / perRow);
         // Top padding of 16 twice, plus all rows, minus the trailing row gap. Example: 2 rows of
         // 150 give 32 + 300 − 16 = 316.
-        float total = 32f + rows * rowStep - 16f;
+        float total = 32f + rows * rowStep - GridRowGap;
         content.sizeDelta = new Vector2(content.sizeDelta.x, total);
         // เลื่อนกลับขึ้นบนสุด
         var scroll = content.GetComponentInParent<UnityEngine.UI.ScrollRect>();
