@@ -174,21 +174,21 @@ public class UiRarityGlow : MonoBehaviour
         if (sparks.Length == 0) return;
         // Sparkles orbit evenly spaced just inside the ring, faster and larger at the top band.
         float arm = ring.rectTransform.rect.width * 0.5f; // ring radius
-        float speed2 = band >= 4 ? 420f : 280f;
+        float orbitSpeed = band >= 4 ? 420f : 280f;
         float diam = band >= 4 ? 40f : 32f;
         for (int i = 0; i < sparks.Length; i++)
         {
-            Image head = sparks[i];
-            head.gameObject.SetActive(true);
+            Image spark = sparks[i];
+            spark.gameObject.SetActive(true);
             // The orbit is measured as a distance of 8 radii per turn, and each sparkle starts an
             // equal share of it apart.
-            float offset = Mathf.Repeat(t * speed2 + i * arm * 8f / sparks.Length, arm * 8f);
-            RectTransform pr = head.rectTransform;
+            float offset = Mathf.Repeat(t * orbitSpeed + i * arm * 8f / sparks.Length, arm * 8f);
+            RectTransform pr = spark.rectTransform;
             // Negative angle turns clockwise; the half-pi term starts the path at the top.
             float ang = -offset / (arm * 8f) * Mathf.PI * 2f + Mathf.PI * 0.5f;
             pr.anchoredPosition = new Vector2(Mathf.Cos(ang), Mathf.Sin(ang)) * arm * 0.9f;
             pr.sizeDelta = Vector2.one * diam;
-            head.color = new Color(color.r, color.g, color.b, 0.9f);
+            spark.color = new Color(color.r, color.g, color.b, 0.9f);
         }
     }
 }
