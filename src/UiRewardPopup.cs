@@ -100,9 +100,9 @@ public static class UiRewardPopup
         UiIdleFx.Add(rays.gameObject, UiIdleFx.Mode.Spin, 14f, 0f, 0f);
 
         var cardRt = rect("Card", rootRt, Vector2.zero, new Vector2(w, h));
-        var bw = cardRt.gameObject.AddComponent<Image>();
-        bw.sprite = UiShapes.Round(); bw.type = Image.Type.Sliced; bw.pixelsPerUnitMultiplier = 2f;
-        bw.color = UiPalette.Gold;
+        var cardRim = cardRt.gameObject.AddComponent<Image>();
+        cardRim.sprite = UiShapes.Round(); cardRim.type = Image.Type.Sliced; cardRim.pixelsPerUnitMultiplier = 2f;
+        cardRim.color = UiPalette.Gold;
         image("Fill", cardRt, UiShapes.Round(), UiPalette.CardFill, Vector2.zero, new Vector2(w - 8f, h - 8f), true);
         var ttl = text("Title", cardRt, bodyStyle, title, 40f, UiPalette.Gold, new Vector2(0f, h * 0.5f - 52f), new Vector2(w - 40f, 60f), TextAlignmentOptions.Center);
         ttl.fontStyle = FontStyles.Bold;
@@ -123,9 +123,9 @@ public static class UiRewardPopup
             var halo = UiHalo.Add(cellRt, UiHalo.Style.StarSwirl, Vector2.zero, cell * 1.3f, 0.7f);
             // A near-zero pop time stops the halo animating in over the cell's own scale pop.
             halo.popTime = 0.001f; // the cell's own pop handles the appearance
-            var cg = cellRt.gameObject.AddComponent<Image>();
-            cg.sprite = UiShapes.Round(); cg.type = Image.Type.Sliced; cg.pixelsPerUnitMultiplier = 2f;
-            cg.color = UiPalette.Gold;
+            var cellRim = cellRt.gameObject.AddComponent<Image>();
+            cellRim.sprite = UiShapes.Round(); cellRim.type = Image.Type.Sliced; cellRim.pixelsPerUnitMultiplier = 2f;
+            cellRim.color = UiPalette.Gold;
             image("Fill", cellRt, UiShapes.Round(), new Color(0.3f, 0.12f, 0.06f, 0.92f), Vector2.zero, new Vector2(cell - 8f, cell - 8f), true);
 
             var ic = image("Icon", cellRt, item.Sprite, Color.white, Vector2.zero, new Vector2(cell - 28f, cell - 28f), false);
