@@ -78,16 +78,16 @@ public class UiStaminaPopup : MonoBehaviour
         object lim = s[isBp ? "BpLimit" : "EnergyLimit"];
         // Non-null limit means eats per day are capped; a null limit means no cap, so canEat is
         // unbounded.
-        bool free = lim != DBNull.Value;
+        bool capped = lim != DBNull.Value;
         // Clamped at zero so going past the limit never shows a negative count.
-        int canEat = free ? Mathf.Max(0, num(lim) - used) : int.MaxValue;
+        int canEat = capped ? Mathf.Max(0, num(lim) - used) : int.MaxValue;
         string name = isBp ? "BP" : Lang.T("Energy");
 
         txtTitle.text = isBp ? Lang.T("Not enough BP!") : Lang.T("Not enough Energy!");
         txtValue.text = name + " " + (cur >= need ? "<color=#1e7a2e>" : "<color=#c0392b>")
                         + cur + "</color> / " + max;
         if (imgFill != null) imgFill.fillAmount = max > 0 ? Mathf.Clamp01(cur / (float)max) : 0f;
-        txtUsed.text = free ? string.Format(Lang.T("Eaten today: {0}/{1}"), used, num(lim)) : "";
+        txtUsed.text = capped ? string.Format(Lang.T("Eaten today: {0}/{1}"), used, num(lim)) : "";
 
         txtHint.text = cur >= need ? string.Format(Lang.T("Enough {0} - ready to fight!"), name)
                                    : string.Format(Lang.T("Need {0} {1} to fight"), need, name);
