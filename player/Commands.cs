@@ -81,7 +81,7 @@ namespace Player
         static bool isNumber(string s) { float f; return float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out f); }
         static float number(string s) { float f; return float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out f) ? f : 0f; }
 
-        /// <summary>Runs frames until no web request is in flight and nothing has changed scene for a few frames.</summary>
+        /// <summary>Runs frames until no web request is in flight or just answered and nothing has changed scene for a few frames.</summary>
         public static void Settle()
         {
             var clock = Stopwatch.StartNew();
@@ -89,7 +89,7 @@ namespace Player
             {
                 if (EngineHost.RequestsInFlight > 0) EngineHost.WaitForRequests(50);
                 EngineHost.Frame();
-                quiet = EngineHost.RequestsInFlight == 0 && EngineHost.FramesSinceSceneLoad > 1 ? quiet + 1 : 0;
+                quiet = EngineHost.RequestsInFlight == 0 && EngineHost.FramesSinceAnswer > 0 && EngineHost.FramesSinceSceneLoad > 1 ? quiet + 1 : 0;
             }
         }
 

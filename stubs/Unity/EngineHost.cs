@@ -97,6 +97,7 @@ namespace UnityEngine
             foreach (SceneData s in loadedScenes.ToArray()) foreach (GameObject g in s.roots.ToArray()) destroyNow(g);
             loadedScenes.Clear(); behaviours.Clear(); coroutines.Clear(); destroyQueue.Clear(); loadQueue.Clear(); unloadQueue.Clear(); watched.Clear();
             Exceptions.Clear();
+            answerFrame = 0;
             Scenes = scenes;
             Time.reset();
             dontDestroyScene = new SceneData("DontDestroyOnLoad");
@@ -677,9 +678,15 @@ namespace UnityEngine
             get
             {
                 var list = Networking.UnityWebRequest.inFlight;
-                lock (list) { list.RemoveAll(t => t.IsCompleted); return list.Count; }
+                lock (list) { if (list.RemoveAll(t => t.IsCompleted) > 0) answerFrame = Time.frameCount; return list.Count; }
             }
         }
+
+        static int answerFrame;
+
+        /// <summary>Frames run since an answer was seen to come in; the game takes an answer over on the
+        /// frame after it arrives.</summary>
+        public static int FramesSinceAnswer { get { return Time.frameCount - answerFrame; } }
 
         /// <summary>Blocks until a web request in flight finishes or the timeout passes.</summary>
         public static void WaitForRequests(int milliseconds)
