@@ -95,7 +95,13 @@ namespace Player
 
         static string wait(float seconds)
         {
-            for (int i = 0; i < (int)Math.Round(seconds / EngineHost.FrameTime); i++) EngineHost.Frame();
+            // Frames here take no time, so each waits for the answers in flight, as on a device an
+            // answer from this machine comes in before the next 1/60 s frame.
+            for (int i = 0; i < (int)Math.Round(seconds / EngineHost.FrameTime); i++)
+            {
+                if (EngineHost.RequestsInFlight > 0) EngineHost.WaitForRequests(50);
+                EngineHost.Frame();
+            }
             return "";
         }
 

@@ -119,7 +119,7 @@ namespace Game.Tests
             Run.Do("wait 1");
             Assert.Contains(notice("Done"), lines());
             Run.Do("click " + row + button("Reject"));
-            Run.Do("wait 1");
+            Run.Do("wait 0.5");   // before the first notice's 2 s end
             Assert.Contains(notice("Done"), lines());
             Assert.Contains("EXECUTE dbo.P0Request @S2 = 2003, @Reply = 1", Social.Sql);
             Assert.Contains("EXECUTE dbo.P0Request @S2 = 2003, @Reply = 0", Social.Sql);
